@@ -1,0 +1,43 @@
+using System;
+
+namespace SyviRo.Utils
+{
+    /// <summary>
+    /// DateTime type implementing IOrmDataField for ORM framework compliance.
+    /// </summary>
+    public struct OrmDataFieldDateTime : IOrmDataField
+    {
+        private DateTime data;
+
+        public OrmDataFieldTypeEnum FieldType => OrmDataFieldTypeEnum.DateTime;
+
+        public DateTime Data
+        {
+            get => data;
+            set => data = value;
+        }
+
+        /// <summary>
+        /// Never null. DataSql uses ToStringSql and DataSqlString uses ToSqlDateTimeString, so the
+        /// two can render the same date differently.
+        /// </summary>
+        public bool IsNull => false;
+
+        public object DataObject
+        {
+            get => data;
+            set => data = value.ConvertToDateTime();
+        }
+
+        public string DataSql => data.ToStringSql();
+
+        public string DataSqlString => data.ToSqlDateTimeString();
+
+        public OrmDataFieldDateTime(DateTime data)
+        {
+            this.data = data;
+        }
+
+        public override string ToString() => $"DateTime({DataSql})";
+    }
+}

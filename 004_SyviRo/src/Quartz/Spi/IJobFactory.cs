@@ -1,0 +1,9 @@
+namespace Quartz.Spi;
+
+public interface IJobFactory
+{
+    /// <summary>
+    /// Creates the IJob instance for the given TriggerFiredBundle.
+    /// </summary>
+    IJob NewJob(TriggerFiredBundle bundle);
+}

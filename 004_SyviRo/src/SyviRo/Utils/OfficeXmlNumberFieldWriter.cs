@@ -1,0 +1,24 @@
+using System;
+
+namespace SyviRo.Utils
+{
+    internal class OfficeXmlNumberFieldWriter : OfficeXmlFieldWriterSkeleton
+    {
+        public OfficeXmlNumberFieldWriter(OfficeXmlDataFileWriter officeXmlDataFileWriter, IField field)
+            : base(officeXmlDataFileWriter, field)
+        {
+        }
+
+        public override string FieldType => "Number";
+        public override string StyleID => "Number";
+
+        /// <summary>
+        /// Convert.ToString uses the current culture, so the decimal separator follows the thread
+        /// culture.
+        /// </summary>
+        public override string FormatValue(object value)
+        {
+            return Convert.ToString(value);
+        }
+    }
+}
