@@ -180,7 +180,7 @@ namespace SyviRo.Utils
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
-    public static DateTime ToDateTime(DateTime d, DateTime t)
+    public static DateTime ToDateTime(this DateTime d, DateTime t)
     {
       DateTime currentDate = d.Date;
       return currentDate.AddTicks(t.TimeOfDay.Ticks);
@@ -194,7 +194,7 @@ namespace SyviRo.Utils
       return (int)dt.DayOfWeek + 1;
     }
 
-    public static int DaysAfter(DateTime dt1, DateTime dt2)
+    public static int DaysAfter(this DateTime dt1, DateTime dt2)
     {
       // Strips the time of day so partial days never count; the result is whole calendar days from
       // dt1 to dt2.
@@ -338,7 +338,7 @@ namespace SyviRo.Utils
     /// </summary>
     /// <param name="datum"></param>
     /// <returns></returns>
-    public static int Week(string datum)
+    public static int Week(this string datum)
     {
       if (string.IsNullOrEmpty(datum))
         return -1;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
-using KT.DB.Context.Base;
 
 namespace SyviRo.Utils;
 
@@ -13,7 +12,7 @@ public static class DecimalExtensions
   /// The result takes the sign of a, so PBMod(-7, 3) is -1. A b of zero throws
   /// DivideByZeroException.
   /// </summary>
-  public static int PBMod(int a, int b)
+  public static int PBMod(this int a, int b)
   {
     return a % b;
   }

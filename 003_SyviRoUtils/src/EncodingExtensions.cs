@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using PAB;
 
 namespace SyviRo.Utils;
 
@@ -170,13 +169,13 @@ public static class EncodingExtensions
     /// <summary>
     /// The function checks if string contains such character that is missing in the cp1250 encoding.
     /// </summary>
-    public static bool ContainsNone1250Character(string input) => !String.Equals(Get1250String(input), input);
+    public static bool ContainsNone1250Character(this string input) => !String.Equals(Get1250String(input), input);
 
     /// <summary>
     /// The return a new string that only contains characters that are valid in the 1250 encoding. Other characters
     /// are replaced for '?' according to the rules in .NET.
     /// </summary>
-    public static string Get1250String(string input) => Encoding1250.GetString(Encoding1250.GetBytes(input));
+    public static string Get1250String(this string input) => Encoding1250.GetString(Encoding1250.GetBytes(input));
 
     /// <summary>
     /// An empty value defaults to "CZ". Longer input is cut to two letters and upper-cased, and

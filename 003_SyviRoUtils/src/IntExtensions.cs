@@ -180,7 +180,7 @@ public static class IntExtensions
         catch { return ""; }
     }
 
-    public static DateTime ToDateTime(int r, int m, int d)
+    public static DateTime ToDateTime(this int r, int m, int d)
     {
         try
         {

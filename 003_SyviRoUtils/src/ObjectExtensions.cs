@@ -130,7 +130,7 @@ namespace SyviRo.Utils
         /// Packs red into the low byte, then green, then blue. For example, Rgb(1, 2, 3) = 3*65536
         /// + 2*256 + 1 = 197121.
         /// </summary>
-        public static int Rgb(int red, int green, int blue) { return 256*256*(blue%256) + 256*(green%256) + (red%256); }
+        public static int Rgb(this int red, int green, int blue) { return 256*256*(blue%256) + 256*(green%256) + (red%256); }
 
         /// <summary>
         /// Quotes dates for SQL text. Strings and unknown types are formatted through their string

@@ -14,11 +14,11 @@ public class ObjectUnificator {
     private StringObjectUnificator stringObjectUnificator = null;
     public ObjectUnificator() {
         stringObjectUnificator = new StringObjectUnificator(
-            stringBuilderCapacity: 0x4000,
-            stringBuilderMaxCapacity: 0x10000,
-            minimumPoolSize: 1000,
-            minimumStringLength: 1,
-            maximumStringLength: 200
+            queueBufferCapacity: 0x4000,
+            histogramSlotsCapacity: 0x10000,
+            queueThreshold: 1000,
+            minStringLength: 1,
+            maxStringLength: 200
         );
     }
     public void UnifyStr(ref string str) {

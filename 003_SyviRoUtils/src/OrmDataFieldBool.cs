@@ -31,6 +31,14 @@ namespace SyviRo.Utils
 
         public string DataSqlString => data.ToStringSql();
 
+        /// <summary>
+        /// A field of column columnName of table, holding the default value.
+        /// </summary>
+        public OrmDataFieldBool(string columnName, OrmTableDescriptor table)
+        {
+            data = default;
+        }
+
         public OrmDataFieldBool(bool data)
         {
             this.data = data;

@@ -33,6 +33,14 @@ namespace SyviRo.Utils
 
         public string DataSqlString => data.ToSqlDateTimeString();
 
+        /// <summary>
+        /// A field of column columnName of table, holding the default value.
+        /// </summary>
+        public OrmDataFieldDateTime(string columnName, OrmTableDescriptor table)
+        {
+            data = default;
+        }
+
         public OrmDataFieldDateTime(DateTime data)
         {
             this.data = data;

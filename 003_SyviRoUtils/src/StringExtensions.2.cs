@@ -817,7 +817,7 @@ public static partial class StringExtensions {
     // Vrací prvního znaku zadaného textu, jako jeho ANSI hodnota.
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
-    public static int Asc(string src) => string.IsNullOrEmpty(src) ? 0 : Asc(src[0]);
+    public static int Asc(this string src) => string.IsNullOrEmpty(src) ? 0 : Asc(src[0]);
 
     // Vrací ANSI hodnotu zadaného znaku (kódová stránka 1250).
     public static int Asc(char chr) {

@@ -384,7 +384,7 @@ namespace SyviRo.Utils
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static bool IsCp1250Char(char c)
+        public static bool IsCp1250Char(this char c)
         {
             int i = (int)c;
             // Code points up to 128 are always taken as CP1250; above that only listed code points

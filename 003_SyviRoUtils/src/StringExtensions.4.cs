@@ -538,7 +538,7 @@ public static partial class StringExtensions {
 		return str.ReplaceAll(oldValue, newValue, 1, int.MaxValue, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 	}
 
-	public static string ReplaceAllCaseInsensitive(string str, string oldValue, string newValue) {
+	public static string ReplaceAllCaseInsensitive(this string str, string oldValue, string newValue) {
 		// An empty oldValue is not a no-op here. newValue is then used as substitution pairs with
 		// "-|" as the separator.
 		if (string.IsNullOrEmpty(oldValue)) return str.Substitute(newValue, "-|");

@@ -949,15 +949,15 @@ namespace SyviRo.Utils
             {
                 string st = PBMid(hodnota, i5, 1);
                 string st2 = PBMid(maska, i3, 1);
-                while ((CompareOrdinal(st2, "0") < 0 || CompareOrdinal(st2, "9") > 0)
-                        && (CompareOrdinal(st2, "A") < 0 || CompareOrdinal(st2, "Z") > 0)
+                while ((string.CompareOrdinal(st2, "0") < 0 || string.CompareOrdinal(st2, "9") > 0)
+                        && (string.CompareOrdinal(st2, "A") < 0 || string.CompareOrdinal(st2, "Z") > 0)
                         && st2 != "?" && st2 != "#" && st2 != "")
                 {
                     ++i3;
                     st2 = PBMid(maska, i3, 1);
                 }
 
-                if ((CompareOrdinal(st, "0") >= 0 && CompareOrdinal(st, "9") <= 0) || (CompareOrdinal(st, "A") >= 0 && CompareOrdinal(st, "Z") <= 0))
+                if ((string.CompareOrdinal(st, "0") >= 0 && string.CompareOrdinal(st, "9") <= 0) || (string.CompareOrdinal(st, "A") >= 0 && string.CompareOrdinal(st, "Z") <= 0))
                 {
                     if (st != st2)
                     {
@@ -1005,7 +1005,7 @@ namespace SyviRo.Utils
                     break;
                 }
 
-                if ((CompareOrdinal(st, "0") >= 0 && CompareOrdinal(st, "9") <= 0) || (CompareOrdinal(st, "A") >= 0 && CompareOrdinal(st, "Z") <= 0))
+                if ((string.CompareOrdinal(st, "0") >= 0 && string.CompareOrdinal(st, "9") <= 0) || (string.CompareOrdinal(st, "A") >= 0 && string.CompareOrdinal(st, "Z") <= 0))
                 {
                     l_str2 += st;
                 }
@@ -1016,7 +1016,7 @@ namespace SyviRo.Utils
                 }
                 else if (st == "#")
                 {
-                    while ((CompareOrdinal(st2, "0") < 0 || CompareOrdinal(st2, "9") > 0) && st2 != "")
+                    while ((string.CompareOrdinal(st2, "0") < 0 || string.CompareOrdinal(st2, "9") > 0) && st2 != "")
                     {
                         i3 += 1;
                         st2 = PBMid(l_str, i3, 1);
@@ -1310,7 +1310,7 @@ namespace SyviRo.Utils
         /// <param name="lang"></param>
         /// <param name="rozklad"></param>
         /// <returns></returns>
-        public static string? Slabikuj(this string? str, string lang, string rozklad)
+        public static string? Slabikuj(this string? str, string lang, string rozklad = "")
         {
             {
                 // When no class pattern is given it is derived from the word by substitution: any
@@ -1417,7 +1417,7 @@ namespace SyviRo.Utils
 
                 // Syllable endings are matched from the end of the pattern, longest first; the
                 // first that matches is split off.
-                PBArray<string> DL_SLYV = new(["xrox", "xoxx", "xorx", "xox", "xor", "xro", "ro", "xr", "xo"]);
+                PBArray<string> DL_SLYV = new(new string[] { "xrox", "xoxx", "xorx", "xox", "xor", "xro", "ro", "xr", "xo" });
                 while (true)
                 {
                     string col1 = Substitute(rozklad, rozklSub3);

@@ -734,7 +734,7 @@ public static partial class StringExtensions
     /// Percent-encodes every character except ASCII letters and digits as %xx with lower-case hex.
     /// Characters above 255 give more than two hex digits.
     /// </summary>
-    public static String MailFormat(String str)
+    public static String MailFormat(this String str)
     {
         if (string.IsNullOrEmpty(str)) return str;
         int len = str.Length;

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using SyviRo.Utils;
-using SyviRo.Utils.Data;
 
 namespace SyviRo.Utils
 {
@@ -18,7 +17,7 @@ namespace SyviRo.Utils
         /// empty key. An unknown parm throws InvalidOperationException, and null or empty str gives
         /// "".
         /// </summary>
-        public static string ForSort(string str, string parm)
+        public static string ForSort(this string str, string parm)
         {
             if (string.IsNullOrEmpty(str)) return "";
 

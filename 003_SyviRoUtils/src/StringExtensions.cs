@@ -1351,7 +1351,7 @@ public static partial class StringExtensions
     /// <summary>
     /// Center a string
     /// </summary>
-    public static string PadCenter(string str, int len)
+    public static string PadCenter(this string str, int len)
     {
         if (str == null) return PBFill(" ", len);
 

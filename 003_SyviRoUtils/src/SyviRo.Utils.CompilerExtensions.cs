@@ -242,14 +242,21 @@ namespace SyviRo.Utils
         EmptyOnlyPosition = 50,
         OneAndPosition = 60,
     }
+    /// <summary>
+    /// Number is Decimal under the name the mask code uses; Date and Text are the date-only and
+    /// plain-text kinds.
+    /// </summary>
     public enum TaltatiaDynamicType
     {
         String = 0,
         Decimal = 1,
+        Number = 1,
         Integer = 2,
         DateTime = 3,
         None = 4,
         Logical = 5,
+        Date = 6,
+        Text = 7,
     }
     public enum TaltatiaIftEnabledEnum
     {
@@ -297,13 +304,23 @@ namespace SyviRo.Utils
         Read = 20,
         Write = 30,
     }
+    /// <summary>
+    /// Number and Numeric are Decimal, Count is Integer, under the names the mask code uses.
+    /// </summary>
     public enum TaltatiaMaskType
     {
         String = 0,
         Decimal = 1,
+        Number = 1,
+        Numeric = 1,
         Integer = 2,
+        Count = 2,
         DateTime = 3,
         None = 4,
+        Date = 5,
+        Text = 6,
+        Bool = 7,
+        Dynamic = 8,
     }
     public enum TaltatiaModificationType
     {
@@ -449,6 +466,17 @@ namespace SyviRo.Utils
         Alphanumeric = 15,
         AnyCharacter = 16,
         StaticText = 17,
+        // Names the mask provider uses for the same parts.
+        NumberRequired = DigitRequired,
+        NumberOptional = DigitOptional,
+        ThousandSeparator = GroupSeparator,
+        Sign = Minus,
+        AllUpper = UpperLetter,
+        AllLower = LowerLetter,
+        Unknown = Digit,
+        LetterOrDigit = Alphanumeric,
+        Any = AnyCharacter,
+        None = StaticText,
     }
     public enum LicenceDataSourceType
     {

@@ -1,5 +1,4 @@
 using SyviRo.Utils;
-using SyviRo.Utils.Data;
 using System;
 
 namespace SyviRo.Utils

@@ -1,7 +1,3 @@
-using BELROREN.Utils.Data.OrmDatabase.OrmConnection;
-using BELROREN.Utils.Data.OrmDatabase.OrmData;
-using BELROREN.Utils.Data.OrmDatabase.OrmTable;
-using BELROREN.Utils.Data.OrmDatabase.OrmParam;
 
 namespace SyviRo.Utils;
 

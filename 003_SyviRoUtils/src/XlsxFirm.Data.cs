@@ -1,7 +1,4 @@
 using System.Runtime.CompilerServices;
-using BELROREN.Utils.Data.OrmDatabase.OrmTable;
-using BELROREN.Utils.Data.OrmDatabase.OrmData;
-using BELROREN.Utils.Data.OrmDatabase.OrmValue;
 
 namespace SyviRo.Utils;
 

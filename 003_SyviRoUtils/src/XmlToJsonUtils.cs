@@ -5,7 +5,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
-using SyviRo.Utils.Data;
 
 namespace SyviRo.Utils;
 

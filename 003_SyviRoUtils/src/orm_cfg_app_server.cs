@@ -1,4 +1,3 @@
-using SyviRo.Data;
 using System;
 using System.Data;
 using System.Data.Common;

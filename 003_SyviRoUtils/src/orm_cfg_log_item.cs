@@ -1,8 +1,5 @@
-using SyviRo.Utils.Language;
-using SyviRo.Utils.DataBase;
 using SyviRo.Utils.Logging;
 
-using SyviRo.Utils.Integrations.FIORI;
 
 namespace SyviRo.Utils
 {

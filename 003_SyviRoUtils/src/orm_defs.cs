@@ -1,7 +1,6 @@
 using System;
 
 using SyviRo.Utils;
-using SyviRo.Utils.Data;
 
 namespace SyviRo.Utils {
 //---------------------------------------------------------------------orm_ag_module_eetcz

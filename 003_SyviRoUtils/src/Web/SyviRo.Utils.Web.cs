@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 
 namespace SyviRo.Utils.Web
 {
