@@ -96,7 +96,7 @@ namespace SyviRo.Loader.Visual
         /// Length is the total download size in bytes; it becomes the first bar's maximum and the
         /// base for percent and kB figures.
         /// </summary>
-        public void SetSize(double length, string client_version, LoaderCore.ServerAddress serverAddress)
+        public void SetSize(double length, string client_version, CommunicationCore.LoaderCore.ServerAddress serverAddress)
         {
             ProgressBar1Max = length;
             ClientVersion = client_version;

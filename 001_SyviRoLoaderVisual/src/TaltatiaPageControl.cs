@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Documents;
-using SyviRo.Loader.CommunicationCore.LoaderSharedHelpers;
+using static SyviRo.Loader.CommunicationCore.LoaderSharedHelpers;
 
 namespace SyviRo.Loader.Visual
 {

@@ -146,7 +146,7 @@ namespace SyviRo.Loader.CommunicationCore
     {
       // Recomputes the hash from the tracked file and stores it; writing is allowed when the value
       // changed on a client.
-      return trackedChecksumCatalog.RefreshStoredHashFromTrackedFile(relativeFileName, writeWhenClientChanged: true);
+      return trackedChecksumCatalog.RefreshStoredHashFromTrackedFile(relativeFileName, includeVendorFallback: true);
     }
     /// <summary>
 		/// Checks the stored tracked hash against the supplied hash value.

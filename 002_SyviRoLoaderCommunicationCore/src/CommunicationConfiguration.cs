@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using SyviRo.Loader.CommunicationCore;
-using SyviRo.Loader.CommunicationCore.Io;
-using SyviRo.Loader.CommunicationCore.Network;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
 using SyviRo.Loader.CommunicationCore.Utils;
 using System.ComponentModel;

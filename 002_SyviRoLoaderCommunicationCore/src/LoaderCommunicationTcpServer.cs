@@ -1,4 +1,3 @@
-using SyviRo.Loader.CommunicationCore.GeneratedCommunication;
 using SyviRo.Loader.CommunicationCore.Utils;
 using System;
 using System.Collections.Concurrent;
@@ -1012,8 +1011,10 @@ namespace SyviRo.Loader.CommunicationCore
             }
 
             string normalizedRelativePath = NormalizeClientRelativePath(clientRelativePath);
-            string contentFolder = Path.GetDirectoryName(normalizedRelativePath) ?? string.Empty;
-            string fileName = Path.GetFileName(normalizedRelativePath);
+            // Split at the last backslash of the wire form (Path would not split it off Windows).
+            int lastSeparator = normalizedRelativePath.LastIndexOf('\\');
+            string contentFolder = lastSeparator < 0 ? string.Empty : normalizedRelativePath.Substring(0, lastSeparator);
+            string fileName = normalizedRelativePath.Substring(lastSeparator + 1);
             if (string.IsNullOrWhiteSpace(fileName))
             {
                 return false;
@@ -1446,8 +1447,10 @@ namespace SyviRo.Loader.CommunicationCore
             }
 
             string normalizedRelativePath = clientRelativePath?.Replace('/', '\\').TrimStart('\\') ?? string.Empty;
-            string contentFolder = Path.GetDirectoryName(normalizedRelativePath) ?? string.Empty;
-            string fileName = Path.GetFileName(normalizedRelativePath);
+            // Split at the last backslash of the wire form (Path would not split it off Windows).
+            int lastSeparator = normalizedRelativePath.LastIndexOf('\\');
+            string contentFolder = lastSeparator < 0 ? string.Empty : normalizedRelativePath.Substring(0, lastSeparator);
+            string fileName = normalizedRelativePath.Substring(lastSeparator + 1);
             if (string.IsNullOrWhiteSpace(fileName))
             {
                 return false;
@@ -1498,8 +1501,10 @@ namespace SyviRo.Loader.CommunicationCore
             }
 
             string normalizedRelativePath = clientRelativePath?.Replace('/', '\\').TrimStart('\\') ?? string.Empty;
-            string contentFolder = Path.GetDirectoryName(normalizedRelativePath) ?? string.Empty;
-            string fileName = Path.GetFileName(normalizedRelativePath);
+            // Split at the last backslash of the wire form (Path would not split it off Windows).
+            int lastSeparator = normalizedRelativePath.LastIndexOf('\\');
+            string contentFolder = lastSeparator < 0 ? string.Empty : normalizedRelativePath.Substring(0, lastSeparator);
+            string fileName = normalizedRelativePath.Substring(lastSeparator + 1);
             if (string.IsNullOrWhiteSpace(fileName))
             {
                 return false;
@@ -2219,7 +2224,8 @@ namespace SyviRo.Loader.CommunicationCore
                     normalizedContentFolder.StartsWith(@"Client\", StringComparison.OrdinalIgnoreCase) ||
                     normalizedContentFolder.StartsWith("Client/", StringComparison.OrdinalIgnoreCase))
                 {
-                    contentFolder = VendorDetection.RemoveFirstPathPart(normalizedContentFolder);
+                    // The root files are listed under "Client" alone, which has no part to remove.
+                    contentFolder = normalizedContentFolder.Equals("Client", StringComparison.OrdinalIgnoreCase) ? string.Empty : VendorDetection.RemoveFirstPathPart(normalizedContentFolder);
                 }
             }
 

@@ -30,7 +30,7 @@ public static class LoaderSharedHelpers
 
 	public static LoaderCommunicationTcpClient ConnectTcpServer(LoaderCore.ServerAddress serverAddress)
 	{
-		IPEndPoint endpoint = TaltatiaTcpClientManager.GetEndpoint(serverAddress, 6);
+		ITaltatiaEndpoint endpoint = TaltatiaTcpClientManager.GetEndpoint(serverAddress, 6);
 		LoaderCommunicationTcpClient loaderCommunicationTcpClient = new LoaderCommunicationTcpClient(endpoint, serverAddress);
 		loaderCommunicationTcpClient.InitializeContract();
 		return loaderCommunicationTcpClient;
@@ -91,7 +91,7 @@ public static class LoaderSharedHelpers
 		{
 			// The current version is skipped because it is the link target, and a source is used
 			// only when its checksum file matches the full crc.
-			if (!key.Equals(clientVersion, StringComparison.OrdinalIgnoreCase) && checksumFiles[key].CheckFileCrc(fileRelativePath, crc, checkOnlySize: false))
+			if (!key.Equals(clientVersion, StringComparison.OrdinalIgnoreCase) && checksumFiles[key].CheckFileCrc(fileRelativePath, crc, remove: false))
 			{
 				string text = Path.Combine(userFolderPathClient, key, fileRelativePath);
 				if (File.Exists(text))
@@ -107,7 +107,7 @@ public static class LoaderSharedHelpers
 						{
 							// After linking, the current version's checksum entry is checked by
 							// size only, since the contents were verified on the source.
-							return value.CheckFileCrc(fileRelativePath, crc, checkOnlySize: true);
+							return value.CheckFileCrc(fileRelativePath, crc, remove: true);
 						}
 						return true;
 					}
@@ -138,13 +138,13 @@ public static class LoaderSharedHelpers
 				{
 					return false;
 				}
-				return !checksumFiles.TryGetValue(clientVersion, out var cfSer) || cfSer.CheckFileCrc(fileRelativePath, crc, checkOnlySize: true);
+				return !checksumFiles.TryGetValue(clientVersion, out var cfSer) || cfSer.CheckFileCrc(fileRelativePath, crc, remove: true);
 			}
 			TryDeleteFile(networkMirror);
 		}
 		foreach (string key in checksumFiles.Keys)
 		{
-			if (!key.Equals(clientVersion, StringComparison.OrdinalIgnoreCase) && checksumFiles[key].CheckFileCrc(fileRelativePath, crc, checkOnlySize: false))
+			if (!key.Equals(clientVersion, StringComparison.OrdinalIgnoreCase) && checksumFiles[key].CheckFileCrc(fileRelativePath, crc, remove: false))
 			{
 				string text = Path.Combine(userFolderPathClient, key, fileRelativePath);
 				if (File.Exists(text))
@@ -158,7 +158,7 @@ public static class LoaderSharedHelpers
 						HardLinkHelper.CreateHardLinkOrCopy(sidebySidePath, networkMirror, out var _);
 						if (checksumFiles.TryGetValue(clientVersion, out var value))
 						{
-							return value.CheckFileCrc(fileRelativePath, crc, checkOnlySize: true);
+							return value.CheckFileCrc(fileRelativePath, crc, remove: true);
 						}
 						return true;
 					}

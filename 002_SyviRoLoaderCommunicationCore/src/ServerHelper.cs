@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using SyviRo.Loader.CommunicationCore.Implementation;
 using SyviRo.Loader.CommunicationCore.Utils;
 using System.Data;
 using System.Text.Json;

@@ -5,8 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using SyviRo.Loader.CommunicationCore.LoaderCore;
-using SyviRo.Loader.CommunicationCore.LoaderCore.Helpers;
-using SyviRo.Loader.CommunicationCore.LoaderCore.KDS;
 using SyviRo.Loader.CommunicationCore.Tcp.Client;
 
 

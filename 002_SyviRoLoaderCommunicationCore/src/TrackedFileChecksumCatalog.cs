@@ -143,8 +143,8 @@ namespace SyviRo.Loader.CommunicationCore
         }
 
         /// <summary>
-        /// Every mode other than Build is treated as read-only.
+        /// Every mode other than Mutable (the build mode) is treated as read-only.
         /// </summary>
-        private bool IsVerificationOnly => Mode != ChecksumTrackingMode.Build;
+        private bool IsVerificationOnly => Mode != ChecksumTrackingMode.Mutable;
     }
 }

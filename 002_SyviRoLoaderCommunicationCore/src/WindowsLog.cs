@@ -26,7 +26,12 @@ namespace SyviRo.Loader.CommunicationCore
         {
             Error = 1,
             Warning = 2,
-            Information = 4
+            Information = 4,
+            // Other names the callers use for the same three entry types.
+            Informaton = Information,
+            EventLog = Error,
+            LoaderError = Error,
+            Fatal = Error
         }
 
         /// <summary>

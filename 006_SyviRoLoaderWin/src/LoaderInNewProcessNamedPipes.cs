@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using SyviRo.Loader.Win.FastSplash;
 using SyviRo.Loader.Win.NamedPipes;
 using System.Windows;
+using SyviRo.Loader.CommunicationCore.LoaderCore;
 
 namespace SyviRo.Loader.Win;
 

@@ -326,7 +326,7 @@ namespace SyviRo.Loader.Win
             }
 
             // all before "/" can be only http...:
-            protocol = protocol.Substring(0, separatorIndex - 1);
+            protocol = protocol.Substring(0, separatorIndex);
             int urlIndex = protocol.IndexOf("@");
             if (urlIndex > -1)
             {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
 
-using SyviRo.Loader.CommunicationCore.Environment;
 using SyviRo.Loader.CommunicationCore.Properties;
 
 namespace SyviRo.Loader.CommunicationCore.LoaderCore

@@ -1,4 +1,3 @@
-using SyviRo.Loader.CommunicationCore.Environment;
 using System;
 
 namespace SyviRo.Loader.CommunicationCore.LoaderCore

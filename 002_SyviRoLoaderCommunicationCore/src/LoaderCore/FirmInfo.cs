@@ -1,4 +1,3 @@
-using SyviRo.Loader.CommunicationCore.Environment;
 using SyviRo.Loader.CommunicationCore.Properties;
 using System.Xml;
 

@@ -245,7 +245,7 @@ namespace SyviRo.Loader.CommunicationCore.Utils
         {
             // Machine-wide location under CommonApplicationData, the same for every user and for
             // the service account.
-            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lumen Systems", "Taltatia Client", ConfigFolderName);
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TALTATIA Software", "Taltatia Client", ConfigFolderName);
             if (ensureExists && !Directory.Exists(root))
             {
                 Directory.CreateDirectory(root);

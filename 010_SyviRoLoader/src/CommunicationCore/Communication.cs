@@ -6,8 +6,10 @@ using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Threading;
+#endif
 using SyviRo.Loader.CommunicationCore;
 using SyviRo.Loader.CommunicationCore.LoaderCore;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
@@ -244,7 +246,12 @@ namespace SyviRo.Loader.CommunicationCore
         private void createStackTrace(object stateInfo)
         {
             string fPath = System.IO.Path.Combine(ClientHelper.GetLocalUserFolderPath(true), "ClientStackTrace.txt");
+#if WINDOWS
             string stackTrace = TaltatiaStackTrace.GetStackTraceString(Application.Current.Dispatcher.Thread);
+#else
+            // Without WPF there is no dispatcher thread to trace.
+            string stackTrace = null;
+#endif
             AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
             if (System.IO.File.Exists(fPath) && !string.IsNullOrEmpty(stackTrace))
             {
@@ -662,7 +669,9 @@ namespace SyviRo.Loader.CommunicationCore
                                                                     "Application");
                         if (startVisual)
                         {
+#if WINDOWS
                             MessageBox.Show(dataFromServer.MessageInfo, "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+#endif
                             result = dataFromServer.MessageInfo;
                             return result;
                         }
@@ -905,7 +914,7 @@ namespace SyviRo.Loader.CommunicationCore
                     if (crcVersion.Equals(clientVersion, StringComparison.OrdinalIgnoreCase))
                         continue;
 
-                    if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc))
+                    if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc, false))
                     {
                         string prevVersionPath = System.IO.Path.Combine(userFolderPathClient, crcVersion, fileRelativePath);
 
@@ -967,7 +976,7 @@ namespace SyviRo.Loader.CommunicationCore
                 if (crcVersion.Equals(clientVersion, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc))
+                if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc, false))
                 {
                     string prevVersionPath = System.IO.Path.Combine(userFolderPathClient, crcVersion, fileRelativePath);
 
@@ -1017,7 +1026,7 @@ namespace SyviRo.Loader.CommunicationCore
 
                 string fileItem = System.IO.Path.Combine(userFolderPathClient, crcVersion, fileRelativePath);
 
-                if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc) && System.IO.File.Exists(fileItem))
+                if (checksumFiles[crcVersion].CheckFileCrc(fileRelativePath, crc, false) && System.IO.File.Exists(fileItem))
                 {
                     string filePathDir = System.IO.Path.GetDirectoryName(filePathName);
                     if (!string.IsNullOrEmpty(filePathDir) && !System.IO.Directory.Exists(filePathDir))

@@ -1,4 +1,6 @@
+#if WINDOWS
 using SyviRo.Loader.CommunicationCore.FastSplash;
+#endif
 using SyviRo.Loader.CommunicationCore.LoaderCore;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
 using SyviRo.Loader.CommunicationCore.Utils;
@@ -10,9 +12,11 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+#endif
 
 namespace SyviRo.Loader.CommunicationCore
 {
@@ -42,6 +46,7 @@ namespace SyviRo.Loader.CommunicationCore
 
         private static TimeSpan TransientServerConnectRetryDelay => CommunicationServiceConfig.Current.TransientServerConnectRetryDelay;
 
+#if WINDOWS
         public static bool ConnectServer(IReadOnlyList<ServerAddress> servers, string addresses, string loaderXmlPath,
             out ServerAddress serverAddress, out LoaderCommunicationTcpClient tcpLoaderClient, bool isWeb, Window loaderSplashWindow, Page loaderSplashPage)
         {
@@ -165,6 +170,7 @@ namespace SyviRo.Loader.CommunicationCore
             out ServerAddress serverAddress, out LoaderCommunicationTcpClient tcpLoaderClient, bool isWeb)
             => ConnectServer(servers, addresses, loaderXmlPath, out serverAddress, out tcpLoaderClient, isWeb, null, null);
 
+#endif
         /// <summary>
         /// Same outcome as ConnectServer but runs on the calling thread and logs a missing server
         /// without a message box.
@@ -537,6 +543,7 @@ namespace SyviRo.Loader.CommunicationCore
             return assembly;
         }
 
+#if WINDOWS
         public static void ShowInactiveTopmost(Window win)
         {
             var interopHelper = new WindowInteropHelper(win);
@@ -610,6 +617,7 @@ namespace SyviRo.Loader.CommunicationCore
 
         }
 
+#endif
         private sealed class ConnectionAttemptResult
         {
             public LoaderCommunicationTcpClient TcpLoaderClient { get; set; }

@@ -8,7 +8,7 @@ using System.Text;
 using SyviRo.Loader.CommunicationCore;
 using SyviRo.Loader.CommunicationCore.Utils;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
-using SyviRo.Loader.CommunicationCore.Utils.Win32;
+using LoaderCore = SyviRo.Loader.CommunicationCore.LoaderCore;
 
 namespace SyviRo.Loader.CommunicationService;
 
@@ -772,7 +772,7 @@ public partial class CommunicationServiceManager
         var expectedMd5 = ClientFileInfo.GetMD5FromFileTag(cfi.FileTag);
         // The tracked checksum record is tried first; runtime files can then fall back to checking
         // the file on disk.
-        var resolvedExistingFile = plan.TargetChecksumFile.CheckFileCrc(plan.RelativePath, expectedMd5);
+        var resolvedExistingFile = plan.TargetChecksumFile.CheckFileCrc(plan.RelativePath, expectedMd5, false);
         if (resolvedExistingFile && plan.IsRuntimeFile)
         {
             OptionalProcessLog.WriteCommunicationService(

@@ -1,14 +1,9 @@
 using SyviRo.Loader.CommunicationCore;
-using SyviRo.Loader.CommunicationCore.EmbeddedResources;
-using SyviRo.Loader.CommunicationCore.JsonS;
 using SyviRo.Loader.CommunicationCore.LoaderCore;
 using SyviRo.Loader.CommunicationCore.NamedPipes;
 using SyviRo.Loader.CommunicationCore.Tcp;
-using SyviRo.Loader.CommunicationCore.Tcp.Loader;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
 using SyviRo.Loader.CommunicationCore.Utils;
-using SyviRo.Loader.CommunicationCore.WinLoader;
-using SyviRo.Loader.Resources.CommunicationService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -30,13 +25,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
-using static SyviRo.Loader.CommunicationCore.IniAppService;
-using static SyviRo.Loader.CommunicationCore.WindowsLog.WindowsEventLogReader;
 using static SyviRo.Loader.CommunicationCore.ClientHelper;
 using static System.Runtime.InteropServices.RuntimeInformation;
-using static SyviRo.Loader.CommunicationCore.LoaderCore.LoaderMessagePresenter;
-using static SyviRo.Loader.CommunicationCore.Utils.Win32Natives;
-using static SyviRo.Loader.CommunicationCore.SecurityCatalogValidation.CatalogDecompressor;
 
 namespace SyviRo.Loader.CommunicationService
 {
@@ -745,8 +735,11 @@ namespace SyviRo.Loader.CommunicationService
             while (!cancellationToken.IsCancellationRequested) {
                 PipeSecurity pipeSecurity;
                 try {
-                    pipeSecurity = BuildPipeSecurity();
-                    NamedPipeServerStream pipeServer = NamedPipeServerStreamAcl.Create(
+                    // The pipe ACL exists only on Windows; elsewhere the pipe is created without one.
+                    pipeSecurity = OperatingSystem.IsWindows() ? BuildPipeSecurity() : null;
+                    NamedPipeServerStream pipeServer = pipeSecurity == null
+                        ? new NamedPipeServerStream("TaltatiaCommunicationPipe", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous)
+                        : NamedPipeServerStreamAcl.Create(
                         "TaltatiaCommunicationPipe",
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,

@@ -12,7 +12,7 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static SyviRo.Loader.CommunicationCore.LoaderCore;
+using LoaderCore = SyviRo.Loader.CommunicationCore.LoaderCore;
 
 namespace SyviRo.Loader.CommunicationService
 {
@@ -81,7 +81,8 @@ namespace SyviRo.Loader.CommunicationService
                         result.ClientInfoRequest,
                         result.ClientInfoResponse,
                         commonFolderPath,
-                        resolvedServerRuntime);
+                        resolvedServerRuntime,
+                        null);
 
                     // A prefetch failure is logged and swallowed. The server check still counts as
                     // successful, and the usage record below is still upserted.
@@ -145,7 +146,7 @@ namespace SyviRo.Loader.CommunicationService
                     // still readable. Only sessions that recorded vendor versions need this.
                     // Otherwise those versions would count as active, and GetNextCleanupCandidate
                     // would never choose them.
-                    MarkVendorUsageInactive(periodicSession);
+                    MarkVendorUsageInactive(periodicSession, null);
                 }
 
                 periodicSession?.Close(true);
@@ -630,7 +631,7 @@ namespace SyviRo.Loader.CommunicationService
             // With no usage records, only physical folders that have no evidence are considered.
             if (records == null || records.Count == 0)
             {
-                string orphanVersionWithoutEvidence = GetOldestOrphanVersionCandidate(protectedVersions);
+                string orphanVersionWithoutEvidence = GetOldestOrphanVersionCandidate(protectedVersions, null);
                 cleanupContext = CommunicationServiceEventLogMessages.BuildCleanupVersionContext(orphanVersionWithoutEvidence, records);
                 return orphanVersionWithoutEvidence;
             }
@@ -828,7 +829,7 @@ namespace SyviRo.Loader.CommunicationService
                 // keep a version alive.
                 TouchUsageOnCommRequest(session);
                 var responseEnvelope = CreateResponseEnvelope(envelope, "COMM_RESPONSE", responsePayload);
-                await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+                await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
             }
         }
 
@@ -915,7 +916,7 @@ namespace SyviRo.Loader.CommunicationService
 
                 responseEnvelope = CreateResponseEnvelope(envelope, "DOWNLOAD_FILE_RESPONSE", downloadResponse);
 
-                await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+                await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
             }
         }
 

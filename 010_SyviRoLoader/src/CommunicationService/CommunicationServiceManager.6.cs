@@ -9,13 +9,15 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+#if WINDOWS
 using System.Windows.Threading;
+#endif
 using SyviRo.Loader.CommunicationCore;
 using SyviRo.Loader.CommunicationCore.LoaderCore;
 using SyviRo.Loader.CommunicationCore.NamedPipes;
 using SyviRo.Loader.CommunicationCore.Tcp.Shared;
 using WindowsLog = SyviRo.Loader.CommunicationCore.WindowsLog;
-using Logger = SyviRo.Loader.CommunicationCore.Logger;
+using Logger = SyviRo.Loader.CommunicationCore.Tcp.Shared.TaltatiaTcpShared;
 
 namespace SyviRo.Loader.CommunicationService;
 
@@ -62,9 +64,9 @@ public partial class CommunicationServiceManager
         // also runs if SetFileCrc throws.
         var checksumFile = _sharedChecksumFileManager.Acquire(
             checksumBasePath!,
-            clientVersion: null,
-            useClientRootFolder: true,
-            useDetachedClientRootFolder: false);
+            null,
+            onClient: true,
+            readOnly: false);
         try
         {
             checksumFile.SetFileCrc(fileRelativePath, downloadResult.Md5);
@@ -213,7 +215,7 @@ public partial class CommunicationServiceManager
         var responseEnvelope = CreateResponseEnvelope(envelope, "START_FILE_SYNC_RESPONSE", payload);
         Logger.Info(
             $"START_FILE_SYNC request finished requestId={requestId} session={session.SessionId} processedFiles=0 totalDelete={session.FileSyncState?.TotalDeleteSize ?? 0} totalDownload={session.FileSyncState?.TotalDownloadSize ?? 0} totalBackup={session.FileSyncState?.TotalBackupSize ?? 0} outcome=OK durationMs={(long)stopwatch.Elapsed.TotalMilliseconds}");
-        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
     }
 
     private async Task HandleFileSyncProgressRequest(
@@ -288,7 +290,7 @@ public partial class CommunicationServiceManager
         var responseEnvelope = CreateResponseEnvelope(envelope, "FILE_SYNC_PROGRESS_RESPONSE", responsePayload);
         Logger.Info(
             $"FILE_SYNC_PROGRESS request finished requestId={requestId} session={session.SessionId} syncId={(progress?.SyncId ?? payload.SyncId ?? "<null>")} processedFiles=0 totalDelete={session.FileSyncState?.TotalDeleteSize ?? 0} totalDownload={session.FileSyncState?.TotalDownloadSize ?? 0} totalBackup={session.FileSyncState?.TotalBackupSize ?? 0} outcome=OK durationMs={(long)stopwatch.Elapsed.TotalMilliseconds}");
-        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
     }
 
     private async Task HandleDisconnect(
@@ -318,11 +320,11 @@ public partial class CommunicationServiceManager
                     MarkUsageInactive(removedSession);
                 }
                 MarkVendorUsageInactive(removedSession, session.SessionId);
-                removedSession.Close(removeManager: true);
+                removedSession.Close(notifyServer: true);
             }
         }
         var responseEnvelope = CreateResponseEnvelope(envelope, "DISCONNECT", new DisconnectPayload());
-        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
     }
 
     private async Task HandleHeartbeat(
@@ -340,7 +342,7 @@ public partial class CommunicationServiceManager
         TouchUsageOnHeartbeat(session);
         var payload = new HeartbeatPayload { Status = "OK" };
         var responseEnvelope = CreateResponseEnvelope(envelope, "HEARTBEAT", payload);
-        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope);
+        await NamedPipeFraming.WriteAsync(pipeServer, responseEnvelope, CancellationToken.None);
     }
 
     private async Task SendErrorResponse(
@@ -357,7 +359,7 @@ public partial class CommunicationServiceManager
             ErrorCode = errorCode,
             Message = message
         };
-        await NamedPipeFraming.WriteAsync(pipeServer, errorEnvelope);
+        await NamedPipeFraming.WriteAsync(pipeServer, errorEnvelope, CancellationToken.None);
     }
 
     /// <summary>

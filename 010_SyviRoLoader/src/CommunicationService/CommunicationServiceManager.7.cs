@@ -577,7 +577,7 @@ namespace SyviRo.Loader.CommunicationService
         {
             try
             {
-                string clientRoot = ClientHelper.GetClientBinaryRootFolderPath(loaderOnlyUpdated: false);
+                string clientRoot = ClientHelper.GetClientBinaryRootFolderPath(false);
                 if (string.IsNullOrWhiteSpace(clientRoot) || !Directory.Exists(clientRoot))
                 {
                     return;
@@ -907,7 +907,7 @@ namespace SyviRo.Loader.CommunicationService
                     MarkVendorUsageInactive(expiredSession, sessionPair.Key);
                     // The session is closed only after its usage rows are updated, so a failure
                     // while closing cannot leave stale active rows.
-                    expiredSession.Close(suppressUnexpectedDisconnectWarning: false);
+                    expiredSession.Close(notifyServer: true);
                 }
             }
         }

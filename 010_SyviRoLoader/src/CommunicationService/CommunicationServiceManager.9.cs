@@ -173,7 +173,7 @@ namespace SyviRo.Loader.CommunicationService
                         }
                         else
                         {
-                            TcpClient.DebugClient.Disconnect(closeStream: false);
+                            TcpClient.DebugClient.Disconnect(fromReconnect: false);
                         }
                     }
                 }
@@ -489,6 +489,8 @@ namespace SyviRo.Loader.CommunicationService
             public string ClientVersionDir { get; set; }
             public List<string> ClientFolders { get; set; }
             public long TotalDownloadSize { get; set; }
+            public long TotalDeleteSize { get; set; }
+            public long TotalBackupSize { get; set; }
             public long TotalDownloaded { get; set; }
             public int DownloadIndex { get; set; }
             public bool Finalized { get; set; }

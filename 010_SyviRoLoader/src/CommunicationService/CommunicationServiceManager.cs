@@ -156,9 +156,9 @@ namespace SyviRo.Loader.CommunicationService
             var checksumFile = _sharedChecksumFileManager.Acquire(
                 versionFolder,
                 null,
-                preserveDirectiveConditions: true,
-                normalizeUnderscoreFolderNames: true,
-                sameDirSelectionReason: "");
+                onClient: true,
+                readOnly: true,
+                checkFileName: "");
             // The checksum file is shared through the manager. It must be released even when
             // enumeration throws, or the acquisition leaks.
             try

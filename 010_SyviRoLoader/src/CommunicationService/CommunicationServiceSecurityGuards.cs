@@ -22,6 +22,12 @@ namespace SyviRo.Loader.CommunicationService
         /// </summary>
         public static string TryGetCurrentUserSid()
         {
+            // Off Windows there is no SID; the OS user of the (impersonated) thread names the caller.
+            if (!OperatingSystem.IsWindows())
+            {
+                return Environment.UserName;
+            }
+
             try
             {
                 using var identity = WindowsIdentity.GetCurrent();

@@ -33,6 +33,12 @@ namespace SyviRo.Loader.CommunicationService
         /// </summary>
         private int _currentPriority = -1;
         private readonly object _cancelLock = new object();
+        private static readonly Lazy<DownloadQueue> _instance = new Lazy<DownloadQueue>(() => new DownloadQueue(CancellationToken.None));
+
+        /// <summary>
+        /// Queue shared by the process until Start creates one tied to the service's stop token.
+        /// </summary>
+        public static DownloadQueue Instance => _instance.Value;
 
         public DownloadQueue(CancellationToken stopToken)
         {

@@ -34,7 +34,8 @@ namespace SyviRo.Loader.CommunicationService
                 // Also stops the service when the process is closed, not just on Ctrl+C.
                 AppDomain.CurrentDomain.ProcessExit += (sender, eventArgs) =>
                 {
-                    shutdownEvent.Set();
+                    // After Ctrl+C the event is already disposed when the process exits.
+                    if (!shutdownEvent.SafeWaitHandle.IsClosed) shutdownEvent.Set();
                 };
 
                 communicationServiceManager.Start(args);

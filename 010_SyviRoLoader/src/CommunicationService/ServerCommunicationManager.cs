@@ -46,7 +46,7 @@ public class ServerCommunicationManager : ICommunicationService {
         return filePathName;
     }
 
-    public DownloadFileResult DownloadFileToPath(string filePath, string filePathName, string fileRelativePath, ClientFileInfo cfi, long totalFileSizes, long downloadFileSizes, Action<long, long, string> progressCallback) {
+    public DownloadFileResult DownloadFileToPath(string filePath, string filePathName, string fileRelativePath, ClientFileInfo cfi, long totalFileSizes, long downloadFileSizes, Action<long, long, string> progressCallback = null) {
         // A failed proxy attempt returns false and falls through to the direct server connection;
         // disk-full and out-of-memory errors are rethrown instead.
         if (this.TryDownloadViaProxy(filePath, filePathName, fileRelativePath, cfi, totalFileSizes, downloadFileSizes, progressCallback, out var proxyResult)) {

@@ -22,7 +22,7 @@ internal sealed class SharedChecksumFileManager {
     private readonly ConcurrentDictionary<string, Entry> entries = new(StringComparer.OrdinalIgnoreCase);
     private readonly object syncRoot = new();
 
-    public ChecksumFile Acquire(string fileBaseDirectory, string altFileBaseDirectory, bool onClient, bool readOnly, string checkFileName = "") {
+    public ChecksumFile Acquire(string fileBaseDirectory, string altFileBaseDirectory = null, bool onClient = true, bool readOnly = false, string checkFileName = "") {
         var key = this.BuildKey(fileBaseDirectory, checkFileName);
         var entry = this.GetOrCreateEntry(key);
         var acquiredSemaphore = false;

@@ -519,10 +519,8 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
         CloseSocketQuietly(socket);
         throw;
       }
-      finally
-      {
-        waitHandle?.Close();
-      }
+      // The wait handle is not closed: on .NET a connect that completes at once hands out the
+      // shared completed task's handle, and closing it would break every later connect.
     }
 
     private void SendConnectHandshake(Socket socket, TaltatiaByteArray sendBuffer)

@@ -9,7 +9,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using SyviRo.Loader.CommunicationCore.Cryptography;
-using SyviRo.Loader.CommunicationCore.Cryptography.RSAKeyGen;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using SyviRo.Loader.CommunicationCore.Cryptography.RSAx;
 using SyviRo.Loader.CommunicationCore.Utils;
 
