@@ -77,7 +77,7 @@ namespace SyviRo.Utils
         /// <summary>Statements that change data, refused in a query marked /*IsSelect*/.</summary>
         [TaltatiaStaticConstantOK] public static readonly string[] IudStringArray = { "INSERT", "UPDATE", "DELETE" };
         /// <summary>Words that start a SQL command (IsSql), upper case.</summary>
-        [TaltatiaStaticConstantOK] public static readonly string[] QueryStringArray = { "SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "DECLARE", "WITH", "CREATE", "DROP", "ALTER", "TRUNCATE", "MERGE" };
+        [TaltatiaStaticConstantOK] public static readonly string[] QueryStringArray = { "SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "DECLARE", "WITH", "CREATE", "DROP", "ALTER", "MERGE" };
 
         /// <summary>SELECT column list: FROM (index 1) ends it, commas (index 2) separate columns.</summary>
         [TaltatiaStaticConstantOK] public static readonly string[] SqlSelectSearchColsStringArray = { "FROM", "," };
