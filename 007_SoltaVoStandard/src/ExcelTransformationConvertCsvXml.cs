@@ -1,5 +1,5 @@
 using ExcelDataReader;
-using SyviRo.Utils.Standard;
+using SyviRo.Utils;
 using System.Data;
 using System.Text.RegularExpressions;
 using System.Xml;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using SyviRo.Utils;
 
 namespace SoltaVo.Standard
 {

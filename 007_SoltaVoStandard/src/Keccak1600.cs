@@ -32,14 +32,9 @@ namespace SoltaVo.Standard
 
         /// <param name="capacity">capacity in bits</param>
         /// <param name="domainBits">domain separation bits, first bit lowest (SHA3 = 2 for "01", SHAKE = 0x0F, RawSHAKE = 0x03)</param>
-        /// <param name="digestSize">output length in bits</param>
+        /// <param name="digestSize">output length in bits (a multiple of 8)</param>
         protected Keccak1600(int capacity, int domainBits, int digestSize)
         {
-            if (capacity <= 0 || capacity >= 1600 || capacity % 64 != 0)
-                throw new ArgumentOutOfRangeException(nameof(capacity));
-            if (digestSize <= 0 || digestSize % 8 != 0)
-                throw new ArgumentOutOfRangeException(nameof(digestSize));
-
             rateBytes = (1600 - capacity) / 8;
             this.digestSize = digestSize;
 
@@ -51,18 +46,10 @@ namespace SoltaVo.Standard
         }
 
         /// <summary>
-        /// Output length in bits
-        /// </summary>
-        public int DigestSize => digestSize;
-
-        /// <summary>
         /// Hash of the input, DigestSize bits long
         /// </summary>
         public byte[] ComputeVariable(byte[] input)
         {
-            if (input == null)
-                throw new ArgumentNullException(nameof(input));
-
             ulong[] state = new ulong[25];
             int offset = 0;
 

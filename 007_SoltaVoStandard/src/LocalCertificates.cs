@@ -1,4 +1,3 @@
-using ISCore;
 using System;
 using System.Linq;
 

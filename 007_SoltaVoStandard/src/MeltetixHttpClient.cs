@@ -1,5 +1,5 @@
 using SyviRo.Loader.CommunicationCore;
-using SyviRo.Utils.Core;
+using SyviRo.Utils;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;

@@ -9,7 +9,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Utils;
+using SyviRo.Utils;
 
 namespace SoltaVo.Standard;
 public class MeltetixRestApi : IDisposable

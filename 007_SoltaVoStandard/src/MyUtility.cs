@@ -19,9 +19,9 @@ using ExcelDataReader;
 
 using HtmlAgilityPack;
 
-using SyviRo.Loader.SharpZipLib.Core;
-using SyviRo.Loader.SharpZipLib.Zip;
-using SyviRo.Loader.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using SyviRo.Utils;
 
 using Newtonsoft.Json;
@@ -2245,7 +2245,7 @@ namespace SoltaVo.Standard
 
       MemoryStream ms = new MemoryStream(blobSource);
 
-      var zipInputStream = new SyviRo.Loader.SharpZipLib.Zip.ZipInputStream(ms);
+      var zipInputStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(ms);
       ZipEntry zipEntry = null;
       while ((zipEntry = zipInputStream.GetNextEntry()) != null)
       {

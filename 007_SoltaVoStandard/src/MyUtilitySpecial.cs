@@ -1,4 +1,3 @@
-using SyviRo.Utils.Standard.Utility;
 using System;
 using System.Data;
 using System.IO;
@@ -406,7 +405,7 @@ namespace SoltaVo.Standard
             else if (IdMeny == "KRW")
                 return "410";
 
-            Iso4217Lookup.LookupByCode(IdMeny).Number.ToString();
+            if (Iso4217Lookup.LookupByCode(IdMeny) is { } currency) return currency.Number;
             return string.Empty;
         }
 

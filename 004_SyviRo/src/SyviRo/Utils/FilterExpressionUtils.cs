@@ -290,7 +290,7 @@ public static class FilterExpressionUtils
     /// Metoda vraci specialni datum a offset z daneho datumu
     /// </summary>
     public static void GetSpecialDateAndOffsetFromDate(
-        DateTime date,
+        this DateTime date,
         out SpecialDate specialDate,
         out SpecialDateOffsetType specialDateOffsetType,
         out int specialDateOffset)

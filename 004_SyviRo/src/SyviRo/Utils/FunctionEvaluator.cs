@@ -8,14 +8,10 @@ using System.Reflection;
 using SyviRo.Loader.CommunicationCore;
 using EvaluatorValueList = System.Collections.Generic.List<SyviRo.Utils.EvaluatorValue>;
 using System.Runtime.CompilerServices;
-using SyviRo.Utils.Sql;
 using SyviRo.Utils.Parser;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using KVP = System.Collections.Generic.KeyValuePair<string, SyviRo.Utils.Filter.FilterExpressionParser.Token>;
-using SyviRo.Utils.Error;
-using SyviRo.Utils.Filter;
 
 namespace SyviRo.Utils
 {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Drawing.Imaging;
+using Encoder = System.Drawing.Imaging.Encoder;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using SyviRo.Loader.CommunicationCore;
@@ -85,7 +86,7 @@ namespace SyviRo.Utils
 
             // Only a position above 0 counts, so a directive at the very start of the name is not
             // split off.
-            int imageDirIndex = fileName.PBPosAny(new string[] { "#MAX_SIZE_X", "#MAX_SIZE_Y" });
+            int imageDirIndex = fileName.PBPosAny(new string[] { "#MAX_SIZE_X", "#MAX_SIZE_Y" }, 1);
             if (imageDirIndex > 0)
             {
                 // Everything from the directive marker onward is the directive text. The name is
@@ -571,7 +572,7 @@ namespace SyviRo.Utils
             {
                 // Only the text after ";base64," is decoded, so the MIME type in the data string
                 // is ignored.
-                var c = fileName.TextAfterText(";base64,").FromBase64();
+                var c = fileName.TextAfterText(";base64,").FromBase64ToArray();
                 using (MemoryStream ms = new MemoryStream(c))
                 {
                     ms.Position = 0;

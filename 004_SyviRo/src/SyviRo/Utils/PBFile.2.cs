@@ -32,5 +32,6 @@ public enum PBFileLock
 	LockReadwrite,
 	LockRead,
 	LockWrite,
-	Shared
+	Shared,
+	LockNone
 }

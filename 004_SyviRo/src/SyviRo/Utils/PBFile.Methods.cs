@@ -15,7 +15,6 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Xsl;
 using SyviRo.Loader.CommunicationCore;
-using static SyviRo.Utils.TaltatiaPngImageResize;
 using static System.Net.Mime.MediaTypeNames;
 
 
@@ -671,12 +670,12 @@ public sealed partial class PBFile : IDisposable
         // UNC paths are skipped, so their folders are never created here.
         if (path.Length > 2 && path.Substring(0, 2) == @"\\") return;		//sitovy disk, neresi se
 
-        int idx = path.LastIndexOf('\\');        // za poslední '\\' je vždy jméno souboru a to se ověřovat nebude
-        // The last segment is taken as a file name, so a folder path must end in a backslash for
-        // its last folder to be created; only backslashes are recognised.
+        int idx = path.LastIndexOfAny(new[] { '\\', '/' });        // za poslední '\\' je vždy jméno souboru a to se ověřovat nebude
+        // The last segment is taken as a file name, so a folder path must end in a separator for
+        // its last folder to be created; backslashes and slashes are both recognised.
         path = path.Substring(0, idx);
 
-        string[] parts = path.Split("\\");
+        string[] parts = path.Split('\\', '/');
         string actualPath = string.Empty;
 
         for (int k = 0; k < parts.Length; k ++)
@@ -688,7 +687,7 @@ public sealed partial class PBFile : IDisposable
             }
             else
             {
-                actualPath = actualPath + "\\" + parts[k];
+                actualPath = actualPath + Path.DirectorySeparatorChar + parts[k];
                 if (!Directory.Exists(actualPath))
                 {
                     try

@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml.Xsl;
-using static SyviRo.Utils.TaltatiaPngImageResize;
 
 
 

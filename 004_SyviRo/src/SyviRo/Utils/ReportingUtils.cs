@@ -1,20 +1,20 @@
 namespace SyviRo.Utils {
 	public static class ReportingUtils {
 		public static void GetReportId(string definice, out string modul, out string kod, out string klic) {
-			int pos = System.StringExtensions.PBPos(definice, ",");
+			int pos = StringExtensions.PBPos(definice, ",");
 			// Positions are 1-based. With a comma, the last three characters are the key and the
 			// character before them is dropped: "AB,XY_123" gives AB, XY, 123.
 			if (pos > 0) {
-				modul = System.StringExtensions.PBLeft(definice, pos - 1);
-				kod = System.StringExtensions.PBMid(definice, pos + 1, System.StringExtensions.PBLen(definice) - pos - 4);
-				klic = System.StringExtensions.PBRight(definice, 3);
+				modul = StringExtensions.PBLeft(definice, pos - 1);
+				kod = StringExtensions.PBMid(definice, pos + 1, StringExtensions.PBLen(definice) - pos - 4);
+				klic = StringExtensions.PBRight(definice, 3);
 			} else {
 				// Otherwise the earliest of the four markers splits the string: "AB_rp_XY_123"
 				// gives AB, XY, 123.
-				pos = nenulmin(nenulmin(System.StringExtensions.PBPos(definice, "_rp_"), System.StringExtensions.PBPos(definice, "_ru_")), nenulmin(System.StringExtensions.PBPos(definice, "_np_"), System.StringExtensions.PBPos(definice, "_nu_")));
-				modul = System.StringExtensions.PBLeft(definice, pos - 1);
-				kod = System.StringExtensions.PBMid(definice, pos + 4, System.StringExtensions.PBLen(definice) - pos - 7);
-				klic = System.StringExtensions.PBRight(definice, 3);
+				pos = nenulmin(nenulmin(StringExtensions.PBPos(definice, "_rp_"), StringExtensions.PBPos(definice, "_ru_")), nenulmin(StringExtensions.PBPos(definice, "_np_"), StringExtensions.PBPos(definice, "_nu_")));
+				modul = StringExtensions.PBLeft(definice, pos - 1);
+				kod = StringExtensions.PBMid(definice, pos + 4, StringExtensions.PBLen(definice) - pos - 7);
+				klic = StringExtensions.PBRight(definice, 3);
 			}
 		}
 

@@ -377,8 +377,8 @@ public static class TaltatiaDirectories
 			ret = PathExtensions.Combine(GetApplicationDataDirectory(taltatiaLayer), "Temp", actionContextId);
 
 		if (!Directory.Exists(ret)) Directory.CreateDirectory(ret);
-		// Callers get a trailing backslash so they can append a file name directly.
-		if (!ret.EndsWithOrdinal('\\')) ret += '\\';
+		// Callers get a trailing directory separator so they can append a file name directly.
+		if (!ret.EndsWithOrdinal(Path.DirectorySeparatorChar)) ret += Path.DirectorySeparatorChar;
 		return ret;
 	}
 
@@ -579,7 +579,7 @@ public static class TaltatiaDirectories
 			dr = directory.PBLeft(3);
 			directory = directory.PBMid(4);
 		}
-		directory.AppendStringToArray(adre, @"\");
+		PBArrayExtensions.AppendStringToArray(directory, adre, @"\");
 		for (radr = 1; radr <= adre.Count; radr++)
 		{
 			dr = dr + adre[radr] + @"\";

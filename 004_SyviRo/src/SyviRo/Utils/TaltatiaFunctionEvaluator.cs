@@ -14,9 +14,8 @@ using System.Threading;
 using System.Diagnostics;
 using System.Linq;
 using SyviRo.Loader.CommunicationCore;
-using SyviRo.Utils.Data;
 using SyviRo.Utils.Parser;
-using SyviRo.Loader.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using Thread = System.Threading.Thread;
 
 
@@ -69,14 +68,14 @@ namespace SyviRo.Utils
 		#region Get.....
 		public static DateTime? GetDateTime()
 		{
-			return DateTime.Now.ToSqlDateTime();
+			return System.DateTime.Now.ToSqlDateTime();
 		}
 
 
 
 		public static DateTime? GetDate()
 		{
-			return DateTime.Now.ToSqlDateTime();
+			return System.DateTime.Now.ToSqlDateTime();
 		}
 		#endregion
 		#region Date....
@@ -353,12 +352,12 @@ namespace SyviRo.Utils
 		}
 		public static int Agent_str_check(string s)
 		{
-			return s.Agent_str_check();
+			return StringExtensions.Agent_str_check(s);
 		}
 
 		public static string DateAdd_month(string s, decimal? i)
 		{
-			return s.Dateadd_month(i);
+			return DateTimeExtensions.Dateadd_month(s, i);
 		}
 		/// <summary>
 		/// Takes the normalized 13-digit code and maps each digit to a font character. The first
@@ -1097,7 +1096,7 @@ namespace SyviRo.Utils
 		#region Odstran_Uvozovky
 		public static string Odstran_Uvozovky(string s)
 		{
-			return (s.RemoveDoubleQuotes());
+			return (StringExtensions.RemoveDoubleQuotes(s));
 		}
 		#endregion
 		#region PadC
@@ -1121,7 +1120,7 @@ namespace SyviRo.Utils
 		#region Tisk_Pad
 		public static string Tisk_Pad(string s, int? len, int? direction)
 		{
-			return (len == null || direction == null ? null : s.PadAny(len.Value, direction.Value));
+			return (len == null || direction == null ? null : StringExtensions.PadAny(s, len.Value, direction.Value));
 		}
 		#endregion
 		#region PbMax & PbMin
@@ -1146,11 +1145,11 @@ namespace SyviRo.Utils
 		#region Proved_Masku & Replace_Item
 		public static string Proved_Masku(string s, string m)
 		{
-			return (s.Proved_masku(m));
+			return (StringExtensions.Proved_masku(s, m));
 		}
 		public static string Replace_Item(string s, int i, string t)
 		{
-			return (s.Replace_item(i, t));
+			return (StringExtensions.Replace_item(s, i, t));
 		}
 		#endregion
 		#region Week & Week_
@@ -1161,7 +1160,7 @@ namespace SyviRo.Utils
 
 		public static string Week_(string d, string y)
 		{
-			return (d.Week_(y));
+			return (DateTimeExtensions.Week_(d, y));
 		}
 		public static int GetWeekOfYear(DateTime dt, int showWeeks)
 		{
@@ -1242,7 +1241,7 @@ namespace SyviRo.Utils
 			{
 				if (typ.ContainsIgnoreCase("date"))
 				{
-					hodnota = ("#FORMATD(" + hodnota + "," + format + ")").FormatStringDateTime();
+					hodnota = StringExtensions.FormatStringDateTime("#FORMATD(" + hodnota + "," + format + ")");
 				}
 				else if (typ.ContainsIgnoreCase("char"))
 				{
@@ -3311,7 +3310,7 @@ namespace SyviRo.Utils
 			try
 			{
 				var q = new Quartz.CronExpression(cronExpression);
-				nextTime = q.GetNextValidTimeAfter(after.Value.ToUniversalTime());
+				nextTime = q.GetNextValidTimeAfter(after.Value.ToUniversalTime())?.UtcDateTime;
 				return nextTime == null ? (DateTime?)null : nextTime.GetValueOrDefault().ToLocalTime();
 			}
 			catch

@@ -6,7 +6,6 @@ using System.IO;
 using System.Text;
 using System.Security.Principal;
 using SyviRo.Utils.Logging;
-using SyviRo.Utils.Version;
 using SyviRo.Loader.CommunicationCore;
 
 namespace SyviRo.Utils

@@ -135,7 +135,7 @@ namespace SyviRo.Utils.Logging
 		private static void getFullFileName()
 		{
 			LogManagerContext ctx = context;
-			ctx.fullFileName = ctx.fileDir + "\\"+ ctx.fileName;
+			ctx.fullFileName = Path.Combine( ctx.fileDir, ctx.fileName );
 		}
 
 		static private void enqueueEvent( LoggingEvent ev )
@@ -635,7 +635,7 @@ namespace SyviRo.Utils.Logging
 					{
 						try
 						{
-							TaltatiaDomainThread.Instance.Register( ctx.logQueueIsNotEmpty, writeLogQueue );
+							TaltatiaDomainThread.Instance.Register( ctx.logQueueIsNotEmpty, writeLogQueue, null );
 							ctx.initializedThread = true;
 						}
 						catch( ThreadAbortException exx )

@@ -520,7 +520,7 @@ namespace SyviRo.Utils.Parser
 	        if (level > 4000) throw new ApplicationException("Expression is too complex");
 	        return unchecked(level + 1);
         }
-        public static EvaluatorValue GetReturnedValue(EvaluatorValueType type, object value)
+        public static EvaluatorValue GetReturnedValue(EvaluatorValueType type, object value = null)
         {
             return new EvaluatorValue(type, value);
         }

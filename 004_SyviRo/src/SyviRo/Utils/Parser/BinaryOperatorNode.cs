@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Text;
-using SyviRo.Utils.Extensions;
 
 namespace SyviRo.Utils.Parser;
 

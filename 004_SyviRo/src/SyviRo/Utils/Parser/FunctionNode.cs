@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using SyviRo.Utils.Version;
 
 namespace SyviRo.Utils.Parser
 {
@@ -75,7 +74,7 @@ namespace SyviRo.Utils.Parser
             }
         }
 
-        public override string ToCsharp(List<Token> tokens, Dictionary<string, Utils.Parser.ExpressionVariable> expressionVarDict, string DsIdent, string DetailIdent, int row, ITaltatiaData data, bool isGroupHeader, HashSet<string> computes, IEvaluatorContext context, string columnPrefix)
+        public override string ToCsharp(List<Token> tokens, Dictionary<string, ExpressionVariable> expressionVarDict, string DsIdent, string DetailIdent, int row, ITaltatiaData data, bool isGroupHeader, HashSet<string> computes, IEvaluatorContext context, string columnPrefix)
         {
 
             bool isFirstArgumentPointingOnTable = false;

@@ -41,7 +41,7 @@ namespace SyviRo.Utils.Parser
             }
         }
 
-        public override string ToCsharp(List<Token> tokens, Dictionary<string, Utils.Parser.ExpressionVariable> expressionVarDict, string DsIdent, string DetailIdent, int row, ITaltatiaData data, bool isGroupHeader, HashSet<string> computes, IEvaluatorContext context, string columnPrefix)
+        public override string ToCsharp(List<Token> tokens, Dictionary<string, ExpressionVariable> expressionVarDict, string DsIdent, string DetailIdent, int row, ITaltatiaData data, bool isGroupHeader, HashSet<string> computes, IEvaluatorContext context, string columnPrefix)
         {
             StringBuilder rslt = new StringBuilder();
             string arg = "";

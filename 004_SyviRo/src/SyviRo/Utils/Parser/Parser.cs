@@ -1,4 +1,3 @@
-using SyviRo.Utils.Data.Logger;
 using System;
 using System.Collections.Generic;
 using System.Linq;

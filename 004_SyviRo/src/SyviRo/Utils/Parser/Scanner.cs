@@ -169,10 +169,10 @@ public static class Scanner
                     // For single-character tokens the two index arguments are start and then
                     // index++, which is the reverse of the multi-character branches below. Both
                     // values are equal here, since index == start before the increment.
-                    tokens.Add(new Token(TokenType.LeftParen, "(", TokenSpecialType.LeftParen, start, index++, false)); // Return leftParen
+                    tokens.Add(new Token(TokenType.LBracket, "(", TokenSpecialType.LBracket, start, index++, false)); // Return leftParen
                     break;
                 case ')':
-                    tokens.Add(new Token(TokenType.RightParen, ")", TokenSpecialType.RightParen, start, index++, false)); // Return rightParen
+                    tokens.Add(new Token(TokenType.RBracket, ")", TokenSpecialType.RBracket, start, index++, false)); // Return rightParen
                     break;
                 case '+':
                     tokens.Add(new Token(TokenType.Plus, "+", TokenSpecialType.None, start, index++, false)); // Return plus
@@ -181,7 +181,7 @@ public static class Scanner
                     tokens.Add(new Token(TokenType.Minus, "-", TokenSpecialType.None, start, index++, false)); // Return minus
                     break;
                 case '*':
-                    tokens.Add(new Token(TokenType.Asterisk, "*", TokenSpecialType.None, start, index++, false)); // Return asterisk
+                    tokens.Add(new Token(TokenType.Star, "*", TokenSpecialType.None, start, index++, false)); // Return asterisk
                     break;
                 case '/':
                     if (index < length - 1 && strChars[index + 1] == '*')
@@ -194,17 +194,17 @@ public static class Scanner
                     }
                     else
                     {
-                        tokens.Add(new Token(TokenType.Slash, "/", TokenSpecialType.None, start, index++, false)); // Return slash
+                        tokens.Add(new Token(TokenType.Divide, "/", TokenSpecialType.None, start, index++, false)); // Return slash
                     }
                     break;
                 case '%':
-                    tokens.Add(new Token(TokenType.Percent, "%", TokenSpecialType.None, start, index++, false)); // Return percent
+                    tokens.Add(new Token(TokenType.Mod, "%", TokenSpecialType.None, start, index++, false)); // Return percent
                     break;
                 case '^':
-                    tokens.Add(new Token(TokenType.Hat, "^", TokenSpecialType.None, start, index++, false)); // Return hat
+                    tokens.Add(new Token(TokenType.Power, "^", TokenSpecialType.None, start, index++, false)); // Return hat
                     break;
                 case '=':
-                    tokens.Add(new Token(TokenType.Equals, "=", TokenSpecialType.None, start, index++, false)); // Return equals
+                    tokens.Add(new Token(TokenType.AssignEqual, "=", TokenSpecialType.None, start, index++, false)); // Return equals
                     break;
                 case '>':
                     if (index < length - 1 && strChars[index + 1] == '=')
