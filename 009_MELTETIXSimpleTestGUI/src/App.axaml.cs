@@ -62,7 +62,7 @@ public class App : Application
         };		
 
 		// Must run before AuthUserRefresh, which saves or deletes the stored user.
-		SecureStorageHelper.Initialize(AppName, Convert.ToBase64String(new AesKeyStore().GetOrCreateKey()), "<STORAGE_SALT_BASE64>");
+		SecureStorageHelper.Initialize(AppName, Convert.ToBase64String(new AesKeyStore().GetOrCreateKey()), Convert.ToBase64String(new AesKeyStore().GetOrCreateIV()));
 				
         //Refresh user in TokenState
         if (LocalUtils.IsLogged())
@@ -127,15 +127,15 @@ public class App : Application
             {
                 // Uložení přihlašovacího tokenu do lokálního uložiště s šifrováním
                 SecureStorageHelper.Save("user", new {
-                    login = response?["role"]?.ToString()??"",
-                    role_meltetix = response?["role_meltetix"]?.ToString()??"0", 
-                    login_token = response?["login_token"]?.ToString()??"", 
-                    login_token_valid = response?["login_token_valid"]?.ToString()??"", 
-                    name = response?["name"]?.ToString() ?? "", 
-                    picture = response?["picture"]?.ToString() ?? "",
-                    language = response?["jazyk"]?.ToString() ?? "",
-                    google = response?["google"]?.ToString() ?? "",
-                    apple = response?["apple"]?.ToString() ?? ""});
+                    Role = response?["role"]?.ToString()??"",
+                    RoleMeltetix = response?["role_meltetix"]?.ToString()??"0", 
+                    LoginToken = response?["login_token"]?.ToString()??"", 
+                    LoginTokenValid = response?["login_token_valid"]?.ToString()??"", 
+                    Name = response?["name"]?.ToString() ?? "", 
+                    Picture = response?["picture"]?.ToString() ?? "",
+                    Langugage = response?["jazyk"]?.ToString() ?? "",
+                    Google = response?["google"]?.ToString() ?? "",
+                    Apple = response?["apple"]?.ToString() ?? ""});
             }
             else
             {

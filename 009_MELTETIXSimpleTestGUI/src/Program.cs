@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Logging;
+using Avalonia.ReactiveUI;
 using System;
 
 namespace MELTETIX.SimpleTestGUI;
@@ -21,6 +22,7 @@ sealed class Program
        AppBuilder appBuilder = AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .WithInterFont()
+            .UseReactiveUI()
             .With(new MacOSPlatformOptions
             {
             	DisableNativeMenus = true,

@@ -16,7 +16,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
     {
         private static readonly HttpClient client = new HttpClient()
         {
-            BaseAddress = new Uri("https://iserver.example/test-gui-service/"),
+            BaseAddress = new Uri(HostSettings.Url("https://iserver.example/test-gui-service/")),
             Timeout = TimeSpan.FromSeconds(20)
         };
 

@@ -243,6 +243,15 @@ namespace MELTETIX.SimpleTestGUI.Utilities
             return Convert.ToBase64String(compressedStream.ToArray());
         }
 
+        /// <summary>
+        /// Text stored compressed (it starts with "SIZE:") comes back decompressed; other text is
+        /// returned as it is.
+        /// </summary>
+        public static string DecompressUTF(string text)
+        {
+            return text != null && text.StartsWith("SIZE:") ? MyUtilitySpecial.DeCompressUTF(text, true) : text;
+        }
+
         public static string Decompress(string compressedText)
         {
             var compressedBytes = Convert.FromBase64String(compressedText);
@@ -378,7 +387,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
         public static string UploadData(byte[] data)
         {
             string output = "";
-            using (MeltetixRestApi meltetixRestApi = new MeltetixRestApi("https://upload.example/FileUploadHandler.ashx?/&command=upload", null))
+            using (MeltetixRestApi meltetixRestApi = new MeltetixRestApi(HostSettings.Url("https://upload.example/FileUploadHandler.ashx?/&command=upload"), null))
             {
                 if (data != null)
                 {
@@ -400,7 +409,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                         var file = MyUtility.GetStringXmlValue(doc.DocumentElement, "file");
                         if (!string.IsNullOrEmpty(file))
                         {
-                            string url = "https://cloud.example/pic/" + file;
+                            string url = HostSettings.Url("https://cloud.example/pic/") + file;
                             
                             PutDataToClipboardAsync(url);
                             output += $"<!-- Url {url} was inserted into your clipboard. -->" + Environment.NewLine;
@@ -586,7 +595,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
 
-            var json = await client.GetStringAsync("https://updates.example/files/zst/update.json");
+            var json = await client.GetStringAsync(HostSettings.Url("https://updates.example/files/zst/update.json"));
 
             var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;

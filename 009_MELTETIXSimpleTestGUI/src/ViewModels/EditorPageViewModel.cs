@@ -1,6 +1,5 @@
 using Avalonia.Styling;
 using Avalonia.Platform;
-using TextMateSharp.Grammars;
 
 namespace MELTETIX.SimpleTestGUI.ViewModels
 {

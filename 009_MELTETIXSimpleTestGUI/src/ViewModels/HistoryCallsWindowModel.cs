@@ -19,7 +19,7 @@ namespace MELTETIX.SimpleTestGUI.ViewModels
     {
         public ObservableCollection<HistoryCallItem> FilteredItems { get; } = new ObservableCollection<HistoryCallItem>();
 
-        private List<HistoryCallItem> _allItems;
+        private List<HistoryCallItem> _allItems = new List<HistoryCallItem>();
         private string _searchText;
         private HistoryCallItem _selectedItem;
         private bool _isLoading;
@@ -61,8 +61,7 @@ namespace MELTETIX.SimpleTestGUI.ViewModels
         /// </summary>
         public HistoryCallsWindowModel(string id)
         {
-            // _allItems is still null at this point, so the filter throws and ends in its error
-            // box rather than listing anything.
+            // _allItems is still empty at this point, so nothing is listed yet.
             ApplyFilter().GetAwaiter().GetResult();
             ConfirmCommand = ReactiveCommand.Create(() =>
             {
@@ -93,7 +92,7 @@ namespace MELTETIX.SimpleTestGUI.ViewModels
                 {
                     // The whole response is deserialized again with System.Text.Json, not only the
                     // "items" node, so HistoryCallData must match the full response shape.
-                    var items = JsonSerializer.Deserialize<HistoryCallData>(response.ToString() ?? "");
+                    var items = System.Text.Json.JsonSerializer.Deserialize<HistoryCallData>(response.ToString() ?? "");
 
                     _allItems = items?.Items ?? new List<HistoryCallItem>();
                 }

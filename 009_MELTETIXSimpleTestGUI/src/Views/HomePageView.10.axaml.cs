@@ -7,7 +7,6 @@ using System.Net.Http;
 using MELTETIX.SimpleTestGUI.Functionality;
 using MELTETIX.SimpleTestGUI.Utilities;
 using System.Text.Json;
-using MELTETIX.SimpleTestGUI.Controlers;
 using Avalonia.Controls.Primitives;
 using SoltaVo.Standard;
 using Avalonia.Input;
@@ -27,7 +26,6 @@ using MsBox.Avalonia.Enums;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Avalonia.Data;
-using MELTETIX.SimpleTestGUI.Views.ContentPageViews;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using TextBox = Avalonia.Controls.TextBox;
@@ -38,18 +36,6 @@ public partial class HomePageView : UserControl
 {
  
 
-
-    protected override async void OnInitialized()
-    {
-        try {
-            // The initial project is created before base initialization; any failure is shown in a
-            // message box.
-            CreateNewProject(null, true);
-            base.OnInitialized();
-        } catch (Exception exc) {
-            _ = LocalUtils.MessageBox("Chyba", exc.ToString(), ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
-        }
-    }
 
 
 
@@ -149,7 +135,7 @@ public partial class HomePageView : UserControl
 
                 _ = Dispatcher.UIThread.InvokeAsync(() => {
                     Tabs.IsSelected = false;
-                    TabResponse.IsTopSelected = true;
+                    TabResponse.IsSelected = true;
                 });
             }
             catch (Exception exc) {
@@ -160,9 +146,9 @@ public partial class HomePageView : UserControl
                 });
             }
             finally {
-                // Runs on the worker thread, outside the dispatcher, after success or failure
-                // alike; under one second the text reads "... execute time".
-                EditorResultCounter.Content = (stopwatch.Elapsed.TotalSeconds <1?"... e":"E") + "xecute time: " + stopwatch.Elapsed.TotalSeconds + "s";
+                // Set through the dispatcher after success or failure alike; under one second the
+                // text reads "... execute time".
+                Dispatcher.UIThread.Post(() => EditorResultCounter.Content = (stopwatch.Elapsed.TotalSeconds <1?"... e":"E") + "xecute time: " + stopwatch.Elapsed.TotalSeconds + "s");
                 // The dialog is closed in every outcome, which ends the await on ShowDialog.
                 Dispatcher.UIThread.InvokeAsync(() => dialog.CloseDialogOnClick(null, null));
             }

@@ -27,7 +27,6 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Parser.Parts;
 using MELTETIX.SimpleTestGUI.Utilities;
 using SoltaVo.Standard;
-using SourceEditorsAvalonia;
 
 namespace MELTETIX.SimpleTestGUI.Views
 {

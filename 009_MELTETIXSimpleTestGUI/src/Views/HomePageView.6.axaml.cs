@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit.Folding;
-using AvaloniaEdit.TextMate;
 using AvaloniaEdit.Utils;
 using MsBox.Avalonia.Enums;
 using System;

@@ -406,7 +406,7 @@ namespace MELTETIX.SimpleTestGUI.Views
                 return;
             }
 
-            var source = this.EditorSource.Editor!.Text!;
+            var source = this.EditorSourceDirectives.Editor.Text + Environment.NewLine + this.EditorSource.Editor!.Text!;
             WorkingDialog? dialog = null;
 
             try

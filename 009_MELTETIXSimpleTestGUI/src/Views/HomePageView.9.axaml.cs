@@ -10,12 +10,9 @@ using Avalonia.Threading;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Extensions.DependencyInjection;
-using MELTETIX.SimpleTestGUI.Services;
 using SoltaVo.Standard;
 
 using Path = System.IO.Path;
-using MELTETIX.SimpleTestGUI.Dialogs;
 using Avalonia.Controls;
 
 namespace MELTETIX.SimpleTestGUI.Views

@@ -52,14 +52,14 @@ namespace MELTETIX.SimpleTestGUI.Views
             {
                 // A missing or null RoleMELTETIX counts as "0". Any other value shows the role
                 // menu button, but only "30" also shows the test button.
-                RoleMeltetixBtn.IsVisible = (user?.RoleMELTETIX ?? "0") != "0";
-                TestBtn.IsVisible = (user?.RoleMELTETIX ?? "0") == "30";
+                RoleMeltetixBtn.IsVisible = (user?.RoleMeltetix ?? "0") != "0";
+                TestBtn.IsVisible = (user?.RoleMeltetix ?? "0") == "30";
             }
             
             SwitchBtn.Click += SwitchBtnOnClick;
             XmlToJsonBtn.Click += XmlToJsonBtnOnClick;
             HexaBase64Btn.Click += HexaBase64BtnOnClick;
-            SendBtn.Click += SendBtnOnClick;
+            SendBtn.Click += async (s, e) => { if (IsLogged) await RunActUserAsync(); else SendBtnOnClick(s, e); };
             
             // A left press opens the context menu right away and marks the event handled. This
             // means the press is not passed on to the button's own press handling.

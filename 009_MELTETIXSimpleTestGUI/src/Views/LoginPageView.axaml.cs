@@ -122,7 +122,7 @@ public partial class LoginPageView : UserControl
 
             var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 
-            var authUrl = $"https://accounts.google.com/o/oauth2/v2/auth?" +
+            var authUrl = HostSettings.Url("https://accounts.google.com/o/oauth2/v2/auth") + "?" +
                           $"response_type=code&client_id={Uri.EscapeDataString(clientId)}" +
                           $"&redirect_uri={Uri.EscapeDataString(redirectUri)}" +
                           $"&scope={Uri.EscapeDataString(scope)}" +
@@ -165,7 +165,7 @@ public partial class LoginPageView : UserControl
                         { "redirect_uri", redirectUri },
                         { "grant_type", "authorization_code" }
                     });
-                    var tokenResponse = await client.PostAsync("https://oauth2.googleapis.com/token", tokenRequest);
+                    var tokenResponse = await client.PostAsync(HostSettings.Url("https://oauth2.googleapis.com/token"), tokenRequest);
                     var tokenJsonString = await tokenResponse.Content.ReadAsStringAsync();
                     var tokenJson = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(tokenJsonString);
                     if (tokenJson.TryGetValue("access_token", out var accessTokenElement))
@@ -173,7 +173,7 @@ public partial class LoginPageView : UserControl
                         var accessToken = accessTokenElement.GetString();
                         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-                        var userInfoJsonString = await client.GetStringAsync("https://www.googleapis.com/oauth2/v2/userinfo");
+                        var userInfoJsonString = await client.GetStringAsync(HostSettings.Url("https://www.googleapis.com/oauth2/v2/userinfo"));
                         JObject userInfoJson = JObject.Parse(userInfoJsonString);
                         string? profileImageBase64 = null;
                         if (!string.IsNullOrEmpty(userInfoJson["picture"]?.ToString()))
@@ -290,7 +290,7 @@ public partial class LoginPageView : UserControl
 
             var state = Guid.NewGuid().ToString();
 
-            var authUrl = $"https://appleid.apple.com/auth/authorize?" +
+            var authUrl = HostSettings.Url("https://appleid.apple.com/auth/authorize") + "?" +
                           $"response_type=code&client_id={Uri.EscapeDataString(clientId)}&response_mode=form_post" +
                           $"&redirect_uri={Uri.EscapeDataString(redirectUri)}" +
                           $"&scope={Uri.EscapeDataString(scope)}" +
@@ -352,7 +352,7 @@ public partial class LoginPageView : UserControl
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                    var tokenResponse = await client.PostAsync("https://appleid.apple.com/auth/token", new FormUrlEncodedContent(tokenRequestContent));
+                    var tokenResponse = await client.PostAsync(HostSettings.Url("https://appleid.apple.com/auth/token"), new FormUrlEncodedContent(tokenRequestContent));
                     var tokenJsonString = await tokenResponse.Content.ReadAsStringAsync(); // Přečte tělo jen jednou
                     var tokenJson = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(tokenJsonString);
 

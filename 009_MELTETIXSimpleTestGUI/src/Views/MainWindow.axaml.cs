@@ -32,7 +32,7 @@ public partial class MainWindow : Window
                 // The flag stored as viewOnly is true only when the current page is an
                 // EditorPageViewModel. Any other page, or a null CurrentPage, stores false.
                 bool isViewOnly = vm.CurrentPage is EditorPageViewModel;
-                SecureStorageHelper.Save("AppOpen", new { viewOnly = isViewOnly });
+                SecureStorageHelper.Save("AppOpen", new { OpenEditorFirst = isViewOnly });
             }
         };
     }

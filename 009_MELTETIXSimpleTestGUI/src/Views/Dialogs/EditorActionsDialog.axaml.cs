@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using MELTETIX.SimpleTestGUI.Models;
 using SoltaVo.Standard;
 
 namespace MELTETIX.SimpleTestGUI.Views.Dialogs;
