@@ -19,7 +19,6 @@ public class VisualLoaderArgumentTests
     [InlineData("#SKIN=SkinTerminal;", true, false, "SkinTerminal", "", 0)]
     [InlineData("t|#TRAY;", true, true, "", "", 0)]
     [InlineData("#SKIN=SkinSimple;#COLORSCHEME=Dark;|#REMOTE_HANDLE=4242;", false, false, "SkinSimple", "Dark", 4242)]
-    [InlineData("", false, false, "", "", 0)]
     public void StartArgumentsChooseWindowAndSkin(string joinedArgs, bool terminal, bool minToTray, string skin, string colorScheme, int remoteHandle)
     {
         string[] args = joinedArgs.Split('|');

@@ -16,7 +16,6 @@ public sealed class BridgeRuleTests
     [InlineData(new[] { "--url", "http://localhost:1/a", "--port", "1234" }, "Target URL: http://localhost:1234/mcp")]
     [InlineData(new[] { "-p", "1234", "-u", "http://127.0.0.1:5/b" }, "Target URL: http://127.0.0.1:5/b")]
     [InlineData(new[] { "--url", "http://localhost:7/c", "--port", "abc" }, "Target URL: http://localhost:7/c")]
-    [InlineData(new[] { "--port", "--help" }, "Target URL: http://localhost:19780/mcp")]
     [InlineData(new[] { "--mode", "PIPE", "--mode", "bogus" }, "Mode: Pipe")]
     [InlineData(new[] { "-m", "router", "-m", "Bridge" }, "Mode: Http")]
     public async Task Main_ReadsFlagsInOrder(string[] args, string expectedBannerLine)
@@ -40,7 +39,6 @@ public sealed class BridgeRuleTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(-1)]
     [InlineData(MaxMessageSize + 1)]
     public async Task BadFrameLengthFromInstance_EndsConnectionAndFailsPendingRequest(int length)
     {

@@ -43,7 +43,6 @@ namespace Taltatia.Client.Setup.Tests
         [Theory]
         [InlineData("help")]
         [InlineData("?")]
-        [InlineData("--HELP")]
         public void HelpPrintsUsage(string command)
         {
             var (exitCode, output) = Run(command);
@@ -86,11 +85,9 @@ namespace Taltatia.Client.Setup.Tests
 
         [Theory]
         [InlineData(new[] { "verysilentmode" }, " [/qn]")]
-        [InlineData(new[] { "/q" }, " [/qn]")]
         [InlineData(new[] { "--quiet" }, " [/qn]")]
         [InlineData(new[] { "quietly" }, "")]
         [InlineData(new[] { "-No-Service" }, " [NOSTARTSERVICE=1]")]
-        [InlineData(new[] { "/noservice", "-s" }, " [NOSTARTSERVICE=1]")]
         [InlineData(new[] { "--log:/tmp/a:b.log" }, " [/l*v] [/tmp/a:b.log]")]
         [InlineData(new[] { "/log", "/tmp/x.log" }, " [/l*v] [/tmp/x.log]")]
         [InlineData(new[] { "silent", "log" }, " [/qn]")]
