@@ -956,7 +956,7 @@ namespace SyviRo.Loader.Visual
 
             scc.InitializeStyle(startArgs);
 
-            ClientHelper.ClearDispatcher();
+            SplashControl.ClearDispatcher();
             TaltatiaThread thread = new TaltatiaThread(new ThreadStart(PostRunThread), "PostRunThread", false) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using SyviRo.Utils;
@@ -136,7 +135,7 @@ namespace SyviRo.Loader.CommunicationCore
         public static string GetFilesMD5Hash(string filePathName)
         {
             using var stream = new FileStream(filePathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-            return Convert.ToHexString(MD5.HashData(stream));
+            return stream.GetMd5String(false);
         }
 
         public static bool TryGetFilesMD5Hash(string filePathName, out string hash)
@@ -254,11 +253,6 @@ namespace SyviRo.Loader.CommunicationCore
 
         /// <summary> .NET has no ngen; the assemblies are compiled at publish, so nothing is left to do. </summary>
         public static void CompileWithNgen(string assemblyPath)
-        {
-        }
-
-        /// <summary> Nothing in this library holds a dispatcher, so there is nothing to clear. </summary>
-        public static void ClearDispatcher()
         {
         }
 

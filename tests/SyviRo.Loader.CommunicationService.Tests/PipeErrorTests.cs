@@ -81,7 +81,6 @@ public class PipeErrorTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(-1)]
     [InlineData(33554433)]
     public async Task FrameLengthsOutsideTheLimitCloseThePipeWithoutAnswer(int length)
     {

@@ -11,8 +11,6 @@ namespace SyviRo.Loader.CommunicationCore.Cryptography
     {
         private readonly IBlockCipher engine = AesUtilities.CreateEngine();
 
-        public int GetBlockSize() => engine.GetBlockSize();
-
         public void Init(bool forEncryption, ICipherParameters parameters) => engine.Init(forEncryption, parameters);
 
         public int ProcessBlock(byte[] input, int inOff, byte[] output, int outOff) => engine.ProcessBlock(input, inOff, output, outOff);

@@ -60,12 +60,5 @@ namespace SyviRo.Loader.CommunicationCore.Cryptography
             using var encryptor = algorithm.CreateEncryptor();
             return new Data(encryptor.TransformFinalBlock(plain.Bytes, 0, plain.Bytes.Length));
         }
-
-        public Data Decrypt(Data encrypted, Data key)
-        {
-            using var algorithm = create(key);
-            using var decryptor = algorithm.CreateDecryptor();
-            return new Data(decryptor.TransformFinalBlock(encrypted.Bytes, 0, encrypted.Bytes.Length));
-        }
     }
 }

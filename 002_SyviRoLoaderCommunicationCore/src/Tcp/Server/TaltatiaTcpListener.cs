@@ -25,7 +25,6 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Server
         public readonly Dictionary<byte, TaltatiaEncryptionLevel> EncryptionLevels = new Dictionary<byte, TaltatiaEncryptionLevel>();
 
         private readonly TaltatiaTcpListenerManager manager;
-        private readonly IPEndPoint endPoint;
         private readonly Dictionary<Guid, TaltatiaTcpConnectedSocket> connectedSockets = new Dictionary<Guid, TaltatiaTcpConnectedSocket>();
         private Socket listenSocket;
         private volatile bool disposed;
@@ -34,7 +33,6 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Server
         {
             this.manager = manager;
             EndpointId = endpointId;
-            this.endPoint = endPoint;
             listenSocket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try
             {
@@ -48,9 +46,6 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Server
             }
             new TaltatiaThread(acceptLoop, "TaltatiaTcpListener " + endpointId, false) { IsBackground = true }.Start();
         }
-
-        /// <summary> The port actually bound (useful with port 0). </summary>
-        public int LocalPort => ((IPEndPoint)listenSocket?.LocalEndPoint)?.Port ?? endPoint.Port;
 
         public void RegisterContract(TaltatiaTcpListenerContract contract, TaltatiaEncryptionLevel encryptionLevel)
         {
