@@ -71,8 +71,6 @@ namespace MsBox.Avalonia
 
         public MsBoxStandard(MessageBoxStandardParams @params) => _params = @params;
 
-        public Window Window { get; private set; }
-
         private Window Build()
         {
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
@@ -106,7 +104,6 @@ namespace MsBox.Avalonia
             }
             body.Children.Add(new ScrollViewer { Content = text });
             window.Content = body;
-            Window = window;
             return window;
         }
 

@@ -9,7 +9,6 @@ namespace MELTETIX.SimpleTestGUI.Functionality
     /// <summary>Reply of a call sent straight through HttpClient.</summary>
     public class HttpWebRequestResult
     {
-        public int StatusCode { get; set; }
         public string Body { get; set; }
         /// <summary>Status and response headers in directive form, then the body.</summary>
         public string BodyAndHeaders { get; set; }
@@ -43,7 +42,7 @@ namespace MELTETIX.SimpleTestGUI.Functionality
                     request.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType);
             }
             using var response = await client.SendAsync(request);
-            var result = new HttpWebRequestResult { StatusCode = (int)response.StatusCode, Body = await response.Content.ReadAsStringAsync() };
+            var result = new HttpWebRequestResult { Body = await response.Content.ReadAsStringAsync() };
             var headers = new StringBuilder();
             headers.AppendLine($"#STATUS={(int)response.StatusCode} - {response.ReasonPhrase};");
             headers.AppendLine("#HEADERS_BEGIN;");

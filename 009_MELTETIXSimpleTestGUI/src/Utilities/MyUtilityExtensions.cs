@@ -53,7 +53,7 @@ namespace MELTETIX.SimpleTestGUI
 
         /// <summary>Absolute http or https address.</summary>
         public static bool IsValidUrl(this string text)
-            => Uri.TryCreate(text, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+            => Utilities.LocalUtils.IsValidUrl(text);
 
         /// <summary>Text with its HTML entities decoded.</summary>
         public static string Decode(this string text) => WebUtility.HtmlDecode(text);

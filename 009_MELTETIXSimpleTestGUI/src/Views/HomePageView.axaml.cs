@@ -50,7 +50,7 @@ namespace MELTETIX.SimpleTestGUI.Views
             TestBtn.Click += TestBtnOnClick;
             if (SecureStorageHelper.TryLoad("user", out dynamic user))
             {
-                // A missing or null RoleMELTETIX counts as "0". Any other value shows the role
+                // A missing or null RoleMeltetix counts as "0". Any other value shows the role
                 // menu button, but only "30" also shows the test button.
                 RoleMeltetixBtn.IsVisible = (user?.RoleMeltetix ?? "0") != "0";
                 TestBtn.IsVisible = (user?.RoleMeltetix ?? "0") == "30";

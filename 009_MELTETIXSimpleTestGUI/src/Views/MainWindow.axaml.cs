@@ -29,7 +29,7 @@ public partial class MainWindow : Window
             var vm = DataContext as MainWindowViewModel;
             if (vm != null)
             {
-                // The flag stored as viewOnly is true only when the current page is an
+                // The flag stored as OpenEditorFirst is true only when the current page is an
                 // EditorPageViewModel. Any other page, or a null CurrentPage, stores false.
                 bool isViewOnly = vm.CurrentPage is EditorPageViewModel;
                 SecureStorageHelper.Save("AppOpen", new { OpenEditorFirst = isViewOnly });
