@@ -34,11 +34,6 @@ namespace SyviRo.Utils
 
         public void SetData<T>(T value) where T : struct, Enum => data = Convert.ToInt32(value);
 
-        public OrmDataFieldEnum(int data)
-        {
-            this.data = data;
-        }
-
         public override string ToString() => $"Enum({DataSql})";
     }
 }

@@ -35,11 +35,6 @@ namespace SyviRo.Utils
             data = default;
         }
 
-        public OrmDataFieldInt(int data)
-        {
-            this.data = data;
-        }
-
         public override string ToString() => $"Int({DataSql})";
     }
 }

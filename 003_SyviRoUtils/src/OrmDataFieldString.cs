@@ -38,11 +38,6 @@ namespace SyviRo.Utils
             data = string.Empty;
         }
 
-        public OrmDataFieldString(string data)
-        {
-            this.data = data ?? throw new ArgumentNullException(nameof(data));
-        }
-
         public override string ToString() => $"String({DataSql})";
     }
 }

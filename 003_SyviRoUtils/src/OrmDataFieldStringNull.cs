@@ -36,11 +36,6 @@ namespace SyviRo.Utils
             data = default;
         }
 
-        public OrmDataFieldStringNull(string data)
-        {
-            this.data = data;
-        }
-
         public void SetNull()
         {
             data = null;

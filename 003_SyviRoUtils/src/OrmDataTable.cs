@@ -9,8 +9,6 @@ namespace SyviRo.Utils
 	{
 		private readonly OrmTableDescriptor descriptor;
 
-		public OrmTableDescriptor Descriptor => descriptor;
-
 		public string TableName => descriptor.TableName;
 
 		public OrmDataTable(OrmTableDescriptor descriptor)

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -22,13 +21,9 @@ public static partial class StringExtensions
     }
 
     /// <summary>
-    /// True when the text is a number: optional sign, digits, optional '.' or ',' decimal part.
+    /// True when the text is a number, as IsNumber reads it.
     /// </summary>
-    public static bool IsNumeric(this string str)
-    {
-        if (string.IsNullOrWhiteSpace(str)) return false;
-        return decimal.TryParse(str.Trim().Replace(',', '.'), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out _);
-    }
+    public static bool IsNumeric(this string str) => str.IsNumber();
 
     /// <summary>
     /// The characters from index from (0-based) up to, not including, index to; a negative to
@@ -124,22 +119,12 @@ public static partial class StringExtensions
     /// <summary>
     /// The first len characters (all of a shorter text); null gives null.
     /// </summary>
-    public static string Left(this string str, int len)
-    {
-        if (str == null) return null;
-        if (len <= 0) return string.Empty;
-        return len >= str.Length ? str : str.Substring(0, len);
-    }
+    public static string Left(this string str, int len) => str.PBLeft(len);
 
     /// <summary>
     /// The last len characters (all of a shorter text); null gives null.
     /// </summary>
-    public static string Right(this string str, int len)
-    {
-        if (str == null) return null;
-        if (len <= 0) return string.Empty;
-        return len >= str.Length ? str : str.Substring(str.Length - len);
-    }
+    public static string Right(this string str, int len) => str.PBRight(len);
 
     /// <summary>
     /// True when the text is a valid XML element name (a prefix with ':' is allowed).

@@ -11,29 +11,18 @@ namespace SyviRo.Utils
         private readonly bool? value;
 
         public static readonly TaltatiaBool Null = new TaltatiaBool(null);
-        public static readonly TaltatiaBool True = new TaltatiaBool(true);
-        public static readonly TaltatiaBool False = new TaltatiaBool(false);
 
         private TaltatiaBool(bool? value)
         {
             this.value = value;
         }
 
-        public bool IsNull => !value.HasValue;
-
         public static implicit operator TaltatiaBool(bool b) => new TaltatiaBool(b);
-        public static implicit operator TaltatiaBool(bool? b) => new TaltatiaBool(b);
         public static implicit operator bool?(TaltatiaBool b) => b.value;
         /// <summary>
         /// Null reads as false.
         /// </summary>
         public static explicit operator bool(TaltatiaBool b) => b.value == true;
-
-        public static bool operator true(TaltatiaBool b) => b.value == true;
-        public static bool operator false(TaltatiaBool b) => b.value == false;
-        public static TaltatiaBool operator !(TaltatiaBool b) => b.value.HasValue ? new TaltatiaBool(!b.value.Value) : Null;
-        public static TaltatiaBool operator &(TaltatiaBool a, TaltatiaBool b) => new TaltatiaBool(a.value & b.value);
-        public static TaltatiaBool operator |(TaltatiaBool a, TaltatiaBool b) => new TaltatiaBool(a.value | b.value);
 
         /// <summary>
         /// Types that hold a logical value: bool, bool? and TaltatiaBool.

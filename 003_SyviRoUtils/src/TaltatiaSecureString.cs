@@ -17,8 +17,6 @@ namespace SyviRo.Utils
             this.secure = secure;
         }
 
-        public int Length => secure.Length;
-
         /// <summary>
         /// Null gives null.
         /// </summary>

@@ -19,10 +19,9 @@ namespace SevenZip
         EndMarker,
     }
 
-    /// <summary>Progress callback of Code (processed input size, processed output size).</summary>
+    /// <summary>Progress callback type of Code; TaltatiaLzma passes none.</summary>
     public interface ICodeProgress
     {
-        void SetProgress(long inSize, long outSize);
     }
 }
 
@@ -39,15 +38,6 @@ namespace SevenZip.Compression.LZMA
                 properties[1 + i] = (byte)(dictionarySize >> (8 * i));
             return properties;
         }
-    }
-
-    internal sealed class ProgressAdapter : SharpCompress.Compressors.LZMA.ICodeProgress
-    {
-        private readonly SevenZip.ICodeProgress progress;
-
-        public ProgressAdapter(SevenZip.ICodeProgress progress) => this.progress = progress;
-
-        public void SetProgress(long inSize, long outSize) => progress.SetProgress(inSize, outSize);
     }
 
     /// <summary>
@@ -101,7 +91,6 @@ namespace SevenZip.Compression.LZMA
                     if (read <= 0) break;
                     lzma.Write(buffer, 0, read);
                     done += read;
-                    progress?.SetProgress(done, -1);
                 }
             }
         }
@@ -138,7 +127,7 @@ namespace SevenZip.Compression.LZMA
         {
             var decoder = new SharpCompress.Compressors.LZMA.Decoder();
             decoder.SetDecoderProperties(LzmaProperties.Build(lc, lp, pb, dictionarySize));
-            decoder.Code(inStream, outStream, inSize, outSize, progress == null ? null : new ProgressAdapter(progress));
+            decoder.Code(inStream, outStream, inSize, outSize, null);
         }
     }
 

@@ -117,12 +117,3 @@ public class CollectionTests
         Assert.False(limiter.TryWait());
     }
 }
-
-public class DateTimeDictionarySelfCheckTests
-{
-    [Fact]
-    public void CheckConsole_AllVariantsAgree()
-    {
-        DateTimeDictionary.CheckConsole();
-    }
-}

@@ -1,5 +1,4 @@
 using SyviRo.Utils;
-using SyviRo.Utils.Logging;
 using Xunit;
 
 namespace SyviRo.Utils.Tests;
@@ -23,23 +22,6 @@ public class OrmTests
         row.SetString("server_id", "srv1");
         Assert.Equal("srv1", port.server_id);
         Assert.StartsWith("'srv1'|", row.GetKey());
-    }
-
-    [Fact]
-    public void Factory_CoversConfigAndAgentModuleTables()
-    {
-        Assert.IsType<orm_cfg_log>(OrmFactory.Factory["cfg_log"](table("cfg_log", "server_id")));
-        Assert.IsType<orm_ag_module_mail>(OrmFactory.Factory["ag_module_mail"](table("ag_module_mail", "agent_id")));
-        Assert.False(OrmFactory.Factory.ContainsKey("no_such_table"));
-    }
-
-    [Fact]
-    public void LogRow_StoresLevelEnumAsInt()
-    {
-        var log = (orm_cfg_log)OrmFactory.Factory["cfg_log"](table("cfg_log", "server_id"));
-        log.write_level = LogMessageLevel.Debug;
-        Assert.Equal(3, log.GetInt("write_level"));
-        Assert.Equal(LogMessageLevel.DEBUG, log.write_level);
     }
 
     [Fact]

@@ -22,12 +22,9 @@ public class ValueTypeTests
         var n = PBDecimalNull.Null;
         Assert.True((a + n).IsNull);
         Assert.Equal(5m, (decimal)(a + new PBDecimalNull(3m)));
-        Assert.True((a < n).IsNull);
+        Assert.Null((bool?)(a < n));
         Assert.True((bool)(a < new PBDecimalNull(3m)));
         Assert.False((bool)(a == new PBDecimalNull(3m)));
-        // Three-valued logic: null & false is false, null | true is true.
-        Assert.Equal(TaltatiaBool.False, (a == n) & TaltatiaBool.False);
-        Assert.Equal(TaltatiaBool.True, (a == n) | TaltatiaBool.True);
     }
 
     [Fact]

@@ -17,9 +17,6 @@ public static class HtmlUtils
 	private static readonly Regex lineBreakTags = new(@"<br\s*/?>|</(p|div|tr|li|h[1-6]|table|ul|ol)\s*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 	[TaltatiaStaticConstantOK]
-	private static readonly Regex anyTag = new(@"<[^>]*>", RegexOptions.Compiled);
-
-	[TaltatiaStaticConstantOK]
 	private static readonly Regex tag = new(@"<(/?)([a-zA-Z][a-zA-Z0-9]*)\b([^>]*)>", RegexOptions.Compiled);
 
 	[TaltatiaStaticConstantOK]
@@ -58,7 +55,7 @@ public static class HtmlUtils
 		// Line breaks of the source are only white space in HTML.
 		text = text.Replace("\r", "").Replace("\n", " ");
 		text = lineBreakTags.Replace(text, "\n");
-		text = anyTag.Replace(text, "");
+		text = text.FilterAllTags();
 		text = WebUtility.HtmlDecode(text);
 		text = spaces.Replace(text, " ");
 
