@@ -50,10 +50,7 @@ public partial class ExcelTransformation
         if (resultDataTable == null)
             ConvertToDataTable();
 
-        // With headers enabled, the first row is still read as a second header row, and its cell
-        // text replaces the column names. Without a header row, a table with a single row produces
-        // only an empty document.
-        if (resultDataTable != null && resultDataTable.Rows.Count > (FirstRowIsHeader ? 0 : 1))
+        if (resultDataTable != null && resultDataTable.Rows.Count > 0)
         {
             // Put header row to list
             Result.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"no\"?><root></root>");
@@ -64,7 +61,8 @@ public partial class ExcelTransformation
             // Create new headers
             string[] headerRowNew = (string[])headerRow.Clone();
 
-            int actualRow = 0;
+            // The header row is already the table's column names, so it counts as read.
+            int actualRow = FirstRowIsHeader ? 1 : 0;
             foreach (DataRow excelRow in resultDataTable.Rows)
             {
                 actualRow++;

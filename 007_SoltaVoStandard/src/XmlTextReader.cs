@@ -114,10 +114,9 @@ namespace SoltaVo.Standard
                 int level = 0;
 
                 string element;
-                // Environment.NewLine is replaced by two spaces so that on Windows, where it is
-                // two characters long, the length and offsets stay equal to XmlSource; on a
-                // one-character newline platform, offsets shift by one per line break.
-                string read = XmlSource.Replace(System.Environment.NewLine, "  ");
+                // Each line-break character becomes one space, so the length and offsets stay
+                // equal to XmlSource whatever newline it uses.
+                string read = XmlSource.Replace('\r', ' ').Replace('\n', ' ');
 
                 //Workaround für Commtents im Xml
                 read = read.ClearCdataFromXml().ClearCommentsFromXml();

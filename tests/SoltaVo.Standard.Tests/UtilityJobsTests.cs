@@ -31,6 +31,12 @@ public class UtilityJobsTests
         Assert.Contains("<b>1</b>", prettyXml);
         Assert.Equal("<a/>junk", MyUtility.GetPrettyXml("<a/>junk"));
         Assert.Equal("{\n  \"a\": 1\n}", MyUtility.GetPrettyJson("{\"a\":1}").Replace("\r\n", "\n"));
+
+        // Element positions are the source's, whatever its line breaks, so SetPosition finds the attribute.
+        using var reader = new XmlStringReader("<a>\n  <b x=\"1\">t</b>\r\n</a>");
+        Assert.Equal(new[] { 0, 6, 16, 22 }, reader.Elements.Select(e => e.StartPositon));
+        reader.SetPosition(10);
+        Assert.Equal("x", reader.ActualPositionAttributeName);
     }
 
     [Fact]
@@ -105,6 +111,7 @@ public class UtilityJobsTests
                 sheet.Cell(2, 2).Value = 3;
                 sheet.Cell(3, 1).Value = "Pear";
                 sheet.Cell(3, 2).Value = 5;
+                book.AddWorksheet("One").Cell(1, 1).Value = "Solo";
                 book.SaveAs(xlsx);
             }
 
@@ -113,6 +120,10 @@ public class UtilityJobsTests
             var xml = new ExcelTransformation(xlsx, 0, false).ConvertToXml();
             Assert.Equal(3, xml.SelectNodes("root/row").Count);
             Assert.Equal("Pear", xml.SelectSingleNode("root/row[@id='2']/*[1]").InnerText);
+            // With a header every data row comes out; without one a one-row sheet keeps its row.
+            var headed = new ExcelTransformation(xlsx, 0, true).ConvertToXml();
+            Assert.Equal(new[] { "Apple", "Pear" }, headed.SelectNodes("root/row/name").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal("Solo", new ExcelTransformation(xlsx, 1, false).ConvertToXml().SelectSingleNode("root/row/*").InnerText);
 
             var items = System.Xml.Linq.XDocument.Parse(MyUtility.ExcelToXml(xlsx));
             Assert.Equal("5", items.Root.Elements("item").Last().Element("Qty").Value);
