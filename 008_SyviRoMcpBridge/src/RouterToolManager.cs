@@ -781,6 +781,11 @@ public sealed class RouterToolManager
             result["isError"] = true;
         }
 
+        if (additionalData != null)
+        {
+            result["structuredContent"] = additionalData;
+        }
+
         return result;
     }
 }

@@ -99,6 +99,7 @@ public sealed class BridgeJobTests
             new[] { "taltatia_router_list_instances", "taltatia_router_connect", "taltatia_router_disconnect", "taltatia_router_refresh_tools", "taltatia_router_status", "add", "reverse" },
             ById(responses, 2)["result"]["tools"].Select(t => (string)t["name"]));
         Assert.Contains("Test instance (ID: " + instance.InstanceId, Text(ById(responses, 3)));
+        Assert.Equal(instance.InstanceId, (string)ById(responses, 3)["result"]["structuredContent"]["instances"].Single()["instanceId"]);
         Assert.Equal("3.5", Text(ById(responses, 4)));
         Assert.Contains("Připojeno k 'Test instance'", Text(ById(responses, 5)));
         Assert.Contains("2 nástrojů z instance", Text(ById(responses, 6)));
