@@ -54,6 +54,7 @@ public class EvaluatorTests
     [InlineData("case(2 when 1 then 'one' when 2 then 'two' else 'x')", "two")]
     [InlineData("case(5 when is > 3 then 'big' else 'small')", "big")]
     [InlineData("case(9 when 1 then 'one' else 'other')", "other")]
+    [InlineData("case(5 when 1 then 'one') + 'x'", null)]
     [InlineData("3 between 1 and 5", "true")]
     [InlineData("'abc' like 'a%'", "true")]
     [InlineData("'abc' not like 'a%'", "false")]
@@ -82,6 +83,7 @@ public class EvaluatorTests
     [InlineData("max(qty for group 1)", "7")]
     [InlineData("sum(price for all distinct name)", "4.0")]
     [InlineData("string_agg(name, ',')", "Bob,Ann,Bob")]
+    [InlineData("avg(if(qty > 1, qty - 1, 1 / 0) for all)", "3")]
     public void AggregatesRunOverTheRows(string expression, string expected)
     {
         Assert.Equal(expected, new RowsContext().EvaluateExpressionString(expression));
@@ -96,6 +98,7 @@ public class EvaluatorTests
     [InlineData("daysafter(date('2024-01-01'), date('2024-03-01'))", "60")]
     [InlineData("relativedate(date('2024-01-31'), 1)", "2024-02-01 00:00:00.000")]
     [InlineData("round(2.5, 0) + truncate(2.789, 1) + mod(10, 3)", "6.7")]
+    [InlineData("mod(7, 0)", null)]
     [InlineData("kontrola_iban('CZ6508000000192000145399')", "0")]
     [InlineData("kontrola_iban('CZ6508000000192000145398')", "2")]
     [InlineData("prevod_na_iban('CZ', '0800', '19-2000145399')", "CZ6508000000192000145399")]

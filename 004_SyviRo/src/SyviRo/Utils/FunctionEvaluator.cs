@@ -529,7 +529,7 @@ namespace SyviRo.Utils
 			// when rowcount equals step, that sum is divided once by rowcount. For example, with 3
 			// rows and values 2, 4 and 6 the results are 2, then 6, then (6 + 6) / 3 = 4. A null
 			// akt keeps the sum unchanged, but the division is still by rowcount.
-			return agreg != null ? (akt != null ? (rowcount != step ? (akt + agreg) : (akt + agreg) / ((decimal?)rowcount)) : agreg) : akt;			
+			return agreg != null ? (akt != null ? (rowcount != step ? (akt + agreg) : (akt + agreg) / ((decimal?)rowcount)) : (rowcount != step ? agreg : agreg / ((decimal?)rowcount))) : akt;			
 		}
 
 		public static decimal? Avg(DateTime? akt, DateTime? agreg, int? rowcount, int? step)
@@ -538,13 +538,13 @@ namespace SyviRo.Utils
             // is ignored. For example, 06:00 becomes 21,600,000.
             decimal? aktMils = akt != null ? (decimal?)akt.Value.TimeOfDay.TotalMilliseconds : null;
             decimal? agregMils = agreg != null ? (decimal?)agreg.Value.TimeOfDay.TotalMilliseconds : null;
-            return agregMils != null ? (aktMils != null ? (rowcount != step ? (aktMils + agregMils) : (aktMils + agregMils) / ((decimal?)rowcount)) : agregMils) : aktMils;
+            return agregMils != null ? (aktMils != null ? (rowcount != step ? (aktMils + agregMils) : (aktMils + agregMils) / ((decimal?)rowcount)) : (rowcount != step ? agregMils : agregMils / ((decimal?)rowcount))) : aktMils;
 		}
 
 		public static decimal? Avg(DateTime? akt, decimal? agreg, int? rowcount, int? step)
 		{
             decimal? aktMils = akt != null ? (decimal?)akt.Value.TimeOfDay.TotalMilliseconds : null;
-            return agreg != null ? (aktMils != null ? (rowcount != step ? (aktMils + agreg) : (aktMils + agreg) / ((decimal?)rowcount)) : agreg) : aktMils;
+            return agreg != null ? (aktMils != null ? (rowcount != step ? (aktMils + agreg) : (aktMils + agreg) / ((decimal?)rowcount)) : (rowcount != step ? agreg : agreg / ((decimal?)rowcount))) : aktMils;
 		}
 
 		/// <summary>
@@ -698,9 +698,8 @@ namespace SyviRo.Utils
         [TaltatiaMethodDescription("Counts the number of milliseconds since the system was started. This counter is not dependent on the CPU frequency. It's accuracy is in tens of miliseconds", "Returns the number of milliseconds since the system was started. ")]
         public static int Cpu()
         {
-            // Keeps bit 31 and bits 0 to 27 of the millisecond counter. Bits 28 to 30 are dropped,
-            // so the value wraps, and when bit 31 is set the cast to int yields a negative number.
-            return (int)(TaltatiaStopwatch.CurrentMilliseconds & 0x000000008FFFFFFF);
+            // Keeps bits 0 to 30 of the millisecond counter, so the value stays a positive count.
+            return (int)(TaltatiaStopwatch.CurrentMilliseconds & 0x000000007FFFFFFF);
         }
 
 		/// <summary>
@@ -1443,9 +1442,7 @@ namespace SyviRo.Utils
 			"A number representnig dividend of division operation.", "A number representnig divisor of division operation.")]
         public static decimal? Mod(decimal? x, decimal? y)
 		{
-			// A zero divisor returns the divisor itself (0) and not null, although the description
-			// says null.
-			return x != null ? (y != null ? (y != 0.0m ? (decimal?)decimal.Remainder(x.Value, y.Value) : y) : y) : (decimal?)null;
+			return x != null ? (y != null ? (y != 0.0m ? (decimal?)decimal.Remainder(x.Value, y.Value) : null) : y) : (decimal?)null;
 		}
 
 		/// <summary>

@@ -630,9 +630,9 @@ namespace SyviRo.Utils
 
         public static Bitmap[] SplitBitmapVertically(this Bitmap bitmap, int pageHeight)
         {
-            // The page count is integer division plus one. For example, a height of 1000 with
-            // pageHeight 400 gives 3 pages. A pageHeight of 0 throws DivideByZeroException.
-            int numberOfPages = bitmap.Height / pageHeight + 1;
+            // The page count is rounded up. For example, a height of 1000 with pageHeight 400 gives
+            // 3 pages, a height of 800 gives 2. A pageHeight of 0 throws DivideByZeroException.
+            int numberOfPages = (bitmap.Height + pageHeight - 1) / pageHeight;
             Bitmap[] resultingBitmaps = new Bitmap[numberOfPages];
 
             // With one page the input bitmap itself is returned, not a copy, so the caller shares

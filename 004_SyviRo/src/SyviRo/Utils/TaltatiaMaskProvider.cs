@@ -657,17 +657,18 @@ public class TaltatiaMaskProvider
 
     /// <summary>
     /// If the value has more integer digits than the mask, the plain ToString text is returned
-    /// instead of the masked text. That comparison counts commas in the mask.
+    /// instead of the masked text. Commas are removed from the mask before it is measured.
     /// </summary>
     public static string GetNumericString( string mask, decimal? number, bool usePasswordChar = false,  char passwordChar = '●')
     {
         if( number != null )
         {
+            string maskNoComma = mask.Replace(",", "");
             if( mask.ContainsChar('.'))
             {
                 string num = number.Value.ToStringInvariant();
                 var dotIndex = num.IndexOf('.');
-                var dotMask = mask.IndexOf('.');
+                var dotMask = maskNoComma.IndexOf('.');
                 if (dotIndex == -1)
                 {
                     if (num.Length > dotMask)
@@ -681,7 +682,7 @@ public class TaltatiaMaskProvider
             }
             else
             {
-                if (number.Value.ToString().Length > mask.Length)
+                if (number.Value.ToString().Length > maskNoComma.Length)
                     return number.Value.ToString();
             }
         }

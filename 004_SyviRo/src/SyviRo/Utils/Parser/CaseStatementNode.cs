@@ -178,9 +178,9 @@ namespace SyviRo.Utils.Parser
             {
                 throw new TaltatiaExpressionException("Tree evaluator - Bad Case statement format ", this, ev.tokens);
             }
-            // Reached when no WHEN is true and there is no ELSE; the result is the last WHEN
-            // result, a Bool false.
-            return returnedValue;
+            // Reached when no WHEN is true and there is no ELSE; the result is an empty value of
+            // the branch type.
+            return GetReturnedValue(retVal.DataType, null);
         }
         public override string ToCsharp(List<Token> tokens, Dictionary<string, ExpressionVariable> expressionVarDict,
             string DsIdent, string DetailIdent, int row, ITaltatiaData data, bool isGroupHeader, HashSet<string> computes, IEvaluatorContext context, string columnPrefix)
