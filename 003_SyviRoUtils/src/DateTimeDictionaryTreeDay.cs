@@ -143,9 +143,9 @@ public class DateTimeDictionaryTreeDay<TValue> : DateTimeDictionaryTreeBase<TVal
 		{
 			DateTime iKey = dict.GetKey(item.Value);
 
-			// Despite its name, this returns the last item whose key is at or after _value,
-			// scanning backward from the tail, so it is not the nearest item before _value.
-			if (_value <= iKey)
+			// Returns the last item whose key is at or before _value, scanning backward from the
+			// tail.
+			if (iKey <= _value)
 			{
 				return item;
 			}

@@ -305,11 +305,14 @@ public static class EncodingExtensions
                 string[] strArr = new string[count];
                 int i = 0;
                 int totalLen = 0;
+                Decoder decoder = UTF8WithoutPreamble.GetDecoder();
                 foreach (byte[] arr in arrs)
                 {
-                    // Each chunk is decoded on its own, so a multi-byte character split across two
-                    // chunks does not decode correctly.
-                    string s = UTF8WithoutPreamble.GetString(arr);
+                    // One decoder runs over all chunks, so a multi-byte character split across two
+                    // chunks is joined; the last chunk flushes it.
+                    bool flush = i == count - 1;
+                    char[] chars = new char[decoder.GetCharCount(arr, 0, arr.Length, flush)];
+                    string s = new string(chars, 0, decoder.GetChars(arr, 0, arr.Length, chars, 0, flush));
                     strArr[i++] = s;
                     totalLen += s.Length;
                 }

@@ -604,10 +604,9 @@ namespace SyviRo.Utils
         }
         public void AssignFrom(string zdroj)
         {
-            // This clears the inner list directly, so no ItemDeleted events are raised and
-            // listDataCount is not reset. The Add calls that follow increase listDataCount from
-            // its old value.
+            // This clears the inner list directly, so no ItemDeleted events are raised.
             listData.Clear();
+            listDataCount = 0;
             var zdrojLen = zdroj.Length;
             var zdrojStr = (string)zdroj;
             Capacity = zdrojLen;

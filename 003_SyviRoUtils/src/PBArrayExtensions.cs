@@ -522,13 +522,10 @@ namespace SyviRo.Utils
             {
                 var a1 = new PBArray<string>(data.Split(separator, StringSplitOptions.None));
                 var count = a1.Count;
-                // Removing the trailing entry leaves count one higher than the real length.
                 if (count > 0 && string.IsNullOrEmpty(a1[count]))
-                    a1.RemoveAt(count);
+                    a1.RemoveAt(count--);
                 if (trim)
                 {
-                    // count is not updated after RemoveAt. When an entry was removed, this loop
-                    // reaches index count, which is past the last element.
                     for (var i = 1; i <= count; i++)
                         a1[i] = StringExtensions.PBTrim(a1[i]);
                 }

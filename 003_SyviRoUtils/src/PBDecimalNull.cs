@@ -484,8 +484,10 @@ namespace SyviRo.Utils
 
         public int CompareTo(object value)
         {
-            // decimal.CompareTo(object) accepts only null or a boxed decimal and throws
-            // ArgumentException for anything else, a boxed PBDecimalNull included.
+            if (value is PBDecimalNull other)
+                return v.CompareTo(other.v);
+            // Any other argument goes to decimal.CompareTo(object), which accepts only null or a
+            // boxed decimal and throws ArgumentException for anything else.
             return v.CompareTo(value);
         }
 
@@ -505,8 +507,10 @@ namespace SyviRo.Utils
 
         public override bool Equals(object value)
         {
-            // decimal.Equals(object) is true only for a boxed decimal of equal value, so a boxed
-            // PBDecimalNull never matches.
+            if (value is PBDecimalNull other)
+                return v.Equals(other.v);
+            // Any other argument goes to decimal.Equals(object), which is true only for a boxed
+            // decimal of equal value.
             return v.Equals(value);
         }
 

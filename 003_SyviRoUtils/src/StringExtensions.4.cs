@@ -584,13 +584,13 @@ public static partial class StringExtensions {
 		int pom;
 		while (true) {
 			// Each search resumes after the text just inserted, so matches inside newValue are
-			// never replaced again. Example: "a" to "aa" in "aXa" matches at 1, resumes at 1 + 2 -
-			// 1 + 1 = 3, gives "aaXaa" and stops.
+			// never replaced again. Example: "ab" to "xa" in "abb" matches at 1, resumes at 1 + 2 =
+			// 3, gives "xab" and stops.
 			pom = str.PBPos(oldValue, fromPos, toPos, comparisonType);
 			if (pom <= 0) break;
 			str = str.PBReplace(pom, oldLen, newValue);
-			// od posledno smeneta plus sledno = pom + newLen - oldLen + 1;
-			fromPos = pom + newLen - oldLen + 1;
+			// od posledno smeneta plus sledno = pom + newLen;
+			fromPos = pom + newLen;
 			// so novata duzina poslednata pozicija se pomestila za razlikata vo duzinite
 			if (toPos != int.MaxValue) toPos += newLen - oldLen;
 		}

@@ -379,10 +379,8 @@ namespace SyviRo.Utils
 				postab = sqlQuery.Length;
 				pos = pos + 4;
 				posend = pos;
-				while (posend < postab && " \t\r\n\u00A0(/".PBPos(sqlQuery.PBMid( posend, 1)) == 0) posend++;
-				// A name that runs to the very end of the text is not added, because posend must
-				// stay below the length.
-				if (posend > 0 && posend < postab)
+				while (posend <= postab && " \t\r\n\u00A0(/".PBPos(sqlQuery.PBMid( posend, 1)) == 0) posend++;
+				if (posend > 0 && posend <= postab + 1)
 				{
 					 string tabname = sqlQuery.PBMid( pos, posend - pos).ToLowerInvariant();
 					addTabName(tabname, ref tableNames, ref tableNamesStr, false);

@@ -35,6 +35,13 @@ public class CollectionTests
         Assert.True(dict.Remove(a));
         Assert.False(dict.ContainsKey(a.StartDateTime));
         Assert.Equal(new[] { b, c }, dict.ToArray());
+
+        var desc = DateTimeDictionary.GetDictionary<Slot>(type, DateTimeDictionarySortType.Descending);
+        var early = new Slot(d, d.AddHours(1));
+        var late = new Slot(d.AddHours(1.5), d.AddHours(2));
+        desc.Add(early);
+        desc.Add(late);
+        Assert.Equal(new[] { late, early }, desc.GetInterval(d.AddMinutes(30), d.AddHours(2.5)).ToArray());
     }
 
     [Fact]

@@ -34,6 +34,7 @@ public class SqlTextTests
         string names = ",";
         var list = StringQueryParser.ExtractTableNamesFromSyntax("update dba.stock set q = 1\ndelete from dba.log where 1=1\ninsert into dba.audit values (1)", ref names, false);
         Assert.Equal(new[] { "audit", "log", "stock" }, list.OrderBy(x => x));
+        Assert.Equal(new[] { "orders" }, tables("delete from dba.orders", StringQueryParser.SqlQueryType.delete));
     }
 
     [Fact]

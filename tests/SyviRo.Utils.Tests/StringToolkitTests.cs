@@ -88,6 +88,14 @@ public class StringToolkitTests
         Assert.Equal("xY", "aY".Substitute("A|x|", "-|"));
         Assert.Equal("'a' x", "'a' a".Substitute("a|x|", "+|"));
         Assert.Equal("&lt;a&gt; &amp;", "<a> &".ToStringXml());
+        Assert.Equal("xab", "abb".ReplaceAll("ab", "xa", true));
+    }
+
+    [Fact]
+    public void StringFromUtf8Bytes_JoinsACharacterSplitAcrossChunks()
+    {
+        var chunks = new List<byte[]> { new byte[] { 0x61, 0xC3 }, new byte[] { 0xA9, 0x62 } };
+        Assert.Equal("aéb", chunks.StringFromUtf8Bytes());
     }
 
     [Fact]

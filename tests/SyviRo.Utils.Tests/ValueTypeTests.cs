@@ -25,6 +25,8 @@ public class ValueTypeTests
         Assert.Null((bool?)(a < n));
         Assert.True((bool)(a < new PBDecimalNull(3m)));
         Assert.False((bool)(a == new PBDecimalNull(3m)));
+        Assert.True(a.Equals((object)new PBDecimalNull(2m)));
+        Assert.Equal(-1, a.CompareTo((object)new PBDecimalNull(3m)));
     }
 
     [Fact]
@@ -39,6 +41,11 @@ public class ValueTypeTests
         var grid = new PBArray<int>(6, 0, 3);
         grid[2, 2] = 7;
         Assert.Equal(7, grid[5]);
+
+        Assert.Equal(new[] { "a", "b" }, PBArrayExtensions.StringToArray("a; b;", ";", true).ToArray());
+        var chars = new PBArray<char>(new[] { 'x', 'y' });
+        chars.AssignFrom("ab");
+        Assert.Equal(2, chars.Count);
     }
 
     [Theory]
