@@ -380,7 +380,7 @@ namespace SyviRo.Utils
 				pos = pos + 4;
 				posend = pos;
 				while (posend <= postab && " \t\r\n\u00A0(/".PBPos(sqlQuery.PBMid( posend, 1)) == 0) posend++;
-				if (posend > 0 && posend <= postab + 1)
+				if (posend > 0)
 				{
 					 string tabname = sqlQuery.PBMid( pos, posend - pos).ToLowerInvariant();
 					addTabName(tabname, ref tableNames, ref tableNamesStr, false);
