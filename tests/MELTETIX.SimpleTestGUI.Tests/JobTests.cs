@@ -204,7 +204,7 @@ public class JobTests
     }
 
     [AvaloniaFact]
-    public void XsltPage_TransformsAndEvaluatesXPath()
+    public void XsltPage_TransformsValidatesAndEvaluatesXPath()
     {
         var view = new XsltTransformationView();
         var window = Ui.Show(view);
@@ -215,6 +215,13 @@ public class JobTests
         view.XSLTpathNodes.Text = "//i";
         Ui.WaitUntil(() => view.EditorResult.Editor.Text.StartsWith("<i>"));
         Assert.Equal("<i>1</i>" + Environment.NewLine + "<i>2</i>" + Environment.NewLine, view.EditorResult.Editor.Text);
+        // An XSD template validates: each message, with its severity, replaces the result.
+        view.EditorXmlSource.Editor.Text = "<r><i>x</i><j/></r>";
+        view.EditorXsltTemplate.Editor.Text = "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\"><xs:element name=\"r\"><xs:complexType><xs:sequence><xs:element name=\"i\" type=\"xs:int\"/></xs:sequence></xs:complexType></xs:element></xs:schema>";
+        Ui.Click(view.TransformBtn);
+        var messages = view.EditorResult.Editor.Text.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(2, messages.Length);
+        Assert.All(messages, m => Assert.StartsWith("[Error] ", m));
         window.Close();
     }
 

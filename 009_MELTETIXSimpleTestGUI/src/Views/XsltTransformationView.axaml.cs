@@ -138,8 +138,8 @@ public partial class XsltTransformationView : UserControl
         if (string.IsNullOrEmpty(EditorXmlSource.Editor.Text)) return;
         if (string.IsNullOrEmpty(EditorXsltTemplate.Editor.Text)) return;
         if (!EditorXmlSource.Editor.Text.IsXml()) return;
-        // A template that parses as XSD switches the button from transforming to validating. On
-        // success the right editor is not updated.
+        // A template that parses as XSD switches the button from transforming to validating. The
+        // right editor is cleared and lists each validation message; a valid document leaves it empty.
         if (EditorXsltTemplate.Editor.Text.IsXsd(out var xsdSchema))
         {
             try
@@ -149,6 +149,7 @@ public partial class XsltTransformationView : UserControl
                 xDocSource.Schemas.Add(xsdSchema);
 
                 // validate
+                EditorResult.Editor.Text = string.Empty;
                 xDocSource.Validate(ValidationXmlHandler);
             }
             catch (Exception ex)
@@ -198,7 +199,7 @@ public partial class XsltTransformationView : UserControl
 
     protected void ValidationXmlHandler(object? sender, ValidationEventArgs args)
     {
-        // Format index 1 picks Message, so Severity is passed but never appears in the text.
-        var message = String.Format("{1}", args.Severity, args.Message);
+        var message = String.Format("[{0}] {1}", args.Severity, args.Message);
+        EditorResult.Editor.Text += message + Environment.NewLine;
     }
 }
