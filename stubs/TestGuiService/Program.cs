@@ -1,7 +1,9 @@
 // Stand-in for the servers of MELTETIX.SimpleTestGUI, on 127.0.0.1 only:
 //  - the call-tree REST server "test-gui-service" (sign-in, projects, calls, act state, history),
 //    keeping its data in memory while it runs;
-//  - the update manifest (/files/zst/update.json) and the image upload (/FileUploadHandler.ashx, /pic/);
+//  - the update manifest (/files/zst/update.json) offering the newest package SimpleTestGUI-<version>.<ext>
+//    in its updates folder (env STANDIN_UPDATES_DIR, else updates/ beside the stand-in's dll), and the
+//    image upload (/FileUploadHandler.ashx, /pic/);
 //  - plain Google and Apple sign-in stand-ins (authorize redirect, token, user info) for one test user.
 // Start: dotnet run --project stubs/TestGuiService -- [--urls http://127.0.0.1:5080]
 // and point the program at it with MELTETIX_HOST_BASE=http://127.0.0.1:5080.
@@ -22,7 +24,6 @@ var store = new Store();
 // The one user the sign-in stand-ins know; settable for runs.
 var testEmail = Environment.GetEnvironmentVariable("STANDIN_USER_EMAIL") ?? "tester@localhost";
 var testName = Environment.GetEnvironmentVariable("STANDIN_USER_NAME") ?? "Test User";
-var latestVersion = Environment.GetEnvironmentVariable("STANDIN_LATEST_VERSION") ?? "1.0.0.91";
 var updatesDir = Environment.GetEnvironmentVariable("STANDIN_UPDATES_DIR") ?? Path.Combine(AppContext.BaseDirectory, "updates");
 
 static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
@@ -92,6 +93,13 @@ api.MapPost("/proj/create", async (HttpRequest r) =>
     if (user == null) return Error("Nepřihlášený uživatel.");
     var body = await Body(r);
     var name = Str(body, "nazev");
+    // test = 1 with no name comes from the home page as it opens: a user with no project yet gets
+    // the initial one, anyone else gets no project (the page then adds nothing).
+    if (string.IsNullOrWhiteSpace(name) && Str(body, "test") == "1")
+    {
+        lock (user) if (user.Items.Count > 0) return Json(new { status = "OK" });
+        name = "Testovací projekt";
+    }
     if (string.IsNullOrWhiteSpace(name)) return Error("Název projektu je povinný.");
     var project = new Item { Id = NewId(), Name = name };
     var call = new Item { Id = NewId(), Name = "_ new call", ParentId = project.Id, Timeout = "60000", SourceDirs = "#METHOD=GET;\n#URL=;" };
@@ -237,7 +245,15 @@ api.MapDelete("/call/history/delete-all", async (HttpRequest r) =>
 });
 
 // ---------------------------------------------------------------- update manifest, upload
-app.MapGet("/files/zst/update.json", () => Json(new { version = latestVersion, url = "SimpleTestGUI-" + latestVersion + ".zip" }));
+// The newest package in the updates folder, SimpleTestGUI-<version>.<ext>, its version read from the
+// file name; with no package there is no manifest (404) and the program offers no update.
+app.MapGet("/files/zst/update.json", () =>
+{
+    var latest = (Directory.Exists(updatesDir) ? Directory.GetFiles(updatesDir) : [])
+        .Select(f => (File: Path.GetFileName(f), Match: Regex.Match(Path.GetFileName(f), @"^SimpleTestGUI-(\d+(?:\.\d+){1,3})\.[^.]+$")))
+        .Where(p => p.Match.Success).OrderByDescending(p => Version.Parse(p.Match.Groups[1].Value)).FirstOrDefault();
+    return latest.File == null ? Results.NotFound() : Json(new { version = latest.Match.Groups[1].Value, url = latest.File });
+});
 app.MapGet("/files/zst/{file}", (string file) =>
 {
     var path = Path.Combine(updatesDir, Path.GetFileName(file));

@@ -60,9 +60,12 @@ public static class TestAppBuilder
         listener.Stop();
         BaseUrl = "http://127.0.0.1:" + port;
         Environment.SetEnvironmentVariable(HostSettings.VariableName, BaseUrl);
+        // The stand-in offers the newest package of its updates folder.
+        var updates = Directory.CreateDirectory(Path.Combine(TempRoot, "updates")).FullName;
+        File.WriteAllBytes(Path.Combine(updates, "SimpleTestGUI-1.0.0.91.zip"), new byte[] { 1 });
         _server = Process.Start(new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "TestGuiService.dll"), "--urls", BaseUrl })
         {
-            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, Environment = { ["STANDIN_UPDATES_DIR"] = updates }
         });
         _server.OutputDataReceived += (_, _) => { };
         _server.BeginOutputReadLine();

@@ -37,6 +37,18 @@ public partial class HomePageView : UserControl
  
 
 
+    protected override async void OnInitialized()
+    {
+        try {
+            // The initial project is created before base initialization; any failure is shown in a
+            // message box.
+            CreateNewProject(null, true);
+            base.OnInitialized();
+        } catch (Exception exc) {
+            _ = LocalUtils.MessageBox("Chyba", exc.ToString(), ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
+        }
+    }
+
 
 
 

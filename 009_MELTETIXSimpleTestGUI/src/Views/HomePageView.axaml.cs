@@ -120,11 +120,6 @@ namespace MELTETIX.SimpleTestGUI.Views
             LocalUtils.MessageBox("Info",$"RuntimeInformation.IsOSPlatform(OSPlatform.Windows)={System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)}, RuntimeInformation.FrameworkDescription={System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription}", ButtonEnum.Ok, Icon.Info);
         }
 
-        protected override async void OnInitialized()
-        {
-            base.OnInitialized();
-        }
-        
         /// <summary>
         /// Saves the current state when the view leaves the visual tree. The base call runs first,
         /// before saving.
