@@ -2153,7 +2153,7 @@ namespace SyviRo.Loader.CommunicationCore
                 responseClientFileInfo.FileTag = fileHashMd5;
 
                 string gzipFilePathName = GetPublishedClientGzipFilePathName(fileRelativePath!);
-                if (!File.Exists(gzipFilePathName))
+                if (!File.Exists(gzipFilePathName) || File.GetLastWriteTimeUtc(gzipFilePathName) != downloadFileInfo.LastWriteTimeUtc)
                 {
                     ClientHelper.CompressGzip(filePathName!, gzipFilePathName);
                     File.SetLastWriteTimeUtc(gzipFilePathName, downloadFileInfo.LastWriteTimeUtc);

@@ -70,6 +70,12 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
         var bytes = Download(client, big, list.ClientVersion);
         Assert.Equal(big.FileTag, AppServerFixture.Md5(bytes));
         Assert.Equal(File.ReadAllBytes(Path.Combine(fx.Files, "Client", "big.bin")), bytes);
+
+        // A file changed under the same name is served anew, not from its first gzip copy.
+        var changed = Enumerable.Reverse(bytes).ToArray();
+        File.WriteAllBytes(Path.Combine(fx.Files, "Client", "big.bin"), changed);
+        File.SetLastWriteTimeUtc(Path.Combine(fx.Files, "Client", "big.bin"), DateTime.UtcNow.AddMinutes(1 + (int)level));
+        Assert.Equal(changed, Download(client, big, list.ClientVersion));
         client.DisconnectContract();
     }
 
