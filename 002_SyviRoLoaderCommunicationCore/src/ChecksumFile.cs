@@ -135,7 +135,7 @@ namespace SyviRo.Loader.CommunicationCore
     /// <returns>True ak sa zmenil hash.</returns>
     public bool SetFileCrc(string relativeFileName, string newCrc)
     {
-      return trackedChecksumCatalog.SetStoredHash(relativeFileName, newCrc);
+      return !trackedChecksumCatalog.SetStoredHash(relativeFileName, newCrc);
     }
     /// <summary>
     /// Aktualizuje hash pre zadaný súbor.

@@ -82,8 +82,8 @@ namespace SyviRo.Loader.CommunicationCore
             if (IsVerificationOnly)
                 return true;
 
-            // Returns the inverse of UpdateHash's result; in verification modes it always reports
-            // true without writing.
+            // True when the stored hash stays as it was (the inverse of UpdateHash's result);
+            // verification modes write nothing and report true.
             return !checksumFile.UpdateHash(relativeFileName, newHash);
         }
 

@@ -19,6 +19,10 @@ public sealed class ChecksumTests : IDisposable
             Assert.Equal(expected, cf.GetFileCrc(Path.Combine("Sub", "a.txt")));
             Assert.True(cf.CheckFileCrc(Path.Combine("Sub", "a.txt"), expected.ToLowerInvariant(), false));
             Assert.False(cf.CheckFileCrc(Path.Combine("Sub", "a.txt"), "00000000000000000000000000000000", false));
+            // SetFileCrc tells whether the stored hash changed.
+            Assert.False(cf.SetFileCrc(Path.Combine("Sub", "a.txt"), expected));
+            Assert.True(cf.SetFileCrc(Path.Combine("Sub", "a.txt"), "00000000000000000000000000000000"));
+            Assert.True(cf.SetFileCrc(Path.Combine("Sub", "a.txt"), expected));
             Assert.Null(cf.GetFileCrc("missing.txt"));
         }
 
@@ -46,7 +50,7 @@ public sealed class ChecksumTests : IDisposable
             // The stored (reference) hash counts, not the file's; an entry whose file is gone does not.
             Assert.Equal("0123456789ABCDEF0123456789ABCDEF", cf.GetFileCrc("b.txt"));
             Assert.Null(cf.GetFileCrc("c.txt"));
-            Assert.True(cf.SetFileCrc("b.txt", "11111111111111111111111111111111"));
+            Assert.False(cf.SetFileCrc("b.txt", "11111111111111111111111111111111"));
         }
         Assert.Equal(catalog, File.ReadAllText(Path.Combine(dir, "ClientChecksum.md5")));
     }
