@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
-using SyviRo.Loader.CommunicationCore;
 using SyviRo.Loader.CommunicationCore.LoaderCore;
 using SyviRo.Loader.CommunicationCore.NamedPipes;
 using SyviRo.Loader.CommunicationCore.Utils;
@@ -15,16 +14,17 @@ namespace SyviRo.Loader.CommunicationService.Tests;
 /// <summary>
 /// The service as Program joins it in console mode with --proxy, and two application-server
 /// stand-ins (stubs/AppServer) on loopback ports: one for the pipe jobs, one that usage.csv names
-/// for the periodic update. The service's machine-wide files (CommunicationService.xml with
-/// one-second poll intervals, usage.csv) are set up before the start and put back afterwards;
-/// LocalApplicationData points at a temporary folder.
+/// for the periodic update. The service's machine-wide folders under CommonApplicationData
+/// (its settings and client cache, usage.csv) are moved aside before the start and put back
+/// afterwards, so the service starts from empty ones with CommunicationService.xml (one-second
+/// poll intervals) and usage.csv of the tests; LocalApplicationData points at a temporary folder.
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
     public const string PipeName = "TaltatiaCommunicationPipe";
 
     private readonly List<Process> _appServers = new();
-    private readonly Dictionary<string, string> _savedFiles = new();
+    private readonly Dictionary<string, string> _savedFolders = new();
     private readonly string _savedTempFolder;
 
     public ServiceFixture()
@@ -37,10 +37,12 @@ public sealed class ServiceFixture : IDisposable
         _savedTempFolder = Environment.GetEnvironmentVariable("TMPDIR");
         Directory.CreateDirectory(Path.Combine(TempRoot, "tmp"));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(TempRoot, "tmp"));
+        // The service's settings, usage.csv and client cache: moved aside for the run, put back in Dispose.
+        Save(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TALTATIA Software"));
+        Save(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Northwind Labs"));
 
         Port = GetFreePort(_ => true);
         _appServers.Add(AppServerStandIn.Start(Path.Combine(TempRoot, "server"), Port, "System.ServiceProcess.ServiceController.dll"));
-        ClientVersion = AssemblyName.GetAssemblyName(Path.Combine(AppContext.BaseDirectory, "System.ServiceProcess.ServiceController.dll")).Version!.ToString();
 
         // The periodic prefetch waits a jitter of up to 20 minutes that the service derives from the
         // server and client version; a port is picked whose jitter is below a second.
@@ -48,12 +50,8 @@ public sealed class ServiceFixture : IDisposable
         var jitter = typeof(CommunicationServiceManager).GetMethod("ComputeDeterministicPrefetchJitter", BindingFlags.NonPublic | BindingFlags.Static)!;
         PeriodicPort = GetFreePort(port => (TimeSpan)jitter.Invoke(null, new object[] { new ServerAddress { Host = "127.0.0.1", Port = port }, PeriodicClientVersion })! < TimeSpan.FromSeconds(1));
         _appServers.Add(AppServerStandIn.Start(Path.Combine(TempRoot, "periodic-server"), PeriodicPort, "xunit.core.dll"));
-        // A version prepared by an earlier run would be skipped as already downloaded.
-        TryDelete(Path.Combine(ClientHelper.GetClientBinaryRootFolderPath(false), PeriodicClientVersion));
 
         ProxyPort = GetFreePort(_ => true);
-        Save(CommunicationServiceConfig.ConfigFilePath);
-        Save(UsagePolicy.UsageCsvPath);
         Directory.CreateDirectory(Path.GetDirectoryName(CommunicationServiceConfig.ConfigFilePath)!);
         File.WriteAllText(CommunicationServiceConfig.ConfigFilePath,
             "<CommunicationServiceConfig><Settings><BackgroundPollIntervalSeconds>1</BackgroundPollIntervalSeconds>" +
@@ -72,8 +70,6 @@ public sealed class ServiceFixture : IDisposable
     public string TempRoot { get; }
 
     public int Port { get; }
-
-    public string ClientVersion { get; }
 
     public int PeriodicPort { get; }
 
@@ -102,26 +98,16 @@ public sealed class ServiceFixture : IDisposable
             }
         }
 
-        foreach (var saved in _savedFiles)
+        foreach (var saved in _savedFolders)
         {
-            if (saved.Value == null)
+            TryDelete(saved.Key);
+            if (saved.Value != null)
             {
-                File.Delete(saved.Key);
-            }
-            else
-            {
-                File.Move(saved.Value, saved.Key, true);
+                Directory.Move(saved.Value, saved.Key);
             }
         }
 
         Environment.SetEnvironmentVariable("TMPDIR", _savedTempFolder);
-        // The client versions the tests brought into the service's cache.
-        foreach (var version in new[] { ClientVersion, PeriodicClientVersion, "download-test", ProxyClientVersion })
-        {
-            TryDelete(Path.Combine(ClientHelper.GetClientBinaryRootFolderPath(false), version));
-            TryDelete(Path.Combine(ClientHelper.GetSharedFolderPathClient(false), version));
-        }
-
         TryDelete(TempRoot);
     }
 
@@ -145,16 +131,17 @@ public sealed class ServiceFixture : IDisposable
         return envelope.Payload.Deserialize<T>(new JsonSerializerOptions { IncludeFields = true });
     }
 
-    private void Save(string path)
+    private void Save(string folder)
     {
-        string backup = null;
-        if (File.Exists(path))
+        string saved = null;
+        if (Directory.Exists(folder))
         {
-            backup = Path.Combine(TempRoot, "saved-" + _savedFiles.Count);
-            File.Copy(path, backup);
+            // Beside the folder, on its file system, so that the move is a rename.
+            saved = folder + "." + Path.GetFileName(TempRoot);
+            Directory.Move(folder, saved);
         }
 
-        _savedFiles[path] = backup;
+        _savedFolders[folder] = saved;
     }
 
     private static void TryDelete(string folder)
