@@ -26,6 +26,7 @@ public sealed class ServiceFixture : IDisposable
     private readonly List<Process> _appServers = new();
     private readonly Dictionary<string, string> _savedFolders = new();
     private readonly string _savedTempFolder;
+    private readonly FileStream _machineFoldersLock = MachineFoldersLock.Take();
 
     public ServiceFixture()
     {
@@ -107,6 +108,7 @@ public sealed class ServiceFixture : IDisposable
             }
         }
 
+        _machineFoldersLock.Dispose();
         Environment.SetEnvironmentVariable("TMPDIR", _savedTempFolder);
         TryDelete(TempRoot);
     }
