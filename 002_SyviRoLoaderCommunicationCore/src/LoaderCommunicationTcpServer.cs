@@ -1147,7 +1147,7 @@ namespace SyviRo.Loader.CommunicationCore
                 lock (fileReadLock)
                 {
                     string gzipFilePathName = getGzipFilePathName(visLoaderFilePathName);
-                    if (!File.Exists(gzipFilePathName))
+                    if (!File.Exists(gzipFilePathName) || File.GetLastWriteTimeUtc(gzipFilePathName) != checkLoaderFileInfo.LastWriteTimeUtc)
                     {
                         ClientHelper.CompressGzip(visLoaderFilePathName, gzipFilePathName);
                         File.SetLastWriteTimeUtc(gzipFilePathName, checkLoaderFileInfo.LastWriteTimeUtc);
@@ -1294,9 +1294,8 @@ namespace SyviRo.Loader.CommunicationCore
                     responseFileInfo.FileTag = ClientHelper.GetFilesMD5Hash(filePathName!);
 
                     string gzipFilePathName = getWinLoaderManifestGzipFilePathName(runtimeLabel!, fileRelativePath!);
-                    // The cache exists check does not compare times. An already cached .gzip is
-                    // reused even if the source file has since changed.
-                    if (!File.Exists(gzipFilePathName))
+                    // A cached .gzip is reused only while its time equals the source file's.
+                    if (!File.Exists(gzipFilePathName) || File.GetLastWriteTimeUtc(gzipFilePathName) != sourceFileInfo.LastWriteTimeUtc)
                     {
                         ClientHelper.CompressGzip(filePathName!, gzipFilePathName);
                         // The cached gzip takes the source file's write time.
@@ -1837,7 +1836,7 @@ namespace SyviRo.Loader.CommunicationCore
                 lock (fileReadLock)
                 {
                     string gzipFilePathName = getCommGzipFilePathName(commFilePathName);
-                    if (!File.Exists(gzipFilePathName))
+                    if (!File.Exists(gzipFilePathName) || File.GetLastWriteTimeUtc(gzipFilePathName) != checkLoaderFileInfo.LastWriteTimeUtc)
                     {
                         ClientHelper.CompressGzip(commFilePathName, gzipFilePathName);
                         File.SetLastWriteTimeUtc(gzipFilePathName, checkLoaderFileInfo.LastWriteTimeUtc);

@@ -80,6 +80,22 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
     }
 
     [Fact]
+    public void LoaderClientInfoServesAVisualLoaderPublishedInPlace()
+    {
+        LoaderCommData Request() => new LoaderCommData
+        {
+            MessageType = "LoaderClientInfo",
+            MessageInfo = LoaderClientHandshakeSecurity.BuildSignedClientMessageInfo("net10.0", "test-host"),
+            ClientInfo = new ClientLoaderInfo(),
+        };
+        var visLoader = Path.Combine(fx.Files, "VisLoader", "SyviRo.Loader.Visual.dll");
+        Send(Request());
+        File.Copy(typeof(ClientHelper).Assembly.Location, visLoader, true);
+        File.SetLastWriteTimeUtc(visLoader, DateTime.UtcNow.AddHours(1));
+        Assert.Equal(File.ReadAllBytes(visLoader), AppServerFixture.Gunzip(Send(Request()).LoaderByteContent));
+    }
+
+    [Fact]
     public void DownloadInfo2ListsTheSameFilesAsDownloadInfo()
     {
         var v1 = Send(new LoaderCommData { MessageType = "GetDownloadInfo" });
