@@ -18,8 +18,8 @@ namespace SyviRo.Loader.CommunicationCore
     /// Loader.xml and the folders Client, VisLoader, Communication, CommunicationService and
     /// Shared (the shared store: Client, VisLoader, Communication, CommunicationService, Vendors,
     /// Runtime); the per-user root (LocalApplicationData) holds the user's settings and the
-    /// legacy per-user copies. A client root keeps its vendor and runtime stores in its
-    /// Vendors and Runtime subfolders.</para>
+    /// legacy per-user copies. The vendor store of a client root is Shared/Vendors of the same
+    /// root, and its runtime store is Runtime in that vendor store (Shared/Vendors/Runtime).</para>
     /// </summary>
     public static class ClientHelper
     {
@@ -74,11 +74,13 @@ namespace SyviRo.Loader.CommunicationCore
 
         public static string GetSharedFolderPathVendors(bool ensureExists = true) => folder(Path.Combine(GetSharedFolderPath(ensureExists), "Vendors"), ensureExists);
 
-        public static string GetSharedFolderPathRuntime(bool ensureExists = true) => folder(Path.Combine(GetSharedFolderPath(ensureExists), "Runtime"), ensureExists);
+        public static string GetSharedFolderPathRuntime(bool ensureExists = true) => folder(Path.Combine(GetSharedFolderPathVendors(ensureExists), "Runtime"), ensureExists);
 
-        public static string GetVendorStorageRootForClientRoot(string clientRoot, bool ensureExists) => folder(Path.Combine(clientRoot, "Vendors"), ensureExists);
+        public static string GetVendorStorageRootForClientRoot(string clientRoot, bool ensureExists) =>
+            clientRoot == null ? null : folder(Path.Combine(Path.GetDirectoryName(clientRoot), "Shared", "Vendors"), ensureExists);
 
-        public static string GetRuntimeStorageRootForClientRoot(string clientRoot, bool ensureExists) => folder(Path.Combine(clientRoot, "Runtime"), ensureExists);
+        public static string GetRuntimeStorageRootForClientRoot(string clientRoot, bool ensureExists) =>
+            clientRoot == null ? null : folder(Path.Combine(GetVendorStorageRootForClientRoot(clientRoot, ensureExists), "Runtime"), ensureExists);
 
         /// <summary> Per-user client folder of older loaders (not created here). </summary>
         public static string GetLegacyLocalFolderPathClient(bool loaderOnlyUpdated) => Path.Combine(GetLocalUserFolderPath(false), "Client");

@@ -73,11 +73,8 @@ public class PipeJobsTests
         Assert.Equal("ServerRuntimeInfo", Payload<CommResponsePayload>(response).Response.MessageType);
     }
 
-    [Fact]
-    public async Task FileSyncBringsTheServersClientFilesIntoTheClientFolder()
+    private static async Task<FileSyncProgressResponsePayload> SyncAsync(StartNonvisualResponsePayload session)
     {
-        var session = await StartSessionAsync();
-
         var start = await SendAsync("START_FILE_SYNC_REQUEST", session.SessionId, new StartFileSyncRequestPayload());
         Assert.Null(start.Error);
         var syncId = Payload<StartFileSyncResponsePayload>(start).SyncId;
@@ -93,10 +90,33 @@ public class PipeJobsTests
 
         Assert.True(progress.IsCompleted);
         Assert.Null(progress.ErrorMessage);
+        return progress;
+    }
+
+    [Fact]
+    public async Task FileSyncBringsTheServersClientFilesIntoTheClientFolder()
+    {
+        var session = await StartSessionAsync();
+
+        await SyncAsync(session);
         var clientVersionFolder = Path.Combine(ClientHelper.GetClientBinaryRootFolderPath(false), session.ClientInfoResponse.ClientVersion);
         Assert.Equal(
             File.ReadAllText(Path.Combine(_fixture.TempRoot, "server", "Client", AppServerStandIn.ClientDataFile)),
             File.ReadAllText(Path.Combine(clientVersionFolder, AppServerStandIn.ClientDataFile)));
+    }
+
+    [Fact]
+    public async Task FileSyncStoresARuntimeFileOnceInTheSharedVendorsAndDoesNotDownloadItAgain()
+    {
+        var runtimeFile = Path.Combine(_fixture.TempRoot, "server", "Client", "Runtime", "10.0.1", "rt.bin");
+        Directory.CreateDirectory(Path.GetDirectoryName(runtimeFile)!);
+        File.WriteAllBytes(runtimeFile, new byte[3000]);
+        var session = await StartSessionAsync();
+
+        await SyncAsync(session);
+
+        Assert.Equal(0, (await SyncAsync(session)).TotalDownloaded);
+        Assert.True(File.Exists(Path.Combine(ClientHelper.GetSharedFolderPath(false), "Vendors", "Runtime", "10.0.1", "rt.bin")));
     }
 
     [Fact]
