@@ -41,6 +41,13 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
         return AppServerFixture.Gunzip(ms.ToArray());
     }
 
+    private static LoaderCommData LoaderClientInfoRequest() => new LoaderCommData
+    {
+        MessageType = "LoaderClientInfo",
+        MessageInfo = LoaderClientHandshakeSecurity.BuildSignedClientMessageInfo("net10.0", "test-host"),
+        ClientInfo = new ClientLoaderInfo(),
+    };
+
     [Theory]
     [InlineData(TaltatiaEncryptionLevel.Plain)]
     [InlineData(TaltatiaEncryptionLevel.GZip)]
@@ -53,12 +60,7 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
         var client = AppServerFixture.Connect(server);
         Assert.Equal(level, client.DebugClient.MyEncryptionLevels[6]);
 
-        var request = new LoaderCommData
-        {
-            MessageType = "LoaderClientInfo",
-            MessageInfo = LoaderClientHandshakeSecurity.BuildSignedClientMessageInfo("net10.0", "test-host"),
-            ClientInfo = new ClientLoaderInfo(),
-        };
+        var request = LoaderClientInfoRequest();
         var info = client.ProcessLoaderCommunicationWithResponse(request);
         Assert.Equal("ClientInfoAccepted", info.MessageType);
         Assert.True(LoaderClientHandshakeSecurity.TryValidateServerResponse(request.MessageInfo, info.MessageInfo, out _, out _, out var verified) && verified);
@@ -82,17 +84,11 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
     [Fact]
     public void LoaderClientInfoServesAVisualLoaderPublishedInPlace()
     {
-        LoaderCommData Request() => new LoaderCommData
-        {
-            MessageType = "LoaderClientInfo",
-            MessageInfo = LoaderClientHandshakeSecurity.BuildSignedClientMessageInfo("net10.0", "test-host"),
-            ClientInfo = new ClientLoaderInfo(),
-        };
         var visLoader = Path.Combine(fx.Files, "VisLoader", "SyviRo.Loader.Visual.dll");
-        Send(Request());
+        Send(LoaderClientInfoRequest());
         File.Copy(typeof(ClientHelper).Assembly.Location, visLoader, true);
         File.SetLastWriteTimeUtc(visLoader, DateTime.UtcNow.AddHours(1));
-        Assert.Equal(File.ReadAllBytes(visLoader), AppServerFixture.Gunzip(Send(Request()).LoaderByteContent));
+        Assert.Equal(File.ReadAllBytes(visLoader), AppServerFixture.Gunzip(Send(LoaderClientInfoRequest()).LoaderByteContent));
     }
 
     [Fact]
