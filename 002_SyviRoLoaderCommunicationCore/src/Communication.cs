@@ -277,7 +277,7 @@ namespace SyviRo.Loader.CommunicationCore {
             string loaderXmlPath = Path.Combine(ClientHelper.GetCommonFolderPath(), "Loader.xml");
 
             if (!File.Exists(loaderXmlPath) && RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                RegistryKey regDefault = Registry.Users.OpenSubKey(@".DEFAULT\TALTATIA Software\TALTATIA Client", false);
+                RegistryKey regDefault = Registry.Users.OpenSubKey(@".DEFAULT\Software\TALTATIA Software\TALTATIA Client", false);
                 if (regDefault != null) {
                     string SourceDirPath = Path.Combine(regDefault.GetValue("SourceDirPath")?.ToString(), "Loader.xml");
                     if (File.Exists(SourceDirPath)) {
