@@ -153,9 +153,12 @@ public static class LoaderSharedHelpers
 					if (HardLinkHelper.CreateHardLinkOrCopy(networkMirror, text, out var _))
 					{
 						EnsureDirectoryExists(sidebySidePath);
-						// The result of this second link is not checked; the size check below then
+						// If this second link fails, false is returned; otherwise the size check below
 						// decides the outcome.
-						HardLinkHelper.CreateHardLinkOrCopy(sidebySidePath, networkMirror, out var _);
+						if (!HardLinkHelper.CreateHardLinkOrCopy(sidebySidePath, networkMirror, out var _))
+						{
+							return false;
+						}
 						if (checksumFiles.TryGetValue(clientVersion, out var value))
 						{
 							return value.CheckFileCrc(fileRelativePath, crc, remove: true);
