@@ -160,9 +160,10 @@ namespace SyviRo.Loader.CommunicationCore.NamedPipes
 				throw new InvalidOperationException("Chunked payload header is invalid.");
 			}
 
-			// The buffer size comes from the first chunk's header; later chunks must repeat the
-			// same total length and chunk count.
-			byte[] fullPayload = new byte[header.TotalLength];
+			// The buffer grows with the chunk data received, up to the first chunk's total length;
+			// later chunks must repeat the same total length and chunk count.
+			byte[] fullPayload = new byte[0];
+			fullPayload = GrowChunkBuffer(fullPayload, firstPayload, header);
 			CopyChunkToBuffer(firstPayload, header, fullPayload);
 
 			int chunksRead = 1;
@@ -188,12 +189,34 @@ namespace SyviRo.Loader.CommunicationCore.NamedPipes
 					throw new InvalidOperationException("Named pipe chunk header does not match.");
 				}
 
+				fullPayload = GrowChunkBuffer(fullPayload, chunkPayload, chunkHeader);
 				CopyChunkToBuffer(chunkPayload, chunkHeader, fullPayload);
 
 				chunksRead++;
 			}
 
+			if (fullPayload.Length != header.TotalLength)
+			{
+				throw new InvalidOperationException("Named pipe chunked payload is incomplete.");
+			}
+
 			return fullPayload;
+		}
+
+		private static byte[] GrowChunkBuffer(byte[] buffer, byte[] payload, ChunkHeader header)
+		{
+			long required = (long)header.Offset + (payload.Length - ChunkHeaderSize);
+			if (header.Offset > buffer.Length || required > header.TotalLength)
+			{
+				throw new InvalidOperationException("Named pipe chunk payload is out of bounds.");
+			}
+
+			if (required > buffer.Length)
+			{
+				Array.Resize(ref buffer, (int)required);
+			}
+
+			return buffer;
 		}
 
 		private static void WriteChunkHeader(byte[] buffer, int totalLength, int chunkIndex, int chunkCount, int offset)
