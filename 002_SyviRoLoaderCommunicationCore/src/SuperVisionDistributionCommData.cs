@@ -94,7 +94,7 @@ namespace SyviRo.Loader.CommunicationCore
 
 		public override string ToString()
 		{
-			return string.Format("SuperVisionDistributionCommData MessageType=[{0}] DistributionByteContent=[{1}]", this.MessageType, this.DistributionByteContent.Length);
+			return string.Format("SuperVisionDistributionCommData MessageType=[{0}] DistributionByteContent=[{1}]", this.MessageType, this.DistributionByteContent != null ? this.DistributionByteContent.Length.ToString() : "null");
 		}
 
 		#region ITaltatiaByteArraySerializableInit implementation
