@@ -296,6 +296,11 @@ namespace SyviRo.Loader.CommunicationCore
                     {
                         correctConnectionRunning = true;
 
+                        // The current contract is closed before a new one replaces it.
+                        try { TcpDistributionClient?.DisconnectContract(); }
+                        catch (Exception) { }
+                        TcpDistributionClient = null;
+
                         foreach (ServerAddress serverAddress in servers)
                         {
                             if (serverAddress == null)
@@ -473,7 +478,12 @@ namespace SyviRo.Loader.CommunicationCore
 
                     recievedData.DistributionByteContent.CopyTo(dwnByteArray, currentOffset);
 
-                    // Later blocks advance by the requested length, not by the received length.
+                    // Every block advances by the received length.
+                    curDwnLen = recievedData.DistributionByteContent.Length;
+                    if (curDwnLen == 0 && dwnLen > 0)
+                    {
+                        throw new System.ApplicationException("Unexpected response - zero length content");
+                    }
                     currentOffset += curDwnLen;
                     dwnLen -= curDwnLen;
 
@@ -527,7 +537,7 @@ namespace SyviRo.Loader.CommunicationCore
 
                 long lenghtOfFile = 0;
 
-                int currentOffset = 0;
+                long currentOffset = 0;
                 long dwnLen = Int64.MaxValue;
 
                 long doneLen = 0;
@@ -818,8 +828,7 @@ namespace SyviRo.Loader.CommunicationCore
                         isFirstDwnPart = false;
                         dwnByteArray = new byte[lenghtOfByteArray];
 
-                        // The first block is counted by its real length. Later blocks are counted
-                        // by the requested length.
+                        // Every block is counted by its real length, the first one included.
                         curDwnLen = recievedData.DistributionByteContent.Length;
                         dwnLen = lenghtOfByteArray;
                     }
@@ -832,6 +841,11 @@ namespace SyviRo.Loader.CommunicationCore
 
                     recievedData.DistributionByteContent.CopyTo(dwnByteArray, currentOffset);
 
+                    curDwnLen = recievedData.DistributionByteContent.Length;
+                    if (curDwnLen == 0 && dwnLen > 0)
+                    {
+                        throw new System.ApplicationException("Unexpected response - zero length content");
+                    }
                     currentOffset += curDwnLen;
                     dwnLen -= curDwnLen;
 
