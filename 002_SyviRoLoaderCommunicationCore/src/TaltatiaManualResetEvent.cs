@@ -54,6 +54,11 @@ namespace SyviRo.Loader.CommunicationCore
         volatile bool isDisposed;
 
         /// <summary>
+        /// Guards state changes and the lazy creation of manualResetEvent.
+        /// </summary>
+        readonly object syncRoot = new object();
+
+        /// <summary>
         /// How long we spin in the spin lock before falling back onto a regular unspinned 
         /// blocking wait. This is a tradeoff between CPU usage and latency. In terms 
         /// of CPU usage, the CPU will be doing a busy spin wait here for this period, 
@@ -121,19 +126,22 @@ namespace SyviRo.Loader.CommunicationCore
                 // The flag is published before the kernel event is signalled. A spinner therefore
                 // sees the set state no later than a blocked waiter, and isSetAll or isSetAny
                 // agree with any handle already released.
-                if (value == true)
+                lock (syncRoot)
                     {
-                    // Note this ordering is important due to the WaitHandle.WaitAll and 
-                    // WaitHandle.WaitAny implementations.
-                    isSet = 1;
-                    manualResetEvent?.Set();
-                    }
-                else
-                    {
-                    isSet = 0;
-                    // Reset clears the flag before the kernel event. A waiter that checks IsSet
-                    // and then blocks cannot see true while the handle has already been reset.
-                    manualResetEvent?.Reset();
+                    if (value == true)
+                        {
+                        // Note this ordering is important due to the WaitHandle.WaitAll and 
+                        // WaitHandle.WaitAny implementations.
+                        isSet = 1;
+                        manualResetEvent?.Set();
+                        }
+                    else
+                        {
+                        isSet = 0;
+                        // Reset clears the flag before the kernel event. A waiter that checks IsSet
+                        // and then blocks cannot see true while the handle has already been reset.
+                        manualResetEvent?.Reset();
+                        }
                     }
                 }
             }
@@ -148,11 +156,14 @@ namespace SyviRo.Loader.CommunicationCore
                 if (isDisposed)
                     throw new ObjectDisposedException("TaltatiaManualResetEvent");
 
-                // This lazy creation is not synchronised. Two threads racing here, or racing the
-                // one in WaitOne, can each create an instance, and only the last written is kept.
+                // This lazy creation is synchronised with the one in WaitOne, so only one
+                // instance is ever created.
                 // Seeding it with IsSet keeps a late-created handle consistent with the flag.
-                if (manualResetEvent == null)
-                    manualResetEvent = new ManualResetEvent(IsSet);
+                lock (syncRoot)
+                    {
+                    if (manualResetEvent == null)
+                        manualResetEvent = new ManualResetEvent(IsSet);
+                    }
                 return manualResetEvent;
                 }
             }
@@ -284,8 +295,11 @@ namespace SyviRo.Loader.CommunicationCore
 
             // This handle is created unset even if Set raced in between. The IsSet recheck that
             // follows returns true in that case instead of blocking on it.
-            if (manualResetEvent == null)
-                manualResetEvent = new ManualResetEvent(false);
+            lock (syncRoot)
+                {
+                if (manualResetEvent == null)
+                    manualResetEvent = new ManualResetEvent(false);
+                }
 
             if (isDisposed)
                 throw new ObjectDisposedException("TaltatiaManualResetEvent");
