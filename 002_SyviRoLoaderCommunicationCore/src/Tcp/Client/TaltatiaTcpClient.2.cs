@@ -629,7 +629,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
 
         // One encryption byte per requested contract, in request order. Any value outside the five
         // known levels fails the connect.
-        for (var i = 0; i < contracts.Count; i++)
+        for (var i = 0; i < (contracts?.Count ?? 0); i++)
         {
           var contractId = contracts[i];
           if ((failMsg = kba.ReadByte(out var encryptionByte)) != null)
