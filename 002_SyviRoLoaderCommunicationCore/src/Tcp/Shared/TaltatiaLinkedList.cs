@@ -41,10 +41,10 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
         }
 
         /// <summary>
-        /// Sized exactly to the source collection, so nothing grows while copying; adding one more
-        /// item afterwards doubles the capacity.
+        /// Sized to the source collection, with at least one slot, so nothing grows while copying;
+        /// adding one more item afterwards doubles the capacity.
         /// </summary>
-        public TaltatiaLinkedList(ICollection<T> collection) : this(collection.Count) {
+        public TaltatiaLinkedList(ICollection<T> collection) : this(Math.Max(collection.Count, 1)) {
             foreach(var value in collection) {
                 AddLast(value);
             }
@@ -66,9 +66,10 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
                 forwards[lastIndex] = currentIndex;
             }
             lastIndex = currentIndex;
-            if(startIndex <= 0) {
+            if(startIndex < 0) {
                 startIndex = currentIndex;
             }
+            count++;
             return currentIndex++;
         }
 
@@ -86,9 +87,10 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
                 backwards[startIndex] = currentIndex;
             }
             startIndex = currentIndex;
-            if(lastIndex <= 0) {
+            if(lastIndex < 0) {
                 lastIndex = currentIndex;
             }
+            count++;
             return currentIndex++;
         }
 
@@ -101,19 +103,20 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
             }
             var backward = index;
             var forward  = forwards[index];
-            forwards[currentIndex]  = backward;
-            backwards[currentIndex] = forward;
+            forwards[currentIndex]  = forward;
+            backwards[currentIndex] = backward;
             data[currentIndex]      = value;
-            if(backward > 0) {
+            if(backward >= 0) {
                 forwards[backward] = currentIndex;
             } else {
                 startIndex = currentIndex;
             }
-            if(forward > 0) {
+            if(forward >= 0) {
                 backwards[forward] = currentIndex;
             } else {
                 lastIndex = currentIndex;
             }
+            count++;
             return currentIndex++;
         }
 
@@ -126,19 +129,20 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
             }
             var backward = backwards[index];
             var forward  = index;
-            forwards[currentIndex]  = backward;
-            backwards[currentIndex] = forward;
+            forwards[currentIndex]  = forward;
+            backwards[currentIndex] = backward;
             data[currentIndex]      = value;
-            if(backward > 0) {
+            if(backward >= 0) {
                 forwards[backward] = currentIndex;
             } else {
                 startIndex = currentIndex;
             }
-            if(forward > 0) {
+            if(forward >= 0) {
                 backwards[forward] = currentIndex;
             } else {
                 lastIndex = currentIndex;
             }
+            count++;
             return currentIndex++;
         }
 
@@ -162,16 +166,17 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
             forwards[index]  = -1;
             // Clearing the value drops the list's reference to the removed item.
             data[index]      = default(T);
-            if(backward > 0) {
+            if(backward >= 0) {
                 forwards[backward] = forward;
             } else {
                 startIndex = forward;
             }
-            if(forward > 0) {
+            if(forward >= 0) {
                 backwards[forward] = backward;
             } else {
                 lastIndex = backward;
             }
+            count--;
             // Compacts once fewer than half of the handed-out slots are live, e.g. a count of 3
             // with currentIndex 7 packs because 6 < 7.
             if((count * 2) < currentIndex) {
@@ -211,6 +216,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
                 lastIndex      = count - 1;
                 currentIndex   = count;
                 forwards       = new int[capacity];
+                backwards      = new int[capacity];
                 data           = new T[capacity];
                 this.capacity = capacity;
                 // The loop exits through the i == count check, so it needs count to be at least 1,
@@ -361,7 +367,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
             }
             public T Current {
                 get {
-                    if(currentIndex <= 0 || currentIndex >= list.count) {
+                    if(currentIndex < 0 || currentIndex >= list.count) {
                         throw new InvalidOperationException();
                     }
                     return list.data[currentIndex];
@@ -373,7 +379,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared {
             }
             object IEnumerator.Current {
                 get {
-                   if(currentIndex <= 0 || currentIndex >= list.count) {
+                   if(currentIndex < 0 || currentIndex >= list.count) {
                        throw new InvalidOperationException();
                    }
                   return list.data[currentIndex];
