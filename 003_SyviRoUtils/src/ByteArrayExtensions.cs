@@ -237,15 +237,15 @@ namespace SyviRo.Utils
     {
       var bytes = new List<byte>();
       string str = base32;
-      for (var i = 0; i < base32.Length * 5; i += 8)
+      for (var i = 0; i + 8 <= base32.Length * 5; i += 8)
       {
         int ind = "0123456789ABCDEFGHIJKLMNOPQRSTUV".IndexOf(str[i / 5]) << 10;
         if ((i / 5 + 1) < str.Length)
           ind |= "0123456789ABCDEFGHIJKLMNOPQRSTUV".IndexOf(str[i / 5 + 1]) << 5;
         if ((i / 5 + 2) < str.Length)
           ind |= "0123456789ABCDEFGHIJKLMNOPQRSTUV".IndexOf(str[i / 5 + 2]);
-        // Three characters form 15 bits so a byte spanning them can be extracted; trailing bits of
-        // the last character can add one extra byte.
+        // Three characters form 15 bits so a byte spanning them can be extracted; trailing padding
+        // bits of the last character are dropped.
         ind = (ind >> 15 - i % 5 - 8) & 0xff;
         bytes.Add((byte)ind);
       }
@@ -256,7 +256,7 @@ namespace SyviRo.Utils
     {
       var bytes = new List<byte>();
       string str = base32;
-      for (var i = 0; i < base32.Length * 5; i += 8)
+      for (var i = 0; i + 8 <= base32.Length * 5; i += 8)
       {
         int ind = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(str[i / 5]) << 10; //RFC 4648
         if ((i / 5 + 1) < str.Length)
