@@ -747,17 +747,17 @@ namespace SyviRo.Utils
         return "dd.MM.yyyy";
 
       if (maskLCase == "[time]")
-        return "hh:mm:ss";
+        return "HH:mm:ss";
       if (maskLCase == "[general]")
         return "dd.MM.yyyy";
       if (maskLCase == "[shortdate]")
         return "dd.MM.yyyy";
       if (maskLCase == "[shortdate] [time]")
-        return ("dd.MM.yyyy hh:mm:ss");
+        return ("dd.MM.yyyy HH:mm:ss");
       if (maskLCase == "[date] [time]")
-        return "dd.MM.yyyy hh:mm:ss";
+        return "dd.MM.yyyy HH:mm:ss";
       if (maskLCase == "[datetime]")
-        return "dd.MM.yyyy hh:mm:ss";
+        return "dd.MM.yyyy HH:mm:ss";
 
       if (maskLCase == "dd.mm.yyyy")
         return "dd.MM.yyyy";
@@ -781,7 +781,7 @@ namespace SyviRo.Utils
 
       // An empty mask falls back to date and time.
       if (maskLCase == "")
-        return "dd.MM.yyyy hh:mm:ss";
+        return "dd.MM.yyyy HH:mm:ss";
 
       // Unrecognised masks keep their case except year and day letters, which .NET needs in lower
       // case.
