@@ -38,6 +38,8 @@ public class DateTimeDictionaryDays<TValue> : IDateTimeDictionary<TValue> where 
       {
         if (minDate != null)
           throw new ApplicationException("DateTimeDictionaryDays: minDate already exists");
+        if (_value.EndDateTime == DateTimeDictionary.maxDate && maxDate != null)
+          throw new ApplicationException("DateTimeDictionaryDays: maxDate already exists");
 
         minDate = _value;
         isCached = true;
@@ -164,9 +166,9 @@ public class DateTimeDictionaryDays<TValue> : IDateTimeDictionary<TValue> where 
       var useToDate = to != DateTimeDictionary.maxDate && to.Year < 9999;
 
       // Min and Max throw on an empty sequence. This happens when count is positive but every
-      // record sits only in the sentinel slots.
-      var fromDate = useFromDate ? from.Date : days.Keys.Min();
-      var toDate = useToDate ? to.Date : days.Keys.Max();
+      // record sits only in the sentinel slots, so a single day is scanned instead.
+      var fromDate = useFromDate ? from.Date : (days.Count > 0 ? days.Keys.Min() : (useToDate ? to.Date : DateTime.Today));
+      var toDate = useToDate ? to.Date : (days.Count > 0 ? days.Keys.Max() : fromDate);
 
       if (sortType == DateTimeDictionarySortType.Descending)
       {
@@ -367,12 +369,12 @@ public class DateTimeDictionaryDays<TValue> : IDateTimeDictionary<TValue> where 
 
     public IEnumerator<TValue2>                                 GetEnumerator()
     {
-      return this;
+      return new DateTimeDictionaryDaysEnumerator<TValue2>(dictionary, from, to);
     }
 
     IEnumerator IEnumerable.                                    GetEnumerator()
     {
-      return this;
+      return GetEnumerator();
     }
 
     public override string                                      ToString()
