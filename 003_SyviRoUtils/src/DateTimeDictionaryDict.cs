@@ -68,11 +68,13 @@ public sealed class DateTimeDictionaryDict<TValue> : IDateTimeDictionary<TValue>
 
 		public IEnumerator<TValue2> GetEnumerator()
 		{
+			Reset();
 			return this;
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
+			Reset();
 			return this;
 		}
 
