@@ -493,7 +493,7 @@ public class DateTimeDictionaryTree<TValue> : DateTimeDictionaryTreeBase<TValue>
 
 				// The walk skips items that do not overlap the range and stops once the end times
 				// fall below 'from', since every earlier key ends even sooner.
-				while (toIsMax && currentItem != null)
+				while ((fromIsMin || toIsMax) && currentItem != null)
 				{
 					DateTime itemStart = currentItem.Value.StartDateTime;
 					DateTime itemEnd = currentItem.Value.EndDateTime;
@@ -576,7 +576,7 @@ public class DateTimeDictionaryTree<TValue> : DateTimeDictionaryTreeBase<TValue>
 
 				// Start keys above 'to' mean no later item can overlap the range, so the walk
 				// ends.
-				while (fromIsMin && currentItem != null)
+				while ((fromIsMin || toIsMax) && currentItem != null)
 				{
 					DateTime itemStart = currentItem.Value.StartDateTime;
 					DateTime itemEnd = currentItem.Value.EndDateTime;
