@@ -38,6 +38,8 @@ namespace SyviRo.Utils
     // Attention! This feature is not applicable to all databases and data providers, and has unique database-specific performance characteristics
     public DbFieldBinaryBlockStream(DbConnection conn, DbCommand command)
     {
+      this.conn = conn;
+      this.command = command;
       CommandBehavior cmdBehavior = CommandBehavior.SequentialAccess;
       // SequentialAccess lets the provider stream the value instead of loading the whole row.
       DbDataReader fieldReader = command.ExecuteReader(cmdBehavior);
@@ -47,6 +49,8 @@ namespace SyviRo.Utils
         this.fieldReader = fieldReader;
         this.position = 0;
       }
+      else
+        fieldReader.Dispose();
     }
     public override void Flush()
     {
