@@ -26,6 +26,8 @@ namespace SyviRo.Utils
     // Attention! This feature is not applicable to all databases and data providers, and has unique database-specific performance characteristics
     public DbFieldBinaryStream(DbConnection conn, DbCommand command)
     {
+      this.conn = conn;
+      this.command = command;
       // First read one record
       CommandBehavior cmdBehavior = CommandBehavior.SequentialAccess;
       DbDataReader fieldReader = command.ExecuteReader(cmdBehavior);
@@ -53,9 +55,8 @@ namespace SyviRo.Utils
       if (fieldStream == null)
         return 0;
       int buffLen = fieldStream.Read(buffer, offset, count);
-      // A short read is treated as the end and releases the reader; a provider returning partial
-      // chunks would end the stream early.
-      if (count != buffLen)
+      // A zero-byte read is treated as the end and releases the reader.
+      if (buffLen == 0 && count > 0)
         closeSql();
       return buffLen;
     }
