@@ -14,6 +14,7 @@ namespace SyviRo.Utils
     DbConnection conn = null;
     DbCommand command = null;
     TextReader fieldReader = null;
+    DbDataReader dataReader = null;
     private readonly Encoding encoding;
     long position = 0;
     char[] block = null;
@@ -44,8 +45,11 @@ namespace SyviRo.Utils
       if (encoding.GetMaxByteCount(1) != 2)
         throw new ArgumentException("encoding is not single byte");
       this.encoding = encoding;
+      this.conn = conn;
+      this.command = command;
       CommandBehavior cmdBehavior = CommandBehavior.SequentialAccess;
       DbDataReader fieldReader = command.ExecuteReader(cmdBehavior);
+      this.dataReader = fieldReader;
       if (fieldReader.Read())
       {
         this.fieldReader = fieldReader.GetTextReader(0);
@@ -107,6 +111,14 @@ namespace SyviRo.Utils
       {
         fieldReader?.Dispose();
         fieldReader = null;
+      }
+      catch
+      {
+      }
+      try
+      {
+        dataReader?.Dispose();
+        dataReader = null;
       }
       catch
       {
