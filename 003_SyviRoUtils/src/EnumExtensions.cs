@@ -277,8 +277,10 @@ public static class EnumExtensions
         // array.
         if (j < 0)
             j = Math.Max(Arr.Length, src.ToIntFromEnum() + 1);
-        if (j < Arr.Length | cycle)
+        if (j < Arr.Length - 1 | cycle)
             return Arr[(j + 1) % Arr.Length];
+        if (j < Arr.Length)
+            return src;
         return j.ToEnumFromInt<TEnum>();
     }
 
@@ -296,8 +298,10 @@ public static class EnumExtensions
         // For an undefined value, j becomes negative. With cycle true, a large negative j can make
         // the modulo negative.
         if (j < 0) j = Math.Min(-1, src.ToIntFromEnum() - 1);
-        if (j >= 0 | cycle)
+        if (j > 0 | cycle)
             return Arr[(j - 1 + Arr.Length) % Arr.Length];
+        if (j >= 0)
+            return src;
         return j.ToEnumFromInt<TEnum>();
     }
 
