@@ -186,8 +186,9 @@ namespace SyviRo.Utils
 		Tuple<T1, T2> current = default;
 		public TupleEnumerator(ICollection<Tuple<T1, T2>> collection)
 		{
-			this.collection = new Tuple<T1, T2>[collection.Count];
-			collection.CopyTo(this.collection, 0);
+			var set = collection as HashSet<T1, T2>;
+			this.collection = new Tuple<T1, T2>[set != null ? set.Count : collection.Count];
+			if (set != null) set.CopyTo(this.collection, 0); else collection.CopyTo(this.collection, 0);
 			Reset();
 		}
 
@@ -209,8 +210,9 @@ namespace SyviRo.Utils
 		Tuple<T1, T2, T3> current = default;
 		public TupleEnumerator(ICollection<Tuple<T1, T2, T3>> collection)
 		{
-			this.collection = new Tuple<T1, T2, T3>[collection.Count];
-			collection.CopyTo(this.collection, 0);
+			var set = collection as HashSet<T1, T2, T3>;
+			this.collection = new Tuple<T1, T2, T3>[set != null ? set.Count : collection.Count];
+			if (set != null) set.CopyTo(this.collection, 0); else collection.CopyTo(this.collection, 0);
 			Reset();
 		}
 	}
