@@ -36,7 +36,7 @@ public static class IntExtensions
     /// </summary>
     public static int NonZeroMinimum(this int num1, int num2)
     {
-        if (((num1 < num2) && (num1 > 0)) || (num2 == 0)) return num1;
+        if (((num1 < num2 || num2 < 0) && (num1 > 0)) || (num2 == 0)) return num1;
 
         return num2;
     }
