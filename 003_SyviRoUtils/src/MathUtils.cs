@@ -71,12 +71,12 @@ public static class MathUtils
                         var inp = (int)Math.Ceiling(input);
                         int d = inp / multiple;
                         int z = d * multiple;
-                        if (z == inp) return inp;
+                        if (z >= inp) return z;
 
                         return z + multiple;
                     }
                 case SnapInputDirection.Down: return ((int)(input / multiple)) * multiple;
-                case SnapInputDirection.Near: return ((int)(input + ((double)multiple / 2d)) / multiple) * multiple;
+                case SnapInputDirection.Near: return Convert.ToInt32(Math.Floor((input + ((double)multiple / 2d)) / multiple)) * multiple;
                 default: return ((int)(input + ((double)multiple / 2d)) / multiple) * multiple;
             }
         }
