@@ -584,7 +584,7 @@ namespace SyviRo.Utils
             {
                 var arg = args[i];
                 // Order matters. String and bool must be tested before IConvertible, because both
-                // implement it and would otherwise be turned into ints.
+                // implement it and would otherwise be turned into numbers.
                 sqlArgs[i] = arg == null ? "null" :
                     arg is string str     ? str.ToStringSql() :
                     arg is decimal dec    ? dec.ToStringSql() :
@@ -593,7 +593,7 @@ namespace SyviRo.Utils
                     arg is int int1       ? int1.ToStringSql() :
                     arg is DateTime dt    ? dt.ToStringSql() :
                     arg is bool b         ? (b ? "1" : "0") :
-                    arg is IConvertible c ? c.ToIntInvariant().ToStringSql() :
+                    arg is IConvertible c ? c.ToLongInvariant().ToStringSql() :
                     throw new ArgumentException($"Argument {i} has unknown type");
             }
             return sqlArgs;
