@@ -5,9 +5,11 @@ namespace SyviRo.Utils
         public static GenericKeyedCollection<TKey, TVal>? ToGenericKeyedCollection<TKey, TVal>(this IEnumerable<TVal>? list, Func<TVal, TKey> getKey)
             where TKey : notnull
         {
+            if (list == null)
+                return null;
+
             var ret = new GenericKeyedCollection<TKey, TVal>(getKey);
-            // A null list throws here even though the parameter accepts null, and duplicate keys
-            // make Add throw.
+            // Duplicate keys make Add throw.
             foreach (var item in list!)
                 ret.Add(item);
 
