@@ -357,6 +357,7 @@ namespace SyviRo.Utils {
           // A leading BOM is ignored, so a blob with a UTF-8 BOM equals the same bytes without it.
           var d1 = RemoveEncodingHeader(this.data);
           var d2 = RemoveEncodingHeader(blb.data);
+          if (d1 == null || d2 == null) return d1 == null && d2 == null;
           if (d1.Length == d2.Length) {
             for(int i = 0; i < d1.Length; ++i) {
               if (d1[i] != d2[i]) return false;
@@ -383,8 +384,11 @@ namespace SyviRo.Utils {
       // hash code
       public override int GetHashCode()
       {
-        if (data == null) return 0;
-        return data.GetHashCode();
+        var d = RemoveEncodingHeader(data);
+        if (d == null) return 0;
+        int h = 17;
+        foreach (var b in d) h = unchecked(h * 31 + b);
+        return h;
       }
       public static PBBlob operator + (PBBlob p1, PBBlob p2)
       {
@@ -482,7 +486,9 @@ namespace SyviRo.Utils {
         } else if (correctHeader && n <= 1 && HasEncodingHeader(data)) {
             // Positions count from after the BOM and the BOM is prepended to the slice; for n > 1
             // the branch below counts BOM bytes.
-            return new PBBlob(GetEncodingHeader(data), new PBBlob(RemoveEncodingHeader(data)).PBBlobMid(n, length));
+            var mid = new PBBlob(RemoveEncodingHeader(data)).PBBlobMid(n, length);
+            if (mid == null || mid.data == null) return mid;
+            return new PBBlob(GetEncodingHeader(data), mid);
         } else {
         // n <= 0 or length <= 0 give null; a start past the end gives a blob with null data.
         if (data == null) return null;  
