@@ -451,7 +451,7 @@ namespace SyviRo.Utils
             // Only the invariant culture is special-cased. It prints the decimal as it is stored,
             // without forcing p digits.
             if (provider.Equals(CultureInfo.InvariantCulture))  // to product compatible format of decimal like 12.34 for SQL parser
-                return v.ToString();
+                return v.ToString(CultureInfo.InvariantCulture);
             return v.ToString(provider);
         }
 
