@@ -713,7 +713,7 @@ namespace SyviRo.Utils
                 if (pos2 <= pos1 && pos2 != 0)
                     pos1 = 0;
                
-                if (pos2 != 0)
+                if (pos2 != 0 && pos1 == 0)
                 {
                     var pos4 = pos2 + "#".Length + dir.Length + dirBegin.Length;
                     if(inBeginEnd)
@@ -727,7 +727,7 @@ namespace SyviRo.Utils
                     var pos4 = pos1 + "#".Length + dir.Length + "=".Length;
                     pos3 = PBPos(str, ";", pos1 + 1, comparisonType);
                     if (pos3 <= 0)
-                        pos3 = str.Length;
+                        pos3 = str.Length + 1;
                     fromPosition = pos3;
                     yield return new KeyValuePair<string, string>(dir, PBMid(str, pos4, pos3 - pos4));
                 }
