@@ -24,11 +24,12 @@ namespace SyviRo.Utils
         public override string ToString(int value)
         {
             var result = new StringBuilder(128 >> bits);
+            var unsignedValue = (uint)value;
             do
             {
-                result.Insert(0, digits[value % radix]);
-                value >>= bits;
-            } while (value != 0);
+                result.Insert(0, digits[(int)(unsignedValue % radix)]);
+                unsignedValue >>= bits;
+            } while (unsignedValue != 0);
             return result.ToString();
         }
 
