@@ -58,7 +58,7 @@ public static class StringBuilderExtensions
 
             // The fixed format has only digits and '-' separators, so the buffer sized from the
             // pattern fits; the else path runs only if formatting fails.
-            if (d.TryFormat(buffer, out int charsWritten, "yyyy-MM-dd"))
+            if (d.TryFormat(buffer, out int charsWritten, "yyyy-MM-dd", CultureInfo.InvariantCulture))
                 return sb.Append('\'')
                     .Append(buffer[..charsWritten])
                     .Append('\'');
@@ -70,9 +70,9 @@ public static class StringBuilderExtensions
 
         Span<char> buffer2 = stackalloc char["yyyy-MM-dd HH:mm:ss.fff".Length];
 
-        // The pattern holds ':' and '.', which are culture sensitive in custom formats, yet no
-        // culture is passed here, so the current culture decides what they print as.
-        if (d.TryFormat(buffer2, out int charsWritten2, "yyyy-MM-dd HH:mm:ss.fff"))
+        // The pattern holds ':' and '.', which are culture sensitive in custom formats, so the
+        // invariant culture is passed here to decide what they print as.
+        if (d.TryFormat(buffer2, out int charsWritten2, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture))
             return sb.Append('\'')
                 .Append(buffer2[..charsWritten2])
                 .Append('\'');
