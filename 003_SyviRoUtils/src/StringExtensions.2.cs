@@ -413,8 +413,9 @@ public static partial class StringExtensions {
         if( d == 0 ) return "dd0";
         if( l != il ) return "ddx";
 
-        // Month and day ranges are checked above, but not the day against the month's length. The
-        // DateTime constructor throws for a day such as the 30th of February.
+        // Month and day ranges are checked above; the day is also checked against the month's
+        // length, so a day such as the 30th of February gives a failure tag.
+        if( d > DateTime.DaysInMonth(y, o) ) return "ddmo";
         dateTime = new DateTime(y, o, d);
         return null;  // Převod se povedl, nevrací se žádný testovací string
     }
@@ -686,8 +687,8 @@ public static partial class StringExtensions {
             if( i != iL ) return "f6";
         }
 
-        // As in matchDate, a day beyond the month's length makes the constructor throw instead of
-        // returning a failure tag.
+        // As in matchDate, a day beyond the month's length returns a failure tag.
+        if( d > DateTime.DaysInMonth(y, mon) ) return "ddmo";
         dateTime = new DateTime(y, mon, d, h, m, s, ms);
         return null;    // Převod se povedl, nevrací se žádný testovací string
     }
