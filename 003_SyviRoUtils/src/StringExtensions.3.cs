@@ -101,12 +101,12 @@ namespace SyviRo.Utils
                 }
                 // Longer tokens are replaced first so that "dddd" is not eaten as two "dd" tokens.
                 // Day names come from the enum and are always English.
-                left = left.Replace("dddd", v.DayOfWeek.ToString());
-                left = left.Replace("ddd", v.DayOfWeek.ToString().Substring(0, 3));
+                left = left.Replace("dddd", maskLiteral("'" + v.DayOfWeek.ToString() + "'"));
+                left = left.Replace("ddd", maskLiteral("'" + v.DayOfWeek.ToString().Substring(0, 3) + "'"));
                 left = left.Replace("dd", v.Day.ToString("00"));
                 left = left.Replace("d", v.Day.ToString());
-                left = left.Replace("mmmm", DateTimeFormatInfo.InvariantInfo.MonthNames[v.Month - 1]);
-                left = left.Replace("mmm", DateTimeFormatInfo.InvariantInfo.AbbreviatedMonthNames[v.Month - 1]);
+                left = left.Replace("mmmm", maskLiteral("'" + DateTimeFormatInfo.InvariantInfo.MonthNames[v.Month - 1] + "'"));
+                left = left.Replace("mmm", maskLiteral("'" + DateTimeFormatInfo.InvariantInfo.AbbreviatedMonthNames[v.Month - 1] + "'"));
                 left = left.Replace("mm", v.Month.ToString("00"));
                 left = left.Replace("m", v.Month.ToString());
                 // Only "yyyy" and "yy" are valid; three or one leftover 'y' throws and falls back
@@ -321,7 +321,7 @@ namespace SyviRo.Utils
                     // With no usable pattern, very small or very large values use exponent form,
                     // with leading zeros cut from the exponent and trailing zeros cut from the
                     // mantissa: 1.5e20 gives "1.5E+20".
-                    if (Math.Abs(v) < 1e-5 || Math.Abs(v) >= 1e16)
+                    if (v != 0 && (Math.Abs(v) < 1e-5 || Math.Abs(v) >= 1e16))
                     {
                         string vs = v.ToString("E15");
                         vs = vs.Replace("E+0", "E+").Replace("E+0", "E+").Replace("E-0", "E-").Replace("E-0", "E-");
