@@ -152,6 +152,7 @@ public static partial class StringExtensions {
 					// met first means the directive is already closed and nothing is wrapped.
 					while (leftpos >= 0) {
 						var leftc = left[leftpos];
+						if (leftc == ';') { leftpos = -1; break; }
 						if (leftc == '#') {
 							dirp = leftpos + 1;
 							while (dirp < leftLen) {
@@ -448,7 +449,7 @@ public static partial class StringExtensions {
 		var beg = str.PBPos(separator);
 		if (beg > 0) {
 			var end = str.PBPos(";", beg);
-			if (end <= 0) end = str.Length;
+			if (end <= 0) end = str.Length + 1;
 			else end += 1;
 			str = str.PBReplace(beg, end - beg, replace);
 			return str;
@@ -458,7 +459,7 @@ public static partial class StringExtensions {
 		beg = str.PBPos(begin);
 		if (beg > 0) {
 			var end = str.PBPos(last, beg);
-			if (end <= 0) end = str.Length;
+			if (end <= 0) end = str.Length + 1;
 			else end += last.Length;
 			str = str.PBReplace(beg, end - beg, replace);
 			return str;
