@@ -535,7 +535,7 @@ namespace SyviRo.Utils
                     // A keyword whose index is not past the current clause (b <= c) is skipped and
                     // the search goes on, so clauses are taken only in their listed order.
                     if (index > 0 && b > 0 && b <= c)
-                        index += TaltatiaConstants.SqlSelectSearchParts[b].Length;
+                        index += TaltatiaConstants.SqlSelectSearchParts[b - 1].Length;
                     else
                         break;
                 }
@@ -1109,13 +1109,13 @@ namespace SyviRo.Utils
         public static string TrimOneCharacter(this string str, char ch)
         {
             // The character is removed from both ends only when it is at both; a one-character
-            // string equal to ch starts and ends with it, and then Substring(1, -1) throws.
+            // string equal to ch starts and ends with it, and then the result is empty.
             string st = str;
             if (st.StartsWithOrdinal(ch.ToString()) &&
                 st.EndsWithOrdinal(ch.ToString())
                 )
             {
-                st = st.Substring(1, st.Length - 2);
+                st = st.Length > 1 ? st.Substring(1, st.Length - 2) : "";
             }
             return st;
         }
