@@ -321,6 +321,7 @@ public static partial class StringExtensions
         {
             // With SETINY the cents come out as digits such as " 34/100", followed by the
             // upper-cased currency code, and nothing is spelled out.
+            xcislo3.AssignFrom((PBDecimal)Math.Abs((decimal)xcislo3));
             if (xcislo3 > (PBDecimal)0m)
                 obj = obj + " " + PBStringFormat((long)PBDecimal.Round(xcislo3, 0)) + "/100";
             obj = obj + " " + PBUpper(xidm);
@@ -957,9 +958,9 @@ public static partial class StringExtensions
             else
             {
                 // A seekable stream is rewound so the whole content is hashed. A non-seekable
-                // stream that has already been read from throws here. The stream is left
+                // stream is hashed from its current position. The stream is left
                 // positioned at its end.
-                if (stream.Position > 0)
+                if (stream.CanSeek && stream.Position > 0)
                     stream.Position = 0;
                 data = md5.ComputeHash(stream);
             }
