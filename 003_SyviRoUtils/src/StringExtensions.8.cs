@@ -27,7 +27,7 @@ namespace SyviRo.Utils
                         string str => str.ToStringSql(),
                         DateTime dat => dat.ToStringSql(),
                         Enum enu => enu.ToStringSql(),
-                        _ => arg.ToString()!
+                        _ => Convert.ToString( arg, CultureInfo.InvariantCulture )!
                     };
 
                     columnValues += ", " + valStr;
@@ -51,7 +51,7 @@ namespace SyviRo.Utils
                         string str => str.ToStringSql(),
                         DateTime dat => dat.ToStringSql(),
                         Enum enu => enu.ToStringSql(),
-                        _ => arg.ToString()!
+                        _ => Convert.ToString( arg, CultureInfo.InvariantCulture )!
                     };
 
                     columnNamesAndValues += " = " + valStr;
