@@ -273,8 +273,8 @@ namespace SyviRo.Utils
 		int IList.Add(object value)
 		{
 			Add((T)value);
-			// Returns the new count, which is one more than the index the item was stored at.
-			return count;
+			// Returns the index the item was stored at, which is one less than the new count.
+			return count - 1;
 		}
 
 		void IList.Clear() => Clear();
