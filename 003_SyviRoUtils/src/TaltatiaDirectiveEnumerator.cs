@@ -284,18 +284,20 @@ public sealed class TaltatiaDirectiveEnumerator : IEnumerator<string>
         int len = toPos - fromPos;
         if (bodyOnly)
         {
-          if (str.PBPos("#" + dir + "=", fromPos) == fromPos)
+          string currentStr = first == TaltatiaDirectiveFirstNumber.EmptyOnlyPosition || (counter == 1 && counterEmpty) ? string.Empty : CurrentNumberString;
+          string name = string.IsNullOrEmpty(currentStr) ? dir : dir.Contains("{0}") ? string.Format(dir, currentStr) : dir + currentStr;
+          if (str.PBPos("#" + name + "=", fromPos) == fromPos)
           {
-            launchPos += ("#" + dir + "=").Length;
+            launchPos += ("#" + name + "=").Length;
             // The length subtracts the trailing ";" as well, e.g. "#X=" plus ";" removes 4
             // characters of the span.
-            len -= ("#" + dir + "=;").Length;
+            len -= ("#" + name + "=;").Length;
           }
-          else if (str.PBPos("#" + dir + "_BEGIN;", fromPos) == fromPos)
+          else if (str.PBPos("#" + name + "_BEGIN;", fromPos) == fromPos)
           {
-            launchPos += $"#{dir}_BEGIN;".Length;
+            launchPos += $"#{name}_BEGIN;".Length;
             // Both the _BEGIN and _END markers are kept, only the body between them is replaced.
-            len -= $"#{dir}_BEGIN;#{dir}_END;".Length;
+            len -= $"#{name}_BEGIN;#{name}_END;".Length;
           }
         }
         str = str.PBReplace(launchPos, len, newValue);
@@ -310,12 +312,12 @@ public sealed class TaltatiaDirectiveEnumerator : IEnumerator<string>
     public string ReplaceAll(string oldValue, string newValue)
     {
       int pos = str.PBPos(oldValue);
-      // Searching restarts from the start each pass, so newValue containing oldValue would loop
-      // without end.
+      // Each pass searches from just after the inserted newValue, so inserted text is not searched
+      // again.
       while (pos > 0)
       {
         Replace(pos, oldValue.Length, newValue);
-        pos = str.PBPos(oldValue);
+        pos = str.PBPos(oldValue, pos + newValue.Length);
       }
       return str;
     }
@@ -469,6 +471,8 @@ public sealed class TaltatiaDirectiveEnumerator : IEnumerator<string>
             else
               newCurrent2 = str.GetDirective(dir2 + currentStr, StringComparison.Ordinal, 1, out fromPos, out toPos);
             moveResult = !string.IsNullOrEmpty(newCurrent2);
+            if (moveResult)
+              newCurrent = newCurrent2!;
           }
         }
         if (!moveResult)
