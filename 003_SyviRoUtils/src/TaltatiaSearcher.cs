@@ -165,6 +165,8 @@ public static class TaltatiaSearcher
       {
         // An unclosed '<' gives -1 here, so only that one character is dropped.
         int i2 = text.IndexOf('>');
+        if (i2 < 0)
+          i2 = 0;
         text = text.Substring(i2 + 1);
         n += i2 + 1;
       }
