@@ -293,7 +293,7 @@ namespace SyviRo.Utils
                 // A chained entry can be a multi-char sequence such as a ligature spelled out; the
                 // first sequence that matches at the current position wins, and the single-char
                 // entry is the fallback.
-                if (xChar.next == null)
+                if (xChar.next == null && xChar.length == 1)
                 {
                     x1 = xChar.cdx1;
                     x2 = xChar.cdx2;
@@ -341,9 +341,10 @@ namespace SyviRo.Utils
                     }
                 }
 
+                int yCount = 1;
                 int y1;
                 int y2;
-                if (yChar.next == null)
+                if (yChar.next == null && yChar.length == 1)
                 {
                     y1 = yChar.cdx1;
                     y2 = yChar.cdx2;
@@ -368,6 +369,7 @@ namespace SyviRo.Utils
                             continue;
                         y1 = yChar.cdx1;
                         y2 = yChar.cdx2;
+                        yCount = yChar.length;
                         break;
                     }
 
@@ -400,10 +402,9 @@ namespace SyviRo.Utils
                         result = 1;
                 }
                 
-                // Both indexes advance by x's matched length, so a multi-char match in x is
-                // assumed to line up with the same span in y.
+                // Each index advances by the length matched in its own string.
                 i += count;
-                j += count;
+                j += yCount;
             }
         }
 
@@ -449,9 +450,8 @@ namespace SyviRo.Utils
                 return false;
             }
             
-            // Any case-insensitive match counts as equal before the equalKey check; GetHashCode
-            // does not fold case, so equal strings can hash differently.
-            if (x.EqualsIgnoreCase(y))
+            // An ordinal match counts as equal before the equalKey check.
+            if (x.EqualsOrdinal(y))
                 return true;
 
             if (x.Length != y.Length)
@@ -468,13 +468,14 @@ namespace SyviRo.Utils
                 taltatiaStringChar xChar = getFromOrderedDictionary(xCharKey);
                 taltatiaStringChar yChar = getFromOrderedDictionary(yCharKey);
                     
-                // Positions where either char has no entry are not compared, so unknown chars
-                // never make two strings unequal.
+                // Positions where either char has no entry must hold the same char.
                 if (xChar != null && yChar != null)
                 {
                     if (xChar.equalKey != yChar.equalKey)
                         return false;
                 }
+                else if (xCharKey != yCharKey)
+                    return false;
             }
 
             return true;
