@@ -232,6 +232,8 @@ namespace SyviRo.Utils {
         }
         private static WebException CreateWebException(HttpRequestException ex, HttpResponseMessage response = null) {
             var status = MapToWebExceptionStatus(ex);
+            if (response != null && !response.IsSuccessStatusCode)
+                status = WebExceptionStatus.ProtocolError;
             WebResponse webResponse = null;
             string message = ex.Message;
             if (response != null)
