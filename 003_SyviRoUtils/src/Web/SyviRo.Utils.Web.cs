@@ -366,6 +366,7 @@ namespace SyviRo.Utils.Web
                 {
                     foreach (var header in oldContent.Headers)
                     {
+                        if (string.Equals(header.Key, "Content-Length", System.StringComparison.OrdinalIgnoreCase)) continue;
                         byteArrayContent.Headers.TryAddWithoutValidation(header.Key, header.Value);
                     }
                     // Set explicitly because TryAddWithoutValidation may fail to add a header that
@@ -435,7 +436,10 @@ namespace SyviRo.Utils.Web
                 if (name.StartsWithOrdinalIgnoreCase("Content-"))
                 {
                     if (this.webRequest.RequestMessage.Content == null)
+                    {
                         this.webRequest.RequestMessage.Content = new System.Net.Http.StringContent(string.Empty);
+                        this.webRequest.RequestMessage.Content.Headers.ContentType = null;
+                    }
                     
                     this.webRequest.RequestMessage.Content.Headers.TryAddWithoutValidation(name, value);
                 }
