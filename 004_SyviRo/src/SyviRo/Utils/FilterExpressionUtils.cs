@@ -693,7 +693,7 @@ public static class FilterExpressionUtils
         else if (CaseSensIgnore) // CaseSensIgnore
             result = "lower(" + ColumnName + ") like '" + wrkVal.ToLowerInvariant() + "%'";
         else
-            result = ColumnName + " like '" + wrkVal + "'";
+            result = ColumnName + " like '" + wrkVal + "%'";
 
         return result;
     }
