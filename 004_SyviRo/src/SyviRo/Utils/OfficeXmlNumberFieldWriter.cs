@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace SyviRo.Utils
 {
@@ -13,12 +14,12 @@ namespace SyviRo.Utils
         public override string StyleID => "Number";
 
         /// <summary>
-        /// Convert.ToString uses the current culture, so the decimal separator follows the thread
-        /// culture.
+        /// Convert.ToString uses the invariant culture, so the decimal separator does not follow the
+        /// thread culture.
         /// </summary>
         public override string FormatValue(object value)
         {
-            return Convert.ToString(value);
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
     }
 }
