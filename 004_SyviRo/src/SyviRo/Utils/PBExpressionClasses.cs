@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using SyviRo.Utils.Parser;
 
 namespace SyviRo.Utils
@@ -179,7 +180,7 @@ namespace SyviRo.Utils
             if (t == ObjectExtensions.TypeOfDateTime || t == ObjectExtensions.TypeOfNullableDateTime) return EvaluatorValueType.DateTime;
             if (TaltatiaBool.IsBoolableType(t)) return EvaluatorValueType.Bool;
             // Images map to String because the DataContent setter stores them as Base64 text.
-            if (t == typeof(Image)) return EvaluatorValueType.String;
+            if (typeof(Image).IsAssignableFrom(t)) return EvaluatorValueType.String;
             throw new NotImplementedException();
         }
 
@@ -235,14 +236,14 @@ namespace SyviRo.Utils
                 if (obj is double) return (double)obj;
                 if (obj is int) return (double)(int)obj;
                 if (obj is decimal) return (double)(decimal)obj;
-                return ((IConvertible)obj).ToDouble(null);
+                return ((IConvertible)obj).ToDouble(CultureInfo.InvariantCulture);
             }
             else if (newType == ObjectExtensions.TypeOfNullableDouble)
             {
                 if (obj is double) return (double?)obj;
                 if (obj is int) return (double?)(int)obj;
                 if (obj is decimal) return (double?)(decimal)obj;
-                return ((IConvertible)obj).ToDouble(null);
+                return ((IConvertible)obj).ToDouble(CultureInfo.InvariantCulture);
             }
             else if (newType == ObjectExtensions.TypeOfDateTime)
             {
