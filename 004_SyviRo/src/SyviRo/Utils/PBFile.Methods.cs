@@ -102,14 +102,21 @@ public sealed partial class PBFile : IDisposable
         {
             try
             {
+                string xmlErr;
                 using (FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     using (StreamWriter swr = new StreamWriter(fs, encoding))
                     {
-                        writeFormatedXml(xdata, parm, encoding, swr);
+                        xmlErr = writeFormatedXml(xdata, parm, encoding, swr);
                         swr.Close();
                         fs.Close();
                     }
+                }
+                if (!string.IsNullOrEmpty(xmlErr))
+                {
+                    File.Delete(filename);
+                    err = xmlErr;
+                    return false;
                 }
                 return true;
             }
