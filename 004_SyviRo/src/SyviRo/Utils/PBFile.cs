@@ -598,7 +598,7 @@ public sealed partial class PBFile : IDisposable
     {
         // Append-mode streams are not repositioned; the decoder is reset because bytes from before
         // the seek must not merge with the new position.
-        if (myFile.CanSeek && mode != FileMode.Append)
+        if (myFile != null && myFile.CanSeek && mode != FileMode.Append)
         {
             fileDecoder?.Reset();
             fileDecoderLastPosition = -1L;
