@@ -299,7 +299,8 @@ namespace SyviRo.Utils.Parser
                     {
                         var append = true;
                         var str = tnode.GetText(tokens).RemoveFromEnd("\r\n").Replace("\r\n", " ");
-                        str = str.Replace("\"", "'");
+                        if (tnode.TokenType != TokenType.String || str.StartsWithOrdinal('"'))
+                            str = str.Replace("\"", "'");
                         if (tnode.TokenType == TokenType.Identificator)
                         {
                             // An identifier that names another expression is inlined as a cached
