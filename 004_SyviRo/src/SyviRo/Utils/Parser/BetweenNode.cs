@@ -9,6 +9,11 @@ namespace SyviRo.Utils.Parser
     public class BetweenNode : AbstractSyntaxTreeNode
     {
         /// <summary>
+        /// True when the node was arranged from the six-child (non between) form
+        /// </summary>
+        private bool isNegated;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="BetweenNode"/> class.
         /// </summary>
         /// <param name="text">
@@ -40,6 +45,7 @@ namespace SyviRo.Utils.Parser
             : base(betweenNode, parent)
         {
             IsImportant = true;
+            this.isNegated = betweenNode.isNegated;
         }
 
         /// <summary>
@@ -103,6 +109,7 @@ namespace SyviRo.Utils.Parser
                      this.parent.Children.RemoveAt(3);
                      this.parent.Children.RemoveAt(1);
                      this.parent.Children.RemoveAt(0);
+                     this.isNegated = true;
                  }
                  else
                  {
@@ -164,7 +171,8 @@ namespace SyviRo.Utils.Parser
 
             // The emitted test is inclusive on both ends. For example, a value of 5 with bounds 1
             // and 5 gives (1<=5 && 5<=5), which is true.
-            return $@"{strop}({middle}<={left} && {left}<={right})";
+            string test = $@"{strop}({middle}<={left} && {left}<={right})";
+            return this.isNegated ? $"!({test})" : test;
         }
 
         /// <summary>
@@ -230,7 +238,7 @@ namespace SyviRo.Utils.Parser
                 var trueRight = BinaryOperatorNode.LogOpLessThanOrEqual(ev.tokens, false, left, right, this);
                 // When both tests pass, trueLeft is returned as the result because it already
                 // holds a true Bool.
-                if (trueLeft.DataContentBool && trueRight.DataContentBool) return trueLeft;
+                if ((trueLeft.DataContentBool && trueRight.DataContentBool) != this.isNegated) return GetReturnedValue(EvaluatorValueType.Bool, true);
                 else result = GetReturnedValue(EvaluatorValueType.Bool, false);
             }
             else
