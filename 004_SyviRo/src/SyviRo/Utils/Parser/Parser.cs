@@ -109,8 +109,9 @@ namespace SyviRo.Utils.Parser {
 
             // Only one parsing at a time to be sure to have the correct instance of the tree for the token indexes used in EvaluateTaltatiaException
             using (padlock.EnterScope()) {
-                // Either stack can be left non-empty when an earlier parse threw, so both are
-                // cleared before use.
+                // Any of these stacks can be left non-empty when an earlier parse threw, so all
+                // are cleared before use.
+                stackC.Clear();
                 caseStack.Clear();
                 tempStackOfNodes.Clear();
 
