@@ -513,6 +513,8 @@ public static class Scanner
                 default:
                     builder.Append(token.Text); break;
             }
+
+            builder.Append(' ');
         }
 
         return builder.ToString();
