@@ -1,6 +1,7 @@
 #pragma warning disable CS8632, CS1591
 
 using System;
+using System.Globalization;
 
 namespace SyviRo.Utils.Parser;
 
@@ -14,7 +15,7 @@ public struct Token
 
     private decimal? decimalValue;
     /// <summary>
-    /// The value is parsed on first access with the current culture, unlike the invariant parse in
+    /// The value is parsed on first access with the invariant culture, like the invariant parse in
     /// Scan.
     /// </summary>
     public decimal DecimalValue
@@ -23,7 +24,7 @@ public struct Token
         {
             // Because Token is a struct, this cached value is stored only in the copy being read.
             // Reading from a copy, such as a list element, parses again every time.
-            if (!decimalValue.HasValue) decimalValue = decimal.Parse(Text);
+            if (!decimalValue.HasValue) decimalValue = decimal.Parse(Text, CultureInfo.InvariantCulture);
             return decimalValue.Value;
         }
     }
