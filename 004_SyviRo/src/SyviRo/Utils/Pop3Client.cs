@@ -15,6 +15,7 @@ public sealed class Pop3Client : IDisposable
 	private string _email;
 	private string _emailPassword;
 	private ManualResetEvent _resetEvent = new ManualResetEvent(false);
+	private Pop3ReceiveException _receiveException;
 	private string _server;
 	private int _port;
 	#endregion
@@ -115,8 +116,15 @@ public sealed class Pop3Client : IDisposable
 	#region
 	public void Dispose()
 	{
-		SendData("quit");
-		ServerSocket = null;
+		Socket socket = ServerSocket;
+		if (socket != null) {
+			try {
+				SendData("quit");
+			} finally {
+				ServerSocket = null;
+				socket.Close();
+			}
+		}
 		_resetEvent?.Dispose();
 		_resetEvent = null;
 	}
@@ -171,11 +179,19 @@ public sealed class Pop3Client : IDisposable
 			foreach (IPAddress address in hostEntry.AddressList) {
 				EndPoint remoteEP = new IPEndPoint(address, Port);
 				Socket socket = new Socket(remoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				socket.Connect(remoteEP);
+				try {
+					socket.Connect(remoteEP);
+				} catch (SocketException) {
+					socket.Close();
+					continue;
+				}
+
 				if (socket.Connected) {
 					ServerSocket = socket;
 					return;
 				}
+
+				socket.Close();
 			}
 		} catch (ThreadAbortException) {
 			throw;
@@ -192,9 +208,14 @@ public sealed class Pop3Client : IDisposable
 		SendData("retr " + pop3Message.InboxPosition);
 		var pop3StateObject = new Pop3StateObject {Buffer = new byte[256], WorkSocket = ServerSocket};
 		ResetEvent.Reset();
+		_receiveException = null;
 		ServerSocket.BeginReceive(pop3StateObject.Buffer, 0, pop3StateObject.Buffer.Length, SocketFlags.None,
 			ReceiveCallback, pop3StateObject);
 		while (!ResetEvent.WaitOne(1000)) {
+		}
+
+		if (_receiveException != null) {
+			throw _receiveException;
 		}
 
 		string data = pop3StateObject.Data;
@@ -328,12 +349,16 @@ public sealed class Pop3Client : IDisposable
 				} else {
 					ResetEvent.Set();
 				}
+			} else {
+				_receiveException = new Pop3ReceiveException(
+					"The POP3 connection was closed before the message was received.");
+				ResetEvent.Set();
 			}
 		} catch (ThreadAbortException) {
 			throw;
 		} catch (Exception ex) {
+			_receiveException = new Pop3ReceiveException("There was a ReceiveCallback error: " + ex, ex);
 			ResetEvent.Set();
-			throw new Pop3ReceiveException("There was a ReceiveCallback error: " + ex, ex);
 		}
 	}
 
