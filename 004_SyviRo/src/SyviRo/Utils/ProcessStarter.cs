@@ -400,10 +400,9 @@ namespace SyviRo.Utils {
 		/// <param name="showWindow">ShowWindow flags that specify how the window is to be shown.</param>
 		/// <returns></returns>
 		public static StartupInfo GetStartupInfo(ShowWindow showWindow) {
-			// Here cb is a fixed value, unlike the parameterless overload, which takes the
-			// marshalled size.
+			// Here cb is the marshalled size, as in the parameterless overload.
 			StartupInfo lpStartupInfo = new StartupInfo {
-				cb = 72,
+				cb = (uint)Marshal.SizeOf(typeof(StartupInfo)),
 				dwFlags = (uint)StartupInfoDwFlags.STARTF_USESHOWWINDOW,
 				wShowWindow = (short)showWindow
 			};
