@@ -1116,12 +1116,12 @@ public static class TaltatiaDom
     {
         string empty = "";
         // Without name(), each step is qualified with the "default" prefix, so "a/b" becomes
-        // "default:a/default:b". A leading "/" or "//" gives "/default:" as well, so "//x" turns
-        // into "/default:/default:x".
+        // "default:a/default:b". A "/" is qualified only when a name follows it, so "//x" turns
+        // into "//default:x" and "a/@b" keeps its attribute step.
         if (query.IndexOfOrdinal("name(") == -1 && nsm.HasNamespace("default"))
         {
             if (query.IndexOf('/') > -1)
-                query = query.Replace("/", "/default:");
+                query = Regex.Replace(query, @"/(?=[\p{L}_])", "/default:");
             else
                 query = "default:" + query;
         }
@@ -1155,10 +1155,11 @@ public static class TaltatiaDom
         if (doc.DocumentElement.NamespaceURI.Length > 0)
         {
             // Removing xmlns alone does not change the namespace of nodes already built, so the
-            // document is reparsed from text to drop it.
+            // declaration is removed from the serialized text before it is reparsed.
+            string ns = doc.DocumentElement.NamespaceURI;
             doc.DocumentElement.Attributes.RemoveNamedItem("xmlns");
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(doc.OuterXml);
+            xmlDocument.LoadXml(doc.OuterXml.Replace(" xmlns=\"" + ns + "\"", ""));
             return xmlDocument;
         }
         else
