@@ -66,7 +66,7 @@ namespace SyviRo.Utils {
         }
         public TaltatiaExpressionException(string? message, string? expression, Exception innerException)
                 : base(message, innerException) {
-            this.expression = expression;
+            this.expression = expression; this.index = -1;
         }
 
         public override string ToString() {
