@@ -24,16 +24,16 @@ namespace SyviRo.Utils
             args.Add(Mode.ToString());
             args.Add(WaitMode.ToString());
             args.Add(Window.ToString());
-            args.Add(WorkingDirectory);
-            args.Add(Exe);
-            args.Add(Params);
-            args.Add(ShellOperation);
+            args.Add(WorkingDirectory.Serialize());
+            args.Add(Exe.Serialize());
+            args.Add(Params.Serialize());
+            args.Add(ShellOperation.Serialize());
             // Result is written between ShellOperation and GoodMessage; Deserialize reads it in
             // the same place, so the field order must stay matched on both sides. ProcessHandle is
             // not serialized.
             args.Add(Result.ToString());
-            args.Add(GoodMessage);
-            args.Add(BadMessage);
+            args.Add(GoodMessage.Serialize());
+            args.Add(BadMessage.Serialize());
             args.Add(NoBadMessages.ToString());
         }
 
@@ -42,8 +42,7 @@ namespace SyviRo.Utils
             Mode = (TaltatiaExternProcessMode)System.Enum.Parse(typeof(TaltatiaExternProcessMode), args[currentIndex++]);
             WaitMode = (TaltatiaExternProcessWaitMode)System.Enum.Parse(typeof(TaltatiaExternProcessWaitMode), args[currentIndex++]);
             Window = (TaltatiaExternProcessWindow)System.Enum.Parse(typeof(TaltatiaExternProcessWindow), args[currentIndex++]);
-            // Strings are read through Deserialize, which Serialize does not call, so any encoding
-            // is assumed to be done by the list consumer.
+            // Strings are encoded through Serialize on write and read back through Deserialize.
             WorkingDirectory = args[currentIndex++].Deserialize();
             Exe = args[currentIndex++].Deserialize();
             Params = args[currentIndex++].Deserialize();
