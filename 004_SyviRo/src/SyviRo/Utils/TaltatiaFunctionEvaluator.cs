@@ -872,8 +872,6 @@ namespace SyviRo.Utils
 				if (j == 202)
 				{
 					xsource = xsource.PBReplace(i, 1, 207.PBChar().ToString());
-					i = i - 1;
-					l = l - 1;
 				}
 			}
 			return (xsource);
