@@ -201,7 +201,7 @@ namespace SyviRo.Utils
             string color = xtag.GetDirective("COLOR");
             if (!string.IsNullOrEmpty(color)) sw.AppendLine("COLOR:" + color);
 
-            sw.AppendLine("DESCRIPTION:" + Description);
+            sw.AppendLine("DESCRIPTION:" + EscapeText(Description));
 
             // Hyphens are stripped so that a dashed GUID passed in matches the dashless ids
             // generated here.
@@ -227,7 +227,7 @@ namespace SyviRo.Utils
             }
 
             // This ends the LAST-MODIFIED line of the timed branch, which is left open above.
-            sw.AppendLine();
+            if (!IsAllDay) sw.AppendLine();
             if (Organizer != null) Organizer.GetOrganizerICSString(sw);
             if (Attendees != null)
             {
@@ -309,6 +309,13 @@ namespace SyviRo.Utils
             sw.AppendLine();
             sw.AppendFormat("DTEND;VALUE=DATE:{0}{1}{2}", dEnd.Year.ToString(), dEnd.Month.ToString("D2"), dEnd.Day.ToString("D2"));
             sw.AppendLine();
+        }
+
+        private static string EscapeText(string text)
+        {
+            if (string.IsNullOrEmpty(text)) return text;
+            return text.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,")
+                .Replace("\r\n", "\\n").Replace("\r", "\\n").Replace("\n", "\\n");
         }
     }
 
