@@ -42,7 +42,14 @@ public sealed class TaltatiaMethod
 		get
 		{
 			var sb = new StringBuilder();
-			sb.Append(typeToStringFull(ReturnType, methodInfo.Name));
+			string returnTypeName;
+			try {
+				returnTypeName = typeToStringFull(ReturnType, methodInfo.Name);
+			} catch (ApplicationException) {
+				returnTypeName = ReturnType.Name;
+			}
+
+			sb.Append(returnTypeName);
 			sb.Append(" ");
 			sb.Append(methodInfo.Name);
 			sb.Append("(");
@@ -112,7 +119,7 @@ public sealed class TaltatiaMethod
 			argTypes = new EvaluatorValueType[args.Length];
 			var idx = 0;
 			foreach (var arg in args) {
-				argTypes[idx] = EvaluatorValue.Type2ValueType(arg.GetType());
+				argTypes[idx] = EvaluatorValue.Type2ValueType(arg?.GetType() ?? parameters[idx].ParameterType);
 				idx++;
 			}
 		}
