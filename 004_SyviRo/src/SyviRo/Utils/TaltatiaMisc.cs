@@ -275,7 +275,7 @@ namespace SyviRo.Utils
             int xend = di_len1;
             int xstart = 0;
 
-            for (int i = xpos - 1; i > 0; i--)
+            for (int i = xpos - 1; i >= 0; i--)
             {
                 if (char1[i] == '#')
                 {
@@ -399,7 +399,9 @@ namespace SyviRo.Utils
             int xmaxpos =- 1;
 
             int di_len2 = xuser.Length;
-            string cx_pom2= xuser;
+            // The trailing '\0' ends the comparison loops at the end of the text, so a
+            // partial match there never reads past it.
+            string cx_pom2= xuser + "\0";
 
             for (int i= 0 ;  i < di_len2 ; i++ )
             {
@@ -594,7 +596,7 @@ namespace SyviRo.Utils
 
                         if (di < len && cx_pom2[di] == ';')
                         {
-                            str.Append(veb); str.Append(';'); i = di + 1;
+                            str.Append(veb); str.Append(';'); i = di;
                         }
                     }
                     else
@@ -607,7 +609,7 @@ namespace SyviRo.Utils
                             str.Append("#SETMENUID_END;");
                             // The loop's i++ adds one more, so scanning resumes just after the
                             // 15-character END token.
-                            i = i + 15;
+                            i = i + 14;
                         }
                     }
 
@@ -916,15 +918,16 @@ namespace SyviRo.Utils
                 zmena = true;
                 StringBuilder sb = new StringBuilder(vcem.Length + 256);
                 string vst = vcem;
-                // Each replacement is put back into the remaining text, and the search restarts
-                // from its beginning. Replacement text is therefore searched again, and a
-                // replacement that matches its own pattern would loop forever.
+                // Each replacement is appended to the output, and the search restarts at the
+                // beginning of the text after the match. Replacement text is therefore not
+                // searched again.
                 while (pos > 0)
                 {
                     sb.Append(vst.Substring(0, pos-1));
                     string pnew_val = regs.Nahrad_grupy(cim);
+                    sb.Append(pnew_val);
 
-                    vst = pnew_val + vst.Substring(pos-1 + delka);
+                    vst = vst.Substring(pos-1 + delka);
                     regs.Settext(vst);
                     pos = 1;
                     regs.Search_1(pos, out pos, out delka);
