@@ -339,10 +339,18 @@ namespace SyviRo.Utils {
                         } else if (ch2 == '+' || ch2 == '*') {
                             int index;
                             // '+' or '*' applies to the item just flushed. If text is still
-                            // pending (ch1 != ' '), it applies to the entry about to be written at
-                            // num1 instead. After a group, nic is set on the group's '(' item so
+                            // pending (ch1 != ' '), it is flushed first and the operator applies
+                            // to that entry. After a group, nic is set on the group's '(' item so
                             // that the whole group can be skipped.
-                            if (ch1 != ' ' || num1 <= 0) {
+                            if (ch1 != ' ') {
+                                if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                                    ++num1;
+                                    this.Zvys(ref token);
+                                }
+                                str1 = "";
+                                ch1 = ' ';
+                            }
+                            if (num1 <= 0) {
                                 index = num1;
                             } else {
                                 int num15 = num1;
@@ -881,10 +889,12 @@ namespace SyviRo.Utils {
                     this.Search_1(pozice, out pozice, out delka);
                     if (pozice == 0)
                         break;
-                    if (pozice <= konec) {
+                    if (pozice < konec) {
                         opakovani = checked(opakovani + 1);
                         if (opakovani >= 5000)
                             throw new ApplicationException("Error - " + opakovani.ToString() + " cycles exceeded in regular replace - External.dll [" + this.old_co + "]");
+                    } else {
+                        opakovani = 0;
                     }
 
                     if (prvni == start)
