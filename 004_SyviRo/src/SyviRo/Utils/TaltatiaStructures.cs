@@ -35,16 +35,16 @@ namespace SyviRo.Utils
     struct DbfFieldHeaderStructure
     {
         /// <summary>
-        /// ByValTStr with SizeConst 8 holds at most 7 characters plus the terminating null.
+        /// ByValTStr with SizeConst 11 holds at most 10 characters plus the terminating null.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 11)]
         public string FieldName;
         /// <summary>
         /// Under CharSet.Ansi this char is marshalled as one byte.
         /// </summary>
         public char FieldType;
-        public byte  TotalSize;
         public int  OffsetInRecord;
+        public byte  TotalSize;
         public byte  DecimalPlaces;
         public short Reserved1;
         public byte  WorkAreaId;
