@@ -401,10 +401,13 @@ namespace SyviRo.Utils
             {
                 var targetUp = targetRelativeSvnPath.Replace('\\', '/').RemoveFromEnd(@"/");
                 var pos = targetUp.PBRightPos(@"/");
-                // A target with no slash, or only a leading one, keeps its whole path as the
-                // folder to create.
-                if (pos > 0) targetUp = targetUp.PBLeft(pos - 1);
-                SvnMakeDir(targetUp, message, true);
+                // A target with no slash, or only a leading one, has the repository root as its
+                // parent, so no folder is created.
+                if (pos > 1)
+                {
+                    targetUp = targetUp.PBLeft(pos - 1);
+                    SvnMakeDir(targetUp, message, true);
+                }
             }
 
             var commandArgs = $"copy \"{sourceUrl}\" \"{targetUrl}\" --revision HEAD -m \"{message}\" --non-interactive";
