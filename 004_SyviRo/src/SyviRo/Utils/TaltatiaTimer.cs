@@ -20,6 +20,8 @@ public sealed class TaltatiaTimer : IDisposable {
     private int nextTime;
 
     private bool running;
+    private volatile int generation;
+    [ThreadStatic] private static int loopGeneration;
 
     /// <summary>
     /// One handle per TaltatiaAppDomain, created on first use under a fixed key, so every timer in the
@@ -88,7 +90,8 @@ public sealed class TaltatiaTimer : IDisposable {
         if (running) throw new InvalidOperationException();
         running = true;
         isFirst = true;
-        myThread = new TaltatiaThread(threadLoop, threadName, false)
+        int gen = ++generation;
+        myThread = new TaltatiaThread(() => { loopGeneration = gen; threadLoop(); }, threadName, false)
         {
             IsBackground = true
         };
@@ -133,7 +136,7 @@ public sealed class TaltatiaTimer : IDisposable {
     [SecurityCritical]
     private void threadLoop() {
         try {
-            while (running) {
+            while (running && loopGeneration == generation) {
                 int dueTime;
 
                 if (isFirst) {
@@ -173,12 +176,13 @@ public sealed class TaltatiaTimer : IDisposable {
 
                 // If dueTime and period are both zero or less, the callback runs once without
                 // waiting and the loop then stops.
+                if (loopGeneration != generation) break;
                 callback(state);
             }
 
             // Cleared only on a normal loop exit; after an exception the Thread property still
             // holds the finished thread.
-            myThread = null;
+            if (loopGeneration == generation) myThread = null;
         } catch (ThreadAbortException) {
             //nothing to do
         } catch (Exception exc) {
