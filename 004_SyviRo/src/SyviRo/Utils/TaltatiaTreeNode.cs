@@ -120,8 +120,8 @@ namespace SyviRo.Utils {
         /// <summary>Disposes this node, its children recursively and the value (if disposable).</summary>
         /// <remarks>See also <see cref="Disposing"/>.</remarks>
         public void Dispose() {
-            // A second Dispose throws instead of being ignored.
-            CheckDisposed();
+            // A second Dispose is ignored instead of throwing.
+            if (_IsDisposed) return;
             OnDisposing();
             // Children are disposed only when this node's value is disposable; with a
             // non-disposable value the subtree is left untouched.
