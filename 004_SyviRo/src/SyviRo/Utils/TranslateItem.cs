@@ -523,7 +523,7 @@ namespace SyviRo.Utils
 				tran_action = new TaltatiaRegular
 				(
 					"truncate\\((.+),`([0-9]+)`\\)",
-					"floor(\\1*power(10,\\2))/power(10,\\2)"
+					"floor(\\0*power(10,\\1))/power(10,\\1)"
 				),
 				tran_in = "truncate".Split(',', StringSplitOptions.RemoveEmptyEntries)
 			};
@@ -533,7 +533,7 @@ namespace SyviRo.Utils
 				tran_action = new TaltatiaRegular
 				(
 					"truncate\\((.+),`\\-([0-9]+)`\\)",
-					"floor(\\1/power(10,\\2))/power(10,\\2)"
+					"floor(\\0/power(10,\\1))*power(10,\\1)"
 				),
 				tran_in = "truncate".Split(',', StringSplitOptions.RemoveEmptyEntries)
 			};
@@ -550,8 +550,8 @@ namespace SyviRo.Utils
 				tran_in = "trim".Split(',', StringSplitOptions.RemoveEmptyEntries)
 			};
 
-			// ymd(2024,3,5) adds 123 years, 2 months and 4 days to 1901-01-01. The days are added
-			// first, then the months, then the years.
+			// ymd(2024,3,5) adds 123 years, 2 months and 4 days to 1901-01-01. The years are added
+			// first, then the months, then the days.
 			result[41] = new TranslateItem()
 			{
 				tran_e = true,
@@ -559,7 +559,7 @@ namespace SyviRo.Utils
 				tran_action = new TaltatiaRegular
 				(
 					"ymd\\((.+),(.+),(.+)\\)",
-					"dateadd(year,(\\0)-1901,dateadd(month,(\\1)-1,dateadd(day,(\\2)-1,convert(datetime,'1901-01-01'))))"
+					"dateadd(day,(\\2)-1,dateadd(month,(\\1)-1,dateadd(year,(\\0)-1901,convert(datetime,'1901-01-01'))))"
 				),
 				tran_in = "ymd(".Split(',', StringSplitOptions.RemoveEmptyEntries)
 			};
