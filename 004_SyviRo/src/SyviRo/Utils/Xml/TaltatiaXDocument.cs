@@ -54,12 +54,12 @@ namespace SyviRo.Utils.Xml
 
         public void WriteXmlappSettings(XElement element, string key, string value)
         {
-            // Only the attributes of the given element are checked; when a "key" matches, "value"
-            // is written on that same element instead of a child "add" being appended.
-            var x = element.Attributes("key").FirstOrDefault(a => a.Value.EqualsIgnoreCase(key));
+            // The child "add" elements of the given element are checked; when one has a matching
+            // "key", its "value" is written instead of a new child "add" being appended.
+            var x = element.Elements("add").FirstOrDefault(el => el.Attribute("key") != null && el.Attribute("key").Value.EqualsIgnoreCase(key));
             if (x != null)
             {
-                SetXDocAttributeValue(element, "value", value);
+                SetXDocAttributeValue(x, "value", value);
             }
             else
             {
