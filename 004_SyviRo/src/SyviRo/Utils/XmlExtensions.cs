@@ -81,7 +81,7 @@ namespace SyviRo.Utils
 
 		public static void WriteTo(this XmlDocument xml, string fileName)
 		{
-			WriteTo(xml, fileName, Encoding.UTF8);
+			WriteTo(xml, fileName, new UTF8Encoding(false));
 		}
 
 		public static void WriteTo(this XmlDocument xml, string fileName, Encoding enc)
@@ -89,7 +89,7 @@ namespace SyviRo.Utils
 			// FileMode.Create replaces any existing file's contents.
 			using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.None))
 			{
-				using (var sw = new StreamWriter(fs))
+				using (var sw = new StreamWriter(fs, enc))
 				{
 					var xtSet = new XmlWriterSettings()
 					{
@@ -502,7 +502,7 @@ namespace SyviRo.Utils
 			var xslt = new XslCompiledTransform();
 			xslt.Load(xsltFile);
 			// The result is written directly into the stream.
-			using (var fs = new FileStream(dstFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+			using (var fs = new FileStream(dstFile, FileMode.Create, FileAccess.Write, FileShare.Read))
 			{
 				xslt.Transform(doc, null, fs);
 				fs.Flush();
@@ -596,6 +596,7 @@ namespace SyviRo.Utils
 					case XmlNodeType.Element:
 						{
 							xw.WriteStartElement(xr.Prefix, xr.LocalName, xr.NamespaceURI);
+							xw.WriteAttributes(xr, true);
 							// An empty element produces no EndElement node from the reader, so it
 							// is closed here straight away.
 							if (xr.IsEmptyElement)
