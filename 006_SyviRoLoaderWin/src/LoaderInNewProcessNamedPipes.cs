@@ -210,7 +210,8 @@ public class LoaderInNewProcessNamedPipes
             result = Resource.communicationTimeout + "[:CONTINUE]";
             return true;
         }
-        catch (IOException exception) when (!IsDiskFullIOException(exception))
+        catch (IOException exception) when (!IsDiskFullIOException(exception) &&
+                                            exception is not (FileNotFoundException or DirectoryNotFoundException or FileLoadException))
         {
             WinOptionalProcessLog.Write("pipe io unavailable: " + exception.Message);
             result = Resource.communicationNotAvailable + "[:CONTINUE]";
