@@ -46,7 +46,7 @@ namespace SoltaVo.Standard
         private static int CERT_STORE_PROV_SYSTEM = 10;
         private static int CERT_SYSTEM_STORE_CURRENT_USER = 0x10000;
         private static int CERT_SYSTEM_STORE_LOCAL_MACHINE = 0x20000;
-        private static int CERT_STORE_READONLY_FLAG = 8000;
+        private static int CERT_STORE_READONLY_FLAG = 0x8000;
 
 
         public int Init()
