@@ -90,6 +90,7 @@ namespace SoltaVo.Standard
                 LogStep(LogItem.LogType.DBG, "Příprava HttpClient ...");
                 LogStep(LogItem.LogType.DBG, "Prostředí: " + RuntimeInformation.FrameworkDescription);
 
+                Directives ??= string.Empty;
                 ValidateTransportDirectives();
                 PrepareJwtDirectives();
 
@@ -341,7 +342,7 @@ namespace SoltaVo.Standard
                 LogStep(LogItem.LogType.DBG, "Vytváření těla zprávy z #BODY_ITEMS.");
 
                 RealBody = Directives.GetDirective("BODY_ITEMS");
-                if (RealBody.ContainsAny(new[] { Environment.NewLine, "\r", "\n" }))
+                if (RealBody.ContainsAny(new[] { Environment.NewLine, "\r", "\n", "|" }))
                 {
                     if (string.IsNullOrEmpty(this.ContentType))
                     {
@@ -437,7 +438,7 @@ namespace SoltaVo.Standard
                     }
                     return fileContent;
                 }
-
+                throw new FileNotFoundException("Soubor pro tělo zprávy nebyl nalezen.", fileUrl);
             }
             else
             {
@@ -462,7 +463,7 @@ namespace SoltaVo.Standard
                         {
                             this.ContentType = value.Contains(";") ? value.Split(';')[0].Trim() : value.Trim();
                         }
-                        this.RequestHeaders.Add(name, value);
+                        this.RequestHeaders[name] = value;
                     }
                 }
             }
@@ -585,7 +586,7 @@ namespace SoltaVo.Standard
                         if (!string.IsNullOrEmpty(user) && password != null)
                         {
                             string authString = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}"));
-                            RequestHeaders.Add("Authorization", $"Basic {authString}");
+                            RequestHeaders["Authorization"] = $"Basic {authString}";
                             LogStep(LogItem.LogType.DBG, $"Použita BASIC autentizace pro uživatele {user}.");
                         }
                         else
@@ -605,12 +606,12 @@ namespace SoltaVo.Standard
                         AuthToken = token;
                         if (auth.Equals("BEARERTOKEN", StringComparison.OrdinalIgnoreCase) || tokenName.Equals("Bearer", StringComparison.OrdinalIgnoreCase))
                         {
-                            RequestHeaders.Add("Authorization", tokenName + " " + token);
+                            RequestHeaders["Authorization"] = tokenName + " " + token;
                             LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním BearerTokenu.");
                         }
                         else
                         {
-                            RequestHeaders.Add(tokenName, token);
+                            RequestHeaders[tokenName] = token;
                             LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním tokenu.");
                         }
                     }
@@ -655,7 +656,7 @@ namespace SoltaVo.Standard
                                 if (!string.IsNullOrEmpty(MainDirs.GetDirective("AUTH_TOKEN_NAME"))) nameOfHeader = MainDirs.GetDirective("AUTH_TOKEN_NAME");
                                 if (!string.IsNullOrEmpty(tokenName)) nameOfHeader = tokenName;
                                 LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním tokenu(1). name={nameOfHeader}, token={(LogWithSecretEnabled(Directives) ? AuthToken : "[REDACTED]")}");
-                                RequestHeaders.Add(nameOfHeader, AuthToken);
+                                RequestHeaders[nameOfHeader] = AuthToken;
                             }
                             else
                             if (string.IsNullOrEmpty(MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthType)))
@@ -664,13 +665,13 @@ namespace SoltaVo.Standard
                                 {
                                     AuthToken = MyUtility.GetStringXmlValue(doc, dirAuthToken);
                                     LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním tokenu(2). dirAuthType={dirAuthType}, token={(LogWithSecretEnabled(Directives) ? AuthToken : "[REDACTED]")}");
-                                    RequestHeaders.Add("Authorization", dirAuthType + " " + AuthToken);
+                                    RequestHeaders["Authorization"] = dirAuthType + " " + AuthToken;
                                 }
                                 else
                                 {
                                     AuthToken = MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthToken);
                                     LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním tokenu(3). dirAuthType={dirAuthType}, token={(LogWithSecretEnabled(Directives) ? AuthToken : "[REDACTED]")}");
-                                    RequestHeaders.Add("Authorization", dirAuthType + " " + AuthToken);
+                                    RequestHeaders["Authorization"] = dirAuthType + " " + AuthToken;
                                 }
 
                             }
@@ -679,7 +680,7 @@ namespace SoltaVo.Standard
                                 AuthToken = MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthToken);
                                 LogStep(LogItem.LogType.DBG, $"Použita autentizace přidáním tokenu(4). dirAuthType={MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthType)}, token={(LogWithSecretEnabled(Directives) ? AuthToken : "[REDACTED]")}");
 
-                                RequestHeaders.Add("Authorization", MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthType) + " " + AuthToken);
+                                RequestHeaders["Authorization"] = MyUtility.GetStringXmlValue(doc.DocumentElement, dirAuthType) + " " + AuthToken;
                             }
                             if (string.IsNullOrWhiteSpace(AuthToken))
                                 return AuthenticationFailure("Odpověď přihlašovacího serveru neobsahuje token na cestě AUTH_TOKEN. Hlavní požadavek nebyl odeslán.");
