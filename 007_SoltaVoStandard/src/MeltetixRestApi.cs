@@ -90,6 +90,8 @@ public class MeltetixRestApi : IDisposable
     public string UsedUserName;
     public string UsedPassword;
     public string UsedDomain;
+    private string urlBase;
+    private string urlResolved;
 
     #endregion helper
     /// <summary>
@@ -149,7 +151,7 @@ public class MeltetixRestApi : IDisposable
 
     public MeltetixRestApi(string URL, string user, string password, string domain, string auth, X509Certificate2 certificate)
     {
-        Init(URL, user, password, domain, auth, certificate, "application/x-www-urlencoded");
+        Init(URL, user, password, domain, auth, certificate, "application/x-www-form-urlencoded");
     }
 
     public MeltetixRestApi(string URL, string user, string password, string domain, string auth, X509Certificate2 certificate, string ContentType)
@@ -229,7 +231,7 @@ public class MeltetixRestApi : IDisposable
 
             if (this.directives.Contains("#BODY_DATA_BEGIN;"))
             {
-                while (body.StartsWith(Environment.NewLine)) { body = body.Substring(2); }
+                while (body.StartsWith(Environment.NewLine)) { body = body.Substring(Environment.NewLine.Length); }
                 while (body.StartsWith("\n")) { body = body.Substring(1); }
                 while (body.StartsWith("\r")) { body = body.Substring(1); }
             }
@@ -263,9 +265,11 @@ public class MeltetixRestApi : IDisposable
             Method = MyStringExtensions.GetDirective(this.directives, "METHOD");
 
         // url
+        if (this.Url != this.urlResolved)
+            this.urlBase = this.Url;
         if (this.directives.Contains("#URL"))
         {
-            this.Url += MyStringExtensions.GetDirective(this.directives, "URL");
+            this.Url = this.urlBase + MyStringExtensions.GetDirective(this.directives, "URL");
         }
 
         // #DNES = {DataFormat} url format
@@ -287,6 +291,7 @@ public class MeltetixRestApi : IDisposable
                 this.Url = MyUtility.EvalXml(this.XmlBody, Url);
             }
         }
+        this.urlResolved = this.Url;
 
         // cert from file...
         if (this.webClient.certificate == null && this.directives.Contains("#CERT_FILE"))
@@ -328,12 +333,12 @@ public class MeltetixRestApi : IDisposable
                     // if token is known
                     if (!string.IsNullOrEmpty(authActToken) && !string.IsNullOrEmpty(authActPTYPE) && MyStringExtensions.GetDirective(this.directives, "AUTH") == "BearerToken")
                     {
-                        this.webClient.Headers.Add("Authorization", $"{authActPTYPE} {authActToken}");
+                        this.webClient.Headers["Authorization"] = $"{authActPTYPE} {authActToken}";
                     }
                     // token act key 
                     else if (!string.IsNullOrEmpty(authActToken) && !string.IsNullOrEmpty(authActPTYPE) && MyStringExtensions.GetDirective(this.directives, "AUTH") == "Token")
                     {
-                        this.webClient.Headers.Add(authActPTYPE, authActToken);
+                        this.webClient.Headers[authActPTYPE] = authActToken;
                     }
                     else // get token from URL
                     {
@@ -355,7 +360,7 @@ public class MeltetixRestApi : IDisposable
                                 if (!string.IsNullOrEmpty(authToken)) tokeName = authToken;
                                 if (!string.IsNullOrEmpty(MyStringExtensions.GetDirective(this.directives, "AUTH_TOKEN_NAME"))) tokeName = MyStringExtensions.GetDirective(this.directives, "AUTH_TOKEN_NAME");
                                 if (!string.IsNullOrEmpty(authActPTYPE)) tokeName = authActPTYPE;
-                                this.webClient.Headers.Add(tokeName, this.AuthToken);
+                                this.webClient.Headers[tokeName] = this.AuthToken;
                             }
                             else
                             {
@@ -364,18 +369,18 @@ public class MeltetixRestApi : IDisposable
                                     if (!string.IsNullOrEmpty(MyUtility.GetStringXmlValue(xmlResponse, responseTokenPass)))
                                     {
                                         this.AuthToken = MyUtility.GetStringXmlValue(xmlResponse, responseTokenPass);
-                                        this.webClient.Headers.Add("Authorization", $"{authToken} {this.AuthToken}");
+                                        this.webClient.Headers["Authorization"] = $"{authToken} {this.AuthToken}";
                                     }
                                     else
                                     {
                                         this.AuthToken = MyUtility.GetStringXmlValue(xmlResponse.DocumentElement, responseTokenPass);
-                                        this.webClient.Headers.Add("Authorization", $"{authToken} {this.AuthToken}");
+                                        this.webClient.Headers["Authorization"] = $"{authToken} {this.AuthToken}";
                                     }
                                 }
                                 else
                                 {
                                     this.AuthToken = MyUtility.GetStringXmlValue(xmlResponse.DocumentElement, responseTokenPass);
-                                    this.webClient.Headers.Add("Authorization", $"{MyUtility.GetStringXmlValue(xmlResponse.DocumentElement, authToken)} {this.AuthToken}");
+                                    this.webClient.Headers["Authorization"] = $"{MyUtility.GetStringXmlValue(xmlResponse.DocumentElement, authToken)} {this.AuthToken}";
 
                                 }
                             }
