@@ -56,11 +56,11 @@ namespace SoltaVo.Standard
                 DES.Padding = padding;
                 DES.Key = bKey;
                 ICryptoTransform DESEncrypt = DES.CreateEncryptor();
-                MemoryStream ms = new MemoryStream(bSource);
+                MemoryStream ms = new MemoryStream();
                 CryptoStream encStream = new CryptoStream(ms, DESEncrypt, CryptoStreamMode.Write);
                 encStream.Write(DESBytes, 0, bSource.Length);
                 encStream.FlushFinalBlock();
-                return DESBytes;
+                return ms.ToArray();
             }
             catch (Exception e)
             {
@@ -130,11 +130,11 @@ namespace SoltaVo.Standard
                 DES.Key = bKey;
                 DES.IV = bKey;
                 ICryptoTransform DESEncrypt = DES.CreateEncryptor();
-                MemoryStream ms = new MemoryStream(bSource);
+                MemoryStream ms = new MemoryStream();
                 CryptoStream encStream = new CryptoStream(ms, DESEncrypt, CryptoStreamMode.Write);
                 encStream.Write(DESBytes, 0, bSource.Length);
                 encStream.FlushFinalBlock();
-                return DESBytes;
+                return ms.ToArray();
             }
             catch (Exception e)
             {
