@@ -718,7 +718,7 @@ namespace SoltaVo.Standard
 
         if (sSource.Contains(",") && sSource.Contains("."))
         {
-          sSource = sSource.Replace(",", "");
+          sSource = sSource.LastIndexOf(",") > sSource.LastIndexOf(".") ? sSource.Replace(".", "") : sSource.Replace(",", "");
         }
 
         sSource = sSource.Replace(",", ".");
@@ -962,7 +962,8 @@ namespace SoltaVo.Standard
           TimeSpan t = new TimeSpan(DateTime.Now.Ticks - theDate.Ticks);
           string timeAgo = thresholds[threshold];
 
-          int iCount = t.Days > 365 ? t.Days / 365 :
+          int iCount = t.Days >= 365 ? t.Days / 365 :
+              t.Days >= 30 ? t.Days / 30 :
               t.Days > 0 ? t.Days :
               t.Hours > 0 ? t.Hours :
               t.Minutes > 0 ? t.Minutes :
@@ -2149,7 +2150,7 @@ namespace SoltaVo.Standard
         xmlNodeList = xmlSource.DocumentElement.SelectNodes(xPath);
       }
 
-      foreach (XmlNode xmlNodePom in xmlNodeList)
+      foreach (XmlNode xmlNodePom in xmlNodeList.Cast<XmlNode>().ToList())
       {
 
         if (xmlNodePom.Name == ElementName)
@@ -2220,7 +2221,7 @@ namespace SoltaVo.Standard
         sSource = sSource.Substring(1);
       }
 
-      sSource = System.Web.HttpUtility.UrlEncode(sSource).ToLower();
+      sSource = System.Web.HttpUtility.UrlEncode(sSource).Replace("%2520", "%20").ToLower();
 
       if (string.IsNullOrEmpty(sSource))
       {
@@ -2313,9 +2314,9 @@ namespace SoltaVo.Standard
         }
         else
         {
-          for (int i = 0; i < 12; i++)
+          for (int i = 0; i < sStringSigned.Length; i++)
           {
-            if (data[data.Length - 12 + i] != (byte)sStringSigned[i])
+            if (data[data.Length - sStringSigned.Length + i] != (byte)sStringSigned[i])
             {
               bEnd = false;
               break;
@@ -2964,6 +2965,12 @@ namespace SoltaVo.Standard
           break;
         }
 
+        int iVarPos = Str.ToLower().IndexOf("$in{" + sVar + "}");
+        if (iVarPos >= 0 && iVarPos + 4 + sVar.Length <= Str.Length)
+        {
+          sVar = Str.Substring(iVarPos + 4, sVar.Length);
+        }
+
         if (XmlVstup != null && XmlVstup.SelectSingleNode(sVar) != null)
         {
 
@@ -3492,17 +3499,11 @@ namespace SoltaVo.Standard
         {
           if (i == 0)
           {
-            if (!string.IsNullOrEmpty(value))
-            {
-              stringBuilder.AppendFormat("?{0}", sParams[i]);
-            }
+            stringBuilder.AppendFormat("?{0}", sParams[i]);
           }
           else
           {
-            if (!string.IsNullOrEmpty(value))
-            {
-              stringBuilder.AppendFormat("&{0}", sParams[i]);
-            }
+            stringBuilder.AppendFormat(stringBuilder.Length == sUrl[0].Length ? "?{0}" : "&{0}", sParams[i]);
           }
         }
       }
@@ -4275,6 +4276,10 @@ namespace SoltaVo.Standard
               else
               {
                 if (!bInnerXml && !bOuterXml)
+                {
+                  vysledek = PrepareForSql(vysledek, false, false, false);
+                }
+                else if (bToUnicode || bNA || bAddQuotes)
                 {
                   vysledek = PrepareForSql(vysledek, false, false, false);
                 }
