@@ -15,7 +15,7 @@ public class MyXmlHttpRequest
         try
         {
 
-            byte[] bytes = Encoding.ASCII.GetBytes(xmlContent);
+            byte[] bytes = Encoding.UTF8.GetBytes(xmlContent);
 
             objRequest.Method = "POST";
             objRequest.ContentLength = bytes.Length;
