@@ -16,12 +16,15 @@ namespace SoltaVo.Standard
 
         private static XmlSerializer GetSerializer(Type type)
         {
-            if (!_serializersCache.TryGetValue(type, out XmlSerializer serializer))
+            lock (_serializersCache)
             {
-                serializer = new XmlSerializer(type);
-                _serializersCache[type] = serializer;
+                if (!_serializersCache.TryGetValue(type, out XmlSerializer serializer))
+                {
+                    serializer = new XmlSerializer(type);
+                    _serializersCache[type] = serializer;
+                }
+                return serializer;
             }
-            return serializer;
         }
 
         public static string ToXml<T>(T obj)
