@@ -345,7 +345,7 @@ public sealed class RouterToolManager
         // dropped before the target is looked up. If the lookup or the pipe connect then fails,
         // the Router is left disconnected. The pin stays as it was, because the pin is only
         // overwritten further down, after a successful transport connect.
-        if (IsConnected)
+        if (pipeClient.IsConnected || connectedInstance != null)
         {
             // Only one instance is connected at a time: drop the previous connection and its cached tools first.
             pipeClient.Disconnect();
