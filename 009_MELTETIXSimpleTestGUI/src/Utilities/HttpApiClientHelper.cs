@@ -82,9 +82,16 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 responseEnd == "\"\"" || responseEnd == "\"null\"" || responseEnd == "\"{}\"" || responseEnd == "\"[]\"")
                 return null;
 
-            // A top-level JSON array or non-JSON text makes JObject.Parse throw, and this is
-            // outside the try.
-            return JObject.Parse(responseEnd);
+            // A top-level JSON array or non-JSON text makes JObject.Parse throw; it is returned
+            // as an error object.
+            try
+            {
+                return JObject.Parse(responseEnd);
+            }
+            catch (Newtonsoft.Json.JsonException ex)
+            {
+                return new JObject { ["error"] = $"❌ Chyba HTTP komunikace: {ex.Message}" };
+            }
         }
     }
 }
