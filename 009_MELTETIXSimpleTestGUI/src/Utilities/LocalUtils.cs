@@ -105,7 +105,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 var token = user?.LoginToken;
                 var tokenValid = user?.LoginTokenValid;
 
-                if (!string.IsNullOrEmpty(token.ToString()) && MyUtility.StringToDateTime(tokenValid.ToString()) > DateTime.Now)
+                if (!string.IsNullOrEmpty(token?.ToString()) && !string.IsNullOrEmpty(tokenValid?.ToString()) && MyUtility.StringToDateTime(tokenValid.ToString()) > DateTime.Now)
                     return true;
             }
             return false;
@@ -117,7 +117,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
             {
                 var pic = user?.Picture;
 
-                if (!string.IsNullOrEmpty(pic.ToString()))
+                if (!string.IsNullOrEmpty(pic?.ToString()))
                     return BitmapFromBase64(pic.ToString());
             }
                 
@@ -160,8 +160,8 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 var translateY = (height - bounds.Height * fitScale) / 2 - bounds.Y * fitScale;
 
                 // Create a transform matrix
-                var transform = Avalonia.Matrix.CreateTranslation(translateX, translateY) *
-                                Avalonia.Matrix.CreateScale(fitScale, fitScale);
+                var transform = Avalonia.Matrix.CreateScale(fitScale, fitScale) *
+                                Avalonia.Matrix.CreateTranslation(translateX, translateY);
 
                 using (ctx.PushPostTransform(transform))
                 {
@@ -274,7 +274,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 using var workbook = new XLWorkbook();
                 var worksheet = workbook.Worksheets.Add("Data");
 
-                var lines = data.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+                var lines = data.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (int row = 0; row < lines.Length; row++)
                 {
@@ -303,7 +303,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
 
             foreach (var row in worksheet.RowsUsed())
             {
-                var cells = row.CellsUsed().Select(cell => EscapeCsv(cell.GetValue<string>(),separator));
+                var cells = row.Cells(1, row.LastCellUsed().Address.ColumnNumber).Select(cell => EscapeCsv(cell.GetValue<string>(),separator));
                 sb.AppendLine(string.Join(separator, cells));
             }
 
@@ -472,7 +472,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
             return sb.ToString();
         }
 
-        public static async Task<string> SendSoapRequestAsync(string url, string soapContent, string soapAction="Action", string operationName="SourceXml", string namespaceUri = "http://tempuri.org")
+        public static async Task<string> SendSoapRequestAsync(string url, string soapContent, string soapAction="Action", string operationName="SourceXml", string namespaceUri = "http://tempuri.org/")
         {
             try
             {
@@ -481,7 +481,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 var content = new StringContent(LocalUtils.CreateSoapEnvelope(soapContent, soapAction, operationName, namespaceUri), System.Text.Encoding.UTF8, "text/xml");
                 content.Headers.Clear(); // Override default Content-Type
                 content.Headers.Add("Content-Type", "text/xml;charset=utf-8");
-                content.Headers.Add("SOAPAction", $"\"{namespaceUri}/{soapAction}\"");
+                content.Headers.Add("SOAPAction", $"\"{namespaceUri.TrimEnd('/')}/{soapAction}\"");
 
                 var response = await httpClient.PostAsync(url, content);
                 response.EnsureSuccessStatusCode();
@@ -580,8 +580,8 @@ namespace MELTETIX.SimpleTestGUI.Utilities
             }
             else if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
             {
-                var startInfo = new ProcessStartInfo("open");
-                if (unknownFile)
+                var startInfo = new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open");
+                if (unknownFile && OperatingSystem.IsMacOS())
                 {
                     startInfo.ArgumentList.Add("-a");
                     startInfo.ArgumentList.Add("Finder");
