@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Rendering;
@@ -24,11 +25,17 @@ public class MultiCaretRenderer : IBackgroundRenderer
         _editor = editor;
         _getCarets = getCarets;
 
-        // Each tick flips the color and redraws only this layer; the timer runs for as long as the
-        // renderer lives.
+        // Each tick flips the color and redraws only this layer; the timer stops once the view is
+        // detached or this renderer is removed, and Draw starts it again.
         _blinkTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(530) };
         _blinkTimer.Tick += (s, e) =>
         {
+            var view = _editor.TextArea.TextView;
+            if (view.GetVisualRoot() == null || !view.BackgroundRenderers.Contains(this))
+            {
+                _blinkTimer.Stop();
+                return;
+            }
             _changeCaretColor = !_changeCaretColor;
             _editor.TextArea.TextView.InvalidateLayer(Layer);
         };
@@ -39,6 +46,7 @@ public class MultiCaretRenderer : IBackgroundRenderer
 
     public void Draw(TextView textView, DrawingContext drawingContext)
     {
+        if (!_blinkTimer.IsEnabled) _blinkTimer.Start();
         textView.EnsureVisualLines();
         var scrollOffset = textView.ScrollOffset;
         var caretBrush = new SolidColorBrush(Colors.Red);
