@@ -16,6 +16,7 @@ public static class TempFileHelper
         {
             path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             path = Path.Combine(path, "MELTETIX.SimpleTestGUI");
+            Directory.CreateDirectory(path);
         }
         else if (string.IsNullOrEmpty(path))
         {
