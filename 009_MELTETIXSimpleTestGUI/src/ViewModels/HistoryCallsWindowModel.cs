@@ -39,7 +39,7 @@ namespace MELTETIX.SimpleTestGUI.ViewModels
             set
             {
                 this.RaiseAndSetIfChanged(ref _searchText, value);
-                ApplyFilter().GetAwaiter().GetResult();
+                _ = ApplyFilter();
             }
         }
 
