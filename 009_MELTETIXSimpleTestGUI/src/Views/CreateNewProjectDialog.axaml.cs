@@ -10,7 +10,7 @@ public partial class CreateNewProjectDialog : Window
     {
        InitializeComponent();
        Opened += (_, _) => NameTextBox.Focus();
-       KeyDown += (_, e) => { if (e.Key == Key.Enter) Close(); };
+       KeyDown += (_, e) => { if (e.Key == Key.Enter) Close(NameTextBox.Text); };
     }
 
     private void OnCancelClick(object sender, RoutedEventArgs e)
