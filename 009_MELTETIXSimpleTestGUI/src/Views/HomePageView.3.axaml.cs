@@ -72,9 +72,9 @@ public partial class HomePageView : UserControl
                 {
                     if (!EditorSource.Editor.Text.Contains("#NO_BEAUTIFY;") && 
                         !EditorSourceDirectives.Editor.Text.Contains("#NO_BEAUTIFY;"))
-                        result = MyUtility.XmlToJson(result, true, true, "#TALTATIA_XML_TO_JSON;");
-                    else
                         result = MyUtility.GetPrettyJson(MyUtility.XmlToJson(result, true, true, "#TALTATIA_XML_TO_JSON;"));
+                    else
+                        result = MyUtility.XmlToJson(result, true, true, "#TALTATIA_XML_TO_JSON;");
                 }
                 catch (Exception exception)
                 {
@@ -85,13 +85,14 @@ public partial class HomePageView : UserControl
                     {
                         if (!EditorSource.Editor.Text.Contains("#NO_BEAUTIFY;") && 
                             !EditorSourceDirectives.Editor.Text.Contains("#NO_BEAUTIFY;"))
-                            result = MyUtility.XmlToJson(source, true, "#TALTATIA_XML_TO_JSON;");
-                        else
                             result = MyUtility.GetPrettyJson(MyUtility.XmlToJson(source, true, "#TALTATIA_XML_TO_JSON;"));
+                        else
+                            result = MyUtility.XmlToJson(source, true, "#TALTATIA_XML_TO_JSON;");
                     }
                     catch (Exception)
                     {
                         EditorResult.Editor.Text = exception.ToString();
+                        ok = false;
                     }
                 }
             }
