@@ -230,24 +230,16 @@ namespace MELTETIX.SimpleTestGUI.Views
             try
             {
                 // Stored text that starts with "SIZE:" is compressed and gets decompressed first.
-                // Any other text is used as is. If this throws, for example on a null field, the
-                // exception is swallowed and the editor keeps its previous text.
-                EditorSourceDirectives.Editor.Text = (clicked.SourceDirs.StartsWith("SIZE:") ? MyUtilitySpecial.DeCompressUTF(clicked.SourceDirs, true) : clicked.SourceDirs);
+                // Any other text is used as is, and a null field shows as empty. If this throws,
+                // the exception is swallowed and the editor keeps its previous text.
+                EditorSourceDirectives.Editor.Text = (clicked.SourceDirs?.StartsWith("SIZE:") == true ? MyUtilitySpecial.DeCompressUTF(clicked.SourceDirs, true) : clicked.SourceDirs ?? "");
             }
             catch
             {
             }
             try
             {
-                EditorSource.Editor.Text = (clicked.SourceBody.StartsWith("SIZE:") ? MyUtilitySpecial.DeCompressUTF(clicked.SourceBody, true) : clicked.SourceBody);
-            }
-            catch
-            {
-            }
-
-            try
-            {
-                EditorResultDirectives.Editor.Text = (clicked.ResultDirs.StartsWith("SIZE:") ? MyUtilitySpecial.DeCompressUTF(clicked.ResultDirs, true) : clicked.ResultDirs);
+                EditorSource.Editor.Text = (clicked.SourceBody?.StartsWith("SIZE:") == true ? MyUtilitySpecial.DeCompressUTF(clicked.SourceBody, true) : clicked.SourceBody ?? "");
             }
             catch
             {
@@ -255,7 +247,15 @@ namespace MELTETIX.SimpleTestGUI.Views
 
             try
             {
-                EditorResult.Editor.Text = (clicked.ResultBody.StartsWith("SIZE:") ? MyUtilitySpecial.DeCompressUTF(clicked.ResultBody, true) : clicked.ResultBody);
+                EditorResultDirectives.Editor.Text = (clicked.ResultDirs?.StartsWith("SIZE:") == true ? MyUtilitySpecial.DeCompressUTF(clicked.ResultDirs, true) : clicked.ResultDirs ?? "");
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                EditorResult.Editor.Text = (clicked.ResultBody?.StartsWith("SIZE:") == true ? MyUtilitySpecial.DeCompressUTF(clicked.ResultBody, true) : clicked.ResultBody ?? "");
             }
             catch
             {
