@@ -197,7 +197,7 @@ public partial class HomePageView : UserControl
                                     // This takes the text between "--stop " and the first comma,
                                     // which becomes the End column. For "--stop 10:00:01.5,
                                     // duration: 120", End is "10:00:01.5".
-                                    contentTable.Append(line.Substring(8, line.IndexOf(",") - 8) + ";");
+                                    contentTable.Append(line.Substring(7, line.IndexOf(",") - 7) + ";");
                                     // Adding 10 skips "duration:" (9 characters) plus one
                                     // separator, so the example above gives "120". A stop line
                                     // without a comma throws, and the empty catch then drops that
@@ -566,9 +566,9 @@ public partial class HomePageView : UserControl
                     // compared with the previous one, and the stored time then moves forward.
                     if (terminals.ContainsKey(pingFrom))
                     {
-                        // Any gap of at least one second between consecutive pings is reported,
-                        // together with its length in minutes.
-                        if ((dt.StringToDateTime() - terminals[pingFrom]).TotalSeconds >= 1)
+                        // Any gap between consecutive pings of at least the PING interval plus the
+                        // margin is reported, together with its length in minutes.
+                        if ((dt.StringToDateTime() - terminals[pingFrom]).TotalMilliseconds >= cmdPing)
                         {
                             lnPing++;
 
