@@ -87,7 +87,7 @@ namespace MELTETIX.SimpleTestGUI.Views
                     {
                         var jCall = new JObject { ["id"] = call.Id ?? "", ["name"] = call.Name ?? "", ["timeout"] = call.Timeout ?? "", ["source_dirs"] = call.SourceDirs ?? "", ["source_body"] = call.SourceBody ?? "", ["result_dirs"] = call.ResultDirs ?? "", ["result_body"] = call.ResultBody ?? "", ["status"] = call.Status ?? "", ["duration"] = call.Duration ?? "", ["length"] = call.Length ?? "", ["history"] = new JArray() };
                         var hist = jCall["history"] as JArray;
-                        foreach (var h in call.History) hist.Add(JObject.FromObject(h));
+                        foreach (var h in MainTreeService.Instance.Items.FirstOrDefault(x => x?.Id == call.Id)?.History ?? Enumerable.Empty<HistoryCallItem>()) hist.Add(JObject.FromObject(h));
                         calls.Add(jCall);
                     }
                     projects.Add(jProj);
