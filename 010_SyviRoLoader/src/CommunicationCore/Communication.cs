@@ -247,7 +247,8 @@ namespace SyviRo.Loader.CommunicationCore
         {
             string fPath = System.IO.Path.Combine(ClientHelper.GetLocalUserFolderPath(true), "ClientStackTrace.txt");
 #if WINDOWS
-            string stackTrace = TaltatiaStackTrace.GetStackTraceString(Application.Current.Dispatcher.Thread);
+            Application currentApp = Application.Current;
+            string stackTrace = currentApp != null ? TaltatiaStackTrace.GetStackTraceString(currentApp.Dispatcher.Thread) : null;
 #else
             // Without WPF there is no dispatcher thread to trace.
             string stackTrace = null;
