@@ -709,9 +709,8 @@ public partial class CommunicationServiceManager
         out string vendorFolder,
         out ChecksumFile targetChecksumFile)
     {
-        // Looks up the raw ClientVersion, while keys were stored lower-cased, so a version string
-        // containing uppercase letters has no matching key here.
-        targetChecksumFile = state.ChecksumFiles[state.ClientVersion];
+        // Looks up the lower-cased ClientVersion, matching how the keys were stored.
+        targetChecksumFile = state.ChecksumFiles[state.ClientVersion?.ToLowerInvariant()];
 
         if (isRuntimeFile)
         {
