@@ -150,6 +150,18 @@ namespace SyviRo.Loader.CommunicationService
                 }
 
                 periodicSession?.Close(true);
+
+                // Without a session nothing else owns the connected client, so it is released here.
+                if (periodicSession == null)
+                {
+                    try
+                    {
+                        tcpClient?.DisconnectContract();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
             }
         }
 
@@ -583,6 +595,7 @@ namespace SyviRo.Loader.CommunicationService
                         iteration - 1,
                         driveName,
                         BytesToGigabytes(freeBytes));
+                    TryRepairRootRuntimeAlias();
                     return;
                 }
 
