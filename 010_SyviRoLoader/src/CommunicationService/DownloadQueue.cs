@@ -174,6 +174,7 @@ namespace SyviRo.Loader.CommunicationService
                 catch (Exception ex)
                 {
                     TaltatiaTcpShared.Fail("DownloadQueue worker error: {0}", ex);
+                    item.Cancel();
                 }
                 finally
                 {
