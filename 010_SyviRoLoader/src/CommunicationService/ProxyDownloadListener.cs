@@ -132,10 +132,12 @@ namespace SyviRo.Loader.CommunicationService
                 clientFileInfo.FileTag = md5;
 
                 string gzipFilePath = filePath + ".gzip";
-                // The compressed file is made once and kept, with the source's timestamp; it is
-                // not rebuilt if the source changes later.
-                if (!File.Exists(gzipFilePath))
+                // The compressed file is kept, with the source's timestamp; it is rebuilt when
+                // that timestamp no longer matches the source.
+                if (!File.Exists(gzipFilePath) ||
+                    File.GetLastWriteTimeUtc(gzipFilePath) != fileInfoDisk.LastWriteTimeUtc)
                 {
+                    File.Delete(gzipFilePath);
                     ClientHelper.CompressGzip(filePath, gzipFilePath);
                     File.SetLastWriteTimeUtc(gzipFilePath, fileInfoDisk.LastWriteTimeUtc);
                 }
