@@ -9,8 +9,8 @@ using SyviRo.Loader.CommunicationCore.Utils;
 namespace SyviRo.Loader.CommunicationService;
 
 /// <summary>
-/// Shares one ChecksumFile per checksum path among callers and keeps a reference count. The first
-/// caller holds the entry's semaphore until the last release.
+/// Shares one ChecksumFile per checksum path among callers and keeps a reference count. A caller
+/// holds the entry's semaphore only while it waits to open the file.
 /// </summary>
 internal sealed class SharedChecksumFileManager {
     [TaltatiaStaticConstantOK]
@@ -45,21 +45,26 @@ internal sealed class SharedChecksumFileManager {
             }
 
             lock (this.syncRoot) {
-                // Another caller may have created the file while this one waited; the permit is
-                // then given back and the shared instance returned.
+                // Release may have removed this entry while this caller waited; the entry now in
+                // the map, or a new one, is used then. The permit is given back at once, since the
+                // file is created under the lock.
+                var current = this.entries.GetOrAdd(key, _ => new Entry());
+                entry.Semaphore.Release();
+                acquiredSemaphore = false;
+                entry = current;
+
+                // Another caller may have created the file while this one waited; the shared
+                // instance is then returned.
                 if (entry.ReferenceCount > 0) {
                     entry.ReferenceCount++;
-                    entry.Semaphore.Release();
-                    acquiredSemaphore = false;
                     return entry.ChecksumFile;
                 }
 
                 var checksumFile = new ChecksumFile(fileBaseDirectory, altFileBaseDirectory, onClient, readOnly, checkFileName);
                 entry.ChecksumFile = checksumFile;
                 entry.ReferenceCount = 1;
-                // On success the permit stays taken on purpose. It is released only in
-                // FinalizeEntry when the count reaches zero, and clearing the flag keeps the catch
-                // block from releasing it.
+                // The permit was already given back above, and clearing the flag keeps the catch
+                // block from releasing it again.
                 acquiredSemaphore = false;
                 return checksumFile;
             }
@@ -139,10 +144,6 @@ internal sealed class SharedChecksumFileManager {
         try {
             entry.ChecksumFile?.Dispose();
         } catch (Exception) {
-        } finally {
-            // The finally block always gives back the permit taken by the creating Acquire, even
-            // when Dispose throws.
-            entry.Semaphore.Release();
         }
     }
 
