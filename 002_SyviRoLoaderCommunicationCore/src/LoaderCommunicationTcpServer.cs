@@ -1882,7 +1882,7 @@ namespace SyviRo.Loader.CommunicationCore
                     {
                         FileInfo checkServiceFileInfo = new FileInfo(serviceFilePathName);
                         string gzipFilePathName = getCommunicationServiceGzipFilePathName(serviceFilePathName);
-                        if (!File.Exists(gzipFilePathName))
+                        if (!File.Exists(gzipFilePathName) || File.GetLastWriteTimeUtc(gzipFilePathName) != checkServiceFileInfo.LastWriteTimeUtc)
                         {
                             ClientHelper.CompressGzip(serviceFilePathName, gzipFilePathName);
                             File.SetLastWriteTimeUtc(gzipFilePathName, checkServiceFileInfo.LastWriteTimeUtc);
