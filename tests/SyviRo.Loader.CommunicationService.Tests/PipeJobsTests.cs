@@ -212,6 +212,19 @@ public class PipeJobsTests
             ClientHelper.DecompressGzipBytes(response.LoaderByteContent, copy);
             Assert.Equal("cached for the proxy", File.ReadAllText(copy));
 
+            // A cached file replaced under the same name is served anew, not from its first gzip copy.
+            File.WriteAllText(cached, "updated for the proxy");
+            File.SetLastWriteTimeUtc(cached, DateTime.UtcNow.AddMinutes(1));
+            response = client.ProcessLoaderCommunicationWithResponse(new LoaderCommData
+            {
+                MessageType = "GetDownloadFile",
+                MessageInfo = "0|0|",
+                ClientVersion = ProxyClientVersion,
+                ClientFileInfo = new ClientFileInfo { ContentFolder = "Data", FileName = "proxy.txt" },
+            });
+            ClientHelper.DecompressGzipBytes(response.LoaderByteContent, copy);
+            Assert.Equal("updated for the proxy", File.ReadAllText(copy));
+
             var missing = client.ProcessLoaderCommunicationWithResponse(new LoaderCommData
             {
                 MessageType = "GetDownloadFile",
