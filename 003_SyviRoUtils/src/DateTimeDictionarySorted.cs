@@ -17,8 +17,8 @@ public class DateTimeDictionarySorted<TValue> : IDateTimeDictionary<TValue> wher
 	}
 
 	/// <summary>
-	/// Acts as both enumerable and enumerator and returns itself, so two foreach loops over one
-	/// instance share the same position.
+	/// Acts as both enumerable and enumerator and returns itself, reset, so each foreach starts
+	/// over but two nested loops over one instance share the same position.
 	/// </summary>
 	private class DateTimeDictionarySortedEnumerator<TValue2> : IEnumerator<TValue2>, IEnumerator, IDisposable, IEnumerable<TValue2>, IEnumerable where TValue2 : IDateTimeDictionaryItem
 	{
@@ -86,11 +86,13 @@ public class DateTimeDictionarySorted<TValue> : IDateTimeDictionary<TValue> wher
 
 		public IEnumerator<TValue2> GetEnumerator()
 		{
+			Reset();
 			return this;
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
+			Reset();
 			return this;
 		}
 
