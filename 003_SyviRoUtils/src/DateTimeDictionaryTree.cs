@@ -627,12 +627,12 @@ public class DateTimeDictionaryTree<TValue> : DateTimeDictionaryTreeBase<TValue>
 
 		public IEnumerator<TValue2> GetEnumerator()
 		{
-			return this;
+			return new DateTimeDictionaryTreeEnumerator<TValue2>(dictionary, from, to);
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return this;
+			return GetEnumerator();
 		}
 
 		public override string ToString()
