@@ -87,7 +87,7 @@ public static class MathUtils
         }
     }
 
-    public static int SnapInput(double input, int multiple) => ((int)(input + ((double)multiple / 2d)) / multiple) * multiple;
+    public static int SnapInput(double input, int multiple) => Convert.ToInt32(Math.Floor((input + ((double)multiple / 2d)) / multiple)) * multiple;
 
     /// <summary>
     /// Scales to an integer grid first. With precision 2, input 1.234 and multiple 0.05 work on
