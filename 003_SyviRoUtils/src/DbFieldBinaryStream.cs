@@ -13,6 +13,7 @@ namespace SyviRo.Utils
     DbConnection conn = null;
     DbCommand command = null;
     Stream fieldStream = null;
+    DbDataReader dataReader = null;
     public override bool CanRead => true;
 
     public override bool CanSeek => false;
@@ -31,6 +32,7 @@ namespace SyviRo.Utils
       // First read one record
       CommandBehavior cmdBehavior = CommandBehavior.SequentialAccess;
       DbDataReader fieldReader = command.ExecuteReader(cmdBehavior);
+      this.dataReader = fieldReader;
       if (fieldReader.Read())
       {
         this.fieldStream = fieldReader.GetStream(0);
@@ -78,6 +80,14 @@ namespace SyviRo.Utils
       {
         fieldStream?.Dispose();
         fieldStream = null;
+      }
+      catch
+      {
+      }
+      try
+      {
+        dataReader?.Dispose();
+        dataReader = null;
       }
       catch
       {
