@@ -32,6 +32,9 @@ public class CollectionTests
         Assert.True(dict.ContainsKey(a.StartDateTime));
         Assert.Same(a, dict.GetValue(a.StartDateTime));
         Assert.Equal(new[] { b, a }, dict.GetInterval(d.AddHours(-1), d.AddDays(3)).ToArray());
+        var interval = dict.GetInterval(DateTimeExtensions.EmptyDate, d.AddDays(3));
+        Assert.True(interval.Any());
+        Assert.Equal(new[] { b, a }, interval.ToArray());
         Assert.True(dict.Remove(a));
         Assert.False(dict.ContainsKey(a.StartDateTime));
         Assert.Equal(new[] { b, c }, dict.ToArray());
@@ -42,6 +45,7 @@ public class CollectionTests
         desc.Add(early);
         desc.Add(late);
         Assert.Equal(new[] { late, early }, desc.GetInterval(d.AddMinutes(30), d.AddHours(2.5)).ToArray());
+        Assert.Equal(new[] { late }, desc.GetInterval(d.AddHours(1.25), new DateTime(9999, 12, 31, 23, 59, 59)).ToArray());
     }
 
     [Fact]
