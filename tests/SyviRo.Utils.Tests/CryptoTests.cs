@@ -102,6 +102,15 @@ public class CryptoTests
         Assert.Equal(expected, TaltatiaEncryption.GetHash("bc", "a", method));
     }
 
+    [Fact]
+    public void Base32_DecodesWhatItEncodes()
+    {
+        byte[] bytes = Encoding.ASCII.GetBytes("foob");
+        Assert.Equal("MZXW6YQ", bytes.BytesToBase32Rfc4648());
+        Assert.Equal(bytes, "MZXW6YQ".Base32ToBytesRfc4648());
+        Assert.Equal(bytes, bytes.BytesToBase32().Base32ToBytes());
+    }
+
     [Theory]
     [InlineData(TaltatiaEncryption.BytesEncodingStyle.Hex, "0x00ff10")]
     [InlineData(TaltatiaEncryption.BytesEncodingStyle.HexNoPrefix, "00ff10")]
