@@ -16,6 +16,13 @@ public class StringToolkitTests
     }
 
     [Fact]
+    public void ToDateTime_ReadsNamedMaskIn24Hours()
+    {
+        Assert.True("10.03.2024 14:30:00".ToDateTime("[datetime]", out DateTime dt));
+        Assert.Equal(new DateTime(2024, 3, 10, 14, 30, 0), dt);
+    }
+
+    [Fact]
     public void Directives_ReadWriteAndTest()
     {
         string dirs = "#USER=novak;#MODE=edit;#RO;";
