@@ -54,6 +54,7 @@ public class DateTimeDictionaryTree<TValue> : DateTimeDictionaryTreeBase<TValue>
 			if (_value.StartDateTime == DateTimeDictionary.minDate)
 			{
 				if (minDate != null) throw new ApplicationException("DateTimeDictionaryTree: minDate already exists");
+				if (_value.EndDateTime == DateTimeDictionary.maxDate && maxDate != null) throw new ApplicationException("DateTimeDictionaryTree: maxDate already exists");
 				// The item is fetched back by key after insertion, so minDate and maxDate point at
 				// the stored tree node rather than at the value.
 				minDate = GetItemValue(key);
