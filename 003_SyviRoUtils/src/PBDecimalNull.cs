@@ -701,7 +701,7 @@ namespace SyviRo.Utils
         /// </returns>
         public string ToString(IFormatProvider provider)
         {
-            return provider.Equals(CultureInfo.InvariantCulture) ? v.ToString() : v.ToString(provider);
+            return provider.Equals(CultureInfo.InvariantCulture) ? v.ToString(CultureInfo.InvariantCulture) : v.ToString(provider);
         }
 
         /// <summary>
