@@ -112,7 +112,7 @@ namespace SyviRo.Utils
     [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
     public static string ToSqlDateString(this DateTime dat)
     {
-      return dat.ToString(SqlDateFormat);
+      return dat.ToString(SqlDateFormat, CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ namespace SyviRo.Utils
     [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
     public static string ToSqlTimeString(this DateTime dat)
     {
-      return dat.ToString(SqlTimeFormat);
+      return dat.ToString(SqlTimeFormat, CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ namespace SyviRo.Utils
     [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
     public static string ToSqlDateTimeString(this DateTime dat)
     {
-      return dat.ToString(SqlDateTimeFormat);
+      return dat.ToString(SqlDateTimeFormat, CultureInfo.InvariantCulture);
     }
 
     /// <summary>
