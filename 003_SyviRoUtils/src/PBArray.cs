@@ -710,7 +710,7 @@ namespace SyviRo.Utils
         int IList.Add(object value)
         {
             Add((T)value);
-            return Count;
+            return Count - 1;
         }
         void IList.Clear()
         {
