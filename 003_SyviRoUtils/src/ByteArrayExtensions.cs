@@ -540,8 +540,8 @@ namespace SyviRo.Utils
     }
 
     /// <summary>
-    /// A MemoryStream is copied whole from its start; other streams are rewound when positioned,
-    /// which throws if they cannot seek.
+    /// A MemoryStream is copied whole from its start; other streams are rewound when positioned
+    /// and seekable, else read from where they are.
     /// </summary>
     public static byte[] ReadAllBytes(this Stream stream)
     {
@@ -557,7 +557,7 @@ namespace SyviRo.Utils
         return bytes;
       }
 
-      if (stream.Position > 0) stream.Position = 0;
+      if (stream.CanSeek && stream.Position > 0) stream.Position = 0;
       using (ms1 = new MemoryStream())
       {
         stream.CopyTo(ms1);
