@@ -52,6 +52,7 @@ public class ValueTypeTests
     [InlineData(16, 255, "FF")]
     [InlineData(8, 64, "100")]
     [InlineData(2, 5, "101")]
+    [InlineData(16, -1, "FFFFFFFF")]
     public void PositionalNotationConverter_RoundTrips(byte radix, int value, string text)
     {
         var c = new PositionalNotationConverter(radix);
