@@ -58,6 +58,24 @@ public class SqlTextTests
         Assert.Equal("", group);
     }
 
+    [Fact]
+    public void SqlLiterals_IgnoreTheCurrentCulture()
+    {
+        var saved = System.Globalization.CultureInfo.CurrentCulture;
+        var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        culture.NumberFormat.NumberDecimalSeparator = ",";
+        culture.DateTimeFormat.TimeSeparator = ".";
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            var at = new DateTime(2024, 3, 1, 10, 20, 30);
+            Assert.Equal("insert into t (a, d) values (1.5, '2024-03-01 10:20:30.000')",
+                StringExtensions.FormatSqlInsert("insert into t ({0}) values ({1})", "a", 1.5m, "d", at));
+            Assert.Equal("'2024-03-01 10:20:30.000'", new System.Text.StringBuilder().AppendSql(at).ToString());
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = saved; }
+    }
+
     [Theory]
     [InlineData("  select * from t", true)]
     [InlineData("exec proc", true)]
