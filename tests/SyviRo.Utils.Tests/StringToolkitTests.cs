@@ -31,6 +31,7 @@ public class StringToolkitTests
         Assert.True(dirs.HasDirective("RO"));
         Assert.False(dirs.HasDirective("MOD"));
         Assert.Equal("#A=1;", "1".ToDirective("A"));
+        Assert.Equal("#USER=novak;#A=z;", "#USER=novak;#A=xy".ReplaceDirective("A", "z", true));
     }
 
     [Fact]
@@ -40,6 +41,20 @@ public class StringToolkitTests
         foreach (string v in "#ROW1=a;#ROW2=b;#ROW3=c;".GetDirectiveEnumerable("ROW"))
             values.Add(v);
         Assert.Equal(new[] { "a", "b", "c" }, values);
+    }
+
+    [Fact]
+    public void PBStringFormat_WritesDayAndMonthNamesAndZero()
+    {
+        Assert.Equal("Wednesday 4. December 2024", new DateTime(2024, 12, 4).PBStringFormat("dddd d. mmmm yyyy"));
+        Assert.Equal("0", 0.0.PBStringFormat(""));
+    }
+
+    [Fact]
+    public void DateTexts_WithADayPastTheMonthAreNoDates()
+    {
+        Assert.False("2023-02-30".IsDateString());
+        Assert.False("2023-02-30 10:00:00".IsDateTimeString());
     }
 
     [Fact]
