@@ -573,9 +573,9 @@ namespace SyviRo.Utils
                             str.Append(veb);
                             veb = oldveb;
                             
-                            // Matching continues after the END tag. The loop's i++ skips one more
-                            // character, which lies past the tag.
-                            i = dj;
+                            // The loop's i++ adds one more, so scanning resumes just after the
+                            // END tag.
+                            i = dj - 1;
                         }
                     }
                 }
