@@ -21,6 +21,7 @@ public class SqlAndMaskTests
     public void FilterConditionBecomesDataWindowFilter()
     {
         Assert.Equal("lower(name) like 'novak%'", FilterExpressionUtils.DWEvaluateFilter("char(10)", "name", "=", "Novak", null, true, DateTime.Today));
+        Assert.Equal("name like 'Novak%'", FilterExpressionUtils.DWEvaluateFilter("char(10)", "name", "=", "Novak", null, false, DateTime.Today));
     }
 
     [Theory]
@@ -67,6 +68,7 @@ public class SqlAndMaskTests
             TranslateItem.TranslateAll("declare c1 cursor for select a from t", "D"));
         Assert.Contains("convert(datetime/*BY*/, getdate())",
             TranslateItem.TranslateAll("select dateadd(day, 1, getdate()) from dual", "E"));
+        Assert.Equal("select floor(price*power(10,2))/power(10,2) from t", TranslateItem.TranslateAll("select truncate(price,2) from t", "E"));
         Assert.Equal("select 1", TranslateItem.TranslateAll("select 1", ""));
     }
 }
