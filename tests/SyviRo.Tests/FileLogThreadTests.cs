@@ -37,6 +37,7 @@ public class FileLogThreadTests
         Assert.True(PBFile.WriteStringToFile(file, "line1\r\nline2", "", out var err), err);
         Assert.True(PBFile.ReadStringFromFile(file, out var text, ""));
         Assert.Equal("line1\r\nline2", text);
+        Assert.False(PBFile.WriteStringToFile(TestData.File("bad.xml"), "<a>", "#XML;", out err));
     }
 
     [Fact]
