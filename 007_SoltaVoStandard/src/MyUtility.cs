@@ -2373,9 +2373,9 @@ namespace SoltaVo.Standard
         }
         else
         {
-          for (int i = 0; i < 12; i++)
+          for (int i = 0; i < sStringSigned.Length; i++)
           {
-            if (data[data.Length - 12 + i] != (byte)sStringSigned[i])
+            if (data[data.Length - sStringSigned.Length + i] != (byte)sStringSigned[i])
             {
               bEnd = false;
               break;
