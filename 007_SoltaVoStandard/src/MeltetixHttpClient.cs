@@ -36,6 +36,8 @@ namespace SoltaVo.Standard
         public string Error { get; private set; }
         public string Result { get; private set; }
         public string Url { get; set; }
+        private string urlBase;
+        private string urlResolved;
         public HttpMethod Method { get; set; }
         public IReadOnlyDictionary<string, string> RealRequestHeaders => realRequestHeaders;
         public HttpContent Content { get; set; }
@@ -196,7 +198,8 @@ namespace SoltaVo.Standard
                 {
                     // Přidání URL a cesty 
                     // #URL=....;#URL_PATH=...;
-                    Url = Url + Directives.GetDirective("URL") + Directives.GetDirective("URL_PATH");
+                    if (Url != urlResolved) urlBase = Url;
+                    Url = urlResolved = urlBase + Directives.GetDirective("URL") + Directives.GetDirective("URL_PATH");
 
                     // Metoda
                     // #METHOD=POST;
@@ -219,7 +222,7 @@ namespace SoltaVo.Standard
                             }
                         }
                         catch { }
-                        Url = Url.Replace("#DNES#", dnes);
+                        Url = urlResolved = Url.Replace("#DNES#", dnes);
                     }
                     if (!Url.Contains("http") || !Url.Contains("//") || Url.MySplit("/").Length < 3)
                     {
@@ -260,7 +263,7 @@ namespace SoltaVo.Standard
                         if (this.Url.IndexOf("$in", StringComparison.OrdinalIgnoreCase) > 0 && xmlDoc != null)
                             if (xmlDoc?.DocumentElement != null)
                             {
-                                Url = MyUtility.EvalXml(xmlDoc, Url);
+                                Url = urlResolved = MyUtility.EvalXml(xmlDoc, Url);
                             }
                     }
                     catch (Exception ex)
