@@ -38,7 +38,7 @@ namespace MELTETIX.SimpleTestGUI.Utilities
                 {
                     // The auth-token is added only when the saved expiry is later than the local
                     // time now.
-                    if (MyUtility.StringToDateTime(savedUser?.LoginTokenValid.ToString()) > DateTime.Now)
+                    if (MyUtility.StringToDateTime(savedUser?.LoginTokenValid?.ToString()) > DateTime.Now)
                         request.Headers.Add("auth-token", savedUser?.LoginToken.ToString());
                 }
 
