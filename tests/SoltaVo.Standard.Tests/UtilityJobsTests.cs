@@ -32,6 +32,12 @@ public class UtilityJobsTests
         Assert.Equal("<a/>junk", MyUtility.GetPrettyXml("<a/>junk"));
         Assert.Equal("{\n  \"a\": 1\n}", MyUtility.GetPrettyJson("{\"a\":1}").Replace("\r\n", "\n"));
 
+        // $in{...} takes the value of the named element, whatever the case of its name.
+        xml.LoadXml("<Order><OrderId>7</OrderId></Order>");
+        var evaluated = Task.Run(() => MyUtility.EvalXml(xml, "orders/$in{OrderId}"));
+        Assert.True(evaluated.Wait(5000), "EvalXml did not end");
+        Assert.Equal("orders/7", evaluated.Result);
+
         // Element positions are the source's, whatever its line breaks, so SetPosition finds the attribute.
         using var reader = new XmlStringReader("<a>\n  <b x=\"1\">t</b>\r\n</a>");
         Assert.Equal(new[] { 0, 6, 16, 22 }, reader.Elements.Select(e => e.StartPositon));
@@ -56,6 +62,7 @@ public class UtilityJobsTests
 
         Assert.Equal(1234.5m, MyUtility.StringToNumeric("1 234,5".Replace(" ", "\u00A0")));
         Assert.Equal(1234.5m, MyUtility.StringToNumeric("1,234.5"));
+        Assert.Equal(1234.5m, MyUtility.StringToNumeric("1.234,5"));
         Assert.Equal(1500m, MyUtility.StringToNumeric("1.500,-"));
         Assert.Equal(0m, MyUtility.StringToNumeric("abc"));
         Assert.Equal(12, MyUtility.StringToInt("12,9"));
