@@ -30,6 +30,11 @@ public class HttpJobsTests
         Assert.Equal("{\"ok\":true}", client.Result);
         // the Authorization value never reaches the log
         Assert.DoesNotContain(Convert.ToBase64String(Encoding.UTF8.GetBytes("joe:secret")), client.GetLogAsString());
+
+        // the same instance sends again to the same address with the same headers
+        Assert.True(client.Send(), client.Error);
+        Assert.Equal("/api/items", server.Requests[1].Path);
+        Assert.Equal(seen.Headers["Authorization"], server.Requests[1].Headers["Authorization"]);
     }
 
     [Fact]
@@ -110,6 +115,9 @@ public class HttpJobsTests
         Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("joe:pw")), seen.Headers["Authorization"]);
         Assert.Equal("<r>25</r>", result);
         Assert.Equal("7", MyUtility.GetStringXmlValue(api.XmlBody, "order/id"));
+
+        api.Send();
+        Assert.Equal("/orders", server.Requests[1].Path);
     }
 
     [Fact]
