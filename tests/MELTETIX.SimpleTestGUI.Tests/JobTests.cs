@@ -60,6 +60,12 @@ public class JobTests
         Ui.WaitUntil(() => create.IsCompleted && page.MainTreeItems.Any(i => i.Name == project));
         var projectItem = page.MainTreeItems.First(i => i.Name == project);
         Assert.Equal(2, page.MainTreeItems.Count(i => i.Id == projectItem.Id || i.ParentId == projectItem.Id));
+        // The project's first call has no body or result yet: selecting it empties those editors.
+        page.EditorSource.Editor.Text = "jiné volání";
+        page.EditorResult.Editor.Text = "jiná odpověď";
+        Ui.Call<object>(page, "SetContent", page.MainTreeItems.First(i => i.ParentId == projectItem.Id));
+        Assert.Equal("", page.EditorSource.Editor.Text);
+        Assert.Equal("", page.EditorResult.Editor.Text);
 
         Ui.Call<object>(page, "CreateNewCallFor", projectItem.Id);
         Ui.AnswerNameDialog(window, "druhé volání");
