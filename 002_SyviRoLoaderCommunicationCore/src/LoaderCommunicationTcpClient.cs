@@ -20,7 +20,7 @@ namespace SyviRo.Loader.CommunicationCore
         {
         }
 
-        public LoaderCommunicationTcpClient(ITaltatiaEndpoint endpoint, ServerAddress fallbackServerAddress) : base(endpoint, 6)
+        public LoaderCommunicationTcpClient(ITaltatiaEndpoint endpoint, ServerAddress fallbackServerAddress) : base(endpoint, TaltatiaTcpShared.LoaderContractId)
         {
             this.fallbackServerAddress = fallbackServerAddress;
         }

@@ -12,7 +12,7 @@ namespace SyviRo.Loader.CommunicationCore
 	{
 		protected ITaltatiaSuperVisionDistributionContract superVisionDistributionServer;
 
-		public SuperVisionDistributionListenerContract(ITaltatiaSuperVisionDistributionContract SuperVisionDistributionServer) : base(12)
+		public SuperVisionDistributionListenerContract(ITaltatiaSuperVisionDistributionContract SuperVisionDistributionServer) : base(TaltatiaTcpShared.SuperVisionDistributionContractId)
 		{
 			this.superVisionDistributionServer = SuperVisionDistributionServer;
 		}

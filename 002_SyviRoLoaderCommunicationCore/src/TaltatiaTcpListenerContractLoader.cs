@@ -12,7 +12,7 @@ namespace SyviRo.Loader.CommunicationCore
 	{
 		protected IDalroTecTcpContract loaderServer;
 
-		public TaltatiaTcpListenerContractLoader(IDalroTecTcpContract loaderServer) : base(6)
+		public TaltatiaTcpListenerContractLoader(IDalroTecTcpContract loaderServer) : base(TaltatiaTcpShared.LoaderContractId)
 		{
 			this.loaderServer = loaderServer;
 		}

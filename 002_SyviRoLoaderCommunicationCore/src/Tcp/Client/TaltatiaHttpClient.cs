@@ -110,10 +110,10 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
       // Only contracts 6 and 7 map to a route; any other id throws before a request is built.
       switch (contractId)
       {
-        case 6: // Loader.
+        case TaltatiaTcpShared.LoaderContractId:
           u += "wpf_loader";
           break;
-        case 7: // Application.
+        case TaltatiaTcpShared.ApplicationServerContractId:
           u += "wpf_app";
           break;
         default:

@@ -526,7 +526,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
     private void SendConnectHandshake(Socket socket, TaltatiaByteArray sendBuffer)
     {
       TaltatiaTcpShared.Info("Connect handshaking");
-      socket.Send(sendBuffer.Data, 0, 256, SocketFlags.None, out var status);
+      socket.Send(sendBuffer.Data, 0, TaltatiaTcpShared.InitialContractSize, SocketFlags.None, out var status);
       if (status != SocketError.Success)
       {
         ThrowConnectFailure(socket, string.Format("Connect Send SocketError {0}:\r\n{1}", status,
@@ -538,14 +538,14 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
       IList<byte> contracts, string contractsString)
     {
       string failMsg;
-      var response = TaltatiaByteArray.GetByteArrayExact(256);
+      var response = TaltatiaByteArray.GetByteArrayExact(TaltatiaTcpShared.InitialContractSize);
       TaltatiaByteArray kba = null;
       byte[] myGuid = null;
       byte[] rsaModulus = null;
       byte[] rsaExponent = null;
       try
       {
-        var totalRd = socket.Receive(response, 0, 256, SocketFlags.None, out var status);
+        var totalRd = socket.Receive(response, 0, TaltatiaTcpShared.InitialContractSize, SocketFlags.None, out var status);
         if (status != SocketError.Success)
         {
           ThrowConnectFailure(socket, string.Format("Connect Receive1 SocketError {0}:\r\n{1}", status,
@@ -559,7 +559,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
           var swNoData = Stopwatch.StartNew();
           while (totalRd == 0)
           {
-            totalRd = socket.Receive(response, 0, 256, SocketFlags.None, out status);
+            totalRd = socket.Receive(response, 0, TaltatiaTcpShared.InitialContractSize, SocketFlags.None, out status);
             if (status != SocketError.Success)
             {
               ThrowConnectFailure(socket, string.Format("Connect Receive2 SocketError {0}:\r\n{1}", status,
@@ -967,7 +967,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
     /// </summary>
     public virtual void OnAlive(byte messageType, TaltatiaByteArray body)
     {
-      if (messageType == 7)
+      if (messageType == TaltatiaTcpShared.AliveInvalidMessageType)
       {
         MySocket.InvalidateSocket();
         ApplicationTerminated?.Invoke("TaltatiaTcpClient.OnAlive AliveInvalidMessageType", null);
@@ -1104,14 +1104,14 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
     /// </summary>
     public string SendWithResponse(out TaltatiaByteArray responseBody, out byte responseMessageType,
       byte contractId, TaltatiaByteArray requestBody = null, int messageNumber = -1,
-      byte messageType = 1)
+      byte messageType = TaltatiaTcpShared.BaseMessageType)
     {
       TaltatiaTcpShared.Info("TaltatiaTcpClient.SendWithResponse contractId={0}", contractId);
       responseBody = null;
       responseMessageType = 0;
       // Contract 4 is the alive channel. Alive calls leave IsSendRequest unset, so the alive
       // thread can tell a real request is queued and give way to it in Reconnect.
-      var isAlive = contractId == 4;
+      var isAlive = contractId == TaltatiaTcpShared.AliveContractId;
       if (!isAlive)
       {
         IsSendRequest = true;
@@ -1125,7 +1125,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
         string failMsg;
         bool isAliveExit;
         if ((failMsg = Reconnect(isAlive,
-              messageType == 4,
+              messageType == TaltatiaTcpShared.DisconnectMessageType,
               requestBody?.Data?.Length ?? 0, out isAliveExit)) != null)
         {
           if (isAliveExit)
@@ -1149,7 +1149,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
           messageNumber = lastMessageNumber + 1;
         }
 
-        if (contractId != 4)
+        if (contractId != TaltatiaTcpShared.AliveContractId)
         {
           lastMessageNumber = messageNumber;
         }
@@ -1188,7 +1188,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
           var maxResponseWaitMilliseconds = 90000;
           // Alive requests of at most 1000 bytes wait only 20000 ms; everything else starts at
           // 90000 ms.
-          if (contractId == 4 && reqLen <= 1000)
+          if (contractId == TaltatiaTcpShared.AliveContractId && reqLen <= 1000)
           {
             maxResponseWaitMilliseconds = 20000;
           }
@@ -1222,7 +1222,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
 
             lastAction = "before reconnect";
             if ((failMsg = Reconnect(isAlive,
-                  messageType == 4,
+                  messageType == TaltatiaTcpShared.DisconnectMessageType,
                   requestBody?.Data?.Length ?? 0,
                   out isAliveExit)) != null)
             {
@@ -1252,7 +1252,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
               contractId, messageNumber, messageType, requestBody != null, reqLen);
             // Type 4 is a disconnecting message. No reply is awaited: the contract is detached and
             // the socket invalidated right after sending.
-            if (messageType == 4)
+            if (messageType == TaltatiaTcpShared.DisconnectMessageType)
             {
               responseBody = null;
               responseMessageType = 0;

@@ -161,7 +161,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
 			}
 
 			// На стороне клиента это всего лишь активация серверного контракта
-			if ((ret = SendWithResponse(b, 1, out TaltatiaByteArray b2, out byte _)) != null)
+			if ((ret = SendWithResponse(b, TaltatiaTcpShared.BaseMessageType, out TaltatiaByteArray b2, out byte _)) != null)
 			{
 				throw new TaltatiaTcpClientException("InitializeContract SendWithResponse failed\r\n--\r\n" + ret);
 			}
@@ -201,7 +201,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
 
 			// The result of the disconnect send is ignored, so the handlers below are detached
 			// even when the server did not answer.
-			SendWithResponse(b, 4, out TaltatiaByteArray _, out byte _);
+			SendWithResponse(b, TaltatiaTcpShared.DisconnectMessageType, out TaltatiaByteArray _, out byte _);
 
 			Endpoint.Reconnecting -= OnReconnecting;
 			Endpoint.Reconnected -= OnReconnected;

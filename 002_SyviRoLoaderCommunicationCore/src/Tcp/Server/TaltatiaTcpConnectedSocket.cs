@@ -119,7 +119,7 @@ public class TaltatiaTcpConnectedSocket
 			}
 			TaltatiaTcpShared.Info("Server.OnPacketReceived ContractId={0} MessageNumber={1} MessageType={2} Body={3} LastReceivedMessageNumber={4}", contractId, messageNumber, messageType, body != null, LastReceivedMessageNumber);
 
-			if (contractId == 4)
+			if (contractId == TaltatiaTcpShared.AliveContractId)
 			{
 				// alive packet
 				TaltatiaTcpShared.Info("Server.OnPacketReceived Alive LastReceivedMessageNumber={0} thisHash={1}", LastReceivedMessageNumber, GetHashCode());
@@ -162,7 +162,7 @@ public class TaltatiaTcpConnectedSocket
 				LastReceivedMessageNumber = messageNumber;
 			}
 
-			if (contractId == 4)
+			if (contractId == TaltatiaTcpShared.AliveContractId)
 			{
 				// Alive packet
 				if (ParentListener.Contracts == null)
@@ -200,13 +200,13 @@ public class TaltatiaTcpConnectedSocket
 				if (stop || !anyOk)
 				{
 					TaltatiaTcpShared.Info("Server.Alive stop={0} anyOk={1} messageNumber={2}", stop, anyOk, messageNumber);
-					if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, 7, null, RemoteGuid, maxEncryptionLevel, out TaltatiaByteArray invalidState)) != null)
+					if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, TaltatiaTcpShared.AliveInvalidMessageType, null, RemoteGuid, maxEncryptionLevel, out TaltatiaByteArray invalidState)) != null)
 					{
 						TaltatiaTcpShared.FailExt(es, "AliveInvalidMessageType - packet creation failed");
 						MySocket?.InvalidateSocket();
 						return;
 					}
-					SendBytes(invalidState, contractId, messageNumber, 7);
+					SendBytes(invalidState, contractId, messageNumber, TaltatiaTcpShared.AliveInvalidMessageType);
 					// The pause gives the type 7 reply time to be sent before the socket is
 					// invalidated.
 					System.Threading.Thread.Sleep(100);
@@ -214,13 +214,13 @@ public class TaltatiaTcpConnectedSocket
 					return;
 				}
 				TaltatiaTcpShared.Info("Server.Alive Accept messageNumber={0}", messageNumber);
-				if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, 6, stateRemote, RemoteGuid, maxEncryptionLevel, out TaltatiaByteArray bNewState)) != null)
+				if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, TaltatiaTcpShared.AliveAcceptMessageType, stateRemote, RemoteGuid, maxEncryptionLevel, out TaltatiaByteArray bNewState)) != null)
 				{
 					TaltatiaTcpShared.FailExt(es, "AliveAcceptMessageType - packet creation failed");
 					MySocket?.InvalidateSocket();
 					return;
 				}
-				SendBytes(bNewState, contractId, messageNumber, 6);
+				SendBytes(bNewState, contractId, messageNumber, TaltatiaTcpShared.AliveAcceptMessageType);
 				return;
 			}
 			// A contract that is not registered is logged and ignored; nothing is sent back.
@@ -247,12 +247,12 @@ public class TaltatiaTcpConnectedSocket
 					TaltatiaTcpShared.FailExt(es, "Socket OnPacketReceived Exception sending error:\r\n{0}", e2);
 					return;
 				}
-				if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, 3, bExceptionToReturn, RemoteGuid, encryptionLevel, out TaltatiaByteArray bb)) != null)
+				if ((es = TaltatiaTcpShared.GetPacket(contractId, messageNumber, TaltatiaTcpShared.ExceptionMessageType, bExceptionToReturn, RemoteGuid, encryptionLevel, out TaltatiaByteArray bb)) != null)
 				{
 					TaltatiaTcpShared.FailExt(es, "Socket OnPacketReceived Exception sending packet error:\r\n{0}", e2);
 					return;
 				}
-				SendBytes(bb, contractId, messageNumber, 3);
+				SendBytes(bb, contractId, messageNumber, TaltatiaTcpShared.ExceptionMessageType);
 			}
 
 			TaltatiaTcpShared.Info("TaltatiaTcpConnectedSocket.OnPacketReceived end");
@@ -313,7 +313,7 @@ public class TaltatiaTcpConnectedSocket
 	public void SendBytes(TaltatiaByteArray packet, byte contractId, int messageNumber, byte messageType)
 	{
 		TaltatiaTcpShared.Info("SendBytes messageNumber={0} contractId={1} messageType={2}", messageNumber, contractId, messageType);
-		if (contractId != 4 && messageType != 8 && messageType != 9)
+		if (contractId != TaltatiaTcpShared.AliveContractId && messageType != TaltatiaTcpShared.WorkingMessageType && messageType != TaltatiaTcpShared.AliveDataReadyMessageType)
 		{
 			if (LastResponse != null && LastResponse != packet)
 				TaltatiaByteArray.PutTaltatiaByteArray(LastResponse, true);

@@ -85,7 +85,7 @@ public class TaltatiaTcpListenerContract
         // here.
         if(contractItem == null) return false;
         
-        if(messageType == 5)//alive
+        if(messageType == TaltatiaTcpShared.AliveMessageType)//alive
         {
             if(contractItem != null)
             {
@@ -180,7 +180,7 @@ public class TaltatiaTcpListenerContract
             
             // Alive messages (type 5) are not timed. Other messages start the stopwatch that
             // OnTestWorking uses to send long-running notices.
-            if (contractItem != null&&messageType != 5)
+            if (contractItem != null&&messageType != TaltatiaTcpShared.AliveMessageType)
                 lock (contractItem.workingOnReceivedData)
                 {
                     contractItem.workingOnMessageNumber = messageNumber;
@@ -221,7 +221,7 @@ public class TaltatiaTcpListenerContract
                 // Type 3 carries the serialized remote exception back under the same message
                 // number as the request.
                 if ((error = TaltatiaTcpShared.GetPacket(
-                    ContractId, messageNumber, 3,data,
+                    ContractId, messageNumber, TaltatiaTcpShared.ExceptionMessageType,data,
                     remoteGuid,encryptionLevel, out packet)) != null)
                 {
                     error =  TaltatiaTcpShared.FailExt(error,
@@ -229,7 +229,7 @@ public class TaltatiaTcpListenerContract
                     return;
                 }
                 
-                connectedSocket.SendBytes(packet, ContractId, messageNumber, 3);
+                connectedSocket.SendBytes(packet, ContractId, messageNumber, TaltatiaTcpShared.ExceptionMessageType);
             }
             
             TaltatiaTcpShared.Info("TaltatiaTcpListenerContract.dataReceived end");
@@ -337,7 +337,7 @@ public class TaltatiaTcpListenerContract
         string error;
         TaltatiaByteArray data;
         if ((error = TaltatiaTcpShared.GetPacket(
-                ContractId, 1, 9, null,
+                ContractId, 1, TaltatiaTcpShared.AliveDataReadyMessageType, null,
                 remoteGuid, 
                 TaltatiaEncryptionLevel.Plain, out data)) != null)
         {
@@ -355,7 +355,7 @@ public class TaltatiaTcpListenerContract
         for (int i = 0; i < listeners.Length; i++)
         {
             listeners[i].SetDataReady(remoteGuid, data, ContractId, 1,
-                                      9);
+                                      TaltatiaTcpShared.AliveDataReadyMessageType);
         }
     }
 

@@ -68,7 +68,7 @@ public class TaltatiaTcpListenerContractItem
     {
         retBody = null;
 
-        if (messageType == 1 && contractMethodInt == 101)
+        if (messageType == TaltatiaTcpShared.BaseMessageType && contractMethodInt == 101)
         {
             TaltatiaTcpShared.Info("TaltatiaTcpListenerContractItem.OnDataReceived InitializeContract");
             var result = OnInitialize();
@@ -78,7 +78,7 @@ public class TaltatiaTcpListenerContractItem
                 throw new ApplicationException("TaltatiaTcpListenerContractLoader.OnPacketReceived ConnectLoader result write error\r\n--\r\n" + error);
             return true;
         }
-        if (messageType == 4 && contractMethodInt == 102)
+        if (messageType == TaltatiaTcpShared.DisconnectMessageType && contractMethodInt == 102)
         {
             TaltatiaTcpShared.Info("TaltatiaTcpListenerContractItem.OnDataReceived DisconnectContract");
             OnDisconnect();
@@ -135,8 +135,8 @@ public class TaltatiaTcpListenerContractItem
             messageNumber, messageType, body != null, encryptionLevel);
 
         // Only types 1, 2 and 4 carry a method id; other types are accepted and get no reply.
-        if (messageType == 1 || messageType == 2 ||
-            messageType == 4)
+        if (messageType == TaltatiaTcpShared.BaseMessageType || messageType == TaltatiaTcpShared.BaseNonGZipMessageType ||
+            messageType == TaltatiaTcpShared.DisconnectMessageType)
         {
             string error;
             if ((error = body.ReadVarInt(out int contractMethodInt)) != null)
