@@ -36,11 +36,11 @@ namespace SyviRo.Loader.CommunicationCore
                     byte respTaltatiaReturnType;
 
                     TaltatiaByteArray writeByteArray = TaltatiaByteArray.GetTaltatiaByteArray();
-                    if ((err = writeByteArray.WriteVarInt((int)TaltatiaTcpMessageType.ProcessLoaderCommunication)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse WriteEnum failed\r\n--\r\n" + err);
+                    if ((err = writeByteArray.WriteVarInt(TaltatiaTcpMessageType.ProcessLoaderCommunication)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse WriteEnum failed\r\n--\r\n" + err);
                     if ((err = writeByteArray.WriteTaltatiaByteArraySerializable(commData)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse WriteTaltatiaByteArraySerializable failed\r\n--\r\n" + err);
 
                     TaltatiaByteArray respByteArray;
-                    if ((err = SendWithResponse(writeByteArray, (int)TaltatiaTcpMessageType.ProcessLoaderCommunication, out respByteArray, out respTaltatiaReturnType)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse SendWithResponse failed\r\n--\r\n" + err);
+                    if ((err = SendWithResponse(writeByteArray, TaltatiaTcpMessageType.ProcessLoaderCommunication, out respByteArray, out respTaltatiaReturnType)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse SendWithResponse failed\r\n--\r\n" + err);
 
                     LoaderCommData commDataResp = null;
                     if (respByteArray != null && (err = respByteArray.ReadTaltatiaByteArraySerializable(out commDataResp)) != null) throw new ApplicationException("ProcessLoaderCommunicationWithResponse ReadTaltatiaByteArraySerializable failed\r\n--\r\n" + err + "\r\n--\r\n\r\nResponseBody: " + respByteArray.ToString() + "\r\nRequestBody: " + writeByteArray.ToString());

@@ -116,7 +116,7 @@ namespace SyviRo.Loader.CommunicationCore
         {
             try
             {
-                var tcpClient = new TaltatiaSuperVisionDistributionClient(TaltatiaTcpClientManager.GetEndpoint(serverAddress, (int)TaltatiaTcpMessageType.SuperVisionDistributionContract));
+                var tcpClient = new TaltatiaSuperVisionDistributionClient(TaltatiaTcpClientManager.GetEndpoint(serverAddress, TaltatiaTcpMessageType.SuperVisionDistributionContract));
                 tcpClient.InitializeContract();
                 ServerAddress = serverAddress;
                 connectDone = true;
@@ -1261,7 +1261,7 @@ namespace SyviRo.Loader.CommunicationCore
     /// </summary>
     public class TaltatiaSuperVisionDistributionClient : TaltatiaTcpClientContractBase<ITaltatiaSuperVisionDistributionContract>, ITaltatiaSuperVisionDistributionContract
     {
-        public TaltatiaSuperVisionDistributionClient(SyviRo.Loader.CommunicationCore.Tcp.Client.ITaltatiaEndpoint endpoint) : base(endpoint, ((int)TaltatiaTcpMessageType.SuperVisionDistributionContract))
+        public TaltatiaSuperVisionDistributionClient(SyviRo.Loader.CommunicationCore.Tcp.Client.ITaltatiaEndpoint endpoint) : base(endpoint, TaltatiaTcpMessageType.SuperVisionDistributionContract)
         {
         }
 

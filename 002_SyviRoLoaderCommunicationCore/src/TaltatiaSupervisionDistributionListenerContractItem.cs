@@ -41,7 +41,7 @@ namespace SyviRo.Loader.CommunicationCore
 			// unhandled reach the switch, and every other case returns the base result.
 			var ret = base.OnDataReceived(connectedSocket, messageNumber, ref messageType, body, encryptionLevel, contractMethodInt, out retBody);
 
-			if (messageType == (byte)TaltatiaTcpMessageType.Request && ret == false)
+			if (messageType == TaltatiaTcpMessageType.Request && ret == false)
 			{
 				switch (contractMethodInt)
 				{

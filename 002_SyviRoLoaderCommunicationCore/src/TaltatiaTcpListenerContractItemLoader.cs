@@ -36,7 +36,7 @@ namespace SyviRo.Loader.CommunicationCore
 			// switch.
 			var ret = base.OnDataReceived(connectedSocket, messageNumber, ref messageType, body, encryptionLevel, contractMethodInt, out retBody);
 
-			if (messageType == (byte)TaltatiaTcpMessageType.Request && ret == false)
+			if (messageType == TaltatiaTcpMessageType.Request && ret == false)
 			{
 				switch (contractMethodInt)
 				{
@@ -64,7 +64,7 @@ namespace SyviRo.Loader.CommunicationCore
 							|| loaderCommDataRet.MessageType == "ClientInfoAccepted"
 							|| loaderCommDataRet.MessageType == "CommunicationServiceInfoAccepted"
 							|| loaderCommDataRet.MessageType == "WinLoaderInfoAccepted")
-							{ messageType = (byte)TaltatiaTcpMessageType.MultipleResponses; }
+							{ messageType = TaltatiaTcpMessageType.MultipleResponses; }
 						}
 
 						retBody = TaltatiaByteArray.GetTaltatiaByteArray(-1);
