@@ -17,8 +17,7 @@ public static class AppDomainsExtension {
 	public static List<ITaltatiaAppDomain> GetAppDomainList() {
 		if (TaltatiaAppDomainFactory.SingleDomain) {
 			// Snapshot copy, so later registrations don't change the returned list.
-			var ad = appDomainList.Keys.ToList();
-			return ad;
+			return appDomainList.Keys.ToList();
 		}
 		return getAppDomainList().Select(TaltatiaAppDomain.GetOrCreate).ToList();
 	}
@@ -60,8 +59,7 @@ public static class AppDomainsExtension {
 				var type = typeof(appDomainDictionary);
 				var proxy = (appDomainDictionary)appDomain.CreateInstanceAndUnwrap(
 					type.Assembly.FullName!, type.FullName ?? "noname");
-				var data = proxy.tryGetSingleDomainObject<T>(name);
-				return data;
+				return proxy.tryGetSingleDomainObject<T>(name);
 			}
 		} catch {
 			// ignored
@@ -74,8 +72,7 @@ public static class AppDomainsExtension {
 		try {
 			// The cache is static, so this fresh instance still reads the shared entries.
 			var proxy = new appDomainDictionary();
-			var data = proxy.tryGetSingleDomainObject<T>(name);
-			return data;
+			return proxy.tryGetSingleDomainObject<T>(name);
 		} catch {
 			// ignored
 		}

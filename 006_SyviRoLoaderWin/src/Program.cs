@@ -421,8 +421,7 @@ namespace SyviRo.Loader.Win
         static string tryToStart(string[] args, LoaderFastSplashWindow loaderSplashWindow, LoaderFastSplashPage loaderSplashPage)
         {
             var npipe = new LoaderInNewProcessNamedPipes();
-            var loaderInvocation = npipe.Start(args, "Win", loaderSplashWindow, loaderSplashPage, ClassStartStopwatch.StartStopwatch);
-            return loaderInvocation;
+            return npipe.Start(args, "Win", loaderSplashWindow, loaderSplashPage, ClassStartStopwatch.StartStopwatch);
         }
 
         private static string GetStartupErrorDialogHeader(string errorMessage)

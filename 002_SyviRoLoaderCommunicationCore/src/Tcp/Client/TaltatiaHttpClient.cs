@@ -149,8 +149,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Client
             response.EnsureSuccessStatusCode();
 
             contentStream.CopyTo(ms);
-            var bytes = ms.ToArray();
-            return bytes;
+            return ms.ToArray();
           }
         }
       }

@@ -51,8 +51,7 @@ namespace SyviRo.Loader.CommunicationCore.Tcp.Shared
         /// <summary> New buffer for at least <paramref name="size" /> bytes, LengthLimit = size (-1 = empty, growing). </summary>
         public static TaltatiaByteArray GetTaltatiaByteArray(int size = -1)
         {
-            var r = new TaltatiaByteArray(new byte[Math.Max(size, DefaultCapacity)], Math.Max(size, 0), true);
-            return r;
+            return new TaltatiaByteArray(new byte[Math.Max(size, DefaultCapacity)], Math.Max(size, 0), true);
         }
 
         /// <summary> Wraps an existing buffer (length -1 = whole buffer) for reading. </summary>

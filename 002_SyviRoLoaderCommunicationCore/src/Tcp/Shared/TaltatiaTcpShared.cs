@@ -1326,8 +1326,7 @@ public static class TaltatiaTcpShared
         lock (publicRSAx)
         {
             using var _ = asymmetricLock.EnterScope();
-            var r = publicRSAx.Encrypt(plainBytes, oeap);
-            return r;
+            return publicRSAx.Encrypt(plainBytes, oeap);
         }
     }
 
