@@ -23,7 +23,7 @@ namespace SyviRo.Loader.CommunicationCore
 		private string host = "localhost";
 		public string Host { get { return host; } set { if (host == value) { return; } host = value; OnPropertyChanged("Host"); } }
 
-		private int port = 4466;
+		private int port = LoaderCore.ServerAddress.DefaultPort;
 		public int Port { get { return port; } set { if (port == value) { return; } port = value; OnPropertyChanged("Port"); } }
 
 		private TaltatiaEncryptionLevel encryption = TaltatiaEncryptionLevel.SymmetricFast;
@@ -58,8 +58,8 @@ namespace SyviRo.Loader.CommunicationCore
 			Host = GetCommValue("Host", "localhost");
 			int intPort;
 
-			if (Int32.TryParse(GetCommValue("Port", 4466.ToString()), out intPort) == false)
-			{ intPort = 4466; }
+			if (Int32.TryParse(GetCommValue("Port", LoaderCore.ServerAddress.DefaultPort.ToString()), out intPort) == false)
+			{ intPort = LoaderCore.ServerAddress.DefaultPort; }
 
 			Port = intPort;
 
