@@ -323,7 +323,7 @@ namespace SyviRo.Loader.Visual
                     , string logName = "Application")
         {
             // Every entry from here uses event ID 1111.
-            WindowsLog.WriteLoaderWindowsApplicationLog(message, logType, 1111, sourceName, logName);
+            WindowsLog.WriteLoaderWindowsApplicationLog(message, logType, WindowsLog.LoaderMessage, sourceName, logName);
         }
         #endregion
 

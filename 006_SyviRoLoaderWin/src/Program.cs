@@ -383,7 +383,7 @@ namespace SyviRo.Loader.Win
                 }
 
                 message += "\r\n\r\nhttp://support.vendor.example/event/1111";
-                EventLog.WriteEntry(sourceName, message, logType, 1111);
+                EventLog.WriteEntry(sourceName, message, logType, CommunicationCore.WindowsLog.LoaderMessage);
             }
             catch (Exception)
             {
