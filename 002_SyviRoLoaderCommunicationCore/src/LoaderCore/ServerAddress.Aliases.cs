@@ -113,11 +113,11 @@ namespace SyviRo.Loader.CommunicationCore.LoaderCore
                 if (start >= 0 && end >= 0)
                 {
                     addresses = addresses.Substring(start + 4, end - start - 4);
-                    var decrypted = addresses;
+                    var srcaddresses = addresses;
                     addresses = ClientHelper.TryKrcDecript(addresses);
                     // A payload that TryKrcDecript changes counts as encrypted, so its entries are
                     // marked Hidden.
-                    if (!StringComparer.Ordinal.Equals(decrypted, addresses))
+                    if (!StringComparer.Ordinal.Equals(srcaddresses, addresses))
                     {
                         hidden = true;
                     }
