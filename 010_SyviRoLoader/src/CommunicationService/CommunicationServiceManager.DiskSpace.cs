@@ -816,9 +816,9 @@ namespace SyviRo.Loader.CommunicationService
 
                 // Size limits are checked on both the request and the response. An oversized
                 // response is replaced by an error instead of being written to the pipe.
-                if (!TryValidateNamedPipePayload(payload, "COMM_REQUEST.Payload", out string repeaterInputError))
+                if (!TryValidateNamedPipePayload(payload, "COMM_REQUEST.Payload", out string payloadValidationError))
                 {
-                    await SendErrorResponse(pipeServer, envelope, "PAYLOAD_TOO_LARGE", repeaterInputError);
+                    await SendErrorResponse(pipeServer, envelope, "PAYLOAD_TOO_LARGE", payloadValidationError);
                     return;
                 }
 
@@ -832,9 +832,9 @@ namespace SyviRo.Loader.CommunicationService
                     Response = response
                 };
 
-                if (!TryValidateNamedPipePayload(responsePayload, "COMM_RESPONSE.Payload", out repeaterInputError))
+                if (!TryValidateNamedPipePayload(responsePayload, "COMM_RESPONSE.Payload", out payloadValidationError))
                 {
-                    await SendErrorResponse(pipeServer, envelope, "PAYLOAD_TOO_LARGE", repeaterInputError);
+                    await SendErrorResponse(pipeServer, envelope, "PAYLOAD_TOO_LARGE", payloadValidationError);
                     return;
                 }
 

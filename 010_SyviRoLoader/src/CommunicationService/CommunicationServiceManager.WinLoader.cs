@@ -425,21 +425,21 @@ namespace SyviRo.Loader.CommunicationService
                 Directory.CreateDirectory(directoryName);
             }
 
-            var md51 = ClientFileInfo.GetMD5FromFileTag(fileInfo.FileTag);
+            var expectedMd5 = ClientFileInfo.GetMD5FromFileTag(fileInfo.FileTag);
             OptionalProcessLog.WriteCommunicationService($"win-loader materialization start path={fileRelativePath} target={filePathName}");
-            var md52 = ClientHelper.DecompressGzipBytesWithRetry(byteContent, filePathName, resFileInfo.FileTime);
-            var md53 = ClientFileInfo.GetMD5FromFileTag(resFileInfo.FileTag);
-            if (!string.Equals(md52, md53, StringComparison.OrdinalIgnoreCase))
+            var writtenMd5 = ClientHelper.DecompressGzipBytesWithRetry(byteContent, filePathName, resFileInfo.FileTime);
+            var serverMd5 = ClientFileInfo.GetMD5FromFileTag(resFileInfo.FileTag);
+            if (!string.Equals(writtenMd5, serverMd5, StringComparison.OrdinalIgnoreCase))
             {
-                throw new ApplicationException($"Unexpected File [{fileRelativePath}] checksum\r\n[{md52}]\r\n[{md53}]");
+                throw new ApplicationException($"Unexpected File [{fileRelativePath}] checksum\r\n[{writtenMd5}]\r\n[{serverMd5}]");
             }
 
-            if (!string.Equals(md52, md51, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(writtenMd5, expectedMd5, StringComparison.OrdinalIgnoreCase))
             {
-                throw new ApplicationException($"Unexpected File [{fileRelativePath}] checksum\r\n[{md52}]\r\n[{md51}]");
+                throw new ApplicationException($"Unexpected File [{fileRelativePath}] checksum\r\n[{writtenMd5}]\r\n[{expectedMd5}]");
             }
 
-            OptionalProcessLog.WriteCommunicationService($"win-loader materialization done path={fileRelativePath} target={filePathName} md5={md52}");
+            OptionalProcessLog.WriteCommunicationService($"win-loader materialization done path={fileRelativePath} target={filePathName} md5={writtenMd5}");
             return true;
         }
 
