@@ -338,18 +338,17 @@ namespace SyviRo.Loader.CommunicationService
         private static bool TryDownloadWinLoaderManifestFile(
             LoaderCommunicationTcpClient tcpClient,
             string runtimeLabel,
-            ClientFileInfo cfi,
+            ClientFileInfo fileInfo,
             string filePathName,
             string fileRelativePath,
             long totalFileSizes,
             long downloadFileSizes)
         {
             var isFirstData = true;
-            var byteContent = (byte[])null;
+            byte[] byteContent = null;
             var copyPos = 0;
             var remainingSize = int.MaxValue;
             var clientDataObject = new LoaderCommData();
-            var fileInfo = cfi;
             ClientFileInfo resFileInfo;
 
             do
