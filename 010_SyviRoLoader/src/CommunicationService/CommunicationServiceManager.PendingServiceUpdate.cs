@@ -286,7 +286,7 @@ namespace SyviRo.Loader.CommunicationService
             // (33554432), is rejected before the buffer is allocated, which keeps a bad prefix
             // from forcing a huge allocation.
             int length = BitConverter.ToInt32(await ReadExactAsync(pipeServer, 4, cancellationToken), 0);
-            if (length <= 0 || length > 33554432) {
+            if (length <= 0 || length > NamedPipeLimits.MaxPayloadBytes) {
                 TaltatiaTcpShared.Fail("TryReadFirstEnvelopeAsync rejected unsupported legacy/invalid frame length: {0}", length);
                 return null;
             }

@@ -45,7 +45,7 @@ namespace SyviRo.Loader.CommunicationService
         /// Allows at most 16 named-pipe requests to run at the same time; further callers wait on
         /// the semaphore.
         /// </summary>
-        private readonly SemaphoreSlim _namedPipeRequestLimiter = new(initialCount: 16, maxCount: 16);
+        private readonly SemaphoreSlim _namedPipeRequestLimiter = new(initialCount: MaxConcurrentNamedPipeRequests, maxCount: MaxConcurrentNamedPipeRequests);
         /// <summary>
         /// DateTime.MinValue means no aggressive cleanup has run yet, so the first time check
         /// always finds it overdue.
