@@ -14,7 +14,7 @@ namespace SyviRo.Loader.CommunicationService;
 
 public partial class CommunicationServiceManager
 {
-    #region IISKService
+    #region Start and stop
 
     public void Start(string[] args)
     {
