@@ -24,45 +24,44 @@ namespace SyviRo.Loader.CommunicationService
                 return;
             }
 
-            var firstMessage = firstEnvelope;
             // Unsupported protocol versions are refused before dispatch, so handlers only ever see
             // payloads in a known format.
-            if (!NamedPipeProtocolVersionPolicy.IsSupported(firstMessage.ProtocolVersion))
+            if (!NamedPipeProtocolVersionPolicy.IsSupported(firstEnvelope.ProtocolVersion))
             {
-                var rejectionMessage = NamedPipeProtocolVersionPolicy.GetRejectionMessage(firstMessage.ProtocolVersion);
-                TaltatiaTcpShared.Fail("Named pipe protocol version rejected: client sent {0}, {1}", firstMessage.ProtocolVersion, rejectionMessage);
-                await SendErrorResponse(pipeServer, firstMessage, "UNSUPPORTED_PROTOCOL_VERSION", rejectionMessage);
+                var rejectionMessage = NamedPipeProtocolVersionPolicy.GetRejectionMessage(firstEnvelope.ProtocolVersion);
+                TaltatiaTcpShared.Fail("Named pipe protocol version rejected: client sent {0}, {1}", firstEnvelope.ProtocolVersion, rejectionMessage);
+                await SendErrorResponse(pipeServer, firstEnvelope, "UNSUPPORTED_PROTOCOL_VERSION", rejectionMessage);
                 return;
             }
 
-            switch (firstMessage.MessageType)
+            switch (firstEnvelope.MessageType)
             {
                 case "HELLO":
                     TaltatiaTcpShared.Info("Named pipe HELLO received");
                     break;
                 case "START_NONVISUAL_REQUEST":
-                    await HandleStartNonvisualRequest(pipeServer, firstMessage);
+                    await HandleStartNonvisualRequest(pipeServer, firstEnvelope);
                     break;
                 case "COMM_REQUEST":
-                    await HandleCommRequest(pipeServer, firstMessage);
+                    await HandleCommRequest(pipeServer, firstEnvelope);
                     break;
                 case "DOWNLOAD_FILE_REQUEST":
-                    await HandleDownloadFileRequest(pipeServer, firstMessage);
+                    await HandleDownloadFileRequest(pipeServer, firstEnvelope);
                     break;
                 case "START_FILE_SYNC_REQUEST":
-                    await HandleStartFileSyncRequest(pipeServer, firstMessage);
+                    await HandleStartFileSyncRequest(pipeServer, firstEnvelope);
                     break;
                 case "FILE_SYNC_PROGRESS_REQUEST":
-                    await HandleFileSyncProgressRequest(pipeServer, firstMessage);
+                    await HandleFileSyncProgressRequest(pipeServer, firstEnvelope);
                     break;
                 case "DISCONNECT":
-                    await HandleDisconnect(pipeServer, firstMessage);
+                    await HandleDisconnect(pipeServer, firstEnvelope);
                     return;
                 case "HEARTBEAT":
-                    await HandleHeartbeat(pipeServer, firstMessage);
+                    await HandleHeartbeat(pipeServer, firstEnvelope);
                     return;
                 default:
-                    await SendErrorResponse(pipeServer, firstMessage, "UNKNOWN_MESSAGE", "Unknown message type: " + firstMessage.MessageType);
+                    await SendErrorResponse(pipeServer, firstEnvelope, "UNKNOWN_MESSAGE", "Unknown message type: " + firstEnvelope.MessageType);
                     break;
             }
         }
