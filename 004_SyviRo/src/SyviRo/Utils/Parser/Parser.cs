@@ -86,7 +86,7 @@ namespace SyviRo.Utils.Parser {
             } catch (TaltatiaExpressionException) {
                 throw;
             } catch (ThreadAbortException) {
-                throw; // always keep this catch - Without it, a ThreadAbortException thrown in the next clause gets translated to a TaltatiaException (issue 1093)
+                throw; // always keep this catch - Without it, a ThreadAbortException thrown in the next clause gets translated to a TaltatiaException
             } catch (Exception e) {
                 throw new TaltatiaExpressionException("Invalid expression\r\nError: " + e.Message + "\r\nExpression: " + expression, expression, e);
             }
