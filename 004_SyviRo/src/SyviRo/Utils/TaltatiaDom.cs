@@ -23,43 +23,43 @@ public static class TaltatiaDom
 
     public static void XmlLoad(XmlDocument doc, string nodename)
     {
-        XmlLoad(doc, (string)null, (string)null, nodename, (string)null, (string)null, (string)null, (string)null, false, false, false, (Encoding)null, false, "", 20);
+        XmlLoad(doc, null, null, nodename, null, null, null, null, false, false, false, null, false, "", 20);
     }
 
     public static void XmlLoad(XmlDocument doc, string nodename, Encoding encoding, string globalNS = "")
     {
-        XmlLoad(doc, (string)null, (string)null, nodename, (string)null, (string)null, (string)null, (string)null, false, false, false, encoding, false, globalNS, 20);
+        XmlLoad(doc, null, null, nodename, null, null, null, null, false, false, false, encoding, false, globalNS, 20);
     }
 
     public static void XmlLoadXmlFile(XmlDocument doc, string filename, string xsltname, Encoding encoding = null, bool useXmlReader = false)
     {
-        XmlLoad(doc, filename, xsltname, (string)null, (string)null, (string)null, (string)null, (string)null, false, false, useXmlReader, encoding, false, "", 20);
+        XmlLoad(doc, filename, xsltname, null, null, null, null, null, false, false, useXmlReader, encoding, false, "", 20);
     }
 
     public static void XmlLoadXmlFile(XmlDocument doc, string filename, string xsltname, bool useXmlReader = false)
     {
-        XmlLoad(doc, filename, xsltname, (string)null, (string)null, (string)null, (string)null, (string)null, false, false, useXmlReader, (Encoding)null, false, "", 20);
+        XmlLoad(doc, filename, xsltname, null, null, null, null, null, false, false, useXmlReader, null, false, "", 20);
     }
 
     public static void XmlLoad(XmlDocument doc, string filename, string xsltname, string nodename, string rowsepar, string colsepar, string structrow, string structrowx, bool enableXsltScript = false, bool debugMode = false, bool useXmlReader = false, Encoding encoding = null, bool useOldAmpReplacing = false, string globalNS = "", int typZdroje = 20)
     {
-        if ((object)doc == null)
+        if (doc == null)
             throw new ArgumentNullException(nameof(doc));
-        if ((object)filename != null && filename.Equals(""))
-            filename = (string)null;
-        if ((object)xsltname != null && xsltname.Equals(""))
-            xsltname = (string)null;
-        if ((object)nodename != null && nodename.Equals(""))
-            nodename = (string)null;
-        if ((object)rowsepar != null && rowsepar.Equals(""))
-            rowsepar = (string)null;
-        if ((object)colsepar != null && colsepar.Equals(""))
-            colsepar = (string)null;
-        if ((object)structrow != null && structrow.Equals(""))
-            structrow = (string)null;
-        if ((object)structrowx != null && structrowx.Equals(""))
-            structrowx = (string)null;
-        if ((object)rowsepar == null && (object)filename != null)
+        if (filename != null && filename.Equals(""))
+            filename = null;
+        if (xsltname != null && xsltname.Equals(""))
+            xsltname = null;
+        if (nodename != null && nodename.Equals(""))
+            nodename = null;
+        if (rowsepar != null && rowsepar.Equals(""))
+            rowsepar = null;
+        if (colsepar != null && colsepar.Equals(""))
+            colsepar = null;
+        if (structrow != null && structrow.Equals(""))
+            structrow = null;
+        if (structrowx != null && structrowx.Equals(""))
+            structrowx = null;
+        if (rowsepar == null && filename != null)
         {
             if (!useXmlReader)
             {
@@ -71,9 +71,9 @@ public static class TaltatiaDom
                 doc.Load(reader);
             }
         }
-        else if ((object)rowsepar == null && (object)filename == null)
+        else if (rowsepar == null && filename == null)
         {
-            if ((object)nodename == null)
+            if (nodename == null)
                 nodename = "root";
             string str = "";
             string[] strArray = nodename.Split(' ');
@@ -84,7 +84,7 @@ public static class TaltatiaDom
             else
                 doc.LoadXml("<?xml version=\"1.0\" encoding=" + (encoding == null ? "\"windows-1250\"" : "\"" + encoding.HeaderName + "\"") + " standalone=\"no\"?><" + nodename + " " + globalNS + "></" + (string.IsNullOrEmpty(str) ? nodename : str) + ">");
         }
-        else if ((object)rowsepar != null)
+        else if (rowsepar != null)
         {
             Encoding fileEnc = encoding ?? PBBlob.GetEncodingByHeader(filename);
             StreamReader streamReader = new StreamReader(filename, fileEnc);
@@ -94,7 +94,7 @@ public static class TaltatiaDom
             // already holds entities such as "&lt;" ends up as "&amp;lt;" and reaches the document
             // as literal text.
             txt = txt.Replace("&", "&amp;");
-            if ((object)nodename == null)
+            if (nodename == null)
                 nodename = "root";
             if (string.IsNullOrEmpty(globalNS))
                 doc.LoadXml("<?xml version=\"1.0\" encoding=" + (encoding == null ? "\"windows-1250\"" : "\"" + encoding.HeaderName + "\"") + " standalone=\"no\"?><" + nodename + "></" + nodename + ">");
@@ -104,7 +104,7 @@ public static class TaltatiaDom
             // LF, tab and semicolon, so "\13\10" becomes a CRLF row separator.
             StringExtensions.SubstituteTreeElement tokenSubstitutionTable = StringExtensions.Substitute("\\13|\r|\\10|\n|\\9|\t|\\59|;", "|");
             rowsepar = StringExtensions.Substitute(rowsepar, tokenSubstitutionTable);
-            if ((object)colsepar != null)
+            if (colsepar != null)
                 colsepar = StringExtensions.Substitute(colsepar, tokenSubstitutionTable);
             // Table used to escape the five XML special characters in cell and subrow text that is
             // later placed into InnerXml.
@@ -145,7 +145,7 @@ public static class TaltatiaDom
                     // are given. When structrow and structrowx are set, only rows that start a
                     // structure become row content, and the lines that follow are folded in as
                     // subrows.
-                    if ((object)rowsepar != null && (object)structrow != null && (object)structrowx != null && (object)colsepar == null)
+                    if (rowsepar != null && structrow != null && structrowx != null && colsepar == null)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         // structrowx is a 1-based column: with "3", the first two characters are
@@ -169,7 +169,7 @@ public static class TaltatiaDom
                             element.InnerXml = stringBuilder.ToString();
                         }
                     }
-                    else if ((object)rowsepar != null && (object)structrow != null && (object)structrowx != null && (object)colsepar != null)
+                    else if (rowsepar != null && structrow != null && structrowx != null && colsepar != null)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
@@ -196,7 +196,7 @@ public static class TaltatiaDom
                             element.InnerXml = stringBuilder.ToString();
                         }
                     }
-                    else if ((object)rowsepar != null && (object)structrow == null && (object)structrowx == null && (object)colsepar == null)
+                    else if (rowsepar != null && structrow == null && structrowx == null && colsepar == null)
                     {
                         // With useOldAmpReplacing, ampersands become the marker "%AMP%". Since the
                         // text was already escaped, "&" arrives here as "&amp;" and becomes
@@ -206,7 +206,7 @@ public static class TaltatiaDom
                         else
                             element.InnerText = strArray[index].Replace("&", "%AMP%");
                     }
-                    else if ((object)rowsepar != null && (object)colsepar != null && (object)structrow == null && (object)structrowx == null)
+                    else if (rowsepar != null && colsepar != null && structrow == null && structrowx == null)
                     {
                         string[] strArray4 = splitWithQuotation(strArray[index], colsepar);
                         StringBuilder stringBuilder = new StringBuilder();
@@ -243,7 +243,7 @@ public static class TaltatiaDom
             {
             }
         }
-        if ((object)xsltname != null)
+        if (xsltname != null)
         {
             // Records whether the caller chose an encoding before the Windows-1250 default is
             // applied. This decides whether the stylesheet's output encoding is rewritten.
@@ -377,27 +377,27 @@ public static class TaltatiaDom
       int typZdroje = 20,
       bool useValidCsv = true)
     {
-        if ((object)xsltname != null && xsltname.Equals(""))
-            xsltname = (string)null;
-        if ((object)nodename != null && nodename.Equals(""))
-            nodename = (string)null;
-        if ((object)rowsepar != null && rowsepar.Equals(""))
-            rowsepar = (string)null;
-        if ((object)colsepar != null && colsepar.Equals(""))
-            colsepar = (string)null;
-        if ((object)structrow != null && structrow.Equals(""))
-            structrow = (string)null;
-        if ((object)structrowx != null && structrowx.Equals(""))
-            structrowx = (string)null;
-        if ((object)rowsepar != null)
+        if (xsltname != null && xsltname.Equals(""))
+            xsltname = null;
+        if (nodename != null && nodename.Equals(""))
+            nodename = null;
+        if (rowsepar != null && rowsepar.Equals(""))
+            rowsepar = null;
+        if (colsepar != null && colsepar.Equals(""))
+            colsepar = null;
+        if (structrow != null && structrow.Equals(""))
+            structrow = null;
+        if (structrowx != null && structrowx.Equals(""))
+            structrowx = null;
+        if (rowsepar != null)
         {
             string txt = textSource;
-            if ((object)nodename == null)
+            if (nodename == null)
                 nodename = "root";
             doc.LoadXml("<?xml version=\"1.0\" encoding=\"windows-1250\" standalone=\"no\"?><" + nodename + "></" + nodename + ">");
             StringExtensions.SubstituteTreeElement tokenSubstitutionTable = StringExtensions.Substitute("\\13|\r|\\10|\n|\\9|\t|\\59|;", "|");
             rowsepar = StringExtensions.Substitute(rowsepar, tokenSubstitutionTable);
-            if ((object)colsepar != null)
+            if (colsepar != null)
                 colsepar = StringExtensions.Substitute(colsepar, tokenSubstitutionTable);
             StringExtensions.SubstituteTreeElement substituteTreeElement = StringExtensions.Substitute("&|&amp;|<|&lt;|>|&gt;|\"|&quot;|'|&apos;", "|");
             // For any source type other than 20, the whole text is kept as a single row, which
@@ -419,7 +419,7 @@ public static class TaltatiaDom
                     element = doc.CreateElement("row");
                     XmlAddAttribute(element, "id", num1.ToString());
                     ++num1;
-                    if ((object)rowsepar != null && (object)structrow != null && (object)structrowx != null && (object)colsepar == null)
+                    if (rowsepar != null && structrow != null && structrowx != null && colsepar == null)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
@@ -434,7 +434,7 @@ public static class TaltatiaDom
                             element.InnerXml = stringBuilder.ToString();
                         }
                     }
-                    else if ((object)rowsepar != null && (object)structrow != null && (object)structrowx != null && (object)colsepar != null)
+                    else if (rowsepar != null && structrow != null && structrowx != null && colsepar != null)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
@@ -459,11 +459,11 @@ public static class TaltatiaDom
                             element.InnerXml = stringBuilder.ToString();
                         }
                     }
-                    else if ((object)rowsepar != null && (object)structrow == null && (object)structrowx == null && (object)colsepar == null)
+                    else if (rowsepar != null && structrow == null && structrowx == null && colsepar == null)
                     {
                         element.InnerText = strArray[index];
                     }
-                    else if ((object)rowsepar != null && (object)colsepar != null && (object)structrow == null && (object)structrowx == null)
+                    else if (rowsepar != null && colsepar != null && structrow == null && structrowx == null)
                     {
                         // For type 30, columns are split with real CSV quoting rules; other types
                         // use the simpler quote-aware splitter.
@@ -483,7 +483,7 @@ public static class TaltatiaDom
                     doc.GetElementsByTagName(nodename)[0].AppendChild(element);
             }
         }
-        if ((object)xsltname != null)
+        if (xsltname != null)
         {
             MemoryStream memoryStream = new MemoryStream();
             XslCompiledTransform xslCompiledTransform = new XslCompiledTransform();
@@ -653,8 +653,8 @@ public static class TaltatiaDom
     {
         if (string.IsNullOrEmpty(filename))
             throw new ArgumentException("TaltatiaDom.XmlSave failed - filename is null or empty");
-        if ((object)xsltname != null && xsltname.Equals(""))
-            xsltname = (string)null;
+        if (xsltname != null && xsltname.Equals(""))
+            xsltname = null;
         bool useCustomEncoding = encoding != null;
         if (encoding == null)
             encoding = EncodingExtensions.Encoding1250;
@@ -668,7 +668,7 @@ public static class TaltatiaDom
         FileStream fileStream = (FileStream)null;
         try
         {
-            if ((object)xsltname != null)
+            if (xsltname != null)
             {
                 MemoryStream memoryStream = new MemoryStream();
                 XslCompiledTransform xslCompiledTransform = new XslCompiledTransform();
@@ -782,7 +782,7 @@ public static class TaltatiaDom
         if (node == null)
             throw new NullReferenceException("Node is null");
         string name = node.Name;
-        if ((object)name == null)
+        if (name == null)
             throw new NullReferenceException("Node name is null");
         return name;
     }
@@ -790,7 +790,7 @@ public static class TaltatiaDom
     public static string XmlGetText(XmlNode node)
     {
         string innerText = node.InnerText;
-        if ((object)innerText == null)
+        if (innerText == null)
             throw new NullReferenceException();
         return innerText;
     }
@@ -810,7 +810,7 @@ public static class TaltatiaDom
         {
             str = "";
         }
-        if ((object)str == null)
+        if (str == null)
             str = "";
         return str;
     }
@@ -854,7 +854,7 @@ public static class TaltatiaDom
     public static string XmlGetAttribute(XmlNode node, string name)
     {
         string obj = node.Attributes.GetNamedItem(name).Value;
-        if ((object)obj == null)
+        if (obj == null)
             throw new NullReferenceException("Bad attribute name.");
         return obj;
     }
@@ -871,7 +871,7 @@ public static class TaltatiaDom
     {
         // Creating through the owner document means an XmlDocument itself cannot be passed here;
         // it has no owner document.
-        XmlAttribute attribute = (object)namespaceURI != null ? node.OwnerDocument.CreateAttribute(name, namespaceURI) : node.OwnerDocument.CreateAttribute(name);
+        XmlAttribute attribute = namespaceURI != null ? node.OwnerDocument.CreateAttribute(name, namespaceURI) : node.OwnerDocument.CreateAttribute(name);
         attribute.Value = value;
         node.Attributes.Append(attribute);
     }
@@ -889,7 +889,7 @@ public static class TaltatiaDom
         if (strArray.Length > 1)
         {
             name = strArray[0];
-            element1 = (object)namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
+            element1 = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
             foreach (string str in strArray)
             {
                 if (string.Equals(name, str) || str.IndexOf('=') == -1)
@@ -914,7 +914,7 @@ public static class TaltatiaDom
         }
         else
         {
-            element1 = (object)namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
+            element1 = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
         }
         node.AppendChild(element1);
         if (element1 == null)
@@ -992,7 +992,7 @@ public static class TaltatiaDom
       string name,
       string namespaceURI)
     {
-        if ((object)namespaceURI == null)
+        if (namespaceURI == null)
             return doc.CreateElement(name);
         string name1 = TaltatiaDom.XmlStripElementPrefix(prefix, name);
         if (name1.IndexOf(':') > -1)
@@ -1073,7 +1073,7 @@ public static class TaltatiaDom
     public static string XmlQuery(XmlNode node, string query)
     {
         string str = node.XPathValue(query);
-        if ((object)str == null)
+        if (str == null)
             throw new NullReferenceException("Failed to execute the xPath query.");
         return str;
     }
@@ -1081,7 +1081,7 @@ public static class TaltatiaDom
     public static string XmlGetXml(XmlNode node)
     {
         string outerXml = node.OuterXml;
-        if ((object)outerXml == null)
+        if (outerXml == null)
             throw new ApplicationException("Failed to load the xml element.");
         return outerXml;
     }
