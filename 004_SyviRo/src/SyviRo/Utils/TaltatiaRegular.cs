@@ -11,11 +11,11 @@ namespace SyviRo.Utils {
         public int[] cesta = new int[100];
         public int cesta_idx = -1;
         public int cnt_nahrady = -1;
-        public string old_co = (string?)null;
-        public string txt = (string?)null;
-        public char[] txtArr = (char[]?)null;
-        public string CimNahradit = (string?)null;
-        public string Co = (string?)null;
+        public string old_co = null;
+        public string txt = null;
+        public char[] txtArr = null;
+        public string CimNahradit = null;
+        public string Co = null;
 
         public TaltatiaRegular() {
         }
@@ -112,10 +112,10 @@ namespace SyviRo.Utils {
                 // opakovat and nic are left as they were; Zapis overwrites every field it uses for
                 // entries that are written again.
                 for (index1 = 0; index1 < this.cnt_nahrady; ++index1) {
-                    this.nahrady[index1].hodnota = (string?)null;
-                    this.nahrady[index1].hodnotaUpper = (string?)null;
+                    this.nahrady[index1].hodnota = null;
+                    this.nahrady[index1].hodnotaUpper = null;
                     this.nahrady[index1].hodnotaStart = '\0';
-                    this.nahrady[index1].token = (string?)null;
+                    this.nahrady[index1].token = null;
                     this.zavorky[index1].prvni = 0;
                     this.zavorky[index1].posledni = 0;
                 }
@@ -144,7 +144,7 @@ namespace SyviRo.Utils {
                         // p is 1-based (MidChar), so p == length + 1 means the whole pattern has
                         // been read and the pending literal or set must be flushed.
                         if (p == length + 1) {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0)
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0)
                                 ++num1;
                             break;
                         }
@@ -184,7 +184,7 @@ namespace SyviRo.Utils {
                             // Every flush follows the same rule: a token is advanced only when the
                             // flushed item was not preceded by '|'. Alternatives therefore share
                             // one token and are linked through dalsi_stejny.
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                                 if (!flag2)
                                     this.Zvys(ref token);
@@ -199,7 +199,7 @@ namespace SyviRo.Utils {
                             ++num1;
                             this.Zvys(ref token);
                         } else if (ch2 == '[') {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                                 if (!flag2)
                                     this.Zvys(ref token);
@@ -214,7 +214,7 @@ namespace SyviRo.Utils {
                         } else if (flag3) {
                             if (ch2 == ']') {
                                 ch1 = flag4 ? 'N' : 'V';
-                                if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                                if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                     ++num1;
                                     if (!flag2)
                                         this.Zvys(ref token);
@@ -245,7 +245,7 @@ namespace SyviRo.Utils {
                                     str1 += "\u00A0";
                             }
                         } else if (ch2 == '-' || ch2 == '^' || ch2 == '~' || ch2 == '`') {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                                 if (!flag2)
                                     this.Zvys(ref token);
@@ -276,7 +276,7 @@ namespace SyviRo.Utils {
                             this.Zvys(ref token);
                             ch1 = ' ';
                         } else if (ch2 == '(') {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                                 if (!flag2)
                                     this.Zvys(ref token);
@@ -297,7 +297,7 @@ namespace SyviRo.Utils {
                             // "010201".
                             token += "01";
                         } else if (ch2 == ')') {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0)
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0)
                                 ++num1;
                             flag2 = false;
                             str1 = "";
@@ -343,7 +343,7 @@ namespace SyviRo.Utils {
                             // to that entry. After a group, nic is set on the group's '(' item so
                             // that the whole group can be skipped.
                             if (ch1 != ' ') {
-                                if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                                if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                     ++num1;
                                     this.Zvys(ref token);
                                 }
@@ -361,7 +361,7 @@ namespace SyviRo.Utils {
                             if (this.nahrady[index].typ == 'G')
                                 index = this.zavorky[this.nahrady[index].grupa - 1].prvni;
                             this.nahrady[index].nic = ch2 == '*';
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                                 this.Zvys(ref token);
                             }
@@ -369,7 +369,7 @@ namespace SyviRo.Utils {
                             str1 = "";
                             ch1 = ' ';
                         } else if (ch2 == '|' || ch2 == '?') {
-                            if (this.Zapis(num1, str1, num2, ch1, token) != (short)0) {
+                            if (this.Zapis(num1, str1, num2, ch1, token) != 0) {
                                 ++num1;
                             }
                             str1 = "";
@@ -380,7 +380,7 @@ namespace SyviRo.Utils {
                             // matches nothing.
                             token = this.nahrady[checked(num1 - 1)].token;
                             if (ch2 == '?') {
-                                if (this.Zapis(num1, str1, num2, 'K', token) != (short)0) {
+                                if (this.Zapis(num1, str1, num2, 'K', token) != 0) {
                                     ++num1;
                                     this.Zvys(ref token);
                                 }
@@ -913,7 +913,7 @@ namespace SyviRo.Utils {
             return vcem;
         }
 
-        public ITranslateString CopyTranslationObject() => (ITranslateString) new TaltatiaRegular(this.Co, this.CimNahradit);
+        public ITranslateString CopyTranslationObject() => new TaltatiaRegular(this.Co, this.CimNahradit);
 
         /// <summary>
         /// One compiled pattern item. typ is one of K (literal), X (any), W (whitespace run), V/N
