@@ -126,7 +126,7 @@ public static class TaltatiaDom
             // Strips the C0 control characters that XML 1.0 does not allow, except tab, LF and CR,
             // so that LoadXml and InnerText never receive them.
             Regex regex = new Regex("[\\x01-\\x08]|\\x0B|\\x0C|[\\x0E-\\x1F]|\\x7F");
-            XmlElement element = (XmlElement)null;
+            XmlElement element = null;
             int num1 = 1;
             for (int index = 0; index < strArray.Length; ++index)
             {
@@ -280,17 +280,17 @@ public static class TaltatiaDom
                 // The stylesheet is re-serialized and encoded with encoding1 so the reader sees
                 // bytes that match the declaration it will parse.
                 MemoryStream input = new MemoryStream(encoding1.GetBytes(outerXml));
-                XmlTextReader reader1 = new XmlTextReader((Stream)input);
+                XmlTextReader reader1 = new XmlTextReader(input);
                 reader1.WhitespaceHandling = WhitespaceHandling.All;
                 if (enableXsltScript)
                 {
                     XsltSettings settings = new XsltSettings();
                     XmlUrlResolver xmlUrlResolver = new XmlUrlResolver();
-                    xslCompiledTransform.Load((XmlReader)reader1, settings, (XmlResolver)xmlUrlResolver);
+                    xslCompiledTransform.Load(reader1, settings, xmlUrlResolver);
                 }
                 else
                 {
-                    xslCompiledTransform.Load((XmlReader)reader1);
+                    xslCompiledTransform.Load(reader1);
                 }
                 input.Close();
             }
@@ -300,7 +300,7 @@ public static class TaltatiaDom
                 {
                     XsltSettings settings = new XsltSettings();
                     XmlUrlResolver xmlUrlResolver = new XmlUrlResolver();
-                    xslCompiledTransform.Load(xsltname, settings, (XmlResolver)xmlUrlResolver);
+                    xslCompiledTransform.Load(xsltname, settings, xmlUrlResolver);
                 }
                 else
                 {
@@ -309,7 +309,7 @@ public static class TaltatiaDom
             }
             // The output is taken as bytes so that the encoding from xsl:output decides how it is
             // written.
-            xslCompiledTransform.Transform((IXPathNavigable)doc, (XsltArgumentList)null, (Stream)memoryStream);
+            xslCompiledTransform.Transform(doc, null, memoryStream);
             memoryStream.Seek(0L, SeekOrigin.Begin);
             byte[] fromStream;
             fromStream = memoryStream.ToArray();
@@ -320,7 +320,7 @@ public static class TaltatiaDom
                 {
                     using (MemoryStream memoryStream1 = new MemoryStream(fromStream))
                     {
-                        doc.Load((Stream)memoryStream1);
+                        doc.Load(memoryStream1);
                     }
                 }
                 catch (System.Threading.ThreadAbortException)
@@ -338,7 +338,7 @@ public static class TaltatiaDom
                         {
                             using (MemoryStream memoryStream1 = new MemoryStream(fromStream))
                             {
-                                using (StreamReader streamReader = new StreamReader((Stream)memoryStream1))
+                                using (StreamReader streamReader = new StreamReader(memoryStream1))
                                 {
                                     File.WriteAllText(str, streamReader.ReadToEnd());
                                 }
@@ -406,7 +406,7 @@ public static class TaltatiaDom
             if (typZdroje == 20)
                 strArray = txt.Split(rowsepar);
             Regex regex = new Regex("[\\x01-\\x08]|\\x0B|\\x0C|[\\x0E-\\x1F]|\\x7F");
-            XmlElement element = (XmlElement)null;
+            XmlElement element = null;
             int num1 = 1;
             for (int index = 0; index < strArray.Length; ++index)
             {
@@ -491,15 +491,15 @@ public static class TaltatiaDom
             {
                 XsltSettings settings = new XsltSettings();
                 XmlUrlResolver xmlUrlResolver = new XmlUrlResolver();
-                xslCompiledTransform.Load(xsltname, settings, (XmlResolver)xmlUrlResolver);
+                xslCompiledTransform.Load(xsltname, settings, xmlUrlResolver);
             }
             else
             {
                 xslCompiledTransform.Load(xsltname);
             }
-            xslCompiledTransform.Transform((IXPathNavigable)doc, (XsltArgumentList)null, (Stream)memoryStream);
+            xslCompiledTransform.Transform(doc, null, memoryStream);
             memoryStream.Seek(0L, SeekOrigin.Begin);
-            doc.Load((Stream)memoryStream);
+            doc.Load(memoryStream);
             memoryStream.Close();
         }
     }
@@ -562,11 +562,11 @@ public static class TaltatiaDom
         MemoryStream memoryStream = new MemoryStream();
         // The writer uses UTF-8 and is deliberately not disposed, since disposing it would close
         // the returned stream.
-        StreamWriter streamWriter = new StreamWriter((Stream)memoryStream);
+        StreamWriter streamWriter = new StreamWriter(memoryStream);
         streamWriter.Write(s);
         streamWriter.Flush();
         memoryStream.Position = 0L;
-        return (Stream)memoryStream;
+        return memoryStream;
     }
 
     /// <summary>
@@ -665,7 +665,7 @@ public static class TaltatiaDom
             XmlDeclaration firstChild = (XmlDeclaration)doc.FirstChild;
             firstChild.Encoding = encoding.WebName;
         }
-        FileStream fileStream = (FileStream)null;
+        FileStream fileStream = null;
         try
         {
             if (xsltname != null)
@@ -689,16 +689,16 @@ public static class TaltatiaDom
                         namedItem.Value = encoding.WebName;
                     string outerXml = xmlDocument.InnerXml;
                     MemoryStream input = new MemoryStream(encoding1.GetBytes(outerXml));
-                    XmlTextReader reader = new XmlTextReader((Stream)input);
+                    XmlTextReader reader = new XmlTextReader(input);
                     if (enableXsltScript)
                     {
                         XsltSettings settings = new XsltSettings();
                         XmlUrlResolver xmlUrlResolver = new XmlUrlResolver();
-                        xslCompiledTransform.Load((XmlReader)reader, settings, (XmlResolver)xmlUrlResolver);
+                        xslCompiledTransform.Load(reader, settings, xmlUrlResolver);
                     }
                     else
                     {
-                        xslCompiledTransform.Load((XmlReader)reader);
+                        xslCompiledTransform.Load(reader);
                     }
                     input.Close();
                 }
@@ -708,26 +708,26 @@ public static class TaltatiaDom
                     {
                         XsltSettings settings = new XsltSettings();
                         XmlUrlResolver xmlUrlResolver = new XmlUrlResolver();
-                        xslCompiledTransform.Load(xsltname, settings, (XmlResolver)xmlUrlResolver);
+                        xslCompiledTransform.Load(xsltname, settings, xmlUrlResolver);
                     }
                     else
                     {
                         xslCompiledTransform.Load(xsltname);
                     }
                 }
-                xslCompiledTransform.Transform((IXPathNavigable)doc, (XsltArgumentList)null, (Stream)memoryStream);
+                xslCompiledTransform.Transform(doc, null, memoryStream);
                 memoryStream.Seek(0L, SeekOrigin.Begin);
                 // Non-XML output, such as a text method, is written as raw transform bytes without
                 // being reparsed, and the method returns early.
                 if (!isXmlOut)
                 {
                     fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
-                    memoryStream.WriteTo((Stream)fileStream);
+                    memoryStream.WriteTo(fileStream);
                     memoryStream.Close();
                     return;
                 }
                 // XML output replaces doc and is then saved again with the writer settings below.
-                doc.Load((Stream)memoryStream);
+                doc.Load(memoryStream);
                 memoryStream.Close();
             }
             fileStream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -740,7 +740,7 @@ public static class TaltatiaDom
                 OmitXmlDeclaration = false,
                 CheckCharacters = false
             };
-            XmlWriter w = XmlWriter.Create((Stream)fileStream, settings1);
+            XmlWriter w = XmlWriter.Create(fileStream, settings1);
             doc.Save(w);
         }
         finally
@@ -885,7 +885,7 @@ public static class TaltatiaDom
     {
         XmlDocument xmlDocument = (node as XmlDocument) ?? node.OwnerDocument;
         string[] strArray = name.Split(' ');
-        XmlElement element1 = (XmlElement)null;
+        XmlElement element1 = null;
         if (strArray.Length > 1)
         {
             name = strArray[0];
@@ -930,7 +930,7 @@ public static class TaltatiaDom
     {
         XmlDocument xmlDocument = (node as XmlDocument) ?? node.OwnerDocument;
         string[] strArray = name.Split(' ');
-        XmlElement element1 = (XmlElement)null;
+        XmlElement element1 = null;
         if (strArray.Length > 1)
         {
             name = strArray[0];
@@ -1031,7 +1031,7 @@ public static class TaltatiaDom
     public static XmlElement XmlInsertElement(XmlNode node, XmlNode befel, string name)
     {
         XmlElement newChild = node.OwnerDocument.CreateElement(name);
-        node.InsertBefore((XmlNode)newChild, befel);
+        node.InsertBefore(newChild, befel);
         if (newChild == null)
             throw new NullReferenceException("Unable to insert a new element.");
         return newChild;
@@ -1045,7 +1045,7 @@ public static class TaltatiaDom
     {
         XmlElement newChild = node.OwnerDocument.CreateElement(name);
         newChild.InnerText = value;
-        node.InsertBefore((XmlNode)newChild, befel);
+        node.InsertBefore(newChild, befel);
         if (newChild == null)
             throw new NullReferenceException("Unable to insert new text element.");
         return newChild;
@@ -1125,7 +1125,7 @@ public static class TaltatiaDom
             else
                 query = "default:" + query;
         }
-        System.Xml.XPath.XPathExpression xpathExpression = System.Xml.XPath.XPathExpression.Compile(query, (IXmlNamespaceResolver)nsm);
+        System.Xml.XPath.XPathExpression xpathExpression = System.Xml.XPath.XPathExpression.Compile(query, nsm);
         System.Xml.XPath.XPathNavigator navigator = node.CreateNavigator();
         if (xpathExpression != null && navigator != null)
         {
