@@ -127,7 +127,7 @@ public static class TaltatiaDom
             // so that LoadXml and InnerText never receive them.
             Regex regex = new Regex("[\\x01-\\x08]|\\x0B|\\x0C|[\\x0E-\\x1F]|\\x7F");
             XmlElement element = null;
-            int num1 = 1;
+            int nextId = 1;
             for (int index = 0; index < strArray.Length; ++index)
             {
                 if (regex.IsMatch(strArray[index]))
@@ -139,8 +139,8 @@ public static class TaltatiaDom
                 if (strArray[index] != "")
                 {
                     element = doc.CreateElement("row");
-                    XmlAddAttribute(element, "id", num1.ToString());
-                    ++num1;
+                    XmlAddAttribute(element, "id", nextId.ToString());
+                    ++nextId;
                     // The four branches are chosen by which of structrow, structrowx and colsepar
                     // are given. When structrow and structrowx are set, only rows that start a
                     // structure become row content, and the lines that follow are folded in as
@@ -163,8 +163,8 @@ public static class TaltatiaDom
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
                                 ++index;
-                                stringBuilder.Append("<subrow id=\"" + num1.ToString() + "\">" + StringExtensions.Substitute(strArray[index], substituteTreeElement) + "</subrow>");
-                                ++num1;
+                                stringBuilder.Append("<subrow id=\"" + nextId.ToString() + "\">" + StringExtensions.Substitute(strArray[index], substituteTreeElement) + "</subrow>");
+                                ++nextId;
                             }
                             element.InnerXml = stringBuilder.ToString();
                         }
@@ -175,23 +175,23 @@ public static class TaltatiaDom
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
                         {
                             string[] strArray2 = splitWithQuotation(strArray[index], colsepar);
-                            for (int index2 = 0; index2 < strArray2.Length; ++index2)
+                            for (int columnIndex = 0; columnIndex < strArray2.Length; ++columnIndex)
                             {
                                 // The head row's columns are also inserted unescaped, unlike the
                                 // subrow columns below.
-                                stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + strArray2[index2] + "</column>");
+                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex] + "</column>");
                             }
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
                                 ++index;
-                                stringBuilder.Append("<subrow id=\"" + num1.ToString() + "\">");
+                                stringBuilder.Append("<subrow id=\"" + nextId.ToString() + "\">");
                                 string[] strArray3 = splitWithQuotation(strArray[index], colsepar);
-                                for (int index2 = 0; index2 < strArray3.Length; ++index2)
+                                for (int columnIndex = 0; columnIndex < strArray3.Length; ++columnIndex)
                                 {
-                                    stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + StringExtensions.Substitute(strArray3[index2], substituteTreeElement) + "</column>");
+                                    stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + StringExtensions.Substitute(strArray3[columnIndex], substituteTreeElement) + "</column>");
                                 }
                                 stringBuilder.Append("</subrow>");
-                                ++num1;
+                                ++nextId;
                             }
                             element.InnerXml = stringBuilder.ToString();
                         }
@@ -210,9 +210,9 @@ public static class TaltatiaDom
                     {
                         string[] strArray4 = splitWithQuotation(strArray[index], colsepar);
                         StringBuilder stringBuilder = new StringBuilder();
-                        for (int index2 = 0; index2 < strArray4.Length; ++index2)
+                        for (int columnIndex = 0; columnIndex < strArray4.Length; ++columnIndex)
                         {
-                            stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + StringExtensions.Substitute(strArray4[index2], substituteTreeElement) + "</column>");
+                            stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + StringExtensions.Substitute(strArray4[columnIndex], substituteTreeElement) + "</column>");
                         }
                         element.InnerXml = stringBuilder.ToString();
                     }
@@ -407,7 +407,7 @@ public static class TaltatiaDom
                 strArray = txt.Split(rowsepar);
             Regex regex = new Regex("[\\x01-\\x08]|\\x0B|\\x0C|[\\x0E-\\x1F]|\\x7F");
             XmlElement element = null;
-            int num1 = 1;
+            int nextId = 1;
             for (int index = 0; index < strArray.Length; ++index)
             {
                 if (regex.IsMatch(strArray[index]))
@@ -417,8 +417,8 @@ public static class TaltatiaDom
                 if (strArray[index] != "")
                 {
                     element = doc.CreateElement("row");
-                    XmlAddAttribute(element, "id", num1.ToString());
-                    ++num1;
+                    XmlAddAttribute(element, "id", nextId.ToString());
+                    ++nextId;
                     if (rowsepar != null && structrow != null && structrowx != null && colsepar == null)
                     {
                         StringBuilder stringBuilder = new StringBuilder();
@@ -428,8 +428,8 @@ public static class TaltatiaDom
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
                                 ++index;
-                                stringBuilder.Append("<subrow id=\"" + num1.ToString() + "\">" + StringExtensions.Substitute(strArray[index], substituteTreeElement) + "</subrow>");
-                                ++num1;
+                                stringBuilder.Append("<subrow id=\"" + nextId.ToString() + "\">" + StringExtensions.Substitute(strArray[index], substituteTreeElement) + "</subrow>");
+                                ++nextId;
                             }
                             element.InnerXml = stringBuilder.ToString();
                         }
@@ -440,21 +440,21 @@ public static class TaltatiaDom
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
                         {
                             string[] strArray2 = splitWithQuotation(strArray[index], colsepar);
-                            for (int index2 = 0; index2 < strArray2.Length; ++index2)
+                            for (int columnIndex = 0; columnIndex < strArray2.Length; ++columnIndex)
                             {
-                                stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + strArray2[index2] + "</column>");
+                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex] + "</column>");
                             }
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
                                 ++index;
-                                stringBuilder.Append("<subrow id=\"" + num1.ToString() + "\">");
+                                stringBuilder.Append("<subrow id=\"" + nextId.ToString() + "\">");
                                 string[] strArray3 = splitWithQuotation(strArray[index], colsepar);
-                                for (int index2 = 0; index2 < strArray3.Length; ++index2)
+                                for (int columnIndex = 0; columnIndex < strArray3.Length; ++columnIndex)
                                 {
-                                    stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + StringExtensions.Substitute(strArray3[index2], substituteTreeElement) + "</column>");
+                                    stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + StringExtensions.Substitute(strArray3[columnIndex], substituteTreeElement) + "</column>");
                                 }
                                 stringBuilder.Append("</subrow>");
-                                ++num1;
+                                ++nextId;
                             }
                             element.InnerXml = stringBuilder.ToString();
                         }
@@ -469,9 +469,9 @@ public static class TaltatiaDom
                         // use the simpler quote-aware splitter.
                         string[] strArray4 = typZdroje == 30 ? splitWithQuotationCsv(strArray[index], colsepar, useValidCsv) : splitWithQuotation(strArray[index], colsepar);
                         StringBuilder stringBuilder = new StringBuilder();
-                        for (int index2 = 0; index2 < strArray4.Length; ++index2)
+                        for (int columnIndex = 0; columnIndex < strArray4.Length; ++columnIndex)
                         {
-                            stringBuilder.Append("<column id=\"" + (index2 + 1).ToString() + "\">" + StringExtensions.Substitute(strArray4[index2], substituteTreeElement) + "</column>");
+                            stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + StringExtensions.Substitute(strArray4[columnIndex], substituteTreeElement) + "</column>");
                         }
                         element.InnerXml = stringBuilder.ToString();
                     }
@@ -511,48 +511,48 @@ public static class TaltatiaDom
     public static string[] splitWithQuotation(string txt, string separ)
     {
         List<string> stringList = new List<string>();
-        int num1 = 0;
-        int length1 = txt.Length;
-        int length2 = separ.Length;
-        while (num1 < length1)
+        int fieldStart = 0;
+        int textLength = txt.Length;
+        int separLength = separ.Length;
+        while (fieldStart < textLength)
         {
-            int num2 = 0;
-            int num3 = 0;
+            int fieldEnd = 0;
+            int quoteEnd = 0;
             // A field counts as quoted only if it starts with a quote that is not its last
             // character and the separator is not itself a quote.
-            if (txt.Substring(num1, 1) == "\"" && num1 < length1 - 1 && separ != "\"")
+            if (txt.Substring(fieldStart, 1) == "\"" && fieldStart < textLength - 1 && separ != "\"")
             {
-                num3 = txt.IndexOf('"', num1 + 1);
+                quoteEnd = txt.IndexOf('"', fieldStart + 1);
                 // When no closing quote is found, the field is treated as unquoted and the
                 // separator search starts at the field start.
-                if (num3 > 0)
+                if (quoteEnd > 0)
                 {
-                    int num4 = num3 + 1;
-                    num2 = num4;
-                    num3 = num4;
+                    int num4 = quoteEnd + 1;
+                    fieldEnd = num4;
+                    quoteEnd = num4;
                 }
                 else
                 {
-                    num2 = num1;
+                    fieldEnd = fieldStart;
                 }
             }
             else
             {
-                num2 = num1;
-                num3 = -1;
+                fieldEnd = fieldStart;
+                quoteEnd = -1;
             }
-            num2 = txt.IndexOfOrdinal(separ, num2);
-            if (num2 == -1)
-                num2 = length1;
+            fieldEnd = txt.IndexOfOrdinal(separ, fieldEnd);
+            if (fieldEnd == -1)
+                fieldEnd = textLength;
             // The field is unquoted only when the separator sits right after the closing quote.
             // Otherwise the quotes are kept as part of the text.
-            if (num2 == num3)
-                stringList.Add(txt.Substring(num1 + 1, num2 - num1 - 2));
+            if (fieldEnd == quoteEnd)
+                stringList.Add(txt.Substring(fieldStart + 1, fieldEnd - fieldStart - 2));
             else
-                stringList.Add(txt.Substring(num1, num2 - num1));
+                stringList.Add(txt.Substring(fieldStart, fieldEnd - fieldStart));
             // A trailing separator yields no empty last field, because the loop ends at the text
             // length.
-            num1 = num2 + length2;
+            fieldStart = fieldEnd + separLength;
         }
         return stringList.ToArray();
     }
@@ -885,11 +885,11 @@ public static class TaltatiaDom
     {
         XmlDocument xmlDocument = (node as XmlDocument) ?? node.OwnerDocument;
         string[] strArray = name.Split(' ');
-        XmlElement element1 = null;
+        XmlElement element = null;
         if (strArray.Length > 1)
         {
             name = strArray[0];
-            element1 = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
+            element = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
             foreach (string str in strArray)
             {
                 if (string.Equals(name, str) || str.IndexOf('=') == -1)
@@ -908,18 +908,18 @@ public static class TaltatiaDom
                             continue;
                         }
                     }
-                    TaltatiaDom.XmlAddAttribute(element1, strArray2[0], strArray2[1].Trim('"'), null);
+                    TaltatiaDom.XmlAddAttribute(element, strArray2[0], strArray2[1].Trim('"'), null);
                 }
             }
         }
         else
         {
-            element1 = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
+            element = namespaceURI != null ? xmlDocument.CreateElement(name, namespaceURI) : xmlDocument.CreateElement(name);
         }
-        node.AppendChild(element1);
-        if (element1 == null)
+        node.AppendChild(element);
+        if (element == null)
             throw new NullReferenceException("Unable to add the new element.");
-        return element1;
+        return element;
     }
 
     public static XmlElement XmlAddElement(
@@ -930,12 +930,12 @@ public static class TaltatiaDom
     {
         XmlDocument xmlDocument = (node as XmlDocument) ?? node.OwnerDocument;
         string[] strArray = name.Split(' ');
-        XmlElement element1 = null;
+        XmlElement element = null;
         if (strArray.Length > 1)
         {
             name = strArray[0];
             name = TaltatiaDom.XmlStripElementPrefix(prefix, name);
-            element1 = TaltatiaDom.XmlCreateElement(xmlDocument, prefix, name, namespaceURI);
+            element = TaltatiaDom.XmlCreateElement(xmlDocument, prefix, name, namespaceURI);
             foreach (string str in strArray)
             {
                 if (string.Equals(name, str) || str.IndexOf('=') == -1)
@@ -954,18 +954,18 @@ public static class TaltatiaDom
                             continue;
                         }
                     }
-                    TaltatiaDom.XmlAddAttribute(element1, strArray2[0], strArray2[1].Trim('"'), null);
+                    TaltatiaDom.XmlAddAttribute(element, strArray2[0], strArray2[1].Trim('"'), null);
                 }
             }
         }
         else
         {
-            element1 = TaltatiaDom.XmlCreateElement(xmlDocument, prefix, name, namespaceURI);
+            element = TaltatiaDom.XmlCreateElement(xmlDocument, prefix, name, namespaceURI);
         }
-        node.AppendChild(element1);
-        if (element1 == null)
+        node.AppendChild(element);
+        if (element == null)
             throw new NullReferenceException("Unable to add the new element.");
-        return element1;
+        return element;
     }
 
     /// <summary>
@@ -976,14 +976,14 @@ public static class TaltatiaDom
     {
         if (string.IsNullOrEmpty(name))
             return name;
-        int num = name.IndexOf(':');
-        if (num < 0)
+        int colonIndex = name.IndexOf(':');
+        if (colonIndex < 0)
             return name;
-        string str1 = name.Substring(0, num).TrimEnd('+');
-        string str2 = string.IsNullOrEmpty(prefix) ? "" : prefix.TrimEnd('+');
-        if (!string.Equals(str1, str2, StringComparison.Ordinal))
+        string namePrefix = name.Substring(0, colonIndex).TrimEnd('+');
+        string givenPrefix = string.IsNullOrEmpty(prefix) ? "" : prefix.TrimEnd('+');
+        if (!string.Equals(namePrefix, givenPrefix, StringComparison.Ordinal))
             return name;
-        return name.Substring(num + 1);
+        return name.Substring(colonIndex + 1);
     }
 
     private static XmlElement XmlCreateElement(
