@@ -527,9 +527,8 @@ public static class TaltatiaDom
                 // separator search starts at the field start.
                 if (quoteEnd > 0)
                 {
-                    int num4 = quoteEnd + 1;
-                    fieldEnd = num4;
-                    quoteEnd = num4;
+                    quoteEnd++;
+                    fieldEnd = quoteEnd;
                 }
                 else
                 {
