@@ -55,10 +55,10 @@ public class LikeNode : AbstractSyntaxTreeNode
 
                 // The new Not node reuses the scanner rule of the removed NOT token, so its
                 // TokenType stays Not.
-                UnaryOperatorNode node1 = new UnaryOperatorNode("Not", parent, notNode.ScannerItem);
-                parent.Children.Add(node1);
-                node1.Children.Add(node);
-                node.Parent = node1;
+                UnaryOperatorNode notOperatorNode = new UnaryOperatorNode("Not", parent, notNode.ScannerItem);
+                parent.Children.Add(notOperatorNode);
+                notOperatorNode.Children.Add(node);
+                node.Parent = notOperatorNode;
 
                 node.Children.Add(child1);
                 node.Children.Add(child2);

@@ -947,10 +947,10 @@ namespace SyviRo.Utils.Parser {
         public void DoArrangeBracketsC1(AbstractSyntaxTreeNode node) {
             // Only left brackets are processed, because a left bracket's Arrange gathers the
             // content up to its matching bracket.
-            if (node is BracketNode node1 && node1.TokenType == TokenType.LBracket) // we process only left brackets
+            if (node is BracketNode bracketNode && bracketNode.TokenType == TokenType.LBracket) // we process only left brackets
             {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+                bracketNode.Arrange();
+                for (var i = 0; i < bracketNode.Children.Count; i++) stackNodes.Push(bracketNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -967,9 +967,9 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeUnaryOperatorsC1(AbstractSyntaxTreeNode node) {
-            if (node is UnaryOperatorNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+            if (node is UnaryOperatorNode unaryOperatorNode) {
+                unaryOperatorNode.Arrange();
+                for (var i = 0; i < unaryOperatorNode.Children.Count; i++) stackNodes.Push(unaryOperatorNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -986,9 +986,9 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeFunctionsC1(AbstractSyntaxTreeNode node) {
-            if (node is FunctionNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+            if (node is FunctionNode functionNode) {
+                functionNode.Arrange();
+                for (var i = 0; i < functionNode.Children.Count; i++) stackNodes.Push(functionNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -1005,9 +1005,9 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeCaseStatementC1(AbstractSyntaxTreeNode node) {
-            if (node is CaseStatementNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+            if (node is CaseStatementNode caseStatementNode) {
+                caseStatementNode.Arrange();
+                for (var i = 0; i < caseStatementNode.Children.Count; i++) stackNodes.Push(caseStatementNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -1024,9 +1024,9 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeIfConditionC1(AbstractSyntaxTreeNode node) {
-            if (node is IfConditionNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+            if (node is IfConditionNode ifConditionNode) {
+                ifConditionNode.Arrange();
+                for (var i = 0; i < ifConditionNode.Children.Count; i++) stackNodes.Push(ifConditionNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -1043,11 +1043,11 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeBetweenC1(AbstractSyntaxTreeNode node) {
-            if (node is BetweenNode node1) {
+            if (node is BetweenNode betweenNode) {
                 // BETWEEN and LIKE need the token stream so they can look at tokens next to them
                 // in the original order.
-                node1.Arrange(tokenStream);
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+                betweenNode.Arrange(tokenStream);
+                for (var i = 0; i < betweenNode.Children.Count; i++) stackNodes.Push(betweenNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -1064,9 +1064,9 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeLikeC1(AbstractSyntaxTreeNode node) {
-            if (node is LikeNode node1) {
-                node1.Arrange(tokenStream);
-                for (var i = 0; i < node1.Children.Count; i++) stackNodes.Push(node1.Children[i]);
+            if (node is LikeNode likeNode) {
+                likeNode.Arrange(tokenStream);
+                for (var i = 0; i < likeNode.Children.Count; i++) stackNodes.Push(likeNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
             }
@@ -1084,15 +1084,15 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeBinaryOperatorsC1(AbstractSyntaxTreeNode node) {
-            if (node is BinaryOperatorNode node1) {
+            if (node is BinaryOperatorNode binaryOperatorNode) {
                 // IsArranged guards against arranging the same node twice. An arranged node is
                 // expected to have exactly two children, which are then handled in turn.
-                if (!node1.IsArranged) {
-                    node1.Arrange(tokenStream);
+                if (!binaryOperatorNode.IsArranged) {
+                    binaryOperatorNode.Arrange(tokenStream);
                     // The right child is pushed before the left, so the left operand is popped and
                     // arranged first, the same order as the recursive version.
-                    stackNodes.Push(node1.Children[1]);
-                    stackNodes.Push(node1.Children[0]);
+                    stackNodes.Push(binaryOperatorNode.Children[1]);
+                    stackNodes.Push(binaryOperatorNode.Children[0]);
                 }
             } else {
                 for (var i = 0; i < node.Children.Count; i++) stackNodes.Push(node.Children[i]);
@@ -1140,17 +1140,17 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeAsociativeOperatorsC1(AbstractSyntaxTreeNode node) {
-            var node2 = node;
+            var arrangedNode = node;
 
-            if (node is BinaryOperatorNode node1) {
-                if (!node1.IsArrangedAsociative) {
+            if (node is BinaryOperatorNode binaryOperatorNode) {
+                if (!binaryOperatorNode.IsArrangedAsociative) {
                     // ArrangeAsociativeC may return a different node that replaces this one. Its
                     // children, not the old node's, are traversed next.
-                    node2 = node1.ArrangeAsociativeC();
+                    arrangedNode = binaryOperatorNode.ArrangeAsociativeC();
                 }
             }
 
-            foreach (var child in node2.Children) {
+            foreach (var child in arrangedNode.Children) {
                 stackNodes.Push(child);
             }
         }
@@ -1198,12 +1198,12 @@ namespace SyviRo.Utils.Parser {
         public bool HasTerminals(AbstractSyntaxTreeNode node) {
             var ret = false;
             for (var i = 0; i < node.Children.Count; i++) {
-                var node2 = node.Children[i];
-                if (node2 is TerminalNode || node2.IsImportant) {
+                var child = node.Children[i];
+                if (child is TerminalNode || child.IsImportant) {
                     ret = true;
                     break;
                 } else {
-                    ret = ret || HasTerminals(node2);
+                    ret = ret || HasTerminals(child);
                 }
             }
             return ret;
@@ -1259,56 +1259,56 @@ namespace SyviRo.Utils.Parser {
         }
 
         private void DoArrangeUnaryOperatorsR(AbstractSyntaxTreeNode node) {
-            if (node is UnaryOperatorNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeUnaryOperatorsR(node1.Children[i]);
+            if (node is UnaryOperatorNode unaryOperatorNode) {
+                unaryOperatorNode.Arrange();
+                for (var i = 0; i < unaryOperatorNode.Children.Count; i++) DoArrangeUnaryOperatorsR(unaryOperatorNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeUnaryOperatorsR(node.Children[i]);
             }
         }
 
         private void DoArrangeIfConditionR(AbstractSyntaxTreeNode node) {
-            if (node is IfConditionNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeIfConditionR(node1.Children[i]);
+            if (node is IfConditionNode ifConditionNode) {
+                ifConditionNode.Arrange();
+                for (var i = 0; i < ifConditionNode.Children.Count; i++) DoArrangeIfConditionR(ifConditionNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeIfConditionR(node.Children[i]);
             }
         }
 
         private void DoArrangeBetweenR(AbstractSyntaxTreeNode node) {
-            if (node is BetweenNode node1) {
-                node1.Arrange(tokenStream);
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeBetweenR(node1.Children[i]);
+            if (node is BetweenNode betweenNode) {
+                betweenNode.Arrange(tokenStream);
+                for (var i = 0; i < betweenNode.Children.Count; i++) DoArrangeBetweenR(betweenNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeBetweenR(node.Children[i]);
             }
         }
 
         private void DoArrangeLikeR(AbstractSyntaxTreeNode node) {
-            if (node is LikeNode node1) {
-                node1.Arrange(tokenStream);
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeLikeR(node1.Children[i]);
+            if (node is LikeNode likeNode) {
+                likeNode.Arrange(tokenStream);
+                for (var i = 0; i < likeNode.Children.Count; i++) DoArrangeLikeR(likeNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeLikeR(node.Children[i]);
             }
         }
 
         private void DoArrangeCaseStatementR(AbstractSyntaxTreeNode node) {
-            if (node is CaseStatementNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeCaseStatementR(node1.Children[i]);
+            if (node is CaseStatementNode caseStatementNode) {
+                caseStatementNode.Arrange();
+                for (var i = 0; i < caseStatementNode.Children.Count; i++) DoArrangeCaseStatementR(caseStatementNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeCaseStatementR(node.Children[i]);
             }
         }
 
         private void DoArrangeBinaryOperatorsR(AbstractSyntaxTreeNode node) {
-            if (node is BinaryOperatorNode node1) {
-                if (!node1.IsArranged) {
-                    node1.Arrange(tokenStream);
-                    DoArrangeBinaryOperatorsR(node1.Children[0]);
-                    DoArrangeBinaryOperatorsR(node1.Children[1]);
+            if (node is BinaryOperatorNode binaryOperatorNode) {
+                if (!binaryOperatorNode.IsArranged) {
+                    binaryOperatorNode.Arrange(tokenStream);
+                    DoArrangeBinaryOperatorsR(binaryOperatorNode.Children[0]);
+                    DoArrangeBinaryOperatorsR(binaryOperatorNode.Children[1]);
                 }
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeBinaryOperatorsR(node.Children[i]);
@@ -1323,9 +1323,9 @@ namespace SyviRo.Utils.Parser {
                 childrenList.Add(child);
             }
 
-            if (node is BinaryOperatorNode node1) {
-                if (!node1.IsArrangedAsociative) {
-                    node1.ArangeAsociative();
+            if (node is BinaryOperatorNode binaryOperatorNode) {
+                if (!binaryOperatorNode.IsArrangedAsociative) {
+                    binaryOperatorNode.ArangeAsociative();
                 }
             }
 
@@ -1335,18 +1335,18 @@ namespace SyviRo.Utils.Parser {
         }
 
         public void DoArrangeBracketsR(AbstractSyntaxTreeNode node) {
-            if (node is BracketNode node1 && node1.TokenType == TokenType.LBracket) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeBracketsR(node1.Children[i]);
+            if (node is BracketNode bracketNode && bracketNode.TokenType == TokenType.LBracket) {
+                bracketNode.Arrange();
+                for (var i = 0; i < bracketNode.Children.Count; i++) DoArrangeBracketsR(bracketNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeBracketsR(node.Children[i]);
             }
         }
 
         private void DoArrangeFunctionsR(AbstractSyntaxTreeNode node) {
-            if (node is FunctionNode node1) {
-                node1.Arrange();
-                for (var i = 0; i < node1.Children.Count; i++) DoArrangeFunctionsR(node1.Children[i]);
+            if (node is FunctionNode functionNode) {
+                functionNode.Arrange();
+                for (var i = 0; i < functionNode.Children.Count; i++) DoArrangeFunctionsR(functionNode.Children[i]);
             } else {
                 for (var i = 0; i < node.Children.Count; i++) DoArrangeFunctionsR(node.Children[i]);
             }
