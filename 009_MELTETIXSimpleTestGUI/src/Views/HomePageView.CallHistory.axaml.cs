@@ -14,7 +14,7 @@ namespace MELTETIX.SimpleTestGUI.Views;
 
 public partial class HomePageView : UserControl
 {
-    private async void OnDebugClick(object? sender, RoutedEventArgs e)
+    private async void HistoryCallsBtnClick(object? sender, RoutedEventArgs e)
     {
         // The callback only logs the choice; the selection reaches this method through secure
         // storage.

@@ -95,7 +95,7 @@ public partial class HomePageView : UserControl
         }
     }
 
-    private async void Button_Click(object? sender, RoutedEventArgs e)
+    private async void SendByHttpClientBtnClick(object? sender, RoutedEventArgs e)
     {
         // Current editor state is saved before the directives are read for the new request.
         SaveActState();
