@@ -515,7 +515,7 @@ namespace MELTETIX.SimpleTestGUI.Views
                     this.ToastMessage!.Content = "Získání dat dokončeno...";
                     this.ToastMessage.Foreground = new SolidColorBrush(Colors.Blue);
                     this.ToastMessage.IsVisible = true;
-                    await this.SaveToastContent();
+                    await this.HideToastAfterDelay();
                     // Returning inside the try still runs the outer finally, which closes the
                     // dialog if it is still open.
                     return;

@@ -48,7 +48,7 @@ public partial class HomePageView : UserControl
     }
 
     /// <summary>Hides the toast message a few seconds after it was shown.</summary>
-    private async Task SaveToastContent()
+    private async Task HideToastAfterDelay()
     {
         await Task.Delay(TimeSpan.FromSeconds(4));
         ToastMessage.IsVisible = false;
