@@ -636,7 +636,7 @@ namespace SoltaVo.Standard
         num = num * -1;
       }
 
-      TimeSpan remainder = TimeSpan.FromHours((double)(double)num);
+      TimeSpan remainder = TimeSpan.FromHours((double)num);
 
       double hh = Math.Floor(remainder.TotalHours);
       remainder = TimeSpan.FromHours(remainder.TotalHours - Math.Floor(remainder.TotalHours));
@@ -687,7 +687,7 @@ namespace SoltaVo.Standard
         num = num * -1;
       }
 
-      TimeSpan remainder = TimeSpan.FromHours((double)(double)num);
+      TimeSpan remainder = TimeSpan.FromHours((double)num);
       return (isNegative ? "- " : "") + remainder.ToString("dd\\:hh\\:mm");
 
     }
