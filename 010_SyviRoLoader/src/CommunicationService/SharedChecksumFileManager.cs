@@ -63,9 +63,6 @@ internal sealed class SharedChecksumFileManager {
                 var checksumFile = new ChecksumFile(fileBaseDirectory, altFileBaseDirectory, onClient, readOnly, checkFileName);
                 entry.ChecksumFile = checksumFile;
                 entry.ReferenceCount = 1;
-                // The permit was already given back above, and clearing the flag keeps the catch
-                // block from releasing it again.
-                acquiredSemaphore = false;
                 return checksumFile;
             }
         } catch {
