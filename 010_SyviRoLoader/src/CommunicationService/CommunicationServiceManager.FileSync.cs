@@ -87,7 +87,7 @@ public partial class CommunicationServiceManager
 
             // Reuse only counts once the file is recorded in the current version's checksum file;
             // a false result sends the entry on to the other lookups.
-            return state.ChecksumFiles[state.ClientVersion?.ToLowerInvariant()].CheckFileCrc(plan.RelativePath, fileCrc, true);
+            return state.ChecksumFiles[state.ClientVersion].CheckFileCrc(plan.RelativePath, fileCrc, true);
         }
 
         return false;
@@ -208,7 +208,7 @@ public partial class CommunicationServiceManager
             state.UserFolderPathClient,
             state.SharedAllFolder,
             state.SharedChecksumFile,
-            state.ChecksumFiles[state.ClientVersion?.ToLowerInvariant()],
+            state.ChecksumFiles[state.ClientVersion],
             state.ClientVersion,
             plan.RelativePath,
             fileCrc,
@@ -335,7 +335,7 @@ public partial class CommunicationServiceManager
                 vendorFolder);
         var targetChecksumFile = state.TargetChecksumFiles.TryGetValue(cfi, out var storedChecksumFile)
             ? storedChecksumFile
-            : state.ChecksumFiles[state.ClientVersion?.ToLowerInvariant()];
+            : state.ChecksumFiles[state.ClientVersion];
         var plan = new FileSyncEntryPlan
         {
             FileInfo = cfi,

@@ -574,11 +574,13 @@ public partial class CommunicationServiceManager
         state.ClientFolders = Directory.Exists(state.UserFolderPathClient)
             ? ClientHelper.GetSubFolders(state.UserFolderPathClient).Where(LooksLikeClientVersion).ToList()
             : new List<string>();
-        // Keys are lower-cased folder names; two folders that differ only in case would collide
+        // Keys are lower-cased folder names and compare without case, so any spelling of the
+        // client version finds its entry; two folders that differ only in case would collide
         // and throw here.
         state.ChecksumFiles = state.ClientFolders.ToDictionary(
             f => f.ToLowerInvariant(),
-            f => _sharedChecksumFileManager.Acquire(Path.Combine(state.UserFolderPathClient, f)));
+            f => _sharedChecksumFileManager.Acquire(Path.Combine(state.UserFolderPathClient, f)),
+            StringComparer.OrdinalIgnoreCase);
         EnsureCurrentClientChecksumFile(state);
 
         state.SharedAllFolder = Path.Combine(ClientHelper.GetSharedFolderPathClient(), state.ClientVersion);
@@ -709,8 +711,7 @@ public partial class CommunicationServiceManager
         out string vendorFolder,
         out ChecksumFile targetChecksumFile)
     {
-        // Looks up the lower-cased ClientVersion, matching how the keys were stored.
-        targetChecksumFile = state.ChecksumFiles[state.ClientVersion?.ToLowerInvariant()];
+        targetChecksumFile = state.ChecksumFiles[state.ClientVersion];
 
         if (isRuntimeFile)
         {
