@@ -4275,11 +4275,7 @@ namespace SoltaVo.Standard
               }
               else
               {
-                if (!bInnerXml && !bOuterXml)
-                {
-                  vysledek = PrepareForSql(vysledek, false, false, false);
-                }
-                else if (bToUnicode || bNA || bAddQuotes)
+                if ((!bInnerXml && !bOuterXml) || bToUnicode || bNA || bAddQuotes)
                 {
                   vysledek = PrepareForSql(vysledek, false, false, false);
                 }
