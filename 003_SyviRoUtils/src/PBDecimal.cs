@@ -435,11 +435,11 @@ namespace SyviRo.Utils
         /// <returns>the number as-is, for the `SqlCommand` (ADO.NET)</returns>
         public override string ToString()
         {
-            // With precision 0, the "00" format pads to at least two digits, so 5 prints as "05".
+            // With precision 0, the "0" format prints the whole number as it is, so 5 prints as "5".
             // Otherwise the value prints with exactly p fractional digits in the current culture,
             // and 1.5 with p 3 prints as "1.500".
             if (p == 0)
-                return v.ToString("00");   // the number as-is => SqlCommand(...)
+                return v.ToString("0");   // the number as-is => SqlCommand(...)
             var xf = new string('0', p);
             return v.ToString("0." + xf);
         }

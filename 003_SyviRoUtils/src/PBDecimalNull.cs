@@ -674,11 +674,11 @@ namespace SyviRo.Utils
         /// </returns>
         public override string ToString()
         {
-            // Format "00" pads to at least two integer digits: 5 at precision 0 prints "05". A
-            // null holds 0 and prints "00".
+            // Format "0" prints the whole number as it is: 5 at precision 0 prints "5". A
+            // null holds 0 and prints "0".
             if (p == 0 || isn)
             {
-                return v.ToString("00");
+                return v.ToString("0");
             }
             else
             {

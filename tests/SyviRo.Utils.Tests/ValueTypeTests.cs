@@ -13,6 +13,8 @@ public class ValueTypeTests
         Assert.Equal(4.5m, (decimal)(a * b));
         Assert.Equal(4.5m, (decimal)(a + b));
         Assert.Equal(0.5m, (decimal)(a / b));
+        Assert.Equal("5", ((PBDecimal)2 + (PBDecimal)3).ToString());
+        Assert.Equal("-5", ((PBDecimalNull)(PBDecimal)(-5)).ToString());
     }
 
     [Fact]
