@@ -10,14 +10,14 @@ public static class MathUtils
         Near
     }
     /// <summary>
-    /// Decrement stops at 0, not at minValue, so with minValue 5 a value of 5 steps down to 4. Text
-    /// that cannot be parsed starts from 0.
+    /// Decrement stops at minValue and increment at maxVal, so with minValue 5 a value of 5 stays 5.
+    /// Text that cannot be parsed starts from 0.
     /// </summary>
     public static int IncrementDecrementNumber(string num, int minValue, int maxVal, bool increment)
     {
         int currentVal = ValidateNumber(num, minValue, maxVal);
         if (increment) currentVal = Math.Min(currentVal + 1, maxVal);
-        else currentVal = Math.Max(currentVal - 1, 0);
+        else currentVal = Math.Max(currentVal - 1, minValue);
 
         return currentVal;
     }

@@ -32,6 +32,14 @@ public class ValueTypeTests
     }
 
     [Fact]
+    public void IncrementDecrementNumber_StaysInRange()
+    {
+        Assert.Equal(5, MathUtils.IncrementDecrementNumber("5", 5, 10, false));
+        Assert.Equal(6, MathUtils.IncrementDecrementNumber("7", 5, 10, false));
+        Assert.Equal(10, MathUtils.IncrementDecrementNumber("10", 5, 10, true));
+    }
+
+    [Fact]
     public void PBArray_IsOneBasedAndGrowsOnWrite()
     {
         var arr = new PBArray<string>(new[] { "a", "b" });
