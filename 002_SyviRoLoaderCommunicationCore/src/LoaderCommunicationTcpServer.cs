@@ -731,11 +731,12 @@ namespace SyviRo.Loader.CommunicationCore
         /// <summary>
         /// Order matters here. First, top-level runtime folders not in the catalog are skipped.
         /// Next, a nested folder named like its parent is skipped when the catalog lists the parent
-        /// but not the nested path. Then four-part version folders are kept at the top level only
+        /// but not the nested path. Then four-part version folders are kept at the top level (right
+        /// under the listing root: "" without the marker, the program folder's name with it) only
         /// when they match clientVersion, or when no version is known, and are always skipped
         /// deeper down.
         /// </summary>
-        private static bool ShouldSkipClientDirectory(string parentRelativePath, string directoryName, string? clientVersion, HashSet<string>? expectedRelativePaths)
+        private bool ShouldSkipClientDirectory(string parentRelativePath, string directoryName, string? clientVersion, HashSet<string>? expectedRelativePaths)
         {
             if (ShouldSkipChecksumMismatchedRuntimeDirectory(parentRelativePath, directoryName, expectedRelativePaths))
             {
@@ -752,7 +753,7 @@ namespace SyviRo.Loader.CommunicationCore
                 return false;
             }
 
-            if (string.IsNullOrEmpty(parentRelativePath))
+            if (string.IsNullOrEmpty(checkHashMsi ? Path.GetDirectoryName(parentRelativePath) : parentRelativePath))
             {
                 if (string.IsNullOrWhiteSpace(clientVersion))
                 {

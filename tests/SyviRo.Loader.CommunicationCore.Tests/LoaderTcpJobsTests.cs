@@ -104,6 +104,42 @@ public class LoaderTcpJobsTests : IClassFixture<AppServerFixture>
         Assert.Equal(v1.ClientDownloadInfo.FilesToClient.Sum(f => f.FileSize), v1.ClientDownloadInfo.TotalSize);
     }
 
+    /// <summary> The server's own layout under the ClientChecksum.md5 marker: the catalog beside the Client folder, its keys prefixed with Client. </summary>
+    private sealed class MarkedServer : LoaderCommunicationTcpServer
+    {
+        private readonly string root;
+
+        public MarkedServer(string root)
+        {
+            this.root = root;
+            checkHashMsi = true;
+        }
+
+        protected override string GetPublishedClientProgramRoot() => Path.Combine(root, "Client");
+        protected override string GetPublishedClientDataRoot() => Path.Combine(root, "data");
+    }
+
+    [Fact]
+    public void DownloadInfoUnderTheChecksumMarkerListsTheClientVersionFolder()
+    {
+        var root = Path.Combine(fx.Root, "marked");
+        var version = typeof(ClientHelper).Assembly.GetName().Version.ToString();
+        var files = new[] { "SyviRo.Client.Window.dll", Path.Combine(version, "extra.txt"), Path.Combine(version, version, "copy.txt"), Path.Combine("1.0.0.0", "old.txt") };
+        foreach (var file in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, "Client", file)));
+            File.Copy(typeof(ClientHelper).Assembly.Location, Path.Combine(root, "Client", file));
+        }
+        File.WriteAllLines(Path.Combine(root, "ClientChecksum.md5"),
+            files.Select(f => ClientHelper.GetFilesMD5Hash(Path.Combine(root, "Client", f)) + " *" + Path.Combine("Client", f)));
+
+        var info = new MarkedServer(root).ProcessLoaderCommunicationWithResponse(new LoaderCommData { MessageType = "GetDownloadInfo" });
+        Assert.Equal("DownloadInfo", info.MessageType);
+        // Client\<client version> is the client's own folder; another version and the nested copy stay out.
+        Assert.Equal(new[] { "Client|SyviRo.Client.Window.dll", Path.Combine("Client", version) + "|extra.txt" },
+            info.ClientDownloadInfo.FilesToClient.Select(f => f.ContentFolder + "|" + f.FileName));
+    }
+
     [Fact]
     public void WinLoaderInfoAndWinLoaderFile()
     {
