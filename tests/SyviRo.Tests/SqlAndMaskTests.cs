@@ -56,6 +56,8 @@ public class SqlAndMaskTests
     {
         Assert.True(TaltatiaMaskProvider.IsNumericMaskOverflowed(123.4m, "##.##"));
         Assert.False(TaltatiaMaskProvider.IsNumericMaskOverflowed(12.3m, "##.##"));
+        Assert.True(TaltatiaMaskProvider.IsNumericMaskOverflowed(-123m, "##.##"));
+        Assert.False(TaltatiaMaskProvider.IsNumericMaskOverflowed(-12m, "##.##"));
         Assert.Equal(12345.6m.ToString(), TaltatiaMaskProvider.GetNumericString("#,##0.00", 12345.6m));
         Assert.True(TaltatiaMaskProvider.IsStringValid(TaltatiaMaskProvider.CreateStringDescriptors("###-###"), "123456"));
         Assert.False(TaltatiaMaskProvider.IsStringValid(TaltatiaMaskProvider.CreateStringDescriptors("###"), "12345"));

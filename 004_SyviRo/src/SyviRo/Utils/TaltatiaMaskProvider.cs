@@ -466,11 +466,11 @@ public class TaltatiaMaskProvider
                     numberDecimalPlace--;
                 int maskDecimalPlace = strMask.IndexOf('.');
                 
-                // Without a fraction, the whole invariant string is compared, and any '-' is
-                // counted here.
-                if (numberDecimalPlace == -1)
+                // Without a fraction (-1, or -2 after the '-' above), the whole invariant string
+                // less its '-' is compared.
+                if (numberDecimalPlace < 0)
                 {
-                    if (number.Length > maskDecimalPlace)
+                    if (number.TrimStart('-').Length > maskDecimalPlace)
                         isOverflow = true;
                 }
                 else
