@@ -91,6 +91,15 @@ public class FileLogThreadTests
         Assert.Equal("def", doc.XPathValue("/r/z", "def"));
         Assert.Contains("<b>v&lt;&amp;</b>", doc.XmlToString());
         Assert.ThrowsAny<Exception>(() => TaltatiaDom.XmlGetChildByName(root, "none"));
+
+        var file = TestData.File("rows.txt");
+        System.IO.File.WriteAllText(file, "a&b;c\r\nx & y");
+        var rows = TaltatiaDom.XmlInitialize();
+        TaltatiaDom.XmlLoad(rows, file, null, "root", "\\13\\10", null, null, null);
+        Assert.Equal("x & y", rows.XPathValue("/root/row[2]"));
+        var cols = TaltatiaDom.XmlInitialize();
+        TaltatiaDom.XmlLoad(cols, file, null, "root", "\\13\\10", "\\59", null, null);
+        Assert.Equal(("a&b", "c"), (cols.XPathValue("/root/row[1]/column[1]"), cols.XPathValue("/root/row[1]/column[2]")));
     }
 
     [Fact]

@@ -90,10 +90,6 @@ public static class TaltatiaDom
             StreamReader streamReader = new StreamReader(filename, fileEnc);
             string txt = streamReader.ReadToEnd();
             streamReader.Close();
-            // Every ampersand in the raw text is escaped before any splitting, so text that
-            // already holds entities such as "&lt;" ends up as "&amp;lt;" and reaches the document
-            // as literal text.
-            txt = txt.Replace("&", "&amp;");
             if (nodename == null)
                 nodename = "root";
             if (string.IsNullOrEmpty(globalNS))
@@ -154,9 +150,9 @@ public static class TaltatiaDom
                         // int.Parse throw.
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
                         {
-                            // The head line goes into InnerXml unescaped, so it must already be
-                            // well-formed XML apart from the ampersands escaped earlier.
-                            stringBuilder.Append("<textrow>" + strArray[index] + "</textrow>");
+                            // The head line goes into InnerXml with only its ampersands escaped,
+                            // so it must otherwise be well-formed XML already.
+                            stringBuilder.Append("<textrow>" + strArray[index].Replace("&", "&amp;") + "</textrow>");
                             // Following lines are taken as subrows until the next head line, an
                             // empty line or the end of input. Each subrow takes the next id, so
                             // row and subrow ids share one sequence.
@@ -177,9 +173,9 @@ public static class TaltatiaDom
                             string[] strArray2 = splitWithQuotation(strArray[index], colsepar);
                             for (int columnIndex = 0; columnIndex < strArray2.Length; ++columnIndex)
                             {
-                                // The head row's columns are also inserted unescaped, unlike the
-                                // subrow columns below.
-                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex] + "</column>");
+                                // The head row's columns also have only their ampersands escaped,
+                                // unlike the subrow columns below.
+                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex].Replace("&", "&amp;") + "</column>");
                             }
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
@@ -198,13 +194,12 @@ public static class TaltatiaDom
                     }
                     else if (rowsepar != null && structrow == null && structrowx == null && colsepar == null)
                     {
-                        // With useOldAmpReplacing, ampersands become the marker "%AMP%". Since the
-                        // text was already escaped, "&" arrives here as "&amp;" and becomes
-                        // "%AMP%amp;".
+                        // With useOldAmpReplacing, each "&" becomes the marker "%AMP%" followed by
+                        // the rest of its escaped form, "%AMP%amp;".
                         if (!useOldAmpReplacing)
                             element.InnerText = strArray[index];
                         else
-                            element.InnerText = strArray[index].Replace("&", "%AMP%");
+                            element.InnerText = strArray[index].Replace("&", "%AMP%amp;");
                     }
                     else if (rowsepar != null && colsepar != null && structrow == null && structrowx == null)
                     {
