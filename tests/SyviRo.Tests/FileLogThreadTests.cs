@@ -100,6 +100,9 @@ public class FileLogThreadTests
         var cols = TaltatiaDom.XmlInitialize();
         TaltatiaDom.XmlLoad(cols, file, null, "root", "\\13\\10", "\\59", null, null);
         Assert.Equal(("a&b", "c"), (cols.XPathValue("/root/row[1]/column[1]"), cols.XPathValue("/root/row[1]/column[2]")));
+        var text = TaltatiaDom.XmlInitialize();
+        TaltatiaDom.XmlLoadString(text, "H&1\r\nx & y", null, "root", "\\13\\10", null, "H", "1");
+        Assert.Equal(("H&1", "x & y"), (text.XPathValue("/root/row/textrow"), text.XPathValue("/root/row/subrow")));
     }
 
     [Fact]

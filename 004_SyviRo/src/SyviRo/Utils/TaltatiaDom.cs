@@ -419,7 +419,7 @@ public static class TaltatiaDom
                         StringBuilder stringBuilder = new StringBuilder();
                         if (strArray[index].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow))
                         {
-                            stringBuilder.Append("<textrow>" + strArray[index] + "</textrow>");
+                            stringBuilder.Append("<textrow>" + strArray[index].Replace("&", "&amp;") + "</textrow>");
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
                                 ++index;
@@ -437,7 +437,7 @@ public static class TaltatiaDom
                             string[] strArray2 = splitWithQuotation(strArray[index], colsepar);
                             for (int columnIndex = 0; columnIndex < strArray2.Length; ++columnIndex)
                             {
-                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex] + "</column>");
+                                stringBuilder.Append("<column id=\"" + (columnIndex + 1).ToString() + "\">" + strArray2[columnIndex].Replace("&", "&amp;") + "</column>");
                             }
                             while (index + 1 < strArray.Length && !strArray[index + 1].Remove(0, int.Parse(structrowx) - 1).StartsWithOrdinal(structrow) && strArray[index + 1] != "")
                             {
