@@ -488,7 +488,7 @@ namespace SyviRo.Utils
             }
             if (resizedImage is Bitmap b)
             {
-                f = ConvertBitmap(b, colorFormat);
+                resizedImage = ConvertBitmap(b, colorFormat);
             }
 
             if (addFrame)
