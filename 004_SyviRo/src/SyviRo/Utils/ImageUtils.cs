@@ -810,7 +810,7 @@ namespace SyviRo.Utils
 
         private static uint MAKERGB(int r, int g, int b)
         {
-            return (((uint)((b) & 0xff)) | ((uint)((r) & 0xff) << 8) | ((uint)((g) & 0xff) << 16));
+            return (((uint)((b) & 0xff)) | ((uint)((g) & 0xff) << 8) | ((uint)((r) & 0xff) << 16));
         }
 
         #endregion
