@@ -199,8 +199,8 @@ public class TaltatiaMaskProvider
             {
                 if( descriptor.TextPartType != TaltatiaTextPartType.None )
                 {
-                    // A single-letter run such as "d" is a standard format specifier to
-                    // DateTime.ToString, not a custom one.
+                    // A single-letter run such as "d" arrives as "%d" (the part descriptor adds
+                    // the '%'), so DateTime.ToString takes it as a custom specifier.
                     descriptor.CurrentValue = dateTime.Value.ToString(descriptor.Mask);
                 }
                 descriptor.StartIndex = startIndex;
