@@ -125,12 +125,13 @@ namespace SoltaVo.Standard
                 // be used against the unmodified source text.
                 read = read.Replace("<!", "__").Replace("-->", "___").Replace("]]>", "___");
 
-                // start holds the index of the first '<', or -1 when there is none; inside the
-                // loop it is always moved one past the '<' so it points at the tag name.
+                // start holds the index of the first '<', or -1 when there is none (then, as after
+                // an unended last tag, the loop does not search on); inside the loop it is always
+                // moved one past the '<' so it points at the tag name.
                 int start = read.IndexOf("<");
                 int end = start;
 
-                while (start <= read.Length)
+                while (start >= 0 && start <= read.Length)
                 {
                     element = "";      //Element Name
 

@@ -43,6 +43,9 @@ public class UtilityJobsTests
         Assert.Equal(new[] { 0, 6, 16, 22 }, reader.Elements.Select(e => e.StartPositon));
         reader.SetPosition(10);
         Assert.Equal("x", reader.ActualPositionAttributeName);
+        // Text without a tag has no elements; a tag still being typed at the end is kept unended.
+        Assert.Empty(new XmlStringReader("plain text").Elements);
+        Assert.Equal(new[] { "a", "b" }, new XmlStringReader("<a>\n<b x=").Elements.Select(e => e.Name));
     }
 
     [Fact]
