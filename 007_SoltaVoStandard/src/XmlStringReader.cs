@@ -139,15 +139,16 @@ namespace SoltaVo.Standard
 
                     start = read.IndexOf("<",start);
                     // IndexOf returns -1 when no further '<' exists, so after the increment start
-                    // becomes 0, which the check below treats as the end of the scan.
+                    // becomes 0, which the check below treats as the end of the scan; so does a '<'
+                    // that is the last character, which leaves start at the length.
                     start++;
 
-                    if (start <= 0)
+                    if (start <= 0 || start >= read.Length)
                     {
                         break;
                     }
 
-                    if (read.Substring(start,2)== "<!")
+                    if (StringExtensions.SubStringFromTo(read, start, start + 2) == "<!")
                     {
                         start++;
                         continue;

@@ -46,6 +46,9 @@ public class UtilityJobsTests
         // Text without a tag has no elements; a tag still being typed at the end is kept unended.
         Assert.Empty(new XmlStringReader("plain text").Elements);
         Assert.Equal(new[] { "a", "b" }, new XmlStringReader("<a>\n<b x=").Elements.Select(e => e.Name));
+        // A '<' just typed at the end, alone or with one letter after it.
+        Assert.Equal(new[] { "a" }, new XmlStringReader("<a>x<").Elements.Select(e => e.Name));
+        Assert.Equal(new[] { "a", "b" }, new XmlStringReader("<a>x<b").Elements.Select(e => e.Name));
     }
 
     [Fact]
