@@ -120,9 +120,13 @@ public partial class ExcelTransformation
                         }
 
                         // Only ASCII letters, digits and underscores survive, so a name made only
-                        // of other characters becomes empty here. Distinct headers can also
-                        // collapse to the same element name.
+                        // of other characters becomes empty here and takes the incremental name.
+                        // Distinct headers can also collapse to the same element name.
                         headerNameNew = Regex.Replace(headerNameNew.Replace("<", "_").Replace(">", "_").Replace(" ", "_"), "[^A-Za-z0-9 _]", "");
+                        if (string.IsNullOrEmpty(headerNameNew))
+                        {
+                            headerNameNew = "column_" + (Column + 1);
+                        }
 
                         // XML names cannot start with a digit, so such names are prefixed.
                         if (headerNameNew.Substring(0, 1).IsNumeric())

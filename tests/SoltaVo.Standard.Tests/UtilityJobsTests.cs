@@ -125,6 +125,9 @@ public class UtilityJobsTests
                 sheet.Cell(3, 1).Value = "Pear";
                 sheet.Cell(3, 2).Value = 5;
                 book.AddWorksheet("One").Cell(1, 1).Value = "Solo";
+                var numbered = book.AddWorksheet("Numbered");
+                numbered.Cell(1, 1).Value = "#";
+                numbered.Cell(2, 1).Value = 1;
                 book.SaveAs(xlsx);
             }
 
@@ -137,6 +140,8 @@ public class UtilityJobsTests
             var headed = new ExcelTransformation(xlsx, 0, true).ConvertToXml();
             Assert.Equal(new[] { "Apple", "Pear" }, headed.SelectNodes("root/row/name").Cast<XmlNode>().Select(n => n.InnerText));
             Assert.Equal("Solo", new ExcelTransformation(xlsx, 1, false).ConvertToXml().SelectSingleNode("root/row/*").InnerText);
+            // A header of signs alone, such as "#", takes the incremental element name.
+            Assert.Equal("1", new ExcelTransformation(xlsx, 2, true).ConvertToXml().SelectSingleNode("root/row/column_1").InnerText);
 
             var items = System.Xml.Linq.XDocument.Parse(MyUtility.ExcelToXml(xlsx));
             Assert.Equal("5", items.Root.Elements("item").Last().Element("Qty").Value);
