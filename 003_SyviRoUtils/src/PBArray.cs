@@ -454,9 +454,8 @@ namespace SyviRo.Utils
         {
             listData.Insert(beforeIndex - 1, data);
             listDataCount++;
-            // The reported index is beforeIndex + 1, not the position the item now holds, which is
-            // beforeIndex. Listeners that rely on this index must allow for the offset.
-            DataChanged?.Invoke(PBArrayDataChangeType.ItemInserted, beforeIndex + 1, default, data);
+            // The reported index is the one-based position the item now holds, which is beforeIndex.
+            DataChanged?.Invoke(PBArrayDataChangeType.ItemInserted, beforeIndex, default, data);
         }
 
         /// <summary>

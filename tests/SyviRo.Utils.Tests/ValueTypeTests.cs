@@ -56,6 +56,12 @@ public class ValueTypeTests
         var chars = new PBArray<char>(new[] { 'x', 'y' });
         chars.AssignFrom("ab");
         Assert.Equal(2, chars.Count);
+
+        // A listener is told the one-based position the inserted item holds.
+        int inserted = 0;
+        arr.DataChanged = (type, index, _, _) => inserted = index;
+        arr.Insert(2, "x");
+        Assert.Equal("x", arr[inserted]);
     }
 
     [Theory]
