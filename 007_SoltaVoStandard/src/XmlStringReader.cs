@@ -345,6 +345,12 @@ namespace SoltaVo.Standard
                 return false;
             }
 
+            // Inside the range, the name, path and flags start empty, so nothing found by the
+            // previous call is kept.
+            ActualPositionElementName = ActualPositionAttributeName = ActualPositionAttributeValue = XPathToPosition = string.Empty;
+            ActualPositionCanBeElement = ActualPositionCanBeAttribute = ActualPositionCanBeAttributeValue = InsideDataArea = false;
+            ParentElement = null;
+
             try
             {
                 // The checks run from the narrowest match to the widest. First the cursor is
@@ -356,6 +362,12 @@ namespace SoltaVo.Standard
             catch
             {
                 ActualPositionElement = null;
+            }
+
+            if (ActualPositionElement != null)
+            {
+                // The cursor is in an end tag name, which names its element as well.
+                ActualPositionElementName = ActualPositionElement.Name;
             }
 
             if(ActualPositionElement == null)

@@ -43,6 +43,14 @@ public class UtilityJobsTests
         Assert.Equal(new[] { 0, 6, 16, 22 }, reader.Elements.Select(e => e.StartPositon));
         reader.SetPosition(10);
         Assert.Equal("x", reader.ActualPositionAttributeName);
+        // Each later call keeps nothing of the one before; an end tag name gives its own path.
+        reader.SetPosition(15);
+        Assert.True(reader.InsideDataArea);
+        Assert.Equal("", reader.ActualPositionAttributeName);
+        reader.SetPosition(1);
+        Assert.False(reader.InsideDataArea);
+        reader.SetPosition(18);
+        Assert.Equal("a/b", reader.XPathToPosition);
         // Text without a tag has no elements; a tag still being typed at the end is kept unended.
         Assert.Empty(new XmlStringReader("plain text").Elements);
         Assert.Equal(new[] { "a", "b" }, new XmlStringReader("<a>\n<b x=").Elements.Select(e => e.Name));
