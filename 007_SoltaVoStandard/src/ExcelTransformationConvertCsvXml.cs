@@ -28,8 +28,8 @@ public partial class ExcelTransformation
     {
         try
         {
-            // An empty result from a failed read is still written, so the file is created empty
-            // and true is returned.
+            // A failed read writes no file and returns false.
+            if (resultDataTable == null && !ConvertToDataTable()) return false;
             File.WriteAllText(fileName, ConvertToCsv());
         }
         catch (Exception e)
@@ -154,6 +154,7 @@ public partial class ExcelTransformation
     {
         try
         {
+            if (resultDataTable == null && !ConvertToDataTable()) return false;
             File.WriteAllText(fileName, ConvertToXml().OuterXml);
         }
         catch (Exception e)

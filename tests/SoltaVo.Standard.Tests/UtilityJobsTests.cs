@@ -157,6 +157,10 @@ public class UtilityJobsTests
             var missingSheet = new ExcelTransformation(xlsx, 3, true);
             Assert.False(missingSheet.ConvertToDataTable());
             Assert.Equal(string.Empty, missingSheet.ConvertToCsv());
+            // A sheet that can't be loaded writes no file and reports failure.
+            Assert.False(missingSheet.WriteCsv(Path.Combine(dir, "missing.csv")));
+            Assert.False(missingSheet.WriteXml(Path.Combine(dir, "missing.xml")));
+            Assert.False(File.Exists(Path.Combine(dir, "missing.csv")));
         }
         finally { Directory.Delete(dir, true); }
     }
