@@ -265,6 +265,9 @@ namespace SyviRo.Utils
             if (flipType != RotateFlipType.RotateNoneFlipNone)
             {
                 image.RotateFlip(flipType);
+                // As in RotateFileByExif, the orientation tag goes once the pixels are turned.
+                if (Array.IndexOf(image.PropertyIdList, ExifOrientationId) >= 0)
+                    image.RemovePropertyItem(ExifOrientationId);
                 return true;
             }
 
@@ -365,14 +368,14 @@ namespace SyviRo.Utils
                     {
                         f.SelectActiveFrame(System.Drawing.Imaging.FrameDimension.Page, i);
 
-                        using (MemoryStream memStream = new MemoryStream())
-                        {
-                            f.Save(memStream, System.Drawing.Imaging.ImageFormat.Tiff);
+                        // Each page keeps its stream open, as its Bitmap reads from it for as long
+                        // as it lives.
+                        MemoryStream memStream = new MemoryStream();
+                        f.Save(memStream, System.Drawing.Imaging.ImageFormat.Tiff);
 
-                            if (System.Drawing.Image.FromStream(memStream) is Bitmap b)
-                            {
-                                resultImages.Add(b);
-                            }
+                        if (System.Drawing.Image.FromStream(memStream) is Bitmap b)
+                        {
+                            resultImages.Add(b);
                         }
                     }
 
@@ -573,11 +576,10 @@ namespace SyviRo.Utils
                 // Only the text after ";base64," is decoded, so the MIME type in the data string
                 // is ignored.
                 var c = fileName.TextAfterText(";base64,").FromBase64ToArray();
-                using (MemoryStream ms = new MemoryStream(c))
-                {
-                    ms.Position = 0;
-                    return Image.FromStream(ms);
-                }
+                // The stream stays open, as the image reads from it for as long as it lives.
+                MemoryStream ms = new MemoryStream(c);
+                ms.Position = 0;
+                return Image.FromStream(ms);
             }
             else
             {
@@ -667,8 +669,7 @@ namespace SyviRo.Utils
         {
             // locking the bitmap to "work" with the bytes directly
             Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-            // The whole image is locked in its own pixel format, and the loop then treats the
-            // buffer as runs of 3 bytes.
+            // The whole image is locked in its own pixel format.
             BitmapData data = bmp.LockBits(rect, ImageLockMode.ReadWrite, bmp.PixelFormat);
 
             var scan0 = data.Scan0;
@@ -679,9 +680,14 @@ namespace SyviRo.Utils
 
             // copying, altering and writing...
             Marshal.Copy(scan0, bytes, 0, length);
-            for (int i = 0; i < bytes.Length; i += 3)
+            // Each row is walked one pixel at a time in the format's pixel size, so alpha and the
+            // row padding stay as they are. A pixel is stored blue, green, red.
+            int pixelSize = Image.GetPixelFormatSize(bmp.PixelFormat) / 8;
+            int stride = Math.Abs(data.Stride);
+            for (int y = 0; y < bmp.Height; y++)
+            for (int i = y * stride; i + 2 < y * stride + bmp.Width * pixelSize; i += pixelSize)
             {
-                byte blue = (byte)(bytes[i] * lumFactR + bytes[i + 1] * lumFactG + bytes[i + 2] * lumFactB);
+                byte blue = (byte)(bytes[i] * lumFactB + bytes[i + 1] * lumFactG + bytes[i + 2] * lumFactR);
 
                 bytes[i] = bytes[i + 1] = bytes[i + 2] = blue;
             }
