@@ -417,12 +417,12 @@ namespace SyviRo.Utils
 
                         Bitmap result = null;
 
-                        using (var memStream = new MemoryStream())
-                        {
-                            f.Save(memStream, ImageFormat.Tiff);
+                        // The stream stays open, as the page Bitmap reads from it for as long as it
+                        // lives.
+                        var memStream = new MemoryStream();
+                        f.Save(memStream, ImageFormat.Tiff);
 
-                            result = System.Drawing.Image.FromStream(memStream) as Bitmap;
-                        }
+                        result = System.Drawing.Image.FromStream(memStream) as Bitmap;
 
                         return result;
                     }
