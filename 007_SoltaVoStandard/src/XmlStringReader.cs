@@ -358,16 +358,12 @@ namespace SoltaVo.Standard
                 // attribute area, and finally the data between start and end tags. Each later test
                 // runs only when the earlier ones found nothing.
                 ActualPositionElement = Elements.Where(x => ActualPosition > x.StartPositon && ActualPosition < x.EndPositionName && x.Type==ElementType.End).First();
+                // An end tag name names its element as well.
+                ActualPositionElementName = ActualPositionElement.Name;
             }
             catch
             {
                 ActualPositionElement = null;
-            }
-
-            if (ActualPositionElement != null)
-            {
-                // The cursor is in an end tag name, which names its element as well.
-                ActualPositionElementName = ActualPositionElement.Name;
             }
 
             if(ActualPositionElement == null)
